@@ -1,0 +1,14 @@
+using NorvaNo.Contracts;
+
+namespace NorvaNo.GatewayServer.Chat;
+
+/// <summary>
+/// What /status/model reports (PRF-006 §05.2 + PRF-009 §05.1): the
+/// resolved model plus any session-scoped pending value that has not yet
+/// been folded into the gateway's committed end-to-end identity.
+/// </summary>
+public sealed record ChatSessionOverrides(
+    string? Model,
+    bool ModelPendingApply,
+    string? ThinkingLevel,
+    string? FastMode);

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace NorvaNo.Uninstaller.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Compiled bindings in the markup expect a MainWindowViewModel DataContext.
+    /// </summary>
+    public MainWindow()
+    {
+        // Builds the controls declared in the markup.
+        InitializeComponent();
+    }
+}

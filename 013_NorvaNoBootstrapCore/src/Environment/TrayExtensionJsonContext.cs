@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace NorvaNo.Bootstrap.Core.Environment
+{
+    [JsonSourceGenerationOptions(
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+        , PropertyNameCaseInsensitive = true
+        , WriteIndented = true
+    )]
+    [JsonSerializable(typeof(TrayExtensionStateFile))]
+    public sealed partial class TrayExtensionJsonContext : JsonSerializerContext
+    {
+    }
+}
