@@ -16,7 +16,7 @@ public sealed class AgentMailClient
         ArgumentException.ThrowIfNullOrWhiteSpace(apiKey);
         _http = new HttpClient
         {
-            BaseAddress = new Uri(ApiBase),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("AGENTMAIL_API_BASE") ?? ApiBase),
             Timeout = TimeSpan.FromSeconds(30)
         };
         _http.DefaultRequestHeaders.Authorization =

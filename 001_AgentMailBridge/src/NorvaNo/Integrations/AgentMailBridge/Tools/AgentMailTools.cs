@@ -19,10 +19,10 @@ public class AgentMailTools
     public static async Task<string> ListMessages(
         AgentMailClient client,
         [Description("Optional inbox identifier. Omit to list across the default inbox.")]
-        string? inbox,
+        string? inbox = null,
         [Description("Maximum number of messages to return (default 20).")]
-        int? limit,
-        CancellationToken cancellationToken)
+        int? limit = 20,
+        CancellationToken cancellationToken = default)
     {
         // A null limit becomes 20; zero or negative passes through and is then dropped, leaving
         // the server's default.
