@@ -32,4 +32,10 @@ public enum ProposedActionStatus
     Failed,
 
     Expired,
+
+    Pending,
+
+    TimedOut,
+
+    ExecutionFailed,
 }

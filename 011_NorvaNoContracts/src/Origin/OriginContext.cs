@@ -7,7 +7,7 @@ namespace NorvaNo.Contracts.Origin
     public sealed record OriginContext(
         TriggerSource Source,
         string? Channel,
-        string? Sender
+        string? Sender = null
     )
     {
         /// <summary>

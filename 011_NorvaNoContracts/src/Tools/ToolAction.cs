@@ -13,4 +13,7 @@ public enum ToolAction
     List,
     HttpFetch,
     Execute,
+    Inspect,
+    Preview,
+    Display,
 }

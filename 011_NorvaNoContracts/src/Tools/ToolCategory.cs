@@ -15,4 +15,6 @@ public enum ToolCategory
     DotnetOps,
     NpmOps,
     Process,
+    Screenshot,
+    CodeResearchReadOnly,
 }
