@@ -162,8 +162,7 @@ public sealed class ResolvedPathLease : IDisposable
         using var replacement = RealPathResolver.ResolveConstrained(
             Snapshot.LocatorPath,
             _roots,
-            Snapshot.Intent,
-            allowOutsideRoots: false);
+            Snapshot.Intent);
         return replacement.Success &&
                replacement.Snapshot != null &&
                string.Equals(

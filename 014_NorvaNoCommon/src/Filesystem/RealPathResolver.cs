@@ -139,7 +139,7 @@ public static class RealPathResolver
                         PathResolutionFailure.OutsideAllowedRoot,
                         "The requested path is outside the approved filesystem roots.",
                         snapshot,
-                        Lease: null);
+                        lease: null);
                 }
                 // The walk restarts from the matched root's held handle, not from the path text,
                 // so it cannot go outside that root.
@@ -202,7 +202,7 @@ public static class RealPathResolver
         var snapshot = CreateSnapshot(locator, walk, resolvedRoot, intent);
         if (!acquireLease)
         {
-            return new PathResolutionResult(PathResolutionFailure.None, string.Empty, snapshot, Lease: null);
+            return new PathResolutionResult(PathResolutionFailure.None, string.Empty, snapshot, lease: null);
         }
 
         // A missing target has no target handle, and then the parent directory's identity stands
@@ -1412,5 +1412,5 @@ public static class RealPathResolver
         or 1142; // Windows ERROR_TOO_MANY_LINKS
 
     private static PathResolutionResult Failure(PathResolutionFailure failure, string error)
-        => new(failure, error, Snapshot: null, Lease: null);
+        => new(failure, error, snapshot: null, lease: null);
 }

@@ -30,9 +30,9 @@ public static class ArgumentGuard
         // action.
         var valid = tool switch
         {
-            ToolCategory.FileRead => action is ToolAction.Inspect or ToolAction.Read or ToolAction.Preview,
+            ToolCategory.Filesystem => action is ToolAction.Inspect or ToolAction.ReadText or ToolAction.Preview,
             ToolCategory.Screenshot => action is ToolAction.Display,
-            ToolCategory.Web => action is ToolAction.Fetch,
+            ToolCategory.Network => action is ToolAction.HttpFetch,
             _ => false
         };
 
