@@ -26,8 +26,8 @@ internal sealed class DirectRejectionAggregator : BackgroundService {
     private readonly ILogger<DirectRejectionAggregator> _logger;
 
     public void Record(ExecutionAuditReason reason) {
-        // Only the two probe reasons are counted; any other reason throws.
-        if (reason is not (ExecutionAuditReason.ProbeReplay or ExecutionAuditReason.ProbePendingActive)) {
+        // Only the two reasons a direct-rejection summary may carry are counted; any other reason throws.
+        if (reason is not (ExecutionAuditReason.RequestRejected or ExecutionAuditReason.GatewayUnavailable)) {
             throw new ArgumentOutOfRangeException(nameof(reason));
         }
         long now = _channel.TimeProvider.GetUtcNow().ToUnixTimeMilliseconds();

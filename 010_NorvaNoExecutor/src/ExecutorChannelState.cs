@@ -58,14 +58,14 @@ internal sealed class ExecutorChannelState : IDisposable
         try
         {
             epoch = bootstrap.Epoch.ToArray();
-            gatewayRequestKey = bootstrap.CopyKey(ChannelKeyPurpose.GatewayExecutorChannelRequestHmac);
-            executorResponseKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutorGatewayChannelResponseHmac);
-            supervisorHealthRequestKey = bootstrap.CopyKey(ChannelKeyPurpose.SupervisorExecutorHealthRequestHmac);
-            executorHealthResponseKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutorSupervisorHealthResponseHmac);
-            capabilityEnvelopeKey = bootstrap.CopyKey(ChannelKeyPurpose.CapabilityEnvelopeHmac);
-            auditReceiptKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutionAuditReceiptHmac);
+            gatewayRequestKey = bootstrap.CopyKey(ChannelKeyPurpose.GatewayRequest);
+            executorResponseKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutorResponse);
+            supervisorHealthRequestKey = bootstrap.CopyKey(ChannelKeyPurpose.SupervisorToExecutorHealthRequest);
+            executorHealthResponseKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutorToSupervisorHealthResponse);
+            capabilityEnvelopeKey = bootstrap.CopyKey(ChannelKeyPurpose.CapabilityEnvelopeV1);
+            auditReceiptKey = bootstrap.CopyKey(ChannelKeyPurpose.ExecutorAuditReceiptV1);
             auditAcknowledgementKey = bootstrap.CopyKey(
-                ChannelKeyPurpose.ExecutionAuditAcknowledgementHmac);
+                ChannelKeyPurpose.GatewayAuditAcknowledgementV1);
             Endpoint = bootstrap.Endpoint;
             GatewayPort = bootstrap.GatewayPort;
             TimeProvider = timeProvider ?? TimeProvider.System;
@@ -168,7 +168,7 @@ internal sealed class ExecutorChannelState : IDisposable
         timeStatus = CapabilityTimeValidator.Validate(
             claims,
             TimeProvider.GetUtcNow().ToUnixTimeMilliseconds());
-        if (timeStatus != CapabilityTimeValidationStatus.Accepted)
+        if (timeStatus != CapabilityTimeValidationStatus.Valid)
         {
             claims = null;
             return false;

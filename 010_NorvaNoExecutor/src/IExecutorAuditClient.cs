@@ -15,7 +15,7 @@ internal interface IExecutorAuditClient
     /// Records an accepted attempt; its result is later passed to CommitTerminalAsync to attribute
     /// the outcome to that attempt.
     /// </summary>
-    Task<AcceptedExecutionAudit> CommitAcceptedAttemptAsync(
+    Task<AcceptedExecutionAudit?> CommitAcceptedAttemptAsync(
         CapabilityClaimsV1 claims,
         string encodedCapabilityEnvelope,
         CancellationToken cancellationToken);
@@ -30,7 +30,7 @@ internal interface IExecutorAuditClient
 
     Task TryCommitValidationFailureAsync(
         ExecutionAuditReason reason,
-        CapabilityClaimsV1 claims,
+        CapabilityClaimsV1? claims,
         CancellationToken cancellationToken);
 
     /// <summary>

@@ -109,7 +109,7 @@ public class Program
         {
             // The descriptor's transport must match the OS. A mismatch stops startup instead of
             // binding something else.
-            if (channel.Endpoint.Kind != ChannelTransportKind.WindowsNamedPipe)
+            if (channel.Endpoint.Kind != ChannelTransportKind.NamedPipe)
             {
                 throw new InvalidOperationException(
                     "Executor IPC transport does not match this platform."

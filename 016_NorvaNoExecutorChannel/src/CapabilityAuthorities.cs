@@ -189,7 +189,7 @@ public sealed class CapabilityPathAuthorityV1 {
         switch (Purpose) {
             case CapabilityPathPurpose.Executable:
                 if (!TargetExists || TargetKind != CapabilityPathEntryKind.RegularFile ||
-                    Intent != CapabilityPathIntent.ReadExistingFile)
+                    Intent != CapabilityPathIntent.ExistingFileRead)
                     throw new ArgumentException("Executable authority must identify an existing regular file.");
                 break;
             case CapabilityPathPurpose.WorkingDirectory:
@@ -280,10 +280,10 @@ public abstract class CapabilityToolRestrictionV1 {
 
 public sealed class FilesystemCapabilityRestrictionV1 : CapabilityToolRestrictionV1 {
     public FilesystemCapabilityRestrictionV1(CapabilityPathIntent operationIntent) {
-        // Only file read, write and create-or-replace intents are accepted. Directory intents are
-        // refused for a filesystem tool.
-        if (operationIntent is not (CapabilityPathIntent.ReadExistingFile or
-            CapabilityPathIntent.WriteExistingFile or CapabilityPathIntent.CreateOrReplaceFile))
+        // Only the read, list and create-or-replace intents are accepted. Working-directory and
+        // root intents are refused for a filesystem tool.
+        if (operationIntent is not (CapabilityPathIntent.ExistingFileRead or
+            CapabilityPathIntent.ExistingDirectoryList or CapabilityPathIntent.CreateOrReplaceFile))
             throw new ArgumentOutOfRangeException(nameof(operationIntent));
         OperationIntent = operationIntent;
     }

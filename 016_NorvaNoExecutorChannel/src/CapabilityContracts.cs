@@ -12,7 +12,9 @@ public enum CapabilityToolCategory : byte
 {
     Filesystem = 0,
     Network = 1,
-    Process = 5
+    Process = 5,
+    CodeResearchReadOnly = 6,
+    Verification = 7
 }
 
 public enum CapabilityToolAction : byte

@@ -81,7 +81,7 @@ public static partial class CapabilityEnvelopeV1
         claims = null;
         // Decoding is capped at 65,536 bytes. This covers the 65,504-byte claims limit plus the
         // 32-byte tag.
-        if (!Base64Url.TryDecode(encodedEnvelope, maximumBytes: 65_536, out var envelope))
+        if (!Base64Url.TryDecode(encodedEnvelope, maximumDecodedLength: 65_536, out var envelope))
         {
             return CapabilityEnvelopeVerificationStatus.InvalidEncoding;
         }

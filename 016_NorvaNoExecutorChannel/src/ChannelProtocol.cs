@@ -15,7 +15,8 @@ public enum ChannelRole : byte
 {
     Supervisor = 1,
     Gateway = 2,
-    Executor = 3
+    Executor = 3,
+    Tray = 4
 }
 
 /// <summary>

@@ -75,7 +75,12 @@ public enum ExecutionAuditReason : ushort
     FilesystemPublicationUnknown = 17,
     AuditUnavailable = 18,
     ConflictingReceipt = 19,
-    InvalidReceipt = 20
+    InvalidReceipt = 20,
+    RequestRejected = 21,
+    ParameterRejected = 22,
+    CapabilityRejected = 23,
+    PathOrUrlRejected = 24,
+    GatewayUnavailable = 25
 }
 
 public enum ExecutionAuditVerificationStatus

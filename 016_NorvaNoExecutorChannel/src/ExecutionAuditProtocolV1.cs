@@ -545,8 +545,8 @@ public static class ExecutionAuditProtocolV1
     private static (ChannelRole Sender, ChannelRole Recipient) RolesFor(
         ExecutionAuditMessageKind kind)
         => kind == ExecutionAuditMessageKind.Acknowledgement
-            ? (ChannelRole.Daemon, ChannelRole.Executor)
-            : (ChannelRole.Executor, ChannelRole.Daemon);
+            ? (ChannelRole.Gateway, ChannelRole.Executor)
+            : (ChannelRole.Executor, ChannelRole.Gateway);
 
     private static void WriteUtf8(IBufferWriter<byte> writer, string value, int maximumBytes)
     {

@@ -79,14 +79,14 @@ internal static class ExecutorRequestAuthorizer
     {
         // Each supported tool/action pair has a fixed key set; any other pair yields no keys and
         // is rejected.
-        var keys = claims.Tool is CapabilityToolCategory.FileSystem
-                && claims.Action is CapabilityToolAction.ReadFile or CapabilityToolAction.ListDirectory
+        var keys = claims.Tool is CapabilityToolCategory.Filesystem
+                && claims.Action is CapabilityToolAction.ReadText or CapabilityToolAction.List
             ? ["path", "_pathLocator"]
-            : claims.Tool is CapabilityToolCategory.FileSystem && claims.Action is CapabilityToolAction.WriteFile
+            : claims.Tool is CapabilityToolCategory.Filesystem && claims.Action is CapabilityToolAction.WriteText
             ? ["path", "_pathLocator", "content"]
-            : claims.Tool is CapabilityToolCategory.Networking && claims.Action is CapabilityToolAction.HttpGet
+            : claims.Tool is CapabilityToolCategory.Network && claims.Action is CapabilityToolAction.HttpFetch
             ? ["url", "method"]
-            : claims.Tool is CapabilityToolCategory.ProcessExecution && claims.Action is CapabilityToolAction.RunProcessCapture
+            : claims.Tool is CapabilityToolCategory.Process && claims.Action is CapabilityToolAction.Execute
             ? ["program", "programHash", "args", "cwd", "_cwdLocator", "timeoutSeconds"]
             : Array.Empty<string>();
 

@@ -23,10 +23,10 @@ internal sealed class PreparedExecutionRequest : IDisposable
         ResolutionRoots = resolutionRoots;
         AllowedDomains = allowedDomains;
         _validationContext = validationContext;
-        // SingleOrDefault throws if the claims carry more than one ManagedNodeBin authority; with
+        // SingleOrDefault throws if the claims carry more than one ManagedNodeBinDirectory authority; with
         // none the directory is null.
         ManagedNodeBinDirectory = claims.PathAuthorities
-            .SingleOrDefault(authority => authority.Purpose == CapabilityPathPurpose.ManagedNodeBin)
+            .SingleOrDefault(authority => authority.Purpose == CapabilityPathPurpose.ManagedNodeBinDirectory)
             ?.ResolvedPath;
     }
 

@@ -38,24 +38,24 @@ public static class ExecutorCanonicalizer
             // anything is resolved or hashed.
             switch ((claims.Tool, claims.Action))
             {
-                case (CapabilityToolCategory.Filesystem, CapabilityToolAction.Read):
+                case (CapabilityToolCategory.Filesystem, CapabilityToolAction.ReadText):
                     resolution = ResolveFilesystem(
                         claims,
                         parameters,
                         resolutionRoots,
-                        PathOperationIntent.ReadFile);
+                        PathOperationIntent.ExistingFileRead);
                     canonicalParameters = BuildFilesystemParameters(parameters, resolution, false);
                     // The resolver fingerprint goes into the hash, so the signed action covers the
                     // resolved filesystem state as well as the path strings.
                     resolutionFingerprint = resolution.Snapshot!.Fingerprint;
                     restrictionMismatch = MatchFilesystemRestriction(claims, resolution.Snapshot!);
                     break;
-                case (CapabilityToolCategory.Filesystem, CapabilityToolAction.Write):
+                case (CapabilityToolCategory.Filesystem, CapabilityToolAction.WriteText):
                     resolution = ResolveFilesystem(
                         claims,
                         parameters,
                         resolutionRoots,
-                        PathOperationIntent.WriteFile);
+                        PathOperationIntent.CreateOrReplaceFile);
                     canonicalParameters = BuildFilesystemParameters(parameters, resolution, true);
                     resolutionFingerprint = resolution.Snapshot!.Fingerprint;
                     restrictionMismatch = MatchFilesystemRestriction(claims, resolution.Snapshot!);
@@ -65,12 +65,12 @@ public static class ExecutorCanonicalizer
                         claims,
                         parameters,
                         resolutionRoots,
-                        PathOperationIntent.ListDirectory);
+                        PathOperationIntent.ExistingDirectoryList);
                     canonicalParameters = BuildFilesystemParameters(parameters, resolution, false);
                     resolutionFingerprint = resolution.Snapshot!.Fingerprint;
                     restrictionMismatch = MatchFilesystemRestriction(claims, resolution.Snapshot!);
                     break;
-                case (CapabilityToolCategory.Network, CapabilityToolAction.Get):
+                case (CapabilityToolCategory.Network, CapabilityToolAction.HttpFetch):
                     canonicalParameters = CanonicalizeHttpParameters(parameters, allowedDomains);
                     restrictionMismatch = MatchNetworkRestriction(claims);
                     break;
@@ -143,10 +143,10 @@ public static class ExecutorCanonicalizer
         IReadOnlyList<PathRootConstraint> resolutionRoots,
         PathOperationIntent intent)
     {
-        // SingleOrDefault throws if more than one PrimaryOperation authority is present. The catch
+        // SingleOrDefault throws if more than one OperationTarget authority is present. The catch
         // above turns that into CanonicalizationFailed.
         var authority = claims.PathAuthorities.SingleOrDefault(
-            authority => authority.Purpose == CapabilityPathPurpose.PrimaryOperation);
+            authority => authority.Purpose == CapabilityPathPurpose.OperationTarget);
         // The submitted locator and resolved path must both equal the signed authority exactly,
         // ordinal and case-sensitive, before any filesystem access happens.
         if (authority is null ||
@@ -246,7 +246,7 @@ public static class ExecutorCanonicalizer
         IReadOnlyList<string> allowedDomains)
     {
         var programAuthority = claims.PathAuthorities.SingleOrDefault(
-            authority => authority.Purpose == CapabilityPathPurpose.ProgramBinary);
+            authority => authority.Purpose == CapabilityPathPurpose.Executable);
         var cwdAuthority = claims.PathAuthorities.SingleOrDefault(
             authority => authority.Purpose == CapabilityPathPurpose.WorkingDirectory);
         // The program may be named by either its signed locator or its signed resolved path. The
@@ -292,7 +292,7 @@ public static class ExecutorCanonicalizer
         var cwdResolution = RealPathResolver.ResolveConstrained(
             cwd,
             resolutionRoots,
-            PathOperationIntent.TraverseDirectory);
+            PathOperationIntent.ExistingDirectoryCwd);
         if (!cwdResolution.Success || cwdResolution.Snapshot is null || cwdResolution.Lease is null)
         {
             cwdResolution.Dispose();
@@ -318,14 +318,14 @@ public static class ExecutorCanonicalizer
                 throw new InvalidOperationException("Process arguments exceed authenticated scope.");
             }
 
-            // A second resolution of the resolved directory, not requiring existing containment,
+            // A second resolution of the resolved directory, taken without a lease,
             // yields the fingerprint of the directory as it will actually be used. It is disposed
             // on return.
             using var scopeUse = RealPathResolver.ResolveConstrained(
                 cwdResolution.Snapshot.ResolvedPath,
                 resolutionRoots,
-                PathOperationIntent.TraverseDirectory,
-                requireExistingContainment: false);
+                PathOperationIntent.ExistingDirectoryCwd,
+                acquireLease: false);
             if (!scopeUse.Success || scopeUse.Snapshot is null)
             {
                 throw new InvalidOperationException("Working-directory use path could not be verified.");
@@ -363,9 +363,9 @@ public static class ExecutorCanonicalizer
         }
 
         var primaryAuthority = claims.PathAuthorities.SingleOrDefault(
-            authority => authority.Purpose == CapabilityPathPurpose.PrimaryOperation);
+            authority => authority.Purpose == CapabilityPathPurpose.OperationTarget);
         // The signed operation intent must equal the intent the path was resolved for. For
-        // example, a ReadFile restriction cannot authorize a WriteFile resolution.
+        // example, an ExistingFileRead restriction cannot authorize a CreateOrReplaceFile resolution.
         if (primaryAuthority is null ||
             restriction.OperationIntent != MapIntent(snapshot.Intent) ||
             !AuthorityMatchesSnapshot(primaryAuthority, snapshot))
@@ -401,7 +401,7 @@ public static class ExecutorCanonicalizer
         var cwdAuthority = claims.PathAuthorities.SingleOrDefault(
             authority => authority.Purpose == CapabilityPathPurpose.WorkingDirectory);
         var programAuthority = claims.PathAuthorities.SingleOrDefault(
-            authority => authority.Purpose == CapabilityPathPurpose.ProgramBinary);
+            authority => authority.Purpose == CapabilityPathPurpose.Executable);
         if (cwdAuthority is null ||
             programAuthority is null ||
             !AuthorityMatchesSnapshot(cwdAuthority, cwdSnapshot) ||
@@ -412,11 +412,9 @@ public static class ExecutorCanonicalizer
             return ExecutorAuthorizationFailure.RestrictionMismatch;
         }
 
-        // Every inbound policy ancestor or descendant authority must still resolve to exactly its
-        // signed snapshot. A single stale entry fails the whole claim.
+        // Every argument path authority must still resolve to exactly its signed snapshot. A single stale entry fails the whole claim.
         foreach (var path in claims.PathAuthorities.Where(
-            path => path.Purpose is CapabilityPathPurpose.InboundPolicyAncestor
-                or CapabilityPathPurpose.InboundPolicyDescendant))
+            path => path.Purpose is CapabilityPathPurpose.ArgumentPath))
         {
             if (!VerifyExactPathAuthority(path))
             {
@@ -435,7 +433,7 @@ public static class ExecutorCanonicalizer
         // Only the minimal verified runtime profile and an output cap of exactly 1024 * 1024 =
         // 1,048,576 bytes are accepted. The argv count must match the normalized arguments.
         if (claims.Restriction is not ProcessCapabilityRestrictionV1 restriction ||
-            restriction.EnvironmentProfile != CapabilityProcessEnvironmentProfile.MinimalVerifiedRuntime ||
+            restriction.EnvironmentProfile != CapabilityProcessEnvironmentProfile.SanitizedProcessV1 ||
             restriction.MaximumOutputBytes != 1024 * 1024 ||
             restriction.ArgvCount != normalized.Args.Count)
         {
@@ -492,15 +490,15 @@ public static class ExecutorCanonicalizer
     {
         var intent = MapIntent(authority.Intent);
         PathResolutionResult result;
-        // A path to be created has no root to constrain it, so it is resolved with an empty root
+        // A directory root has no root to constrain it, so it is resolved with an empty root
         // list.
-        if (intent == PathOperationIntent.CreateFile)
+        if (intent == PathOperationIntent.DirectoryRoot)
         {
             result = RealPathResolver.ResolveConstrained(
                 authority.Locator,
                 Array.Empty<PathRootConstraint>(),
                 intent,
-                requireExistingContainment: false);
+                acquireLease: false);
         }
         else
         {
@@ -521,7 +519,7 @@ public static class ExecutorCanonicalizer
                 authority.Locator,
                 new[] { new PathRootConstraint(constrainedRoot) },
                 intent,
-                requireExistingContainment: false);
+                acquireLease: false);
         }
 
         using (result)
@@ -614,41 +612,41 @@ public static class ExecutorCanonicalizer
 
     internal static ToolAction MapAction(CapabilityToolAction action) => action switch
     {
-        CapabilityToolAction.Read => ToolAction.Read,
-        CapabilityToolAction.Write => ToolAction.Write,
+        CapabilityToolAction.ReadText => ToolAction.ReadText,
+        CapabilityToolAction.WriteText => ToolAction.WriteText,
         CapabilityToolAction.List => ToolAction.List,
-        CapabilityToolAction.Get => ToolAction.Get,
+        CapabilityToolAction.HttpFetch => ToolAction.HttpFetch,
         CapabilityToolAction.Execute => ToolAction.Execute,
         _ => throw new ArgumentOutOfRangeException(nameof(action))
     };
 
     internal static CapabilityPathIntent MapIntent(PathOperationIntent intent) => intent switch
     {
-        PathOperationIntent.ReadFile => CapabilityPathIntent.ReadFile,
-        PathOperationIntent.WriteFile => CapabilityPathIntent.WriteFile,
-        PathOperationIntent.ListDirectory => CapabilityPathIntent.ListDirectory,
-        PathOperationIntent.TraverseDirectory => CapabilityPathIntent.TraverseDirectory,
-        PathOperationIntent.CreateFile => CapabilityPathIntent.CreateFile,
+        PathOperationIntent.ExistingFileRead => CapabilityPathIntent.ExistingFileRead,
+        PathOperationIntent.CreateOrReplaceFile => CapabilityPathIntent.CreateOrReplaceFile,
+        PathOperationIntent.ExistingDirectoryList => CapabilityPathIntent.ExistingDirectoryList,
+        PathOperationIntent.ExistingDirectoryCwd => CapabilityPathIntent.ExistingDirectoryCwd,
+        PathOperationIntent.DirectoryRoot => CapabilityPathIntent.DirectoryRoot,
         _ => throw new ArgumentOutOfRangeException(nameof(intent))
     };
 
     internal static PathOperationIntent MapIntent(CapabilityPathIntent intent) => intent switch
     {
-        CapabilityPathIntent.ReadFile => PathOperationIntent.ReadFile,
-        CapabilityPathIntent.WriteFile => PathOperationIntent.WriteFile,
-        CapabilityPathIntent.ListDirectory => PathOperationIntent.ListDirectory,
-        CapabilityPathIntent.TraverseDirectory => PathOperationIntent.TraverseDirectory,
-        CapabilityPathIntent.CreateFile => PathOperationIntent.CreateFile,
+        CapabilityPathIntent.ExistingFileRead => PathOperationIntent.ExistingFileRead,
+        CapabilityPathIntent.CreateOrReplaceFile => PathOperationIntent.CreateOrReplaceFile,
+        CapabilityPathIntent.ExistingDirectoryList => PathOperationIntent.ExistingDirectoryList,
+        CapabilityPathIntent.ExistingDirectoryCwd => PathOperationIntent.ExistingDirectoryCwd,
+        CapabilityPathIntent.DirectoryRoot => PathOperationIntent.DirectoryRoot,
         _ => throw new ArgumentOutOfRangeException(nameof(intent))
     };
 
     internal static CapabilityPathEntryKind MapEntryKind(ResolvedEntryKind kind) => kind switch
     {
         ResolvedEntryKind.Missing => CapabilityPathEntryKind.Missing,
-        ResolvedEntryKind.File => CapabilityPathEntryKind.File,
+        ResolvedEntryKind.RegularFile => CapabilityPathEntryKind.RegularFile,
         ResolvedEntryKind.Directory => CapabilityPathEntryKind.Directory,
-        ResolvedEntryKind.Link => CapabilityPathEntryKind.Link,
-        ResolvedEntryKind.Unknown => CapabilityPathEntryKind.Unknown,
+        ResolvedEntryKind.SymbolicLink => CapabilityPathEntryKind.SymbolicLink,
+        ResolvedEntryKind.Other => CapabilityPathEntryKind.Other,
         _ => throw new ArgumentOutOfRangeException(nameof(kind))
     };
 }
