@@ -13,7 +13,7 @@ internal static class LineEndings
         if (string.IsNullOrEmpty(rawText))
         {
             // Text with no line breaks, and an empty file, both fall back to the platform newline.
-            return Environment.NewLine;
+            return System.Environment.NewLine;
         }
 
         // A single CRLF anywhere makes the whole file count as CRLF, even if the line endings are
@@ -25,7 +25,7 @@ internal static class LineEndings
     {
         if (!File.Exists(path))
         {
-            return Environment.NewLine;
+            return System.Environment.NewLine;
         }
 
         return Detect(File.ReadAllText(path));

@@ -1,5 +1,3 @@
-using NorvaNo.Bootstrap.Core.Integrations;
-
 namespace NorvaNo.Bootstrap.Core.Environment;
 
 /// <summary>
@@ -22,10 +20,9 @@ public sealed record HermesAuxModelApplyResult
     public IReadOnlyList<HermesFailoverOwnedKey> OwnedKeys { get; init; } = Array.Empty<HermesFailoverOwnedKey>();
 
     /// <summary>
-    /// True for the first three outcomes: nothing to change, the model was applied, or nothing changed.
+    /// True when the routing was applied or already matched.
     /// </summary>
     public bool Succeeded =>
-        Outcome is HermesAuxModelOutcome.NoActiveConfig
-            or HermesAuxModelOutcome.ModelApplied
-            or HermesAuxModelOutcome.NotChanged;
+        Outcome is HermesAuxModelOutcome.Applied
+            or HermesAuxModelOutcome.NoChange;
 }

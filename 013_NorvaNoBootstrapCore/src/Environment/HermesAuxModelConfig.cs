@@ -3,18 +3,18 @@ namespace NorvaNo.Bootstrap.Core.Environment;
 /// <summary>
 /// How one auxiliary task is routed.
 /// </summary>
-public enum AuxRouteKind { UseMain, Local, Cloud }
+public enum AuxRouteKind { Off, Local, CheapCloud }
 
 /// <summary>
 /// Routing for ONE auxiliary task. <see cref="Model"/> is the local tag when <see cref="Kind"/> is
-/// <see cref="AuxRouteKind.Local"/>, or the cloud model name when it is <see cref="AuxRouteKind.Cloud"/>.
+/// <see cref="AuxRouteKind.Local"/>, or the cloud model name when it is <see cref="AuxRouteKind.CheapCloud"/>.
 /// Provider/Model are strings the way Hermes config stores them.
 /// </summary>
 public sealed record AuxTaskRoute
 {
     /// <summary>
-    /// Under UseMain, Provider and Model carry no routing meaning; Model is the local tag for Local
-    /// and the cloud model name for Cloud.
+    /// Under Off, Provider and Model carry no routing meaning; Model is the local tag for Local
+    /// and the cloud model name for CheapCloud.
     /// </summary>
     public required AuxRouteKind Kind { get; init; }
     /// <summary>

@@ -417,13 +417,13 @@ public static class HermesConfigManager
         }
 
         // Lockdown presence is checked by the writer, not by reading the given raw text.
-        bool lockdownPresent = HermesMcpConfigWriter.VerifyAgentLockdown().Ok;
+        bool lockdownPresent = HermesMcpConfigWriter.VerifyAgentLockdown().Verified;
 
         return new HermesManagedSummary(
             BridgeEntryPresent: bridgePresent,
-            AgentLockdownPresent: lockdownPresent,
-            ManagedPathCount: HermesConfigSchema.ManagedPaths.Count,
-            HandleRefPathCount: HermesConfigSchema.SecretPaths.Count);
+            LockdownApplied: lockdownPresent,
+            ManagedPathsCount: HermesConfigSchema.ManagedPaths.Count,
+            SecretFieldCount: HermesConfigSchema.SecretPaths.Count);
     }
 
     private static YamlMappingNode? RootMapping(string rawText)

@@ -95,8 +95,13 @@ public sealed record HermesContextHygieneState
 public enum HermesContextHygieneOutcome
 {
     Applied,
-    AlreadyApplied,
-    Blocked,
+    NoChange,
+    Reverted,
+    ValidationFailed,
+    EngineNotCompressor,
+    VersionUndetected,
+    VersionUnsupported,
+    WriteFailed,
 }
 
 public sealed record HermesContextHygieneApplyResult
@@ -122,10 +127,8 @@ public sealed record HermesContextHygieneApplyResult
     public IReadOnlyList<HermesFailoverOwnedKey> OwnedKeys { get; init; } = Array.Empty<HermesFailoverOwnedKey>();
 
     /// <summary>
-    /// Blocked is counted here alongside Applied and AlreadyApplied, so Succeeded is false only for
-    /// an outcome value outside these three.
+    /// True when the settings were applied or already matched.
     /// </summary>
     public bool Succeeded => Outcome is HermesContextHygieneOutcome.Applied
-        or HermesContextHygieneOutcome.AlreadyApplied
-        or HermesContextHygieneOutcome.Blocked;
+        or HermesContextHygieneOutcome.NoChange;
 }

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using NorvaNo.Bootstrap.Core.Environment.Hermes;
 using NorvaNo.Bootstrap.Core.Security;
 
 namespace NorvaNo.Bootstrap.Core.Environment;
@@ -39,5 +38,5 @@ public sealed record HermesFailoverApplyResult
     public IReadOnlyList<HermesFailoverOwnedKey> OwnedKeys { get; init; } = Array.Empty<HermesFailoverOwnedKey>();
 
     /// <summary>True for the clean success outcomes.</summary>
-    public bool Succeeded => Outcome is HermesFailoverOutcome.AlreadyApplied or HermesFailoverOutcome.Mutated;
+    public bool Succeeded => Outcome is HermesFailoverOutcome.Applied or HermesFailoverOutcome.NoChange;
 }

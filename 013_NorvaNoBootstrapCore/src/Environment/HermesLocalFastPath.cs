@@ -52,8 +52,8 @@ public sealed record HermesLocalFastPathApplyResult
     public IReadOnlyList<HermesFailoverOwnedKey> OwnedKeys { get; init; } = Array.Empty<HermesFailoverOwnedKey>();
 
     /// <summary>
-    /// Only Applied, AlreadyApplied and RestoredLatestSnapshot count as success; any other outcome
+    /// Only Applied and NoChange count as success; any other outcome
     /// reports failure, so a new outcome value stays a failure until it is added here.
     /// </summary>
-    public bool Succeeded => Outcome is HermesLocalFastPathOutcome.Applied or HermesLocalFastPathOutcome.AlreadyApplied or HermesLocalFastPathOutcome.RestoredLatestSnapshot;
+    public bool Succeeded => Outcome is HermesLocalFastPathOutcome.Applied or HermesLocalFastPathOutcome.NoChange;
 }

@@ -1,19 +1,6 @@
 using System.Text.Json.Nodes;
-using NorvaNo.Bootstrap.Core.Persistence;
 
 namespace NorvaNo.Bootstrap.Core.Environment;
-
-/// <summary>
-/// Snapshot of the routing settings as read, before any new routes are applied.
-/// </summary>
-public sealed record HermesModelRoutesState
-{
-    public bool ConfigExists { get; init; }
-    public string MainProviderId { get; init; }
-    public string MainModel { get; init; }
-    public JsonNode? CurrentRoutes { get; init; }
-    public int CurrentRouteCount { get; init; }
-}
 
 public sealed record HermesModelRoutesApplyResult
 {
@@ -33,5 +20,5 @@ public sealed record HermesModelRoutesApplyResult
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> ValidationErrors { get; init; } = Array.Empty<string>();
     public IReadOnlyList<HermesFailoverOwnedKey> OwnedKeys { get; init; } = Array.Empty<HermesFailoverOwnedKey>();
-    public bool Succeeded => Outcome is HermesModelRoutesOutcome.Success or HermesModelRoutesOutcome.ValidationFailed or HermesModelRoutesOutcome.RolledBack;
+    public bool Succeeded => Outcome is HermesModelRoutesOutcome.Applied or HermesModelRoutesOutcome.NoChange;
 }

@@ -49,7 +49,7 @@ public sealed class HermesModelRoutesTuner(IAgentVersionProvider versionProvider
     /// <paramref name="mainProviderId"/> is the provider Hermes' <c>model.provider</c> key names.
     ///
     /// A route only exists for a credential that was actually found: a connection that is not
-    /// <see cref="ConnectionAvailability.Available"/> resolved no key, so it is never emitted.
+    /// <see cref="ProviderAvailability.Connected"/> resolved no key, so it is never emitted.
     /// </summary>
     public static IReadOnlyList<HermesModelRoute> BuildRoutes(ProviderInventory inventory, string? mainProviderId)
     {
@@ -60,7 +60,7 @@ public sealed class HermesModelRoutesTuner(IAgentVersionProvider versionProvider
         var provider = inventory.Providers.FirstOrDefault(p => string.Equals(p.ProviderId, mainProviderId, StringComparison.Ordinal));
         // Only an available API-key connection yields routes; any other auth kind or a missing
         // provider returns an empty list, which later reads as no desired map.
-        if (provider is null || provider.Availability != ConnectionAvailability.Available || provider.AuthKind != DiscoveryAuthKind.ApiKey)
+        if (provider is null || provider.Availability != ProviderAvailability.Connected || provider.AuthKind != ProviderAuthKind.ApiKey)
             return [];
 
         var seen = new HashSet<string>(StringComparer.Ordinal);

@@ -61,6 +61,9 @@ public sealed record ModelPricing
 	/// and against any agent version.
 	/// </summary>
 	public string? AsOf { get; init; }
+
+	/// <summary>No rates known for the model: zero in every field, no capture date.</summary>
+	public static ModelPricing Unknown { get; } = new() { InputPerMTok = 0m, OutputPerMTok = 0m };
 }
 
 /// <summary>

@@ -42,7 +42,7 @@ public static class ModelCatalogRefreshService
             // provider id, so callers still get a result instead of an exception.
             return new ProviderRefreshResult(
                 new KnownProviderEntry { Provider = catalogProviderId, DisplayName = catalogProviderId, DefaultModel = catalogProviderId, Models = Array.Empty<KnownModelEntry>() },
-                LiveExists: false);
+                FromLive: false);
         }
 
         var cachedAt = ModelCatalog.GetCachedRefreshedAt(catalogProviderId);
@@ -52,14 +52,14 @@ public static class ModelCatalogRefreshService
         if (cachedAt is { } ts && DateTimeOffset.UtcNow - ts < CacheTtl)
         {
             log?.Invoke($"{catalogProviderId} model list is fresh (cached {ts:o}); skipping live fetch.");
-            return new ProviderRefreshResult(embedded, LiveExists: true);
+            return new ProviderRefreshResult(embedded, FromLive: true);
         }
         // With no key there is nothing to fetch, so the embedded entry is returned and no cache
         // timestamp is written; the next call checks again.
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             log?.Invoke($"No API key for {catalogProviderId}; using the embedded catalog.");
-            return new ProviderRefreshResult(embedded, LiveExists: false);
+            return new ProviderRefreshResult(embedded, FromLive: false);
         }
 
         try
@@ -69,13 +69,13 @@ public static class ModelCatalogRefreshService
             if (raw is null)
             {
                 log?.Invoke($"{catalogProviderId}: no live model list (not fetchable or the fetch failed); using the embedded catalog.");
-                return new ProviderRefreshResult(embedded, LiveExists: false);
+                return new ProviderRefreshResult(embedded, FromLive: false);
             }
             var curated = Curate(catalogProviderId, raw);
             if (curated.Count == 0)
             {
                 log?.Invoke($"{catalogProviderId} returned no curated models; using the embedded catalog.");
-                return new ProviderRefreshResult(embedded, LiveExists: false);
+                return new ProviderRefreshResult(embedded, FromLive: false);
             }
 
             var entry = embedded with
@@ -87,12 +87,12 @@ public static class ModelCatalogRefreshService
             // overwrites the stored list or resets the refresh time.
             TryCache(catalogProviderId, entry, log);
             log?.Invoke($"Refreshed {curated.Count} {catalogProviderId} model(s) from the live API.");
-            return new ProviderRefreshResult(entry, LiveExists: true);
+            return new ProviderRefreshResult(entry, FromLive: true);
         }
         catch (Exception ex)
         {
             log?.Invoke($"Live model refresh for {catalogProviderId} failed ({ex.Message}); using the embedded catalog.");
-            return new ProviderRefreshResult(embedded, LiveExists: false);
+            return new ProviderRefreshResult(embedded, FromLive: false);
         }
     }
 
@@ -126,25 +126,25 @@ public static class ModelCatalogRefreshService
             if (raw is null)
             {
                 log?.Invoke($"{curationProviderId}: no live model list (not fetchable or the fetch failed); using the embedded catalog.");
-                return new ProviderRefreshResult(fallback, LiveExists: false);
+                return new ProviderRefreshResult(fallback, FromLive: false);
             }
             var curated = Curate(curationProviderId, raw);
             if (curated.Count == 0)
             {
                 log?.Invoke($"{curationProviderId} returned no curated models; using the embedded catalog.");
-                return new ProviderRefreshResult(fallback, LiveExists: false);
+                return new ProviderRefreshResult(fallback, FromLive: false);
             }
 
             // This overload has no stored default to keep, so the first curated entry becomes the
             // default; it also never caches or checks the TTL.
             var entry = fallback with { Models = curated, DefaultModel = curated[0].Id };
             log?.Invoke($"Refreshed {curated.Count} {curationProviderId} model(s) from the live API.");
-            return new ProviderRefreshResult(entry, LiveExists: true);
+            return new ProviderRefreshResult(entry, FromLive: true);
         }
         catch (Exception ex)
         {
             log?.Invoke($"Live model refresh for {curationProviderId} failed ({ex.Message}); using the embedded catalog.");
-            return new ProviderRefreshResult(fallback, LiveExists: false);
+            return new ProviderRefreshResult(fallback, FromLive: false);
         }
     }
 

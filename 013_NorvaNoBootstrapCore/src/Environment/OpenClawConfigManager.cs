@@ -177,7 +177,7 @@ public static class OpenClawConfigManager
     /// install-manager, model-setup, and workflows.* tools.
     /// Idempotent — merges additively, won't remove existing config.
     /// Emits tools.deny for NorvaNo-recommended OpenClaw built-ins.
-    /// gateway.auth.token uses an env SecretRef (never plaintext).
+    /// gateway.auth.token uses an exec SecretRef into the NorvaNo SecretStore (never plaintext).
     /// </summary>
     /// <param name="gatewayUrl">
     /// Gateway base URL for the MCP server.

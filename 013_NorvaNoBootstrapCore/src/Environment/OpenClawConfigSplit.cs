@@ -64,7 +64,7 @@ public static class OpenClawConfigSplit
         {
             // ToList takes a snapshot of the keys before removing them from the object being
             // classified.
-            foreach (var owned in OpenClawConfigManager.ClassifyMcpServers(servers).Owned.Keys.ToList())
+            foreach (var owned in OpenClawConfigManager.ClassifyMcpServers(servers).OwnedEntries.Keys.ToList())
             {
                 servers.Remove(owned);
             }
@@ -96,7 +96,7 @@ public static class OpenClawConfigSplit
         var owned = new Dictionary<string, JsonNode?>(StringComparer.Ordinal);
         if (fullConfig["mcp"] is JsonObject mcp && mcp["servers"] is JsonObject servers)
         {
-            foreach (var entry in OpenClawConfigManager.ClassifyMcpServers(servers).Owned)
+            foreach (var entry in OpenClawConfigManager.ClassifyMcpServers(servers).OwnedEntries)
             {
                 // Copies detach each value from the combined config, so the returned sections can
                 // be merged into another tree.

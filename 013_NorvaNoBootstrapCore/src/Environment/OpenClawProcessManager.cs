@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net;
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Prerequisites;
-using NorvaNo.Bootstrap.Core.Settings;
 
 namespace NorvaNo.Bootstrap.Core.Environment;
 

@@ -233,7 +233,7 @@ public static class ProviderInventoryService
     /// Resolves a model's pricing from the shared pricing table.
     /// </summary>
     private static ModelPricing ResolvePricing(string? catalogId, KnownModelEntry model)
-        => PricingTable.Shared.Resolve(catalogId, model.ProviderModelId);
+        => PricingTable.Shared.Resolve(catalogId, model.ProviderModelId) ?? ModelPricing.Unknown;
 
     private static bool HasStoredKey(
         string providerId,

@@ -63,7 +63,7 @@ public static class ProviderModelRefreshService
             {
                 // Only providers that use API-key auth and have a catalog identity are refreshed.
                 // Other providers are left untouched.
-                if (ProviderInventoryService.ClassifyAuth(info) != AuthModality.ApiKey ||
+                if (ProviderInventoryService.ClassifyAuth(info) != ProviderAuthKind.ApiKey ||
                     string.IsNullOrWhiteSpace(info.CatalogId))
                 {
                     continue;

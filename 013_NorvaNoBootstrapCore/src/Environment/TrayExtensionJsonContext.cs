@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using NorvaNo.Bootstrap.Core.State;
 
 namespace NorvaNo.Bootstrap.Core.Environment
 {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using NorvaNo.Bootstrap.Core.State;
 
 namespace NorvaNo.Bootstrap.Core.Environment;
 
@@ -12,7 +13,7 @@ public static class TrayExtensionStore
     private const string SetupDirName = "setup";
     private const string FileName = "tray-extension.json";
     private const string TempSuffix = ".tmp";
-    private const string SchemaUri = "https://tray.example/schemas/tray-extension/v1.json";
+    private const string SchemaUri = TrayExtensionStateFile.SchemaUrl;
 
     public static string GetPath() =>
         Path.Combine(OpenClawService.GetNorvaNoDataDirectory(), SetupDirName, FileName);

@@ -61,7 +61,7 @@ internal sealed class HermesConfigYamlEditor
 
         // Missing or empty files start with no lines and the platform newline, so the first save
         // ends with a newline.
-        return new HermesConfigYamlEditor(new System.Collections.Generic.List<string>(), Environment.NewLine, trailingNewline: true);
+        return new HermesConfigYamlEditor(new System.Collections.Generic.List<string>(), System.Environment.NewLine, trailingNewline: true);
     }
 
     /// <summary>

@@ -326,7 +326,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
                     // toolset union) — never removes. A remove edit is a
                     // lifecycle-executor concept that Hermes hardening does
                     // not produce.
-                    if (edit.Kind == HermesStructuredEditKind.Set)
+                    if (edit.Kind == HermesEditKind.SetScalar)
                     {
                         // A dotted path such as "a.b" becomes the segments ["a","b"]. Empty
                         // segments from doubled or trailing dots are dropped.
@@ -610,9 +610,9 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
             }
 
             return new OpenClawConfigManager.ForeignServerInfo(
-                ServerName: serverName,
+                Name: serverName,
                 CommandSummary: SummarizeCommand(entry as YamlMappingNode),
-                LastSeen: null);
+                FirstSeenAt: null);
         }
     }
 

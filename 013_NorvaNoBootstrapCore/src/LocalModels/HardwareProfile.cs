@@ -16,7 +16,10 @@ public enum GpuDriverState
     DetectedNoDriver,
 
     /// <summary>A discrete GPU is present and its compute runtime responded.</summary>
-    Working
+    Working,
+
+    /// <summary>The GPU probe itself failed, so nothing is known about the GPU.</summary>
+    Unknown
 }
 
 /// <summary>

@@ -66,7 +66,7 @@ public static class LocalFastPathStore
         // A with-expression copies the record, so the caller's instance keeps its own timestamps.
         var stamped = state with
         {
-            Schema = "https://schemas.example/local-fast-path/v1.json",
+            Schema = LocalFastPathStateFile.SchemaUrl,
             CreatedAt = string.IsNullOrWhiteSpace(state.CreatedAt) ? now : state.CreatedAt,
             UpdatedAt = now
         };

@@ -100,7 +100,7 @@ public static class LocalProviderSource
         var detection = await detect(ct).ConfigureAwait(false);
         // Only modes this code is allowed to manage pass the gate; any other detection result
         // yields no Ollama row, even if a daemon is answering.
-        if (detection.Mode is not (OllamaSupervisionMode.UseExisting or OllamaSupervisionMode.Spawn))
+        if (detection.Mode is not OllamaSupervisionMode.Supervised)
             return null;
 
         // Checked before listing models so a stopped daemon costs one short probe instead of a

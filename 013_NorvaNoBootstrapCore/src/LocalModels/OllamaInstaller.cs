@@ -287,7 +287,7 @@ namespace NorvaNo.Bootstrap.Core.LocalModels {
             var profile = await SafeProbeAsync(ct).ConfigureAwait(false);
             // A machine with a working driver, no GPU, or an Unknown state from a failed probe is
             // refused here.
-            if (profile.GpuState != GpuDriverState.PresentDriverMissing) {
+            if (profile.GpuState != GpuDriverState.DetectedNoDriver) {
                 return Fail(progress, "The script fallback is only offered when GPU hardware is present without a working driver; use the standard install instead.");
             }
 
@@ -505,7 +505,7 @@ namespace NorvaNo.Bootstrap.Core.LocalModels {
 
         // The marker file created before the Windows installer runs.
         internal static string GetUpgradedMarkerPath() {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ollama", "upgraded");
+            return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Ollama", "upgraded");
         }
 
         /// <summary>

@@ -125,7 +125,7 @@ public static class OllamaModelRecommender
         ArgumentNullException.ThrowIfNull(matrix);
 
         // A GPU is considered only with a working driver, reported VRAM and a supported vendor.
-        var witnessedGpu = profile.GpuState == GpuDriverState.PresentDriverWorking
+        var witnessedGpu = profile.GpuState == GpuDriverState.Working
             && profile.VramBytes is > 0
             && profile.GpuVendor is not null
             && GpuCapableVendors.Contains(profile.GpuVendor, StringComparer.OrdinalIgnoreCase);

@@ -194,7 +194,7 @@ public sealed class OllamaSupervisor
 
         switch (detection.Kind)
         {
-            case OllamaInstallKind.None:
+            case OllamaInstallKind.NotInstalled:
                 return (false, "Ollama is not installed.");
             case OllamaInstallKind.Foreign:
                 onOutput?.Invoke("Ollama runs in external mode; NorvaNo does not manage its lifecycle.");

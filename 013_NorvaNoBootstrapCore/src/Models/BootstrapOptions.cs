@@ -6,7 +6,7 @@ public sealed record BootstrapOptions
     /// Defaults to a ".norvano" folder inside the user's profile directory.
     /// </summary>
     public string DataDirectory { get; init; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
         ".norvano"
     );
     public int HostIntegrityPort { get; init; } = 5102;

@@ -29,10 +29,29 @@ public sealed partial class AgentVersionProvider : IAgentVersionProvider
     private readonly Func<TuningAgent, CancellationToken, Task<string?>>? _gatewayReportedVersion;
 
     /// <summary>
-    /// Calls the internal constructor with a null first argument, which its own null check rejects
-    /// with ArgumentNullException.
+    /// Probes npm (the managed Node folder first, then PATH) and the Hermes launcher (its
+    /// install, then PATH).
     /// </summary>
-    public AgentVersionProvider() : this(null) { }
+    public AgentVersionProvider() : this(ResolveNpm, ResolveHermes, null, DefaultProbeTimeout) { }
+
+    private static string? ResolveNpm()
+    {
+        var npm = OperatingSystem.IsWindows() ? "npm.cmd" : "npm";
+        var managed = ManagedNodeEnvironment.GetManagedBinDir();
+        return managed is not null && File.Exists(Path.Combine(managed, npm)) ? Path.Combine(managed, npm) : FindOnPath(npm);
+    }
+
+    private static string? ResolveHermes()
+    {
+        var launcher = NorvaNo.Bootstrap.Core.Agents.HermesHome.Resolve().LauncherPath;
+        return File.Exists(launcher) ? launcher : FindOnPath(OperatingSystem.IsWindows() ? "hermes.exe" : "hermes");
+    }
+
+    private static string? FindOnPath(string fileName) =>
+        (System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+            .Select(dir => Path.Combine(dir, fileName))
+            .FirstOrDefault(File.Exists);
 
     internal AgentVersionProvider(
         Func<string?> resolveNpm,

@@ -115,14 +115,14 @@ public static class HermesNorvaNoConfigRemover
             notes?.Add("Removed secrets.norvano from config.yaml.");
         }
 
-        if (editor.RemoveSequenceItems(["secrets", "sources"], "norvano"))
+        if (editor.RemoveSequenceItems(["secrets", "sources"], ["norvano"]))
         {
             anyChange = true;
             notes?.Add("Removed norvano from secrets.sources in config.yaml.");
         }
 
         // Remove the `norvano` plugin registration.
-        if (editor.RemoveSequenceItems(["plugins", "enabled"], "norvano"))
+        if (editor.RemoveSequenceItems(["plugins", "enabled"], ["norvano"]))
         {
             anyChange = true;
             notes?.Add("Removed norvano from plugins.enabled in config.yaml.");

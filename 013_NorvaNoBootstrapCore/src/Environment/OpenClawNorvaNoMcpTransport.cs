@@ -1,0 +1,8 @@
+namespace NorvaNo.Bootstrap.Core.Environment;
+
+/// <summary>How OpenClaw reaches the NorvaNo MCP bridge.</summary>
+public enum OpenClawNorvaNoMcpTransport
+{
+    HostManagedStdio,
+    DockerHttp,
+}

@@ -1,0 +1,9 @@
+namespace NorvaNo.Bootstrap.Core.Tuning;
+
+public enum GateVerdict
+{
+    Allow,
+    AllowWithFlag,
+    Confirm,
+    Block,
+}
