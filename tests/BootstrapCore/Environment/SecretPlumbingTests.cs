@@ -17,7 +17,7 @@ public sealed class SecretPlumbingTests
         Assert.Equal(first, sandbox.Vault(OpenClawMcpBridgeConfig.McpBridgeSecretId));
         Assert.Equal(first, OpenClawMcpBridgeConfig.ReadMcpBridgeSecret(sandbox.DataDir));
         var keyFile = Path.Combine(sandbox.DataDir, "keys", OpenClawMcpBridgeConfig.SecretStoreKeyFileName);
-        Assert.Equal(OpenClawMcpBridgeConfig.EnsureSecretStoreKey(sandbox.DataDir), File.ReadAllText(keyFile));
+        Assert.Equal(OpenClawMcpBridgeConfig.EnsureSecretStoreKey(sandbox.DataDir), OpenClawMcpBridgeConfig.ReadSecretStoreKey(sandbox.DataDir));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(keyFile));
     }
 
