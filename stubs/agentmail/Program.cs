@@ -1,6 +1,8 @@
 // Stand-in for the AgentMail HTTP API (https://api.agentmail.to/v0): the two routes that
 // NorvaNo.Integrations.AgentMailBridge.AgentMailClient calls, GET /v0/messages[?inbox=&limit=] and
-// GET /v0/messages/{id}, answered from the messages in a JSON file, behind a Bearer key.
+// GET /v0/messages/{id}, and GET /v0/inboxes[?limit=] (the inboxes the messages name), which
+// Bootstrap.Core's IntegrationInstaller probes the key with; answered from the messages in a JSON
+// file, behind a Bearer key.
 //
 //   AgentMailStub --port <port> --messages <messages.json> [--key <key>]   (key also from AGENTMAIL_API_KEY)
 //
@@ -49,6 +51,19 @@ app.MapGet("/v0/messages", (string? inbox, int? limit) =>
         ["count"] = page.Length,
         ["limit"] = limit,
         ["messages"] = new JsonArray(page),
+    });
+});
+
+app.MapGet("/v0/inboxes", (int? limit) =>
+{
+    var inboxes = messages.Select(m => (string?)m["inbox_id"]).OfType<string>().Distinct().ToList();
+    var page = inboxes.Take(limit is > 0 ? limit.Value : inboxes.Count)
+        .Select(id => (JsonNode?)new JsonObject { ["inbox_id"] = id }).ToArray();
+    return Results.Json(new JsonObject
+    {
+        ["count"] = page.Length,
+        ["limit"] = limit,
+        ["inboxes"] = new JsonArray(page),
     });
 });
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaNo.GatewayServer.Audit;
+using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -85,7 +86,7 @@ public sealed class RecoveryController : ControllerBase
         await _audit.AppendAsync(
             eventType: "server.auth.recovery.reset",
             correlationId: Guid.NewGuid().ToString("N"),
-            message: "Operator '" + user.UserName + "' password was RESET via loopback recovery (local session); lockout cleared; all remote sessions revoked.",
+            details: "Operator '" + user.UserName + "' password was RESET via loopback recovery (local session); lockout cleared; all remote sessions revoked.",
             cancellationToken: cancellationToken);
 
         return Ok(new { status = "ok" });
@@ -115,7 +116,7 @@ public sealed class RecoveryController : ControllerBase
         await _audit.AppendAsync(
             eventType: "server.auth.recovery.reset",
             correlationId: Guid.NewGuid().ToString("N"),
-            message: "Operator '" + user.UserName + "' MFA was CLEARED via loopback recovery (local session); all remote sessions revoked.",
+            details: "Operator '" + user.UserName + "' MFA was CLEARED via loopback recovery (local session); all remote sessions revoked.",
             cancellationToken: cancellationToken);
 
         return Ok(new { status = "ok", mfaRequired = false });

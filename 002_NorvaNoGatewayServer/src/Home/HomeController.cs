@@ -145,16 +145,16 @@ public sealed class HomeController : ControllerBase
                 .Where(kv => relaxableIds.Contains(kv.Key))
                 .OrderByDescending(kv => kv.Value.At)
                 .Select(kv => new HomeExposureRelaxedRule(
-                    RuleId: kv.Key,
+                    Id: kv.Key,
                     Title: titleOf(kv.Key) ?? kv.Key,
-                    At: kv.Value.At,
-                    By: kv.Value.By))
+                    RelaxedAt: kv.Value.At,
+                    RelaxedBy: kv.Value.By))
                 .ToList();
 
             agents.Add(new HomeExposureHardeningAgent(
                 Agent: agentRaw.ToLowerInvariant(),
-                Count: own.Count,
-                Relaxed: own));
+                RelaxedCount: own.Count,
+                RelaxedRules: own));
         }
 
         return new HomeExposureHardening(agents);
@@ -247,7 +247,7 @@ public sealed class HomeController : ControllerBase
             }
 
             IntegrationPolicy? policy = null;
-            if (File.Exists(record.PolicyFile))
+            if (System.IO.File.Exists(record.PolicyFile))
             {
                 try
                 {
@@ -303,7 +303,7 @@ public sealed class HomeController : ControllerBase
                 {
                     dangerousCount += 1;
                 }
-                else if (effective == ToolPolicyMode.Confirm)
+                else if (effective == ToolPolicyMode.RequireApproval)
                 {
                     nonDenyCount += 1;
                 }

@@ -22,7 +22,7 @@ namespace NorvaNo.GatewayServer.Migrations
         /// This must name the newest migration in the Migrations folder. Otherwise the tooling
         /// treats the snapshot as out of step with the migration history.
         /// </summary>
-        public override string LastMigrationId { get { return "20260727191328_AuditApprovalId"; } }
+        public string LastMigrationId { get { return "20260727191328_AuditApprovalId"; } }
         /// <summary>
         /// Entity types are named by string, not by CLR type. The snapshot still builds after a
         /// class is renamed or removed. A rename therefore shows up as a drop plus an add unless

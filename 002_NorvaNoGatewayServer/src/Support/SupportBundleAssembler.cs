@@ -144,8 +144,8 @@ public sealed class SupportBundleAssembler(
             var audit = sinkScope.ServiceProvider.GetRequiredService<AuditSink>();
             await audit.AppendAsync(
                 "support.bundle.produced",
-                subjectRef: $"support-bundle:{System.Guid.NewGuid():N}",
-                summary: $"Support bundle produced: {fileName} ({sizeBytes} bytes). Produced locally; never transmitted by the product.",
+                correlationId: $"support-bundle:{System.Guid.NewGuid():N}",
+                details: $"Support bundle produced: {fileName} ({sizeBytes} bytes). Produced locally; never transmitted by the product.",
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 

@@ -51,4 +51,7 @@ public sealed record AuditEvent
 
     /// <summary>Originating runtime provenance: the sender identifier; null when unassigned or for legacy events.</summary>
     public string? OriginSender { get; init; }
+
+    /// <summary>The approval this event belongs to, if any.</summary>
+    public string? ApprovalId { get; init; }
 }

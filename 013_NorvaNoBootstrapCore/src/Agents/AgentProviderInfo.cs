@@ -28,6 +28,9 @@ public sealed record AgentProviderInfo
     /// <summary>The agent's API mode for this provider, when it needs one.</summary>
     public string? Api { get; init; }
 
+    /// <summary>The environment variable the agent reads this provider's API key from.</summary>
+    public string? EnvVar { get; init; }
+
     public string? ApiKeyUrl { get; init; }
 
     public string? ApiKeyGuide { get; init; }

@@ -85,7 +85,14 @@ public sealed partial class HermesAgentInstaller : IAgentInstaller, Prerequisite
     public AgentReleaseSelection? LastReleaseSelection { get; private set; }
 
     public HermesAgentInstaller()
-        : this(HermesHome.Resolve())
+        : this(
+            HermesHome.Resolve(),
+            new DefaultHermesInstallerRunner(),
+            OpenClawMcpBridgeConfig.ResolveSecretStoreExePath,
+            OpenClawMcpBridgeConfig.RunSecretStoreCommand,
+            DefaultHermesOnPath,
+            DefaultHealthProbeAsync,
+            OperatingSystem.IsWindows())
     {
     }
 
@@ -193,7 +200,7 @@ public sealed partial class HermesAgentInstaller : IAgentInstaller, Prerequisite
             onOutput?.Invoke("Resolving the official latest Hermes release...");
             var platform = _isWindows
                 ? AgentInstallerPlatform.Windows
-                : AgentInstallerPlatform.UnixLike;
+                : AgentInstallerPlatform.Unix;
             var selection = await _releaseResolver.ResolveLatestAsync(
                 AgentReleaseDescriptors.Hermes,
                 platform,

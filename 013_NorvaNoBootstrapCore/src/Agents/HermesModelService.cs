@@ -112,7 +112,7 @@ public static class HermesModelService
                 DisplayName = model.DisplayName,
                 DefaultModel = ResolveProviderModelId(model, model.DefaultModel),
                 ApiKeyEnvVar = ap.EnvVar ?? string.Empty,
-                ApiMode = ap.ApiMode ?? DefaultApiMode,
+                ApiMode = ap.Api ?? DefaultApiMode,
                 BaseUrl = model.BaseUrl,
                 ApiKeyUrl = ap.ApiKeyUrl ?? model.ApiKeyUrl,
                 ApiKeyGuide = ap.ApiKeyGuide ?? model.ApiKeyGuide,

@@ -29,7 +29,7 @@ public static class RpmPackageInspector
     private const int PREIN = 1023;
     private const int POSTIN = 1024;
     private const int POSTUN = 1026;
-    private const int PREUN = 1027;
+    private const int PREUN = 1025;
 
     /// <summary>
     /// RPM index entry type codes; readers return nothing for a tag whose type does not match.

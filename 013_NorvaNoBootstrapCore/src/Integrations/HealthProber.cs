@@ -15,6 +15,6 @@ public sealed record HealthProbeRequest(
 
 internal sealed record HealthProbeResult(
     bool Ok,
-    HttpStatusCode? Status,
+    HttpStatusCode? StatusCode,
     string? UserMessage,
     string? RecoveryHint);

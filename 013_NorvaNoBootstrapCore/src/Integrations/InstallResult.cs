@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using NorvaNo.Bootstrap.Core.Config;
 using NorvaNo.Bootstrap.Core.Environment;
 
 namespace NorvaNo.Bootstrap.Core.Integrations;

@@ -60,6 +60,31 @@ public static class IntegrationCatalog // ALLOWED: static-class — the catalog 
         }
     }
 
+    /// <summary>
+    /// The folder a manifest's relative paths (a template's policy_file) resolve against: the
+    /// manifest's own folder in a downloaded catalog; for the embedded catalog, the manifest's
+    /// sibling resources unpacked under {data}/catalog/embedded.
+    /// </summary>
+    public static string? GetManifestDirectory(string id)
+    {
+        var entry = GetEntry(id);
+        if (entry == null) return null;
+        var relativeDir = Path.GetDirectoryName(entry.ManifestRef.Replace('/', Path.DirectorySeparatorChar)) ?? "";
+        if (s_overrideRoot != null) return Path.Combine(s_overrideRoot, relativeDir);
+
+        var dir = Path.Combine(OpenClawService.GetNorvaNoDataDirectory(), "catalog", "embedded", relativeDir);
+        var prefix = "NorvaNo.Bootstrap.Core.Resources.catalog.v1." + relativeDir.Replace(Path.DirectorySeparatorChar, '.') + ".";
+        var assembly = typeof(IntegrationCatalog).Assembly;
+        Directory.CreateDirectory(dir);
+        foreach (var name in assembly.GetManifestResourceNames().Where(n => n.StartsWith(prefix, StringComparison.Ordinal)))
+        {
+            using var stream = assembly.GetManifestResourceStream(name)!;
+            using var file = File.Create(Path.Combine(dir, name[prefix.Length..]));
+            stream.CopyTo(file);
+        }
+        return dir;
+    }
+
     public static string GetCurrentVersion()
     {
         EnsureRootLoaded();

@@ -732,7 +732,7 @@ public static class IntegrationInstaller
                     =IntegrationPolicyLoader.FromTemplate(
                         selectedTemplate,
                         catalogId,
-                        null
+                        IntegrationCatalog.GetManifestDirectory(catalogId)
                     );
 
                 IntegrationPolicyLoader.Save(policy,policyFile);
@@ -1755,7 +1755,7 @@ public static class IntegrationInstaller
         );
 
         using HttpResponseMessage resp=await http
-            .GetAsync("https://api.agentmail.to/v0/inboxes?limit=1",ct)
+            .GetAsync((System.Environment.GetEnvironmentVariable("AGENTMAIL_API_BASE") ?? "https://api.agentmail.to/v0")+"/inboxes?limit=1",ct)
             .ConfigureAwait(false);
         return resp.StatusCode;
     }

@@ -198,8 +198,3 @@ public static class OAuthActivation
         }
     }
 }
-
-/// <summary>
-/// OAuth tokens obtained for one integration config instance.
-/// </summary>
-public sealed record TokenBundle(string AccessToken, string? RefreshToken, DateTimeOffset AccessTokenExpiresAt);

@@ -370,7 +370,7 @@ public static class PrerequisiteDetector
                 Label = "Start Docker",
                 Description = "Docker is installed but not running. Start Docker Desktop or the Docker service.",
                 Severity = "blocking",
-                Command = "Start Docker",
+                InstallCommand = "Start Docker",
                 CanAutoInstall = true
             };
         }
@@ -508,7 +508,7 @@ public static class PrerequisiteDetector
         if (!OperatingSystem.IsMacOS())
             return;
 
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
 
         // Directories to add: Homebrew, fnm shims, nvm root, .NET install dirs
         var candidateDirs = new[]
@@ -529,7 +529,7 @@ public static class PrerequisiteDetector
         };
 
         // Append new dirs to PATH, skipping any already present and non-existent dirs
-        var existing = (Environment.GetEnvironmentVariable("PATH") ?? "")
+        var existing = (System.Environment.GetEnvironmentVariable("PATH") ?? "")
             .Split(':', StringSplitOptions.RemoveEmptyEntries)
             .ToHashSet(StringComparer.Ordinal);
 
@@ -548,7 +548,7 @@ public static class PrerequisiteDetector
             // duplicate entries. Existing entries may therefore change search priority once
             // anything is added.
             var newPath = string.Join(':', existing);
-            Environment.SetEnvironmentVariable("PATH", newPath, EnvironmentVariableTarget.Process);
+            System.Environment.SetEnvironmentVariable("PATH", newPath, EnvironmentVariableTarget.Process);
         }
     }
 
@@ -609,7 +609,7 @@ public static class PrerequisiteDetector
 
     internal static List<string> GetFallbackCandidates(string name)
     {
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
         var candidates = new List<string>();
 
         // Candidates are tried in insertion order and the first existing file wins. For node and
@@ -634,7 +634,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
                     "nodejs", $"{name}.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -655,7 +655,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
                     "dotnet", "dotnet.exe"));
             }
             else
@@ -670,13 +670,13 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
                     "Docker", "Docker", "resources", "bin", "docker.exe"));
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86),
                     "Docker", "Docker", "resources", "bin", "docker.exe"));
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                     "Programs", "Docker", "Docker", "resources", "bin", "docker.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -714,7 +714,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
                     "Git", "cmd", "git.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -744,7 +744,7 @@ public static class PrerequisiteDetector
         }
 
         var separator = OperatingSystem.IsWindows() ? ';' : ':';
-        var currentPath = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        var currentPath = System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
         var normalizedDirectory = NormalizeDirectory(directory);
 
         // Entries are trimmed and stripped of trailing separators before comparing, so
@@ -767,7 +767,7 @@ public static class PrerequisiteDetector
         // This sets PATH for the current process only, because the two-argument overload targets
         // the process. Child processes started afterwards inherit the updated value, so a bare
         // "docker" call then resolves.
-        Environment.SetEnvironmentVariable("PATH", updatedPath);
+        System.Environment.SetEnvironmentVariable("PATH", updatedPath);
     }
 
     private static string NormalizeDirectory(string path)

@@ -77,7 +77,7 @@ public static class SoftwareInstaller
         try
         {
             var dockerDesktopPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
                 "Docker", "Docker", "Docker Desktop.exe");
 
             Process.Start(new ProcessStartInfo
@@ -139,7 +139,7 @@ public static class SoftwareInstaller
     private static InstallResult StartDockerWindows(Action<string>? log)
     {
         var dockerDesktopPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
             "Docker", "Docker", "Docker Desktop.exe");
 
         if (!File.Exists(dockerDesktopPath))
@@ -190,7 +190,7 @@ public static class SoftwareInstaller
             return Fail($"Docker install script failed:\n{output}");
 
         // Add current user to docker group
-        var user = Environment.UserName;
+        var user = System.Environment.UserName;
         log?.Invoke($"Adding user '{user}' to the docker group...");
         await RunShellAsync($"sudo usermod -aG docker '{user.Replace("'", "'\\''")}'", TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
 
@@ -487,16 +487,16 @@ public static class SoftwareInstaller
         if (!OperatingSystem.IsWindows()) return;
         try
         {
-            var machine = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
-            var user = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? "";
-            var current = Environment.GetEnvironmentVariable("PATH") ?? "";
+            var machine = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
+            var user = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? "";
+            var current = System.Environment.GetEnvironmentVariable("PATH") ?? "";
 
             var set = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in current.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
             foreach (var e in machine.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
             foreach (var e in user.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
 
-            Environment.SetEnvironmentVariable("PATH", string.Join(';', set));
+            System.Environment.SetEnvironmentVariable("PATH", string.Join(';', set));
         }
         catch { /* best-effort */ }
     }

@@ -1,0 +1,7 @@
+namespace NorvaNo.GatewayServer.Configuration;
+
+public enum WorkspaceRootValidationKind
+{
+    Ok,
+    Reject
+}

@@ -1,0 +1,8 @@
+namespace NorvaNo.Bootstrap.Core.ActionItems;
+
+public enum ActionItemPriority
+{
+    Low,
+    Normal,
+    High,
+}

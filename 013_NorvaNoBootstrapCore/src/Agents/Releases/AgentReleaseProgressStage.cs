@@ -1,0 +1,8 @@
+namespace NorvaNo.Bootstrap.Core.Agents.Releases;
+
+public enum AgentReleaseProgressStage
+{
+    ResolvingLatestRelease,
+    ResolvingTag,
+    ReleaseSelected,
+}
