@@ -288,7 +288,7 @@ public sealed class SupervisorHostService : BackgroundService
                         _state.Log.Write("Stopping OpenClaw…");
                         _logger.LogInformation("Stopping OpenClaw");
                         NorvaNo.Bootstrap.Core.Environment.OpenClawProcessManager
-                            .StopAsync(NorvaNo.Bootstrap.Core.Environment.OpenClawInstallMode.Docker)
+                            .StopAsync(NorvaNo.Bootstrap.Core.Environment.OpenClawInstallMode.DockerCompose)
                             .GetAwaiter().GetResult();
                     }
                     catch (Exception openClawEx)

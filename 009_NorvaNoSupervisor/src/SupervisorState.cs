@@ -109,7 +109,7 @@ public sealed class SupervisorState : IDisposable
             Broker.WaitingForDesktopSession,
             AgentHealth,
             network.Mode.ToString(),
-            network.Mode == GatewayNetworkMode.Public ? network.PublicPort : null);
+            network.Mode == GatewayNetworkMode.Server ? network.PublicPort : null);
     }
 
     /// <summary>

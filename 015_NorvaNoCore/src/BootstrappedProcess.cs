@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 
-using Microsoft.Win32.SafeHandles;
-
 internal static class BootstrappedProcess
 {
     public const int MaxBootstrapBytes = 4_096;
@@ -32,24 +30,14 @@ internal static class BootstrappedProcess
         }
 
         process = null;
-        SafeFileHandle? childRead = null;
-        SafeFileHandle? parentWrite = null;
         try
         {
-            SafeFileHandle.CreateAnonymousPipe(out childRead, out parentWrite);
             startInfo.UseShellExecute = false;
-            startInfo.RedirectStandardInput = false;
-            startInfo.StandardInputHandle = childRead;
+            startInfo.RedirectStandardInput = true;
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
 
             process = Process.Start(startInfo);
-            // The parent must close its copy of the read end so that the child sees end of input
-            // once the write end is closed. The handle is also cleared from startInfo, which still
-            // refers to it.
-            childRead.Dispose();
-            childRead = null;
-            startInfo.StandardInputHandle = null;
 
             if (process is null)
             {
@@ -64,17 +52,11 @@ internal static class BootstrappedProcess
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            using (var writer = new FileStream(
-                parentWrite,
-                FileAccess.Write,
-                bufferSize: MaxBootstrapBytes,
-                isAsync: false))
+            // Closing the write end after the payload lets the child see end of input.
+            using (var writer = process.StandardInput)
             {
-                // The FileStream now owns the write end. Nulling it stops the finally block from
-                // disposing it a second time.
-                parentWrite = null;
-                writer.Write(bootstrap);
-                writer.Flush();
+                writer.BaseStream.Write(bootstrap);
+                writer.BaseStream.Flush();
             }
 
             // The 250 ms wait catches a child that exits right after reading the payload. In that
@@ -114,8 +96,6 @@ internal static class BootstrappedProcess
         }
         finally
         {
-            childRead?.Dispose();
-            parentWrite?.Dispose();
             CryptographicOperations.ZeroMemory(bootstrap);
         }
     }

@@ -14,12 +14,12 @@ internal sealed class DefaultOpenClawConfigOps : IOpenClawConfigOps
         OpenClawMcpBridgeConfig.RepairOpenClawConfig(adminKey);
 
     public (bool ok, string message, string filePath) VerifyConfig(string gatewayUrl) =>
-        OpenClawConfigManager.VerifyConfig(gatewayUrl);
+        OpenClawConfigManager.VerifyConfig(gatewayUrl) is var (ok, path, message) ? (ok, message, path!) : default;
 
     public (bool ok, string message, string filePath) WriteConfig(
         string gatewayUrl,
         OpenClawInstallMode mode
-    ) => OpenClawConfigManager.WriteConfig(gatewayUrl, mode);
+    ) => OpenClawConfigManager.WriteConfig(gatewayUrl, mode) is var (ok, path, error) ? (ok, error!, path!) : default;
 
     public OpenClawInstallMode DetectInstallMode() =>
         OpenClawInstallDetector.DetectInstallMode();
@@ -40,12 +40,12 @@ internal sealed class DefaultOpenClawBootOps : IOpenClawBootOps
     /// used.
     /// </summary>
     public (bool ok, string message, string filePath) VerifyConfig() =>
-        OpenClawConfigManager.VerifyConfig("http://localhost:5100");
+        OpenClawConfigManager.VerifyConfig("http://localhost:5100") is var (ok, path, message) ? (ok, message, path!) : default;
 
     public (bool ok, string message, string filePath) WriteConfig(
         string gatewayUrl,
         OpenClawInstallMode mode
-    ) => OpenClawConfigManager.WriteConfig(gatewayUrl, mode);
+    ) => OpenClawConfigManager.WriteConfig(gatewayUrl, mode) is var (ok, path, error) ? (ok, error!, path!) : default;
 
     public OpenClawInstallMode DetectInstallMode() =>
         OpenClawInstallDetector.DetectInstallMode();
@@ -66,14 +66,14 @@ internal sealed class DefaultOpenClawBootOps : IOpenClawBootOps
     ) => OpenClawProcessManager.RestartAsync(mode, log, ct);
 
     /// <summary>
-    /// Always starts in Native install mode, whatever DetectInstallMode reports; binaryOverride may
+    /// Always starts in Unknown install mode, whatever DetectInstallMode reports; binaryOverride may
     /// be null.
     /// </summary>
     public OpenClawProcessManager.OpenClawStartOutcome TryStartDetailed(
         string? binaryOverride,
         System.Action<string> log
     ) => OpenClawProcessManager.TryStartDetailed(
-        OpenClawInstallMode.Native,
+        OpenClawInstallMode.Unknown,
         binaryOverride,
         log
     );

@@ -52,7 +52,7 @@ public sealed class OpenClawHostOps : IAgentHostOps
     {
         ct.ThrowIfCancellationRequested();
         var installMode = _installModeResolver();
-        var isDocker = installMode == OpenClawInstallMode.Docker;
+        var isDocker = installMode == OpenClawInstallMode.DockerCompose;
         return Task.FromResult(new HostOpResult
         {
             Success = false,
@@ -70,7 +70,7 @@ public sealed class OpenClawHostOps : IAgentHostOps
     {
         ct.ThrowIfCancellationRequested();
         var installMode = _installModeResolver();
-        var isDocker = installMode == OpenClawInstallMode.Docker;
+        var isDocker = installMode == OpenClawInstallMode.DockerCompose;
         return Task.FromResult(new HostOpResult
         {
             Success = false,
@@ -103,9 +103,9 @@ public sealed class OpenClawHostOps : IAgentHostOps
     {
         var installMode = _installModeResolver();
         var binaryPath = OpenClawBinaryResolver.FindBinary(installMode);
-        // The start always uses HostNorvaNo mode, even though the binary was looked up with the
+        // The start always uses Unknown mode, even though the binary was looked up with the
         // resolved install mode.
-        var outcome = OpenClawProcessManager.TryStartDetailed(binaryPath: binaryPath, mode: OpenClawInstallMode.HostNorvaNo);
+        var outcome = OpenClawProcessManager.TryStartDetailed(binaryOverride: binaryPath, mode: OpenClawInstallMode.Unknown);
         var started = outcome.Started;
 
         // Poll up to 15s for the process to come up.
@@ -142,7 +142,7 @@ public sealed class OpenClawHostOps : IAgentHostOps
             // try a single restart.
             warnings.Add("OpenClaw was still running after the start attempt. Trying one restart...");
             // The restart keeps the resolved install mode, unlike the start above, which forced
-            // HostNorvaNo.
+            // Unknown.
             var (restartOk, restartError) = await OpenClawProcessManager.RestartAsync(
                 installMode, log: null, ct: ct).ConfigureAwait(false);
             return new HostOpResult

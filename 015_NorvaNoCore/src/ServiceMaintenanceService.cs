@@ -15,9 +15,11 @@ public enum ServiceRestartStatus
 
     RestartedHealthy,
 
-    Unhealthy,
+    RestartedUnhealthy,
 
-    Error,
+    Failed,
+
+    SkippedAlreadyInProgress,
 
     NoBootstrapState,
 }

@@ -530,13 +530,13 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
                         _bootOps.DetectInstallMode(),
                         msg => ReportStatus(StatusSubject.OpenClaw, msg),
                         ct).ConfigureAwait(false);
-                    ReportStatus(StatusSubject.OpenClaw, healRestart.Success
+                    ReportStatus(StatusSubject.OpenClaw, healRestart.ok
                         ? "OpenClaw restarted with the NorvaNo bridge secret."
-                        : $"OpenClaw not healed: {healRestart.Error}");
-                    if (!healRestart.Success)
+                        : $"OpenClaw not healed: {healRestart.detail}");
+                    if (!healRestart.ok)
                     {
                         outcome = AgentBootOutcome.Unhealthy;
-                        detail = healRestart.Error;
+                        detail = healRestart.detail;
                     }
                 }
             }
@@ -641,9 +641,9 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
             }
             ReportStatus(StatusSubject.Hermes, "Starting Hermes...");
             var start = await _hermesSupervisor.StartAsync(msg => ReportStatus(StatusSubject.Hermes, msg), ct).ConfigureAwait(false);
-            ReportStatus(StatusSubject.Hermes, start.Started ? "Hermes started" : $"Hermes failed to start: {start.Error}");
-            return HermesBootHealth(start.Started ? AgentBootOutcome.Healthy : AgentBootOutcome.Unhealthy,
-                start.Started ? null : start.Error);
+            ReportStatus(StatusSubject.Hermes, start.Success ? "Hermes started" : $"Hermes failed to start: {start.Error}");
+            return HermesBootHealth(start.Success ? AgentBootOutcome.Healthy : AgentBootOutcome.Unhealthy,
+                start.Success ? null : start.Error);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -671,7 +671,7 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
     /// </summary>
     internal static bool ResolveOllamaBootPlan(LocalFastPathStateFile? state, OllamaInstallKind kind)
         => state is { Status: "completed", Path: "automated-ollama" }
-           && kind == OllamaInstallKind.NorvaNoClientOnly;
+           && kind == OllamaInstallKind.NorvaNoManaged;
 
     internal async Task StartOllamaEagerlyAsync(CancellationToken ct)
     {
@@ -702,7 +702,7 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
                 ct).ConfigureAwait(false);
             ReportStatus(
                 StatusSubject.Ollama,
-                start.Started ? "Local model server started" : $"Local model server failed to start: {start.Error}");
+                start.Success ? "Local model server started" : $"Local model server failed to start: {start.Error}");
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -835,15 +835,15 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
         }
 
         // Worked outcomes. If the Gateway started but is unhealthy and cleanup succeeded, the
-        // Gateway is SkippedUnhealthy and the Executor is Failed. If cleanup was refused, both are
-        // Failed. If both are healthy, both are Restarted.
+        // Gateway is RestartedUnhealthy and the Executor is Failed. If cleanup was refused, both are
+        // Failed. If both are healthy, both are RestartedHealthy.
         var gateway = new GatewayRestartOutcome
         {
             Status = !pairRunning || !gatewayStarted
                 ? ServiceRestartStatus.Failed
                 : gatewayHealthy
-                    ? ServiceRestartStatus.Restarted
-                    : ServiceRestartStatus.SkippedUnhealthy,
+                    ? ServiceRestartStatus.RestartedHealthy
+                    : ServiceRestartStatus.RestartedUnhealthy,
             Detail = !pairRunning
                 ? "Gateway was unhealthy and an owned core process did not confirm exit; channel state was retained."
                 : gatewayStarted
@@ -855,8 +855,8 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
             Status = !pairRunning || !executorStarted || !gatewayHealthy
                 ? ServiceRestartStatus.Failed
                 : executorHealthy
-                ? ServiceRestartStatus.Restarted
-                : ServiceRestartStatus.SkippedUnhealthy,
+                ? ServiceRestartStatus.RestartedHealthy
+                : ServiceRestartStatus.RestartedUnhealthy,
             Detail = !pairRunning
                 ? "Core-pair cleanup was refused because an owned process did not confirm exit."
                 : !gatewayHealthy

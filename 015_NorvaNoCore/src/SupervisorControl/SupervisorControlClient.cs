@@ -58,7 +58,7 @@ public sealed class SupervisorControlClient : IDisposable
         if (OperatingSystem.IsWindows())
         {
             return new ChannelEndpointDescriptor(
-                ChannelTransportKind.WindowsNamedPipe,
+                ChannelTransportKind.NamedPipe,
                 SupervisorControlProtocol.WindowsPipeName(dataRoot));
         }
 
@@ -368,7 +368,7 @@ public sealed class SupervisorControlClient : IDisposable
             ConnectTimeout = TimeSpan.FromSeconds(3),
             ConnectCallback = async (_, ct) =>
             {
-                if (endpoint.Kind == ChannelTransportKind.WindowsNamedPipe)
+                if (endpoint.Kind == ChannelTransportKind.NamedPipe)
                 {
                     // CurrentUserOnly refuses a pipe whose server runs as a different user.
                     var pipe = new NamedPipeClientStream(

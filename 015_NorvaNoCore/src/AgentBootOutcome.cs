@@ -1,0 +1,8 @@
+namespace NorvaNo.Core;
+
+/// <summary>Boot-time verdict for one agent runtime.</summary>
+public enum AgentBootOutcome
+{
+    Healthy,
+    Unhealthy,
+}
