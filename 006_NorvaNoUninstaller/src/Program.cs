@@ -67,6 +67,9 @@ internal static class Program
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // This does nothing if the view model already closed the log.
         CloseRunLog();
+        // The copy relaunched from %TEMP% has its folder removed once it has exited.
+        if (options.Relaunched)
+            SelfRelocation.ScheduleTempCleanup();
         return 0;
     }
 

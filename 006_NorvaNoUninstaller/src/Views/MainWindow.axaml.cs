@@ -5,7 +5,7 @@ namespace NorvaNo.Uninstaller.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Compiled bindings in the markup expect a MainWindowViewModel DataContext.
+    /// Compiled bindings in the markup expect an UninstallViewModel DataContext.
     /// </summary>
     public MainWindow()
     {
