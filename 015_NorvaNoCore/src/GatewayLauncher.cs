@@ -8,8 +8,5 @@ internal sealed class GatewayLauncher : CoreServiceLauncher
     public GatewayLauncher(string dataRoot, int port, ILogger? logger)
         : base(dataRoot, "gateway", "NorvaNo.GatewayServer", logger)
     {
-        Port = port;
     }
-
-    public int Port { get; }
 }

@@ -20,7 +20,7 @@ var version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalV
 
 switch (args)
 {
-    case ["--version", ..] or ["version", ..]:
+    case ["--version", ..]:
         Console.WriteLine($"Hermes Agent v{version}");
         return 0;
     case ["gateway", "run", ..]:
@@ -59,12 +59,12 @@ async Task<int> RunGatewayAsync()
     builder.WebHost.UseUrls($"http://{host}:{port}");
     var app = builder.Build();
 
-    app.MapGet("/health", () => Results.Json(new { status = "ok", version, platform = "hermes-agent" }));
+    app.MapGet("/health", () => Results.Json(new { status = "ok" }));
 
     app.MapGet("/v1/models", (HttpRequest request) =>
         !string.IsNullOrEmpty(apiKey) && request.Headers.Authorization == "Bearer " + apiKey
-            ? Results.Json(new { @object = "list", data = new[] { new { id = "hermes-agent", @object = "model", owned_by = "hermes" } } })
-            : Results.Json(new { error = new { message = "Invalid API key", type = "invalid_request_error" } }, statusCode: 401));
+            ? Results.Json(new { data = new[] { new { id = "hermes-agent" } } })
+            : Results.Json(new { error = new { message = "Invalid API key" } }, statusCode: 401));
 
     Directory.CreateDirectory(home);
     File.WriteAllText(pidPath, Environment.ProcessId.ToString(CultureInfo.InvariantCulture));

@@ -2,7 +2,7 @@
 // HTTP API NorvaNo calls on it — GET /api/version, GET /api/tags and the streamed POST /api/pull.
 // It binds 127.0.0.1 only, on the port of OLLAMA_HOST (default 11434), and keeps the pulled-model
 // list as JSON in OLLAMA_MODELS (default ~/.ollama/models). A pull downloads nothing: it records
-// the model, with a digest and size computed from its name, and streams Ollama's progress lines.
+// the model, with a size computed from its name, and streams Ollama's progress lines.
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -29,8 +29,6 @@ var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 var app = builder.Build();
 
-app.MapGet("/", () => "Ollama is running");
-
 app.MapGet("/api/version", () => Results.Json(new { version }));
 
 app.MapGet("/api/tags", () =>
@@ -53,7 +51,7 @@ app.MapPost("/api/pull", async (HttpContext context) =>
         body = null;
     }
 
-    var requested = (body?["model"] ?? body?["name"])?.GetValue<string>()?.Trim();
+    var requested = body?["model"]?.GetValue<string>()?.Trim();
     if (string.IsNullOrEmpty(requested) || !Regex.IsMatch(requested, @"^[A-Za-z0-9][A-Za-z0-9._\-/]*(:[A-Za-z0-9][A-Za-z0-9._\-]*)?$"))
     {
         return Results.Json(new { error = "invalid model name" }, statusCode: 400);
@@ -62,12 +60,10 @@ app.MapPost("/api/pull", async (HttpContext context) =>
     var name = requested.Contains(':') ? requested : requested + ":latest";
     var digest = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(name)));
     var size = SizeFor(name, digest);
-    var stream = body?["stream"]?.GetValue<bool>() ?? true;
 
     context.Response.ContentType = "application/x-ndjson";
     async Task Line(object payload)
     {
-        if (!stream) return;
         await context.Response.WriteAsync(JsonSerializer.Serialize(payload) + "\n");
         await context.Response.Body.FlushAsync();
     }
@@ -92,22 +88,13 @@ app.MapPost("/api/pull", async (HttpContext context) =>
         models.Add(new JsonObject
         {
             ["name"] = name,
-            ["model"] = name,
             ["modified_at"] = DateTimeOffset.UtcNow.ToString("O"),
             ["size"] = size,
-            ["digest"] = digest,
-            ["details"] = new JsonObject
-            {
-                ["format"] = "gguf",
-                ["family"] = name.Split(':')[0].Split('/')[^1],
-                ["parameter_size"] = ParameterTag(name) ?? "",
-                ["quantization_level"] = "Q4_K_M",
-            },
         });
         File.WriteAllText(storePath, models.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    await context.Response.WriteAsync(JsonSerializer.Serialize(new { status = "success" }) + "\n");
+    await Line(new { status = "success" });
     return Results.Empty;
 });
 

@@ -40,24 +40,15 @@ async Task<int> RunGatewayAsync()
 {
     var config = ReadConfig();
     var port = config?["gateway"]?["port"]?.GetValue<int>() ?? 18789;
-    var startedAt = DateTimeOffset.UtcNow;
-    var connections = 0;
 
     var builder = WebApplication.CreateSlimBuilder();
     builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
     var app = builder.Build();
     app.UseWebSockets();
 
-    app.MapGet("/health", () => Results.Json(new
-    {
-        ok = true,
-        status = "live",
-        version,
-        uptimeMs = (long)(DateTimeOffset.UtcNow - startedAt).TotalMilliseconds,
-        connections = Volatile.Read(ref connections),
-    }));
+    app.MapGet("/health", () => Results.Json(new { ok = true, version }));
 
-    // The WebSocket stays open until the client closes it; the frames come in a later stage.
+    // The WebSocket stays open until the client closes it; it answers no frames.
     app.Map("/", async context =>
     {
         if (!context.WebSockets.IsWebSocketRequest)
@@ -67,22 +58,14 @@ async Task<int> RunGatewayAsync()
         }
 
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
-        Interlocked.Increment(ref connections);
-        try
+        var buffer = new byte[16 * 1024];
+        while (socket.State == WebSocketState.Open)
         {
-            var buffer = new byte[16 * 1024];
-            while (socket.State == WebSocketState.Open)
+            var received = await socket.ReceiveAsync(buffer, context.RequestAborted);
+            if (received.MessageType == WebSocketMessageType.Close)
             {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted);
-                if (received.MessageType == WebSocketMessageType.Close)
-                {
-                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-                }
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             }
-        }
-        finally
-        {
-            Interlocked.Decrement(ref connections);
         }
     });
 

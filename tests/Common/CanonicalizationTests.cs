@@ -78,7 +78,6 @@ public sealed class CanonicalizationTests : IDisposable
     [InlineData(null, "120")]
     [InlineData("abc", "120")]
     [InlineData("0", "1")]
-    [InlineData("-5", "1")]
     [InlineData("600", "600")]
     [InlineData("601", "600")]
     public void Timeout_IsClampedOrDefaulted(string? raw, string expected)

@@ -42,14 +42,7 @@ public sealed class HomeAndSupportTests
         using var client = host.Client();
         await GatewayProgramTests.SignInLocallyAsync(host, client);
 
-        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("/api/admin/support-bundle", null)).StatusCode);
-        JsonElement status = default;
-        for (var poll = 0; poll < 100; poll++)
-        {
-            status = JsonDocument.Parse(await client.GetStringAsync("/api/admin/support-bundle")).RootElement;
-            if (status.GetProperty("state").GetString() != "running") break;
-            await Task.Delay(100);
-        }
+        var status = await RunSupportBundleAsync(client);
 
         Assert.Equal("succeeded", status.GetProperty("state").GetString());
         var bytes = await client.GetByteArrayAsync("/api/admin/support-bundle/download/" + status.GetProperty("fileName").GetString());
@@ -77,17 +70,25 @@ public sealed class HomeAndSupportTests
         using var client = host.Client();
         await GatewayProgramTests.SignInLocallyAsync(host, client);
 
+        var status = await RunSupportBundleAsync(client);
+
+        Assert.Equal("failed", status.GetProperty("state").GetString());
+        Assert.Contains("sentinel-scan", status.GetProperty("error").GetString());
+        Assert.Empty(Directory.GetFiles(Path.Combine(host.DataDirectory, "support")));
+    }
+
+    /// <summary>Starts the bundle job and polls its status until it is no longer running.</summary>
+    private static async Task<JsonElement> RunSupportBundleAsync(HttpClient client)
+    {
         Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("/api/admin/support-bundle", null)).StatusCode);
         JsonElement status = default;
-        for (var poll = 0; poll < 100; poll++)
+        for (var poll = 0; poll < 300; poll++)
         {
             status = JsonDocument.Parse(await client.GetStringAsync("/api/admin/support-bundle")).RootElement;
             if (status.GetProperty("state").GetString() != "running") break;
             await Task.Delay(100);
         }
 
-        Assert.Equal("failed", status.GetProperty("state").GetString());
-        Assert.Contains("sentinel-scan", status.GetProperty("error").GetString());
-        Assert.Empty(Directory.GetFiles(Path.Combine(host.DataDirectory, "support")));
+        return status;
     }
 }

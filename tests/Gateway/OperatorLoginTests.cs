@@ -83,8 +83,24 @@ public sealed class OperatorLoginTests
         }
 
         host.Start("--Gateway:PublicBindAddress=127.0.0.1");
+        // Kestrel binds the public listener after the loopback one that Start waited for.
+        for (var waited = 0; waited < 100 && !CanConnect(publicPort); waited++) Thread.Sleep(100);
         publicBase = new Uri($"https://127.0.0.1:{publicPort}");
         return host;
+    }
+
+    private static bool CanConnect(int port)
+    {
+        try
+        {
+            using var client = new System.Net.Sockets.TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
     }
 
     /// <summary>Returns the login status ("ok", "mfaRequired"), or null when the login is refused.</summary>

@@ -73,7 +73,8 @@ public sealed class SecretStoreCommandTests : IDisposable
     {
         Parallel.For(0, 8, i => Assert.Equal(0, _store.Run($"v{i}", "set", $"p/{i}").ExitCode));
 
-        var values = JsonDocument.Parse(_store.Run(null, "export").Stdout).RootElement.GetProperty("values");
+        var ids = Enumerable.Range(0, 8).Select(i => $"p/{i}").ToArray();
+        var values = JsonDocument.Parse(_store.Run(null, ["export", .. ids]).Stdout).RootElement.GetProperty("values");
         Assert.Equal(8, values.EnumerateObject().Count());
     }
 

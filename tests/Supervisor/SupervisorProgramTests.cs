@@ -68,33 +68,22 @@ public sealed class SupervisorProgramTests
         Assert.True(otherProgram.IsPrimary);
     }
 
-    [Fact]
-    public async Task Restart_gateway_replaces_the_gateway_with_a_healthy_one()
+    /// <summary>"gateway" restarts the gateway alone; "all" restarts the agents and the core pair.</summary>
+    [Theory]
+    [InlineData("gateway")]
+    [InlineData("all")]
+    public async Task Restart_replaces_the_gateway_with_a_healthy_one(string target)
     {
         using var host = new SupervisorHost();
         host.Start();
         await host.WaitReadyAsync();
         var before = GatewayPid(host);
 
-        var result = await host.Control.RestartAsync("gateway");
+        var result = await host.Control.RestartAsync(target);
 
         Assert.Equal("RestartedHealthy", result!.Status);
         Assert.NotEqual(before, GatewayPid(host));
         Assert.True((await host.Control.GetStatusAsync())!.Ready);
-    }
-
-    [Fact]
-    public async Task Restart_all_restarts_the_agents_and_the_core_pair_healthy()
-    {
-        using var host = new SupervisorHost();
-        host.Start();
-        await host.WaitReadyAsync();
-        var before = GatewayPid(host);
-
-        var result = await host.Control.RestartAsync("all");
-
-        Assert.Equal("RestartedHealthy", result!.Status);
-        Assert.NotEqual(before, GatewayPid(host));
     }
 
     [Fact]

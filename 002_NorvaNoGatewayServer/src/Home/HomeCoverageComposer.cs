@@ -56,7 +56,7 @@ public static class HomeCoverageComposer
                 new("exec", "Program execution",
                     inputs.ExecGrantsCount == 0 ? "approval" : "granted",
                     $"{inputs.ExecGrantsCount} standing exec grant(s).",
-                    ExecGrantStoreFileName, "/admin/security"),
+                    Configuration.ExecGrantStore.FileName, "/admin/security"),
                 new("integrations", "Integration tools",
                     inputs.DangerousToolsCount == 0 ? "enforced" : "open",
                     $"{inputs.DangerousToolsCount} tool(s) allowed without approval; {inputs.RestrictedMcpInstancesCount} need approval.",
@@ -67,6 +67,4 @@ public static class HomeCoverageComposer
 
         return new HomeCoverageResponse(agents, now);
     }
-
-    private const string ExecGrantStoreFileName = Configuration.ExecGrantStore.FileName;
 }

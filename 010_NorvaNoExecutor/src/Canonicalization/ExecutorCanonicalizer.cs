@@ -412,7 +412,8 @@ public static class ExecutorCanonicalizer
             return ExecutorAuthorizationFailure.RestrictionMismatch;
         }
 
-        // Every argument path authority must still resolve to exactly its signed snapshot. A single stale entry fails the whole claim.
+        // Every argument path authority must still resolve to exactly its
+        // signed snapshot. A single stale entry fails the whole claim.
         foreach (var path in claims.PathAuthorities.Where(
             path => path.Purpose is CapabilityPathPurpose.ArgumentPath))
         {

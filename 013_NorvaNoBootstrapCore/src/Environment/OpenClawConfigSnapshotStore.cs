@@ -17,11 +17,8 @@ public static class OpenClawConfigSnapshotStore
     /// <summary>Where snapshot failures are logged; the host may replace it.</summary>
     public static ILogger Logger { get; set; } = NullLogger.Instance;
 
-    /// <summary>Overrides the snapshot folder (tests).</summary>
-    internal static string? DirectoryOverride { get; set; }
-
     public static string GetDirectory() =>
-        DirectoryOverride ?? Path.Combine(OpenClawService.GetNorvaNoDataDirectory(), "snapshots", "config");
+        Path.Combine(OpenClawService.GetNorvaNoDataDirectory(), "snapshots", "config");
 
     /// <summary>Saves the user-canonical openclaw.json subset.</summary>
     public static OpenClawConfigSnapshotRecord Save(string trigger, string? label, JsonObject userConfig, string? openClawVersion) =>

@@ -1,3 +1,5 @@
+using NorvaNo.Bootstrap.Core.Prerequisites;
+
 namespace NorvaNo.Bootstrap.Core.LocalModels;
 
 /// <summary>
@@ -37,7 +39,7 @@ public sealed class OllamaDetector
                 $"installed by NorvaNo ({manifest.Method}) at {manifest.BinaryPath}");
         }
 
-        var foreign = FindOnPath() ?? WellKnownLocations().FirstOrDefault(File.Exists);
+        var foreign = PrerequisiteDetector.FindBinary("ollama") ?? WellKnownLocations().FirstOrDefault(File.Exists);
         if (foreign is not null)
         {
             return new OllamaDetectionResult(
@@ -48,22 +50,6 @@ public sealed class OllamaDetector
         }
 
         return new OllamaDetectionResult(OllamaInstallKind.NotInstalled, null, null, "Ollama was not found.");
-    }
-
-    private static string? FindOnPath()
-    {
-        var name = OperatingSystem.IsWindows() ? "ollama.exe" : "ollama";
-        var path = System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        foreach (var dir in path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-        {
-            var candidate = Path.Combine(dir.Trim('"'), name);
-            if (File.Exists(candidate))
-            {
-                return candidate;
-            }
-        }
-
-        return null;
     }
 
     private static IEnumerable<string> WellKnownLocations()

@@ -16,9 +16,6 @@ internal sealed record TokenResponseJson
     [JsonPropertyName("expires_in")]
     public int? ExpiresIn { get; init; }
 
-    [JsonPropertyName("token_type")]
-    public string? TokenType { get; init; }
-
     [JsonPropertyName("error")]
     public string? Error { get; init; }
 

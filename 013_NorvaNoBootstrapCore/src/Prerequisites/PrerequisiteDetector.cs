@@ -5,6 +5,7 @@ namespace NorvaNo.Bootstrap.Core.Prerequisites;
 
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.ContainerEngine;
+using Environment = System.Environment;
 
 /// <summary>
 /// Detects all software prerequisites needed to run NorvaNo + OpenClaw + Hermes.
@@ -508,7 +509,7 @@ public static class PrerequisiteDetector
         if (!OperatingSystem.IsMacOS())
             return;
 
-        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
         // Directories to add: Homebrew, fnm shims, nvm root, .NET install dirs
         var candidateDirs = new[]
@@ -529,7 +530,7 @@ public static class PrerequisiteDetector
         };
 
         // Append new dirs to PATH, skipping any already present and non-existent dirs
-        var existing = (System.Environment.GetEnvironmentVariable("PATH") ?? "")
+        var existing = (Environment.GetEnvironmentVariable("PATH") ?? "")
             .Split(':', StringSplitOptions.RemoveEmptyEntries)
             .ToHashSet(StringComparer.Ordinal);
 
@@ -548,7 +549,7 @@ public static class PrerequisiteDetector
             // duplicate entries. Existing entries may therefore change search priority once
             // anything is added.
             var newPath = string.Join(':', existing);
-            System.Environment.SetEnvironmentVariable("PATH", newPath, EnvironmentVariableTarget.Process);
+            Environment.SetEnvironmentVariable("PATH", newPath, EnvironmentVariableTarget.Process);
         }
     }
 
@@ -609,7 +610,7 @@ public static class PrerequisiteDetector
 
     internal static List<string> GetFallbackCandidates(string name)
     {
-        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var candidates = new List<string>();
 
         // Candidates are tried in insertion order and the first existing file wins. For node and
@@ -634,7 +635,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                     "nodejs", $"{name}.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -655,7 +656,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                     "dotnet", "dotnet.exe"));
             }
             else
@@ -670,13 +671,13 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                     "Docker", "Docker", "resources", "bin", "docker.exe"));
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                     "Docker", "Docker", "resources", "bin", "docker.exe"));
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Programs", "Docker", "Docker", "resources", "bin", "docker.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -714,7 +715,7 @@ public static class PrerequisiteDetector
             if (OperatingSystem.IsWindows())
             {
                 candidates.Add(Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                     "Git", "cmd", "git.exe"));
             }
             else if (OperatingSystem.IsMacOS())
@@ -744,7 +745,7 @@ public static class PrerequisiteDetector
         }
 
         var separator = OperatingSystem.IsWindows() ? ';' : ':';
-        var currentPath = System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        var currentPath = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
         var normalizedDirectory = NormalizeDirectory(directory);
 
         // Entries are trimmed and stripped of trailing separators before comparing, so
@@ -767,7 +768,7 @@ public static class PrerequisiteDetector
         // This sets PATH for the current process only, because the two-argument overload targets
         // the process. Child processes started afterwards inherit the updated value, so a bare
         // "docker" call then resolves.
-        System.Environment.SetEnvironmentVariable("PATH", updatedPath);
+        Environment.SetEnvironmentVariable("PATH", updatedPath);
     }
 
     private static string NormalizeDirectory(string path)

@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 
 namespace NorvaNo.Bootstrap.Core.Prerequisites;
 
+using Environment = System.Environment;
+
 /// <summary>
 /// Automated/unattended installation of host dependencies. Unlike the other
 /// prerequisite handlers — which only download an installer and wait for the
@@ -77,7 +79,7 @@ public static class SoftwareInstaller
         try
         {
             var dockerDesktopPath = Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "Docker", "Docker", "Docker Desktop.exe");
 
             Process.Start(new ProcessStartInfo
@@ -139,7 +141,7 @@ public static class SoftwareInstaller
     private static InstallResult StartDockerWindows(Action<string>? log)
     {
         var dockerDesktopPath = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Docker", "Docker", "Docker Desktop.exe");
 
         if (!File.Exists(dockerDesktopPath))
@@ -190,7 +192,7 @@ public static class SoftwareInstaller
             return Fail($"Docker install script failed:\n{output}");
 
         // Add current user to docker group
-        var user = System.Environment.UserName;
+        var user = Environment.UserName;
         log?.Invoke($"Adding user '{user}' to the docker group...");
         await RunShellAsync($"sudo usermod -aG docker '{user.Replace("'", "'\\''")}'", TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
 
@@ -487,16 +489,16 @@ public static class SoftwareInstaller
         if (!OperatingSystem.IsWindows()) return;
         try
         {
-            var machine = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
-            var user = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? "";
-            var current = System.Environment.GetEnvironmentVariable("PATH") ?? "";
+            var machine = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
+            var user = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? "";
+            var current = Environment.GetEnvironmentVariable("PATH") ?? "";
 
             var set = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in current.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
             foreach (var e in machine.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
             foreach (var e in user.Split(';', StringSplitOptions.RemoveEmptyEntries)) set.Add(e);
 
-            System.Environment.SetEnvironmentVariable("PATH", string.Join(';', set));
+            Environment.SetEnvironmentVariable("PATH", string.Join(';', set));
         }
         catch { /* best-effort */ }
     }

@@ -14,9 +14,7 @@ import subprocess
 
 class NorvaNoSource:
     name = "norvano"
-
-    def __init__(self, timeout_seconds=15):
-        self.timeout_seconds = timeout_seconds
+    timeout_seconds = 15
 
     def fetch(self, config, ids):
         """Returns ({id: value}, {id: error}) for the ids asked for."""

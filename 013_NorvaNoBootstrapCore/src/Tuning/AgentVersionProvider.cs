@@ -38,20 +38,14 @@ public sealed partial class AgentVersionProvider : IAgentVersionProvider
     {
         var npm = OperatingSystem.IsWindows() ? "npm.cmd" : "npm";
         var managed = ManagedNodeEnvironment.GetManagedBinDir();
-        return managed is not null && File.Exists(Path.Combine(managed, npm)) ? Path.Combine(managed, npm) : FindOnPath(npm);
+        return managed is not null && File.Exists(Path.Combine(managed, npm)) ? Path.Combine(managed, npm) : PrerequisiteDetector.FindBinary(npm);
     }
 
     private static string? ResolveHermes()
     {
         var launcher = NorvaNo.Bootstrap.Core.Agents.HermesHome.Resolve().LauncherPath;
-        return File.Exists(launcher) ? launcher : FindOnPath(OperatingSystem.IsWindows() ? "hermes.exe" : "hermes");
+        return File.Exists(launcher) ? launcher : PrerequisiteDetector.FindBinary(OperatingSystem.IsWindows() ? "hermes.exe" : "hermes");
     }
-
-    private static string? FindOnPath(string fileName) =>
-        (System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(dir => Path.Combine(dir, fileName))
-            .FirstOrDefault(File.Exists);
 
     internal AgentVersionProvider(
         Func<string?> resolveNpm,

@@ -8,8 +8,7 @@ namespace NorvaNo.Bootstrap.Core.Tuning;
 /// catalogued keys and the deprecated aliases.
 /// </summary>
 /// <remarks>
-/// Known per-key fields map onto <see cref="TuningConfigKey"/>'s properties; the whole raw
-/// per-key object is kept in <see cref="TuningConfigKey.Extra"/>.
+/// Only the per-key fields the write gate reads are mapped onto <see cref="TuningConfigKey"/>.
 /// </remarks>
 public static class TuningCatalog
 {
@@ -56,7 +55,7 @@ public static class TuningCatalog
             {
                 foreach (var raw in keyArray.EnumerateArray())
                 {
-                    var entry = ParseKey(agent, raw, Str(body, "audited_version") ?? "");
+                    var entry = ParseKey(agent, raw);
                     keys[entry.Key] = entry;
                 }
             }
@@ -70,9 +69,6 @@ public static class TuningCatalog
                     {
                         Old = Str(raw, "old") ?? throw new InvalidDataException("Deprecated alias without 'old'."),
                         New = Str(raw, "new"),
-                        Kind = Str(raw, "kind") ?? "",
-                        Note = Str(raw, "note") ?? "",
-                        Provenance = Str(raw, "provenance") ?? "",
                     };
                     aliases[alias.Old] = alias;
                 }
@@ -84,33 +80,19 @@ public static class TuningCatalog
         return result;
     }
 
-    private static TuningConfigKey ParseKey(TuningAgent agent, JsonElement raw, string auditedVersion)
+    private static TuningConfigKey ParseKey(TuningAgent agent, JsonElement raw)
     {
-        var extra = raw.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone(), StringComparer.Ordinal);
-        string? hotClass = null;
-        string? hotDetail = null;
-        if (raw.TryGetProperty("hot_reload_value", out var hot) && hot.ValueKind == JsonValueKind.Object)
-        {
-            hotClass = Str(hot, "class");
-            hotDetail = Str(hot, "detail");
-        }
+        string? hotClass = raw.TryGetProperty("hot_reload_value", out var hot) && hot.ValueKind == JsonValueKind.Object
+            ? Str(hot, "class")
+            : null;
 
         return new TuningConfigKey
         {
             Key = Str(raw, "key") is { Length: > 0 } k ? k : throw new InvalidDataException("Tuning key without a name."),
             Agent = agent,
-            AuditedVersion = Str(raw, "audited_version") ?? auditedVersion,
             Provenance = Str(raw, "provenance"),
             AuditVerdict = Str(raw, "audit_verdict"),
-            Type = Str(raw, "type"),
-            Scope = Str(raw, "scope"),
             ValidValuesOrRange = Str(raw, "valid_values_or_range"),
-            Description = Str(raw, "description"),
-            PerformanceImpact = Str(raw, "performance_impact"),
-            Stability = Str(raw, "stability"),
-            Interactions = StrList(raw, "interactions"),
-            SourcePaths = StrList(raw, "source_paths"),
-            Default = raw.TryGetProperty("default", out var def) ? def.Clone() : default,
             HotReloadClass = hotClass?.Trim().ToLowerInvariant() switch
             {
                 "hot" => HotReloadClass.Hot,
@@ -118,18 +100,9 @@ public static class TuningCatalog
                 "restart" or "gateway-restart" => HotReloadClass.Restart,
                 _ => HotReloadClass.Unknown,
             },
-            HotReloadClassRaw = hotClass,
-            HotReloadDetail = hotDetail,
-            HotReloadableRaw = raw.TryGetProperty("hot_reloadable", out var hr) ? hr.Clone() : default,
-            Extra = extra,
         };
     }
 
     private static string? Str(JsonElement obj, string name) =>
         obj.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() : null;
-
-    private static IReadOnlyList<string> StrList(JsonElement obj, string name) =>
-        obj.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Array
-            ? el.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToList()
-            : Array.Empty<string>();
 }

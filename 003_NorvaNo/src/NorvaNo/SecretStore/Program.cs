@@ -12,7 +12,7 @@ namespace NorvaNo.SecretStore;
 /// <item><c>set &lt;id&gt;</c>: stores the value read from stdin.</item>
 /// <item><c>delete &lt;id&gt;</c>: removes the id and every id under <c>&lt;id&gt;/</c> (a prefix).</item>
 /// <item><c>resolve</c>: OpenClaw's exec secret provider, one ResolveRequest line in, one ResolveResponse line out.</item>
-/// <item><c>export [&lt;id&gt;...]</c>: one ExportResponse line with the ids asked for (all ids when none are given), for the Hermes secret source.</item>
+/// <item><c>export &lt;id&gt;...</c>: one ExportResponse line with the ids asked for, for the Hermes secret source.</item>
 /// </list>
 /// A missing key, or one that does not open the vault, exits 3 with the reason on stderr and
 /// nothing on stdout; usage and other failures exit 1.
@@ -31,7 +31,7 @@ internal static class Program
         if (command is not ("get" or "set" or "delete" or "resolve" or "export")
             || (needsId && (args.Length != 2 || string.IsNullOrWhiteSpace(args[1]))))
         {
-            Console.Error.WriteLine("usage: NorvaNo.SecretStore get <id> | set <id> (value on stdin) | delete <id-or-prefix> | resolve | export [<id>...]");
+            Console.Error.WriteLine("usage: NorvaNo.SecretStore get <id> | set <id> (value on stdin) | delete <id-or-prefix> | resolve | export <id>...");
             return ExitFailed;
         }
 
@@ -150,7 +150,7 @@ internal static class Program
         var secrets = vault.Load();
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
         var errors = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var id in ids.Length > 0 ? ids : secrets.Keys.ToArray())
+        foreach (var id in ids)
         {
             if (secrets.TryGetValue(id, out var value))
                 values[id] = value;
