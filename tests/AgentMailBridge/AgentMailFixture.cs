@@ -16,7 +16,7 @@ public sealed class AgentMailFixture : IAsyncLifetime
     private readonly string _tempDir = Directory.CreateTempSubdirectory("agentmail-").FullName;
     private Process? _stub;
 
-    public static string RepoRoot { get; } = FindRepoRoot();
+    public static string RepoRoot { get; } = TestPaths.RepositoryRoot();
     public static string BridgeExe { get; } = Exe("artifacts/install/agentmailbridge/NorvaNo.Integrations.AgentMailBridge");
     public string ApiBase { get; private set; } = "";
     public McpClient Client { get; private set; } = null!;
@@ -97,14 +97,4 @@ public sealed class AgentMailFixture : IAsyncLifetime
 
     private static string Exe(string relativePath) =>
         Path.Combine(RepoRoot, relativePath) + (OperatingSystem.IsWindows() ? ".exe" : "");
-
-    private static string FindRepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "NorvaNo.slnx")))
-        {
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("NorvaNo.slnx not found above the test output");
-        }
-        return dir.FullName;
-    }
 }

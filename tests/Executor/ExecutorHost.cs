@@ -46,7 +46,7 @@ public sealed class ExecutorHost : IDisposable
             ChannelBootstrapDocument.RequiredPurposes(ChannelRole.Executor).Select(purpose => KeyValuePair.Create(purpose, Keys.GetKey(purpose))),
             _gateway.Port);
 
-        var startInfo = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "artifacts/install/executor/NorvaNo.Executor"))
+        var startInfo = new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/executor/NorvaNo.Executor"))
         {
             RedirectStandardInput = true,
             RedirectStandardError = true,
@@ -94,13 +94,6 @@ public sealed class ExecutorHost : IDisposable
         Keys.Dispose();
         Directory.Delete(_runtimeDirectory, recursive: true);
         Directory.Delete(_dataDirectory, recursive: true);
-    }
-
-    public static string RepositoryRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "NorvaNo.slnx"))) directory = directory.Parent!;
-        return directory.FullName;
     }
 
     /// <summary>A supervisor health request, signed unless a tamper step changes it after signing.</summary>

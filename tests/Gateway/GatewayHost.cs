@@ -54,7 +54,7 @@ public sealed class GatewayHost : IDisposable
             Epoch,
             ChannelBootstrapDocument.RequiredPurposes(ChannelRole.Gateway).Select(purpose => KeyValuePair.Create(purpose, Keys.GetKey(purpose))),
             Port);
-        var startInfo = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "artifacts/install/gateway/NorvaNo.GatewayServer"))
+        var startInfo = new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/gateway/NorvaNo.GatewayServer"))
         {
             RedirectStandardInput = true,
             RedirectStandardError = true,
@@ -139,19 +139,12 @@ public sealed class GatewayHost : IDisposable
         return (process.ExitCode == 0, output.Trim());
     }
 
-    public static string SecretStoreExe() => Path.Combine(RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore");
+    public static string SecretStoreExe() => Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore");
 
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    private static string RepositoryRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "NorvaNo.slnx"))) directory = directory.Parent!;
-        return directory.FullName;
     }
 }

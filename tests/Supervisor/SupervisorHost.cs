@@ -46,17 +46,10 @@ public sealed class SupervisorHost : IDisposable
 
     public SupervisorControlClient Control => _control ??= new SupervisorControlClient(DataDirectory, AdminKey);
 
-    public static string RepositoryRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "NorvaNo.slnx"))) directory = directory.Parent!;
-        return directory.FullName;
-    }
-
     /// <summary>Starts one more supervisor process on this data folder.</summary>
     public Process Start()
     {
-        var root = RepositoryRoot();
+        var root = TestPaths.RepositoryRoot();
         var startInfo = new ProcessStartInfo(Path.Combine(root, "artifacts/install/supervisor/NorvaNo.Supervisor"))
         {
             RedirectStandardError = true,
@@ -142,7 +135,7 @@ public sealed class SupervisorHost : IDisposable
 
     private void SecretStore(string verb, string id, string value)
     {
-        var startInfo = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore"))
+        var startInfo = new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore"))
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,

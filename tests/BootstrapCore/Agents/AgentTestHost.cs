@@ -14,7 +14,7 @@ internal sealed class AgentTestHost : IDisposable
 
     public AgentTestHost()
     {
-        var root = FindRepoRoot();
+        var root = TestPaths.RepositoryRoot();
         var secretStore = Path.Combine(root, "artifacts", "install", "secretstore", "NorvaNo.SecretStore");
         File.WriteAllText(Sandbox.SecretStorePath, $"#!/bin/sh\nexec '{secretStore}' \"$@\"\n");
         System.Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator,
@@ -36,16 +36,5 @@ internal sealed class AgentTestHost : IDisposable
     {
         System.Environment.SetEnvironmentVariable("PATH", _previousPath);
         Sandbox.Dispose();
-    }
-
-    private static string FindRepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "NorvaNo.slnx")))
-        {
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("NorvaNo.slnx not found above the test output");
-        }
-
-        return dir.FullName;
     }
 }

@@ -20,7 +20,7 @@ internal sealed class IntegrationSandbox : IDisposable
     private readonly Dictionary<string, string?> _previous = s_variables.ToDictionary(v => v, System.Environment.GetEnvironmentVariable);
     private Process? _stub;
 
-    public static string RepoRoot { get; } = FindRepoRoot();
+    public static string RepoRoot { get; } = TestPaths.RepositoryRoot();
     public static string InstallRoot => Path.Combine(RepoRoot, "artifacts", "install");
     public static string SecretStoreExe => Path.Combine(InstallRoot, "secretstore", "NorvaNo.SecretStore");
 
@@ -114,13 +114,5 @@ internal sealed class IntegrationSandbox : IDisposable
         foreach (var (name, value) in _previous)
             System.Environment.SetEnvironmentVariable(name, value);
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
-    }
-
-    private static string FindRepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "NorvaNo.slnx")))
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("NorvaNo.slnx not found above the test output");
-        return dir.FullName;
     }
 }

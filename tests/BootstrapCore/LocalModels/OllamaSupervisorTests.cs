@@ -11,7 +11,7 @@ namespace NorvaNo.Tests.BootstrapCore;
 [Collection(ProcessWideCollection.Name)]
 public class OllamaSupervisorTests : IDisposable
 {
-    private static readonly string StubDirectory = Path.Combine(FindRepoRoot(), "artifacts", "stubs", "ollama");
+    private static readonly string StubDirectory = Path.Combine(TestPaths.RepositoryRoot(), "artifacts", "stubs", "ollama");
 
     private readonly string _data = Directory.CreateTempSubdirectory("norvano-ollama-").FullName;
 
@@ -114,17 +114,6 @@ public class OllamaSupervisorTests : IDisposable
         {
             await supervisor.StopAsync(null, ct);
         }
-    }
-
-    private static string FindRepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "NorvaNo.slnx")))
-        {
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("NorvaNo.slnx not found above the test output");
-        }
-
-        return dir.FullName;
     }
 
     // Serves the stand-in as the vendor's .tgz: the "archive" extracts to bin/ollama.
