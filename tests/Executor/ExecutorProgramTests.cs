@@ -41,8 +41,9 @@ public sealed class ExecutorProgramTests : IClassFixture<ExecutorHost>, IDisposa
 
         using var unsigned = await _host.Client.GetAsync("/internal/health");
         var tamperedRequest = _host.Health();
+        var signedTimestamp = long.Parse(tamperedRequest.Headers.GetValues(ChannelHeaderNames.Timestamp).Single());
         tamperedRequest.Headers.Remove(ChannelHeaderNames.Timestamp);
-        tamperedRequest.Headers.Add(ChannelHeaderNames.Timestamp, (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1).ToString());
+        tamperedRequest.Headers.Add(ChannelHeaderNames.Timestamp, (signedTimestamp - 1).ToString());
         using var tampered = await _host.Client.SendAsync(tamperedRequest);
         using var replayed = await _host.Client.SendAsync(_host.Health(requestId));
         Assert.Equal(HttpStatusCode.Unauthorized, unsigned.StatusCode);
