@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.Common.Time;
@@ -78,7 +79,12 @@ public class Program
             DataDirectory = dataDirectory,
             GatewayUrl = $"http://localhost:{gatewayPort}",
         };
-        builder.Configuration.GetSection("Gateway").Bind(gatewayOptions);
+        // The agents come from the setup's active-agent file, as the supervisor's boot plan reads them;
+        // a --Gateway:* setting still overrides.
+        var gatewaySection = builder.Configuration.GetSection("Gateway");
+        gatewaySection.Bind(gatewayOptions);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.ActiveAgent)).Exists()) gatewayOptions.ActiveAgent = ActiveAgentStore.Read(dataDirectory);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.InstalledAgents)).Exists()) gatewayOptions.InstalledAgents = ActiveAgentStore.ReadInstalled(dataDirectory);
         gatewayOptions.AdminKey ??= AdminKeySecretStore.Ensure(
             dataDirectory,
             OpenClawMcpBridgeConfig.ResolveSecretStoreExePath,

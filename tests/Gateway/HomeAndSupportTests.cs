@@ -18,7 +18,9 @@ public sealed class HomeAndSupportTests
             """{"grants":[{"tier":"binary","program_path":"/usr/bin/git","argv_preview":"git status","created_at":"2026-01-02T00:00:00Z","origin_trigger_source":"Chat"}]}""");
         Directory.CreateDirectory(Path.Combine(host.DataDirectory, ".openclaw"));
         File.WriteAllText(Path.Combine(host.DataDirectory, ".openclaw", "openclaw.json"), "{}");
-        host.Start("--Gateway:InstalledAgents:0=openclaw");
+        Directory.CreateDirectory(Path.Combine(host.DataDirectory, "setup"));
+        File.WriteAllText(Path.Combine(host.DataDirectory, "setup", "active-agent.json"), """{"version":1,"agent":"hermes","installed":["openclaw","hermes"]}""");
+        host.Start();
         using var client = host.Client();
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/home/exposure")).StatusCode);
         await GatewayProgramTests.SignInLocallyAsync(host, client);
@@ -28,6 +30,7 @@ public sealed class HomeAndSupportTests
         Assert.Equal("/usr/bin/git", exposure.GetProperty("execGrants").GetProperty("entries")[0].GetProperty("programPath").GetString());
 
         var coverage = JsonDocument.Parse(await client.GetStringAsync("/api/home/coverage")).RootElement;
+        Assert.Equal(["openclaw", "hermes"], coverage.GetProperty("agents").EnumerateArray().Select(a => a.GetProperty("agent").GetString()));
         var openclaw = coverage.GetProperty("agents")[0];
         Assert.Equal("openclaw", openclaw.GetProperty("agent").GetString());
         Assert.True(openclaw.GetProperty("enforcementReadable").GetBoolean());
