@@ -10,9 +10,12 @@ using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
+using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Decisioning;
+using NorvaNo.GatewayServer.ExecutorChannel;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -45,6 +48,7 @@ public class Program
 
         using var bootstrapOwner = bootstrap;
         using var supervisorHealth = new SupervisorHealthEndpoint(bootstrap);
+        using var executorChannel = new GatewayExecutorChannel(bootstrap);
         int gatewayPort = bootstrap.GatewayPort;
         SupervisorProcessLifetime supervisor;
         try
@@ -58,7 +62,7 @@ public class Program
         }
 
         using var supervisorOwner = supervisor;
-        // The health endpoint copied its keys; nothing else keeps the bootstrap.
+        // The health endpoint and the executor channel copied their keys; nothing else keeps the bootstrap.
         bootstrapOwner.Dispose();
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -175,6 +179,19 @@ public class Program
                 context.Connection.RemoteIpAddress?.ToString() ?? "unknown",
                 _ => new FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1) }));
         });
+        // Tools (issue 17): governed tool requests, the executor channel, approvals, executor audit receipts, host integrity.
+        builder.Services.AddSingleton(executorChannel);
+        builder.Services.AddHttpClient("Executor", client => client.BaseAddress = new Uri("http://localhost"))
+            .ConfigurePrimaryHttpMessageHandler(() => ExecutorChannelHandler.CreateTransport(executorChannel.Endpoint))
+            .AddHttpMessageHandler(() => new ExecutorChannelHandler(executorChannel));
+        builder.Services.AddSingleton<IExecutorClient, ExecutorClient>();
+        builder.Services.AddSingleton<ApprovalWaitRegistry>();
+        builder.Services.AddScoped<ApprovalStore>();
+        builder.Services.AddScoped<ToolRequestPipeline>();
+        builder.Services.AddSingleton<HostIntegrityClient>();
+        builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
+        builder.Services.AddHostedService<ApprovalExpirySweep>();
+
         builder.Services.AddControllers();
 
         var app = builder.Build();

@@ -71,6 +71,10 @@ public sealed class AuditSink
         return result;
     }
 
+    /// <summary>Appends an event that also carries lifecycle, capability or receipt fields.</summary>
+    public Task<AuditAppendResult> AppendAsync(AuditWrite write, CancellationToken cancellationToken) =>
+        _coordinator.ExecuteAsync(_db, token => StageAsync(write, token), cancellationToken);
+
     /// <summary>
     /// Stages the entity on the shared context without saving; the coordinator decides when changes
     /// are committed. Sequence and PrevHash come from the latest stored row, so two appends that

@@ -5,7 +5,7 @@ namespace NorvaNo.GatewayServer.Configuration;
 
 /// <summary>
 /// Reads the registered exec grants from &lt;data&gt;/exec-grants.json (snake_case). A missing or
-/// unreadable file reads as no grants.
+/// unreadable file reads as no grants; approvals with a persisted exec tier add to it.
 /// </summary>
 public sealed class ExecGrantStore(IOptions<GatewayOptions> options)
 {
@@ -27,4 +27,17 @@ public sealed class ExecGrantStore(IOptions<GatewayOptions> options)
             return new ExecGrantDocument();
         }
     }
+
+    /// <summary>Keeps one more grant ("Always this argv" or "Always this binary").</summary>
+    public void Add(ExecGrantEntry grant)
+    {
+        lock (s_lock)
+        {
+            var document = Read();
+            var path = Path.Combine(options.Value.DataDirectory, FileName);
+            File.WriteAllText(path, JsonSerializer.Serialize(document with { Grants = [.. document.Grants, grant] }, s_json));
+        }
+    }
+
+    private static readonly object s_lock = new();
 }

@@ -38,4 +38,7 @@ public sealed class GatewayOptions
     public bool RequireApprovalForWrites { get; set; } = true;
     public bool AllowRuntimeAccessGrants { get; set; }
     public int StallWindowSeconds { get; set; } = 120;
+
+    /// <summary>How long a pending approval waits for a decision before it times out (Expired).</summary>
+    public int ApprovalTimeoutSeconds { get; set; } = 600;
 }

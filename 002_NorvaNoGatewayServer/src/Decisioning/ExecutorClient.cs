@@ -64,9 +64,9 @@ public sealed class ExecutorClient(
 
             bodyBytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
 
-            // For these tools the body must deserialize to a structured result whatever the HTTP
-            // status; raw text is never passed through.
-            if (claims.Tool is CapabilityToolCategory.CodeResearchReadOnly or CapabilityToolCategory.Verification) {
+            // A JSON reply (the executor's ExecutionResult) must deserialize to a structured result
+            // whatever the HTTP status; raw text is never passed through.
+            if (response.Content.Headers.ContentType?.MediaType == "application/json") {
                 try {
                     var result = JsonSerializer.Deserialize<ExecutionResult>(bodyBytes, JsonOptions);
                     if (result is not null) {

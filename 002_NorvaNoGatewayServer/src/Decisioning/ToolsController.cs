@@ -7,8 +7,6 @@ using NorvaNo.Contracts.Tools;
 using NorvaNo.Common.Time;
 using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Chat;
-using NorvaNo.GatewayServer.Cost;
-using NorvaNo.GatewayServer.Safety;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Configuration;
 using Microsoft.AspNetCore.Authorization;
@@ -59,23 +57,23 @@ public sealed class ToolsController : ControllerBase
 
     [HttpPost("files/readtext")]
     public Task<IActionResult> ReadTextAsync([FromBody] ToolActionRequest request, CancellationToken cancellationToken)
-        => ProcessToolAsync(ToolCategory.Files, ToolAction.ReadText, request, cancellationToken);
+        => ProcessToolAsync(ToolCategory.Filesystem, ToolAction.ReadText, request, cancellationToken);
 
     [HttpPost("files/writetext")]
     public Task<IActionResult> WriteTextAsync([FromBody] ToolActionRequest request, CancellationToken cancellationToken)
-        => ProcessToolAsync(ToolCategory.Files, ToolAction.WriteText, request, cancellationToken);
+        => ProcessToolAsync(ToolCategory.Filesystem, ToolAction.WriteText, request, cancellationToken);
 
     [HttpPost("files/list")]
     public Task<IActionResult> ListAsync([FromBody] ToolActionRequest request, CancellationToken cancellationToken)
-        => ProcessToolAsync(ToolCategory.Files, ToolAction.List, request, cancellationToken);
+        => ProcessToolAsync(ToolCategory.Filesystem, ToolAction.List, request, cancellationToken);
 
     [HttpPost("http/fetch")]
     public Task<IActionResult> HttpFetchAsync([FromBody] ToolActionRequest request, CancellationToken cancellationToken)
-        => ProcessToolAsync(ToolCategory.Http, ToolAction.Fetch, request, cancellationToken);
+        => ProcessToolAsync(ToolCategory.Network, ToolAction.HttpFetch, request, cancellationToken);
 
     [HttpPost("process/execute")]
     public Task<IActionResult> ExecuteAsync([FromBody] ToolActionRequest request, CancellationToken cancellationToken)
-        => ProcessToolAsync(ToolCategory.ShellControl, ToolAction.Execute, request, cancellationToken);
+        => ProcessToolAsync(ToolCategory.Process, ToolAction.Execute, request, cancellationToken);
 
     private async Task<IActionResult> ProcessToolAsync(
         ToolCategory tool,

@@ -35,8 +35,8 @@ public sealed class GatewayMcpTools
         CancellationToken ct = default)
     {
         return await ExecuteToolAsync(
-            ToolCategory.FileSystem,
-            ToolAction.Read,
+            ToolCategory.Filesystem,
+            ToolAction.ReadText,
             new Dictionary<string, string> { ["path"] = path },
             $"Read file: {path}",
             ct).ConfigureAwait(false);
@@ -50,8 +50,8 @@ public sealed class GatewayMcpTools
         CancellationToken ct = default)
     {
         return await ExecuteToolAsync(
-            ToolCategory.FileSystem,
-            ToolAction.Write,
+            ToolCategory.Filesystem,
+            ToolAction.WriteText,
             new Dictionary<string, string>
             {
                 ["path"] = path,
@@ -70,8 +70,8 @@ public sealed class GatewayMcpTools
         // A missing path means ".", and it is sent to the pipeline and the intent text in that
         // form.
         return await ExecuteToolAsync(
-            ToolCategory.FileSystem,
-            ToolAction.Search,
+            ToolCategory.Filesystem,
+            ToolAction.List,
             new Dictionary<string, string> { ["path"] = path ?? "." },
             $"List: {path ?? "."}",
             ct).ConfigureAwait(false);
@@ -84,8 +84,8 @@ public sealed class GatewayMcpTools
         CancellationToken ct = default)
     {
         return await ExecuteToolAsync(
-            ToolCategory.Browser,
-            ToolAction.Fetch,
+            ToolCategory.Network,
+            ToolAction.HttpFetch,
             new Dictionary<string, string> { ["url"] = url },
             $"Fetch: {url}",
             ct).ConfigureAwait(false);
