@@ -5,6 +5,7 @@ using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
@@ -13,9 +14,11 @@ using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
+using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Configuration;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
+using NorvaNo.GatewayServer.Mcp;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -191,6 +194,8 @@ public class Program
         builder.Services.AddSingleton<HostIntegrityClient>();
         builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
         builder.Services.AddHostedService<ApprovalExpirySweep>();
+        builder.Services.TryAddSingleton<PendingActionBroadcaster>(); // the chat's; also registered there
+        builder.Services.AddMcpServer().WithHttpTransport().WithTools<GatewayMcpTools>();
 
         builder.Services.AddControllers();
 
@@ -217,6 +222,10 @@ public class Program
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers();
+        // MCP over HTTP at the path 013 writes into the agents' configs: bridge Bearer token, loopback only.
+        app.MapMcp("/mcp")
+            .RequireAuthorization(AuthPolicies.McpBridgeRequired)
+            .AddEndpointFilter(async (context, next) => LoopbackGuard.EnforceLoopback(context.HttpContext) ?? await next(context));
         app.MapGet("/healthz", () => Results.Ok(new { status = "healthy" }));
         app.MapGet(SupervisorHealthEndpoint.Route, supervisorHealth.HandleAsync);
         app.MapFallbackToFile("/admin/{**path}", "index.html");
