@@ -44,6 +44,9 @@ public sealed class SupervisorHost : IDisposable
     public string AdminKey { get; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
     public Process? Process { get; private set; }
 
+    /// <summary>Extra environment for the supervisor and the programs it starts (e.g. Gateway__* settings).</summary>
+    public Dictionary<string, string> Environment { get; } = [];
+
     public SupervisorControlClient Control => _control ??= new SupervisorControlClient(DataDirectory, AdminKey);
 
     /// <summary>Starts one more supervisor process on this data folder.</summary>
@@ -62,6 +65,7 @@ public sealed class SupervisorHost : IDisposable
         startInfo.Environment.Remove("NORVANO_DATA_DIR");
         startInfo.Environment["PATH"] = string.Join(Path.PathSeparator,
             Path.Combine(root, "artifacts/stubs/openclaw"), Path.Combine(root, "artifacts/stubs/hermes"), System.Environment.GetEnvironmentVariable("PATH"));
+        foreach (var (name, value) in Environment) startInfo.Environment[name] = value;
         var process = Process.Start(startInfo)!;
         process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         process.StandardError.BaseStream.CopyToAsync(Stream.Null);
@@ -133,7 +137,10 @@ public sealed class SupervisorHost : IDisposable
         Directory.Delete(_root, recursive: true);
     }
 
-    private void SecretStore(string verb, string id, string value)
+    /// <summary>A secret the supervisor or gateway keeps in the SecretStore (e.g. the MCP bridge secret).</summary>
+    public string ReadSecret(string id) => SecretStore("get", id, string.Empty);
+
+    private string SecretStore(string verb, string id, string value)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore"))
         {
@@ -150,7 +157,9 @@ public sealed class SupervisorHost : IDisposable
         using var process = Process.Start(startInfo)!;
         process.StandardInput.Write(value);
         process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         if (process.ExitCode != 0) throw new InvalidOperationException("SecretStore " + verb + " failed: " + process.StandardError.ReadToEnd());
+        return output.Trim();
     }
 }
