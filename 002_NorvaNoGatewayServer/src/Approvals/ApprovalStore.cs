@@ -145,10 +145,21 @@ public sealed class ApprovalStore(
             return (ToContract(entity), false);
         }
 
-        entity.Status = approve ? ApprovalStatus.Approved : ApprovalStatus.Denied;
-        entity.ResolvedAt = clock.UtcNow;
-        entity.ResolutionReason = reason;
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        // Only a row still pending changes, so a decision racing the expiry sweep cannot overwrite it.
+        var status = approve ? ApprovalStatus.Approved : ApprovalStatus.Denied;
+        var resolvedAt = clock.UtcNow;
+        var changed = await db.Approvals
+            .Where(a => a.ApprovalId == approvalId && a.Status == ApprovalStatus.Pending)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(a => a.Status, status)
+                .SetProperty(a => a.ResolvedAt, resolvedAt)
+                .SetProperty(a => a.ResolutionReason, reason), cancellationToken).ConfigureAwait(false);
+        await db.Entry(entity).ReloadAsync(cancellationToken).ConfigureAwait(false);
+        if (changed == 0)
+        {
+            return (ToContract(entity), false);
+        }
+
         await audit.AppendAsync(approve ? AuditEventType.ApprovalGranted : AuditEventType.ApprovalDenied, entity.CorrelationId,
             $"Approval {(approve ? "granted" : "denied")}: {reason ?? "no reason given"}", entity.AgentId, entity.Tool, entity.Action,
             entity.CanonicalActionHash, Origin(entity), cancellationToken, approvalId: entity.ApprovalId).ConfigureAwait(false);
@@ -160,31 +171,31 @@ public sealed class ApprovalStore(
     public async Task<int> ExpireStaleAsync(CancellationToken cancellationToken)
     {
         var now = clock.UtcNow;
-        var pending = await db.Approvals
+        var pending = await db.Approvals.AsNoTracking()
             .Where(a => a.Status == ApprovalStatus.Pending && a.ExpiresAt != null)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        var stale = pending.Where(a => a.ExpiresAt <= now).ToList();
-        foreach (var entity in stale)
+        var expired = 0;
+        foreach (var entity in pending.Where(a => a.ExpiresAt <= now))
         {
-            entity.Status = ApprovalStatus.Expired;
-            entity.ResolvedAt = now;
-            entity.ResolutionReason = "timed out";
-        }
-        if (stale.Count == 0)
-        {
-            return 0;
-        }
+            // Conditional, so a sweep and a request expiring the same row audit it once.
+            if (await db.Approvals
+                .Where(a => a.ApprovalId == entity.ApprovalId && a.Status == ApprovalStatus.Pending)
+                .ExecuteUpdateAsync(s => s
+                    .SetProperty(a => a.Status, ApprovalStatus.Expired)
+                    .SetProperty(a => a.ResolvedAt, now)
+                    .SetProperty(a => a.ResolutionReason, "timed out"), cancellationToken).ConfigureAwait(false) == 0)
+            {
+                continue;
+            }
 
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        foreach (var entity in stale)
-        {
+            expired++;
             await audit.AppendAsync(AuditEventType.ApprovalExpired, entity.CorrelationId,
                 $"Approval for {entity.Tool}.{entity.Action} timed out unresolved", entity.AgentId, entity.Tool, entity.Action,
                 entity.CanonicalActionHash, Origin(entity), cancellationToken, approvalId: entity.ApprovalId).ConfigureAwait(false);
             waits.Signal(entity.ApprovalId, ApprovalStatus.Expired);
         }
 
-        return stale.Count;
+        return expired;
     }
 
     private Task<ApprovalEntity?> FindPendingAsync(string canonicalActionHash, CancellationToken cancellationToken) =>
