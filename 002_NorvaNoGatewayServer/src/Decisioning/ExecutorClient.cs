@@ -84,7 +84,7 @@ public sealed class ExecutorClient(
                 return Failed(claims.CorrelationId, $"Executor returned an invalid authenticated response ({(int)response.StatusCode}).");
             }
 
-            // Other tools return the body as plain UTF-8 output only on a 2xx status.
+            // Any other reply returns its body as plain UTF-8 output only on a 2xx status.
             if (response.IsSuccessStatusCode) {
                 return new ExecutionResult {
                     CorrelationId = claims.CorrelationId,
