@@ -5,15 +5,21 @@ using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
+using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
+using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Decisioning;
+using NorvaNo.GatewayServer.ExecutorChannel;
+using NorvaNo.GatewayServer.Mcp;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -46,6 +52,7 @@ public class Program
 
         using var bootstrapOwner = bootstrap;
         using var supervisorHealth = new SupervisorHealthEndpoint(bootstrap);
+        using var executorChannel = new GatewayExecutorChannel(bootstrap);
         int gatewayPort = bootstrap.GatewayPort;
         SupervisorProcessLifetime supervisor;
         try
@@ -59,7 +66,7 @@ public class Program
         }
 
         using var supervisorOwner = supervisor;
-        // The health endpoint copied its keys; nothing else keeps the bootstrap.
+        // The health endpoint and the executor channel copied their keys; nothing else keeps the bootstrap.
         bootstrapOwner.Dispose();
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -181,6 +188,21 @@ public class Program
                 context.Connection.RemoteIpAddress?.ToString() ?? "unknown",
                 _ => new FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1) }));
         });
+        // Tools (issue 17): governed tool requests, the executor channel, approvals, executor audit receipts, host integrity.
+        builder.Services.AddSingleton(executorChannel);
+        builder.Services.AddHttpClient("Executor", client => client.BaseAddress = new Uri("http://localhost"))
+            .ConfigurePrimaryHttpMessageHandler(() => ExecutorChannelHandler.CreateTransport(executorChannel.Endpoint))
+            .AddHttpMessageHandler(() => new ExecutorChannelHandler(executorChannel));
+        builder.Services.AddSingleton<IExecutorClient, ExecutorClient>();
+        builder.Services.AddSingleton<ApprovalWaitRegistry>();
+        builder.Services.AddScoped<ApprovalStore>();
+        builder.Services.AddScoped<ToolRequestPipeline>();
+        builder.Services.AddSingleton<HostIntegrityClient>();
+        builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
+        builder.Services.AddHostedService<ApprovalExpirySweep>();
+        builder.Services.TryAddSingleton<PendingActionBroadcaster>(); // the chat's; also registered there
+        builder.Services.AddMcpServer().WithHttpTransport().WithTools<GatewayMcpTools>();
+
         builder.Services.AddControllers();
 
         var app = builder.Build();
@@ -206,6 +228,10 @@ public class Program
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers();
+        // MCP over HTTP at the path 013 writes into the agents' configs: bridge Bearer token, loopback only.
+        app.MapMcp("/mcp")
+            .RequireAuthorization(AuthPolicies.McpBridgeRequired)
+            .AddEndpointFilter(async (context, next) => LoopbackGuard.EnforceLoopback(context.HttpContext) ?? await next(context));
         app.MapGet("/healthz", () => Results.Ok(new { status = "healthy" }));
         app.MapGet(SupervisorHealthEndpoint.Route, supervisorHealth.HandleAsync);
         app.MapFallbackToFile("/admin/{**path}", "index.html");
