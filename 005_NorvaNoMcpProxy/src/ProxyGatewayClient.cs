@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 
 namespace NorvaNo.McpProxy;
@@ -7,6 +8,39 @@ namespace NorvaNo.McpProxy;
 /// </summary>
 public sealed class ProxyGatewayClient
 {
+    private readonly HttpClient _http;
+
+    public ProxyGatewayClient(Uri gatewayUrl, string adminKey)
+    {
+        _http = new HttpClient { BaseAddress = gatewayUrl };
+        _http.DefaultRequestHeaders.Add("X-Admin-Key", adminKey);
+    }
+
+    /// <summary>POST /api/proxy/approvals: the one approval for this tool and arguments hash.</summary>
+    internal async Task<ApprovalDecision> FindOrCreateApprovalAsync(
+        string toolName, string argumentsCanonicalJson, string argumentsHash, CancellationToken cancellationToken)
+    {
+        using var response = await _http.PostAsJsonAsync(
+            "/api/proxy/approvals",
+            new FindOrCreateBody(toolName, argumentsCanonicalJson, argumentsHash),
+            ProxyJsonContext.Default.FindOrCreateBody,
+            cancellationToken).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        var reply = await response.Content.ReadFromJsonAsync(ProxyJsonContext.Default.FindOrCreateResponse, cancellationToken).ConfigureAwait(false);
+        return new ApprovalDecision(
+            reply?.Status,
+            reply?.ApprovalId ?? "",
+            DateTimeOffset.TryParse(reply?.ExpiresAt, out var expiresAt) ? expiresAt : null);
+    }
+
+    /// <summary>POST /api/proxy/audit/event.</summary>
+    internal async Task PostAuditEventAsync(AuditBody body, CancellationToken cancellationToken)
+    {
+        using var response = await _http.PostAsJsonAsync(
+            "/api/proxy/audit/event", body, ProxyJsonContext.Default.AuditBody, cancellationToken).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+    }
+
     /// <summary>
     /// Explicit names keep snake_case on the wire.
     /// </summary>
