@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
@@ -31,6 +32,30 @@ public sealed class McpProxyTests(McpProxyFixture fixture) : IClassFixture<McpPr
         var events = AuditEvents();
         Assert.Contains(events, e => e.Type == "mcp.tool.allowed" && e.Tool == "agentmail_list_messages");
         Assert.All(events.Zip(events.Skip(1)), pair => Assert.Equal(pair.First.Hash, pair.Second.PrevHash));
+    }
+
+    [Fact]
+    public async Task Approval_tool_is_pending_in_the_trays_list_until_approved_then_relayed()
+    {
+        var arguments = new Dictionary<string, object?> { ["messageId"] = "m2" };
+        var first = await fixture.Mail.CallToolAsync("agentmail_read_message", arguments);
+
+        using var tray = fixture.Gateway.Client();
+        tray.DefaultRequestHeaders.Add("X-Admin-Key", fixture.Gateway.AdminKey);
+        var pending = JsonNode.Parse(await tray.GetStringAsync("/api/approvals/pending"))!.AsArray()
+            .Single(a => (string?)a!["tool"] == "agentmail_read_message")!;
+        var approvalId = (string)pending["approvalId"]!;
+        Assert.True(first.IsError);
+        Assert.Contains($"approval {approvalId} is pending", Text(first));
+
+        var approved = await tray.PostAsJsonAsync($"/api/approvals/{approvalId}/approve",
+            new { canonicalActionHash = (string?)pending["canonicalActionHash"], reason = "Approved from tray" });
+        Assert.True(approved.IsSuccessStatusCode);
+        var second = await fixture.Mail.CallToolAsync("agentmail_read_message", arguments);
+
+        Assert.NotEqual(true, second.IsError);
+        Assert.Equal("body two", (string?)JsonNode.Parse(Text(second))!["text"]);
+        Assert.Contains(AuditEvents(), e => e.Type == "mcp.approval.granted" && e.Tool == "agentmail_read_message");
     }
 
     [Fact]
