@@ -17,6 +17,7 @@ using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Integrations;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
 using NorvaNo.GatewayServer.Mcp;
@@ -150,6 +151,7 @@ public class Program
         builder.Services.AddSingleton<SupportBundleJobs>();
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
+        builder.Services.AddHostedService<McpProxyAdminKeySeeder>();
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)
