@@ -29,6 +29,13 @@ internal static class Program
         var gatewayUrl = ParseArg(args, "--gateway-url") ?? GatewayUriBuilder.BuildBaseUri().AbsoluteUri;
         ControlAppLog.Write("ControlApp starting; gateway=" + gatewayUrl);
 
+        // With --bootstrap-ticket-stdin the tray writes one ticket line on stdin: the window (or the
+        // browser fallback) opens the gateway's bootstrap route, which signs in and redirects.
+        if (args.Contains("--bootstrap-ticket-stdin") && Console.In.ReadLine()?.Trim() is { Length: > 0 } ticket)
+        {
+            gatewayUrl = BuildBootstrapUrl(gatewayUrl, ticket);
+        }
+
         try
         {
             RunWindow(gatewayUrl);
@@ -52,8 +59,9 @@ internal static class Program
             Console.Error.WriteLine(
                 "NorvaNo ControlApp: native web-view shell failed to load: " + ex.Message);
 
-            TryOpenBrowserFallback(gatewayUrl);
-            return 1;
+            // Exit 0 once the browser shows the dashboard, so the tray's early-exit watchdog opens
+            // no second tab; 1 only when the browser could not be opened either.
+            return TryOpenBrowserFallback(gatewayUrl) ? 0 : 1;
         }
         catch (Exception ex)
         {
@@ -81,7 +89,7 @@ internal static class Program
         return false;
     }
 
-    private static void TryOpenBrowserFallback(string gatewayUrl)
+    private static bool TryOpenBrowserFallback(string gatewayUrl)
     {
         try
         {
@@ -89,11 +97,24 @@ internal static class Program
             // instead of trying to run it as an executable.
             Process.Start(new ProcessStartInfo(gatewayUrl) { UseShellExecute = true });
             ControlAppLog.Write("Opened the dashboard in the default browser instead: " + gatewayUrl);
+            return true;
         }
         catch (Exception ex)
         {
             ControlAppLog.Write($"Browser fallback failed too: {ex.Message}. The dashboard remains reachable at {gatewayUrl}.");
+            return false;
         }
+    }
+
+    /// <summary>
+    /// The gateway's ticket-redeeming route on the same origin, redirecting to the path (and query)
+    /// of <paramref name="gatewayUrl"/>.
+    /// </summary>
+    private static string BuildBootstrapUrl(string gatewayUrl, string ticket)
+    {
+        var gateway = new Uri(gatewayUrl);
+        return new Uri(gateway, "/api/local/session/bootstrap?ticket=" + Uri.EscapeDataString(ticket)
+            + "&redirect=" + Uri.EscapeDataString(gateway.PathAndQuery)).AbsoluteUri;
     }
 
     private static void RunWindow(string gatewayUrl)
