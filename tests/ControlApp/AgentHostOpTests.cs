@@ -1,0 +1,64 @@
+using NorvaNo.Bootstrap.Core.Agents;
+using NorvaNo.Bootstrap.Core.Environment;
+using NorvaNo.Core;
+using NorvaNo.Tests.BootstrapCore.Agents;
+using NorvaNo.Tests.BootstrapCore.Environment;
+
+namespace NorvaNo.Tests.ControlApp;
+
+/// <summary>
+/// The ops behind the ControlApp's web messages, through <see cref="AgentHostOpRouter"/> as its
+/// handlers build it (data folder only), in a temporary HOME with the agent stand-ins on PATH.
+/// </summary>
+[Collection(EnvironmentCollection.Name)]
+public sealed class AgentHostOpTests
+{
+    [Theory]
+    [InlineData("openclaw")]
+    [InlineData("hermes")]
+    public async Task A_known_provider_configured_as_the_model_lands_in_the_agents_config_and_its_status(string agent)
+    {
+        using var host = new AgentTestHost();
+        var router = new AgentHostOpRouter(host.DataDir);
+        var configPath = agent == "hermes"
+            ? HermesHome.Resolve().ConfigYamlPath
+            : Path.Combine(host.Home, ".openclaw", "openclaw.json");
+
+        var provider = (await router.GetKnownProvidersAsync(agent)).First(p => p.Provider == "anthropic");
+        var modelId = provider.Models[0].Id;
+        var result = await router.ConfigureModelAsync(provider.Provider, modelId, "sk-ant-test", agent);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Contains(modelId, File.ReadAllText(configPath));
+        Assert.EndsWith(modelId, router.GetModelStatus(agent).DefaultModel);
+    }
+
+    [Fact]
+    public async Task Validate_reports_a_broken_OpenClaw_config()
+    {
+        using var host = new AgentTestHost();
+        var configPath = Path.Combine(host.Home, ".openclaw", "openclaw.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
+        File.WriteAllText(configPath, "{ \"agents\": ");
+
+        var validation = await new AgentHostOpRouter(host.DataDir).ValidateAsync("openclaw");
+
+        Assert.NotEmpty(validation.Errors);
+    }
+
+    [Fact]
+    public void User_settings_round_trip_through_the_data_folder()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("norvano-settings-").FullName;
+        try
+        {
+            Assert.False(UserSettings.Load(dataDir).StartMinimized);
+            new UserSettings { StartMinimized = true }.Save(dataDir);
+            Assert.True(UserSettings.Load(dataDir).StartMinimized);
+        }
+        finally
+        {
+            Directory.Delete(dataDir, recursive: true);
+        }
+    }
+}
