@@ -33,6 +33,41 @@ public sealed class AgentHostOpTests
         Assert.EndsWith(modelId, router.GetModelStatus(agent).DefaultModel);
     }
 
+    [Theory]
+    [InlineData("openclaw")]
+    [InlineData("hermes")]
+    public async Task Start_and_restart_reach_the_agent_stand_in(string agent)
+    {
+        using var host = new AgentTestHost();
+        host.EnsureBridgeSecret();
+        if (agent == "hermes")
+        {
+            Assert.True(OpenClawMcpBridgeConfig.SetHermesApiKey("hermes-test-key").ok);
+            var home = HermesHome.Resolve();
+            Directory.CreateDirectory(home.Root);
+            File.WriteAllText(home.EnvFilePath, "API_SERVER_ENABLED=true\nAPI_SERVER_PORT=8642\nAPI_SERVER_HOST=127.0.0.1\n");
+        }
+
+        var router = new AgentHostOpRouter(host.DataDir);
+        try
+        {
+            var started = await router.StartAsync(agent);
+            Assert.True(started.Success, started.Error);
+            var restarted = await router.RestartAsync(agent);
+            Assert.True(restarted.Success, restarted.Error);
+            Assert.True(agent == "hermes"
+                ? await new HermesRuntimeSupervisor(host.DataDir).IsRunningAsync(CancellationToken.None)
+                : await OpenClawProcessManager.IsRunningAsync());
+        }
+        finally
+        {
+            if (agent == "hermes")
+                await new HermesRuntimeSupervisor(host.DataDir).StopAsync(null, CancellationToken.None);
+            else
+                await new OpenClawRuntimeSupervisor().StopAsync(null, CancellationToken.None);
+        }
+    }
+
     [Fact]
     public async Task Validate_reports_a_broken_OpenClaw_config()
     {
