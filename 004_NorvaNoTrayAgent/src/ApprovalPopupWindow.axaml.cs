@@ -437,7 +437,7 @@ public partial class ApprovalPopupWindow : Window
                 exactArgvBtn.IsEnabled = false;
                 // ExactArgv persists approval only for this exact argument list, while AnyArgs on
                 // the binary button persists it for the program with any arguments.
-                await _poller.ApproveAsync(approvalId, hash, "Persist", execArgvScope: "ExactArgv");
+                await _poller.ApproveAsync(approvalId, hash, "Persist", processTier: "ExactArgv");
                 RefreshAfterAction();
             };
             ArmWhenReady(exactArgvBtn, decisionKey);
@@ -451,7 +451,7 @@ public partial class ApprovalPopupWindow : Window
             {
                 if (!_arming.TryHonourClick(decisionKey)) return;
                 binaryBtn.IsEnabled = false;
-                await _poller.ApproveAsync(approvalId, hash, "Persist", execArgvScope: "AnyArgs");
+                await _poller.ApproveAsync(approvalId, hash, "Persist", processTier: "AnyArgs");
                 RefreshAfterAction();
             };
             ArmWhenReady(binaryBtn, decisionKey);

@@ -23,6 +23,8 @@ internal static class Program
     {
         // A --data-dir argument, else the platform data root.
         var dataDir = TrayDataDir.Resolve(args);
+        // The children (supervisor, ControlApp) and the plain file log use the same data folder.
+        System.Environment.SetEnvironmentVariable("NORVANO_DATA_DIR", dataDir);
         // The logging factory is created before anything below asks for a logger, so those loggers
         // write to the data directory rather than to the no-op default.
         LogFactory = NorvaNoLogging.CreateLoggerFactory("trayagent", dataDir);
@@ -62,6 +64,7 @@ internal static class Program
         else
         {
             // Primary instance: listens for secondary activation signals.
+            guard.ActivationRequested += () => (Application.Current as App)?.Reshow();
             guard.StartServer();
         }
 

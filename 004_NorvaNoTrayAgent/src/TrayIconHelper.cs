@@ -24,7 +24,7 @@ internal static class TrayIconHelper
 
         // Draw background shield icon
         using var shieldPaint = new SKPaint { Color = SKColor.Parse("#818CF8"), IsAntialias = true, Style = SKPaintStyle.Fill };
-        using var shieldPath = new SKPathBuilder();
+        using var shieldPath = new SKPath();
 
         float cx = 16, cy = 16;
         // The shield spans x 4–28 and y 2–29 on the 32-pixel canvas, centred horizontally at 16.
@@ -36,18 +36,18 @@ internal static class TrayIconHelper
         shieldPath.LineTo(cx - 12, 11.2f);
         shieldPath.Close();
 
-        using (var snapshotShield = shieldPath.Snapshot())
+        using (var snapshotShield = new SKPath(shieldPath))
         {
             canvas.DrawPath(snapshotShield, shieldPaint);
 
             // Draw white checkmark
             using var checkPaint = new SKPaint { Color = SKColors.White, IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 2.5f, StrokeCap = SKStrokeCap.Round, StrokeJoin = SKStrokeJoin.Round };
-            using var checkPath = new SKPathBuilder();
+            using var checkPath = new SKPath();
             checkPath.MoveTo(cx - 6, cy);
             checkPath.LineTo(cx - 2, cy + 4);
             checkPath.LineTo(cx + 6, cy - 4);
 
-            using (var snapshotCheck = checkPath.Snapshot())
+            using (var snapshotCheck = new SKPath(checkPath))
             {
                 canvas.DrawPath(snapshotCheck, checkPaint);
 

@@ -19,6 +19,8 @@ public sealed class ApprovalPollingService : IDisposable
     private readonly int _port;
     private readonly System.Threading.Timer _timer;
     private int _lastKnownCount;
+    /// <summary>1 while a poll runs; a timer tick that finds it set is skipped.</summary>
+    private int _polling;
     private readonly HashSet<string> _knownApprovalIds = new();
     private volatile IReadOnlyList<ApprovalSummary> _currentPending = Array.Empty<ApprovalSummary>();
 
@@ -36,19 +38,21 @@ public sealed class ApprovalPollingService : IDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(adminKey);
         _adminKey = adminKey;
         _port = port;
-        // The 10-second timeout is longer than the 3-second poll interval, so a stalled daemon can
-        // leave several polls in flight at once.
+        // The 10-second timeout is longer than the 3-second poll interval; ticks that come while a
+        // stalled poll is still in flight are skipped.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         _timer = new System.Threading.Timer(PollCallback, null, InitialDelay, Interval);
     }
 
     /// <summary>
-    /// The timer calls this on a thread-pool thread and does not wait for the await, so a poll
-    /// slower than the 3-second interval can overlap the next one; the catch below keeps any
-    /// exception from escaping an async void method, where it would crash the process.
+    /// The timer calls this on a thread-pool thread and does not wait for the await, so a tick
+    /// that finds the previous poll still running returns at once: one poll at a time touches the
+    /// known-ID set. The catch below keeps any exception from escaping an async void method, where
+    /// it would crash the process.
     /// </summary>
     private async void PollCallback(object? state)
     {
+        if (Interlocked.Exchange(ref _polling, 1) == 1) return;
         try
         {
             var url = $"http://localhost:{_port}/api/approvals/pending";
@@ -102,6 +106,10 @@ public sealed class ApprovalPollingService : IDisposable
         catch
         {
             // Polling failures are silently ignored — the daemon may be restarting.
+        }
+        finally
+        {
+            Volatile.Write(ref _polling, 0);
         }
     }
 
