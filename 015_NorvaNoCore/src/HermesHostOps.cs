@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using NorvaNo.Bootstrap.Core.Agents;
+using NorvaNo.Bootstrap.Core.Environment;
 
 namespace NorvaNo.Core;
 
@@ -78,6 +79,7 @@ public sealed class HermesHostOps : IAgentHostOps
         {
             Found = true,
             ConfigPath = configPath,
+            Errors = HermesConfigManager.Validate(File.ReadAllText(configPath)).Errors.Select(e => e.Message).ToArray(),
             DefaultModel = status.DefaultModel,
             IsFullyConfigured = status.IsFullyConfigured,
             MissingProviders = status.MissingProviders,

@@ -68,15 +68,19 @@ public sealed class AgentHostOpTests
         }
     }
 
-    [Fact]
-    public async Task Validate_reports_a_broken_OpenClaw_config()
+    [Theory]
+    [InlineData("openclaw", "{ \"agents\": ")]
+    [InlineData("hermes", "model: [unclosed")]
+    public async Task Validate_reports_a_broken_config(string agent, string brokenText)
     {
         using var host = new AgentTestHost();
-        var configPath = Path.Combine(host.Home, ".openclaw", "openclaw.json");
+        var configPath = agent == "hermes"
+            ? HermesHome.Resolve().ConfigYamlPath
+            : Path.Combine(host.Home, ".openclaw", "openclaw.json");
         Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
-        File.WriteAllText(configPath, "{ \"agents\": ");
+        File.WriteAllText(configPath, brokenText);
 
-        var validation = await new AgentHostOpRouter(host.DataDir).ValidateAsync("openclaw");
+        var validation = await new AgentHostOpRouter(host.DataDir).ValidateAsync(agent);
 
         Assert.NotEmpty(validation.Errors);
     }
