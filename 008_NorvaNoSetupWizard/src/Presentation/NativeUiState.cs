@@ -16,5 +16,6 @@ public enum NativeUiState
     Success,
     Attention,
     Error,
-    Info
+    Info,
+    Future
 }

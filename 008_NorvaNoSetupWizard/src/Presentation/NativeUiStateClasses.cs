@@ -16,7 +16,7 @@ public static class NativeUiStateClasses
     private static readonly string[] AllStateClasses =
     [
         "lz-state-neutral", "lz-state-current", "lz-state-complete",
-        "lz-state-success", "lz-state-attention", "lz-state-error", "lz-state-info",
+        "lz-state-success", "lz-state-attention", "lz-state-error", "lz-state-info", "lz-state-future",
     ];
 
     /// <summary>

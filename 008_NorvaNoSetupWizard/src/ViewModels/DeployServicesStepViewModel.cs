@@ -1053,7 +1053,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                         // If progress never reported the download as finished, the failure is
                         // classed as a download failure. Otherwise it is an install failure.
                         var state = status.ReleaseObservationState == AgentReleaseObservationState.DownloadingOfficialInstaller
-                            ? AgentReleaseObservationState.DownloadFailed
+                            ? AgentReleaseObservationState.InstallerDownloadFailed
                             : AgentReleaseObservationState.InstallFailed;
                         status.RecordOfficialInstallerObservation(state, failureDetail);
                         InstallLog.LogWarning(

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorvaNo.Bootstrap.Core.Environment;
+using NorvaNo.Bootstrap.Core.State;
 using NorvaNo.SetupWizard.Presentation;
 using NorvaNo.SetupWizard.Services;
 

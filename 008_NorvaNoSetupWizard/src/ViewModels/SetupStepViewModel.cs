@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorvaNo.Bootstrap.Core;
+using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Install;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.SetupWizard.Presentation;

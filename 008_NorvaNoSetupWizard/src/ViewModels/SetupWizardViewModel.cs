@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using NorvaNo.Logging;
-using NorvaNo.SetupWizard.Host;
 using NorvaNo.SetupWizard.Presentation;
 using NorvaNo.SetupWizard.Services;
 using Microsoft.Extensions.Logging;

@@ -191,7 +191,7 @@ public sealed partial class WizardViewModel : ObservableObject
             PropagateDataDirectoryOverride();
             try
             {
-                await selectStep.PersistSelectionAsync().ConfigureAwait(true);
+                await selectStep.PersistSelectionAsync(CancellationToken.None).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

@@ -10,6 +10,7 @@ using global::Avalonia.Controls.Primitives;
 using global::Avalonia.Controls.Templates;
 using global::Avalonia.Data;
 using global::Avalonia.Data.Converters;
+using global::Avalonia.Input;
 using global::Avalonia.Layout;
 using global::Avalonia.Markup.Xaml;
 using global::Avalonia.Media;
@@ -88,10 +89,10 @@ namespace NorvaNo.SetupWizard.Views
             var bulletRows = new ItemsControl();
             receipt.Child = bulletRows;
             bulletRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("CurrentPageBulletRows"));
-            // The template ignores its item and the namescope. Each row from BuildBulletRow has to
+            // The template ignores its item and the namescope. Each row from BuildReceiptRow has to
             // get its content from the item passed in as DataContext, because nothing is handed
             // over here.
-            bulletRows.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBulletRow());
+            bulletRows.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildReceiptRow());
 
             // Advanced details.
             var expander = new Expander();

@@ -16,7 +16,6 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorvaNo.SetupWizard.Onboarding;
 using NorvaNo.SetupWizard.Presentation;
 using NorvaNo.SetupWizard.Services;
 using NorvaNo.SetupWizard.ViewModels;
@@ -31,15 +30,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private const string IconUri = "avares://NorvaNo.SetupWizard/Assets/norvano-icon.ico";
 
-    public MainWindow()
-    {
-        InitializeLayout();
-    }
+    private ScrollViewer ShellContentScroller = null!;
 
     /// <summary>
     /// Builds the whole shell in code. Every binding here resolves against the window's
     /// DataContext, which is set from outside, so property names like "CurrentStep" and
-    /// "PrimaryCommand" must match the view model exactly.
+    /// "NextCommand" must match the view model exactly.
     /// </summary>
     private void InitializeLayout()
     {
@@ -150,7 +146,7 @@ public sealed partial class MainWindow : Window
         };
         Grid.SetColumn(phaseContext, 1);
         phaseContext.Classes.Add("lz-phase-context");
-        phaseContext.Bind(TextBlock.TextProperty, new Binding("PhaseContext"));
+        phaseContext.Bind(TextBlock.TextProperty, new Binding("VisiblePhaseContext"));
         headerGrid.Children.Add(phaseContext);
 
         return header;
@@ -183,10 +179,10 @@ public sealed partial class MainWindow : Window
 
         var stepContext = new TextBlock();
         stepContext.Classes.Add("lz-step-context");
-        stepContext.Bind(TextBlock.TextProperty, new Binding("StepContext"));
+        stepContext.Bind(TextBlock.TextProperty, new Binding("VisibleStepContext"));
         // The accessible name comes from a separate announcement string, not the visible text.
         // Polite live updates let screen readers read it without interrupting.
-        stepContext.Bind(AutomationProperties.NameProperty, new Binding("StepContextAnnouncement"));
+        stepContext.Bind(AutomationProperties.NameProperty, new Binding("AccessibilitySummary"));
         AutomationProperties.SetLiveSetting(stepContext, AutomationLiveSetting.Polite);
         rail.Children.Add(stepContext);
 
@@ -213,7 +209,7 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(title, 0);
         title.Classes.Add("lz-step-title");
         title.Bind(TextBlock.TextProperty, new Binding("CurrentStep.Title"));
-        title.Bind(IsVisibleProperty, new Binding("CurrentStep.IsTitleVisible"));
+        title.Bind(IsVisibleProperty, new Binding("CurrentStep.ShowShellTitle"));
         stepGrid.Children.Add(title);
 
         var error = new TextBlock
@@ -233,7 +229,7 @@ public sealed partial class MainWindow : Window
         });
         stepGrid.Children.Add(error);
 
-        var scroller = new ScrollViewer
+        var scroller = ShellContentScroller = new ScrollViewer
         {
             Name = "ShellContentScroller",
             ClipToBounds = true,
@@ -303,9 +299,9 @@ public sealed partial class MainWindow : Window
         };
         nameScope.Register("ShellBackButton", backButton);
         backButton.Classes.Add("lz-quiet");
-        backButton.Bind(Button.CommandProperty, new Binding("BackCommand"));
+        backButton.Bind(Button.CommandProperty, new Binding("PreviousCommand"));
         // Back is hidden rather than disabled when CanGoBack is false. The primary button stays
-        // visible and is only disabled through IsPrimaryEnabled.
+        // visible and is only disabled through CanGoNext.
         backButton.Bind(IsVisibleProperty, new Binding("CanGoBack"));
         buttons.Children.Add(backButton);
 
@@ -318,11 +314,11 @@ public sealed partial class MainWindow : Window
         };
         nameScope.Register("ShellPrimaryButton", primaryButton);
         primaryButton.Classes.Add("lz-primary");
-        primaryButton.Bind(ContentControl.ContentProperty, new Binding("PrimaryButtonText"));
+        primaryButton.Bind(ContentControl.ContentProperty, new Binding("NextButtonText"));
         // The same primary button serves every step. Its text and command both come from the view
         // model, so per-step behaviour lives there.
-        primaryButton.Bind(Button.CommandProperty, new Binding("PrimaryCommand"));
-        primaryButton.Bind(IsEnabledProperty, new Binding("IsPrimaryEnabled"));
+        primaryButton.Bind(Button.CommandProperty, new Binding("NextCommand"));
+        primaryButton.Bind(IsEnabledProperty, new Binding("CanGoNext"));
         buttons.Children.Add(primaryButton);
 
         return footer;

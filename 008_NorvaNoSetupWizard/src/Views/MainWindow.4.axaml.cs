@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
 
         var thesis = new TextBlock { TextWrapping = TextWrapping.Wrap };
         thesis.Classes.Add("lz-welcome-thesis");
-        thesis.Bind(TextBlock.TextProperty, new Binding("WelcomeThesis"));
+        thesis.Bind(TextBlock.TextProperty, new Binding("Thesis"));
         root.Children.Add(thesis);
 
         var outcomesPanel = new StackPanel { Spacing = 10.0 };
@@ -38,13 +38,13 @@ public sealed partial class MainWindow : Window
         outcomesPanel.Children.Add(outcomesLabel);
 
         // The template ignores the item: each row reads its fields through bindings against the
-        // DataContext the ItemsControl assigns, so items need State, Marker and Description
+        // DataContext the ItemsControl assigns, so items need State, Marker and Text
         // properties.
         var outcomes = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildOutcomeRow())
         };
-        outcomes.Bind(ItemsControl.ItemsSourceProperty, new Binding("PlannedOutcomes"));
+        outcomes.Bind(ItemsControl.ItemsSourceProperty, new Binding("SetupOutcomes"));
         outcomesPanel.Children.Add(outcomes);
 
         // The 4-pixel top margin adds to the root's 18-pixel spacing, setting the summary lines
@@ -58,17 +58,17 @@ public sealed partial class MainWindow : Window
 
         var locationSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
         locationSummary.Classes.Add("lz-body");
-        locationSummary.Bind(TextBlock.TextProperty, new Binding("InstallLocationSummary"));
+        locationSummary.Bind(TextBlock.TextProperty, new Binding("CloudAccountStatement"));
         summaryPanel.Children.Add(locationSummary);
 
         var spaceSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
         spaceSummary.Classes.Add("lz-body");
-        spaceSummary.Bind(TextBlock.TextProperty, new Binding("DiskSpaceSummary"));
+        spaceSummary.Bind(TextBlock.TextProperty, new Binding("SecretStorageStatement"));
         summaryPanel.Children.Add(spaceSummary);
 
         var supporting = new TextBlock { TextWrapping = TextWrapping.Wrap };
         supporting.Classes.Add("lz-supporting");
-        supporting.Bind(TextBlock.TextProperty, new Binding("SupportingText"));
+        supporting.Bind(TextBlock.TextProperty, new Binding("DurationEstimate"));
         root.Children.Add(supporting);
 
         return root;
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(description, 1);
         description.Classes.Add("lz-body");
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Text"));
         row.Children.Add(description);
 
         return row;

@@ -12,11 +12,6 @@ namespace NorvaNo.SetupWizard.Views
 {
     public sealed partial class MainWindow : Window
     {
-        public MainWindow()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the access-mode step in code. All bindings are relative to the inherited
         /// DataContext, which must expose the flags and texts named here.
@@ -42,7 +37,7 @@ namespace NorvaNo.SetupWizard.Views
             modeCard.Classes.Add("lz-card-contained");
             var modeList = new StackPanel { Spacing = 6 };
             modeList.Children.Add(CreateAccessModeOption(
-                "IsLocalOnly",
+                "IsLocalMode",
                 "This computer only",
                 "The dashboard is reachable only on this machine. Recommended default."));
             modeList.Children.Add(CreateAccessModeOption(
@@ -65,16 +60,16 @@ namespace NorvaNo.SetupWizard.Views
             serverPanel.Children.Add(accountTitle);
 
             serverPanel.Children.Add(CreateEvidenceTextBox(
-                "RemoteUsername", "Username or email", "Remote sign-in username or email", false));
+                "Username", "Username or email", "Remote sign-in username or email", false));
             serverPanel.Children.Add(CreateEvidenceTextBox(
-                "RemotePassword", "Password (at least 12 characters)", "Remote sign-in password", true));
+                "Password", "Password (at least 12 characters)", "Remote sign-in password", true));
             serverPanel.Children.Add(CreateEvidenceTextBox(
-                "RemotePasswordConfirm", "Confirm password", "Confirm remote sign-in password", true));
+                "ConfirmPassword", "Confirm password", "Confirm remote sign-in password", true));
 
             serverPanel.Children.Add(CreateLabel("Public HTTPS port"));
             // No placeholder is passed because the label added just above already names the field;
             // the automation name still gives screen readers a label.
-            var portBox = CreateEvidenceTextBox("RemotePortText", null, "Public HTTPS port", false);
+            var portBox = CreateEvidenceTextBox("PublicPortText", null, "Public HTTPS port", false);
             portBox.MaxWidth = 160;
             portBox.HorizontalAlignment = HorizontalAlignment.Left;
             serverPanel.Children.Add(portBox);
@@ -95,10 +90,10 @@ namespace NorvaNo.SetupWizard.Views
                 "You can enable two-factor authentication at your first dashboard sign-in.");
             AddOutcome(outcomes, 2,
                 "Your admin key is the recovery key for this account, and it works only at this machine - never remotely.");
-            // The fourth outcome starts with no text; its text comes from RemoteAccessSummary,
-            // which lets it reflect the current entries instead of fixed wording.
+            // The fourth outcome starts with no text; its text comes from ElevationNotice,
+            // which differs by operating system.
             var lastOutcome = AddOutcome(outcomes, 3, null);
-            lastOutcome.Bind(TextBlock.TextProperty, new Binding("RemoteAccessSummary"));
+            lastOutcome.Bind(TextBlock.TextProperty, new Binding("ElevationNotice"));
             serverPanel.Children.Add(outcomes);
 
             serverCard.Child = serverPanel;
@@ -109,9 +104,9 @@ namespace NorvaNo.SetupWizard.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 8
             };
-            // The warning row appears only when AccessModeError is non-null and non-empty, so
+            // The warning row appears only when SaveError is non-null and non-empty, so
             // clearing the error to either null or "" hides it.
-            warning.Bind(Visual.IsVisibleProperty, new Binding("AccessModeError")
+            warning.Bind(Visual.IsVisibleProperty, new Binding("SaveError")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });
@@ -127,7 +122,7 @@ namespace NorvaNo.SetupWizard.Views
             warning.Children.Add(warningIcon);
 
             var warningText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            warningText.Bind(TextBlock.TextProperty, new Binding("AccessModeError"));
+            warningText.Bind(TextBlock.TextProperty, new Binding("SaveError"));
             warningText.Bind(TextBlock.ForegroundProperty, warningText.GetResourceObservable("Brush.WarningText"));
             warning.Children.Add(warningText);
 
@@ -144,7 +139,7 @@ namespace NorvaNo.SetupWizard.Views
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
             // TwoWay so that checking a radio button writes back to its view-model flag; with the
-            // default mode the selection would never reach IsLocalOnly or IsServerMode.
+            // default mode the selection would never reach IsLocalMode or IsServerMode.
             option.Bind(ToggleButton.IsCheckedProperty, new Binding(isCheckedPath) { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(option, title);
 

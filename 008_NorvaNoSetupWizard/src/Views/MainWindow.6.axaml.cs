@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 20, 0, 0)
         };
-        loadingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsLoadingIntegrations"));
+        loadingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
         loadingPanel.Children.Add(new ProgressBar { IsIndeterminate = true, MinWidth = 200 });
         var loadingText = new TextBlock
         {
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
 
         // Error state
         var errorPanel = new StackPanel { Spacing = 6 };
-        errorPanel.Bind(Visual.IsVisibleProperty, new Binding("IntegrationsError")
+        errorPanel.Bind(Visual.IsVisibleProperty, new Binding("LoadError")
         {
             Converter = StringConverters.IsNotNullOrEmpty
         });
@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
         errorRow.Children.Add(warningIcon);
 
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("IntegrationsError"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("LoadError"));
         errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("Brush.WarningText"));
         errorRow.Children.Add(errorText);
         errorPanel.Children.Add(errorRow);
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
         var listPanel = new StackPanel { Spacing = 4 };
         // The "!" prefix negates the bound value, so the list area shows only once loading ends,
         // whether it succeeded or failed.
-        listPanel.Bind(Visual.IsVisibleProperty, new Binding("!IsLoadingIntegrations"));
+        listPanel.Bind(Visual.IsVisibleProperty, new Binding("!IsLoading"));
 
         // MaxHeight caps the list at 320 so a long catalog scrolls instead of stretching the
         // wizard; horizontal scrolling is off so item text must wrap.
@@ -97,10 +97,10 @@ public sealed partial class MainWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
-        // The scroll list and the error panel use opposite converters on IntegrationsError, so
+        // The scroll list and the error panel use opposite converters on LoadError, so
         // exactly one of them shows after loading; both a null and an empty string count as no
         // error.
-        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("IntegrationsError")
+        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("LoadError")
         {
             Converter = StringConverters.IsNullOrEmpty
         });
@@ -117,12 +117,12 @@ public sealed partial class MainWindow : Window
 
         var selectedCount = new TextBlock { Margin = new Thickness(0, 8, 0, 0) };
         // Renders as, for example, "3 selected"; hidden together with the list on error.
-        selectedCount.Bind(TextBlock.TextProperty, new Binding("SelectedIntegrationCount")
+        selectedCount.Bind(TextBlock.TextProperty, new Binding("SelectedCount")
         {
             StringFormat = "{0} selected"
         });
         selectedCount.Classes.Add("lz-supporting");
-        selectedCount.Bind(Visual.IsVisibleProperty, new Binding("IntegrationsError")
+        selectedCount.Bind(Visual.IsVisibleProperty, new Binding("LoadError")
         {
             Converter = StringConverters.IsNullOrEmpty
         });
@@ -132,9 +132,9 @@ public sealed partial class MainWindow : Window
         // Empty state
         var emptyCard = new Border { Padding = new Thickness(14) };
         emptyCard.Classes.Add("lz-card-contained");
-        // Visibility depends only on HasNoIntegrations, so whether this card can appear beside the
+        // Visibility depends only on ShowEmptyState, so whether this card can appear beside the
         // loading or error state rests on how the view model sets it.
-        emptyCard.Bind(Visual.IsVisibleProperty, new Binding("HasNoIntegrations"));
+        emptyCard.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyState"));
         var emptyText = new TextBlock
         {
             Text = "No integrations are available right now. You can add them from Home after setup.",

@@ -14,14 +14,6 @@ namespace NorvaNo.SetupWizard.Views;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Creates a wizard window with the compiled presentation surface.
-    /// </summary>
-    public MainWindow()
-    {
-        this.InitializeComponent();
-    }
-
-    /// <summary>
     /// Builds the card shown for one agent. Its bindings resolve against the item's data context,
     /// and its commands resolve against the data context of the hosting items control.
     /// </summary>

@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         TextBox dataDirectoryTextBox = new TextBox
         {
             Classes = { "lz-evidence" },
-            [!TextBox.TextProperty] = new Binding("DataDirectory"),
+            [!TextBox.TextProperty] = new Binding("DataDirectoryPath"),
             PlaceholderText = "Data directory path",
         };
         // The placeholder text vanishes once the box has text, so the box gets a fixed accessible
@@ -48,19 +48,19 @@ public sealed partial class MainWindow
         storedLocally.Children.Add(new TextBlock { [Grid.RowProperty] = 2, [Grid.ColumnProperty] = 1, Classes = { "lz-supporting" }, Text = "Setup decisions and local runtime state" });
         panel.Children.Add(storedLocally);
         var pathStatus = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        // Glyph and text bind the same DataDirectoryState, so both carry the same state class and
+        // Glyph and text bind the same RecoveryStatusState, so both carry the same state class and
         // stay styled alike. Status is shown as glyph plus words, not by one of them alone.
         pathStatus.Children.Add(new TextBlock
         {
             Classes = { "lz-status-glyph" },
-            [!NativeUiStateClasses.StateProperty] = new Binding("DataDirectoryState"),
-            [!TextBlock.TextProperty] = new Binding("DataDirectoryStatusGlyph"),
+            [!NativeUiStateClasses.StateProperty] = new Binding("RecoveryStatusState"),
+            [!TextBlock.TextProperty] = new Binding("RecoveryStatusGlyph"),
         });
         pathStatus.Children.Add(new TextBlock
         {
             Classes = { "lz-status-text" },
-            [!NativeUiStateClasses.StateProperty] = new Binding("DataDirectoryState"),
-            [!TextBlock.TextProperty] = new Binding("DataDirectoryStatusText"),
+            [!NativeUiStateClasses.StateProperty] = new Binding("RecoveryStatusState"),
+            [!TextBlock.TextProperty] = new Binding("RecoveryStatusText"),
             TextWrapping = TextWrapping.Wrap,
         });
         panel.Children.Add(pathStatus);
@@ -80,8 +80,8 @@ public sealed partial class MainWindow
         {
             Classes = { "lz-ready-disclosure" },
             Header = "Advanced options",
-            [!Expander.IsExpandedProperty] = new Binding("IsAdvancedOptionsExpanded") { Mode = BindingMode.TwoWay },
-            [!AutomationProperties.NameProperty] = new Binding("AdvancedDisclosureLabel"),
+            [!Expander.IsExpandedProperty] = new Binding("ShowAdvanced") { Mode = BindingMode.TwoWay },
+            [!AutomationProperties.NameProperty] = new Binding("AdvancedToggleLabel"),
         };
         parent.Children.Add(advanced);
         var content = new StackPanel { Spacing = 9, Margin = new Thickness(0, 10, 0, 2) };
@@ -90,7 +90,7 @@ public sealed partial class MainWindow
         TextBox installLocationTextBox = new TextBox
         {
             Classes = { "lz-evidence" },
-            [!TextBox.TextProperty] = new Binding("InstallLocation"),
+            [!TextBox.TextProperty] = new Binding("InstallDirectoryPath"),
             PlaceholderText = "Install directory path",
         };
         AutomationProperties.SetName(installLocationTextBox, "NorvaNo install location");
@@ -103,11 +103,11 @@ public sealed partial class MainWindow
         });
         content.Children.Add(new TextBlock { Text = "Admin recovery key", Classes = { "lz-label" }, Margin = new Thickness(0, 5, 0, 0) });
         // Bound OneWay and read-only: the box only shows the key, and edits cannot flow back into
-        // AdminRecoveryKey. A new key comes only from RotateAdminRecoveryKeyCommand.
+        // AdminKey. A new key comes only from RegenerateKeyCommand.
         TextBox recoveryKeyBox = new TextBox
         {
             Classes = { "lz-evidence" },
-            [!TextBox.TextProperty] = new Binding("AdminRecoveryKey") { Mode = BindingMode.OneWay },
+            [!TextBox.TextProperty] = new Binding("AdminKey") { Mode = BindingMode.OneWay },
             IsReadOnly = true,
         };
         AutomationProperties.SetName(recoveryKeyBox, "Admin recovery key");
@@ -116,7 +116,7 @@ public sealed partial class MainWindow
         {
             Classes = { "lz-secondary" },
             Content = "Rotate admin recovery key",
-            [!Button.CommandProperty] = new Binding("RotateAdminRecoveryKeyCommand"),
+            [!Button.CommandProperty] = new Binding("RegenerateKeyCommand"),
             HorizontalAlignment = HorizontalAlignment.Left,
         });
         content.Children.Add(new TextBlock

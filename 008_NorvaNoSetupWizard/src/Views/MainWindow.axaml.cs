@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
 {
     public MainWindow()
     {
-        InitializeComponent();
+        InitializeLayout();
         DataContextChanged += OnDataContextChanged;
         Closed += OnClosed;
     }

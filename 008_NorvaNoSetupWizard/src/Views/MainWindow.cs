@@ -17,7 +17,6 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorvaNo.SetupWizard.Models;
 using NorvaNo.SetupWizard.Presentation;
 using NorvaNo.SetupWizard.ViewModels;
 
@@ -57,17 +56,17 @@ public sealed partial class MainWindow : Window
             // IsClaudeOpenClawDefault. The second card passes the same two paths in reverse order,
             // so each flag lights the Default badge on one card and the Secondary badge on the
             // other.
-            var openClawCard = CreateAgentCard("[openclaw]", "Item.Name", "O", "IsOpenClawDefault", "IsClaudeOpenClawDefault");
+            var openClawCard = CreateAgentCard("OpenClawSelection", WizardAgentCatalog.AvailableAgents[0], "O", "ShowOpenClawDefaultBadge", "ShowOpenClawSecondaryBadge");
             openClawCard.CommandParameter = "openclaw";
             cards.Children.Add(openClawCard);
 
-            // The statePath and agentPath arguments are binding paths resolved against the card's
-            // data context, while the monogram is literal text shown as is.
-            var claudeCodeCard = CreateAgentCard("[claudeCode]", "Item.Role", "H", "IsClaudeOpenClawDefault", "IsOpenClawDefault");
+            // The statePath argument is a binding path prefix resolved against the card's data
+            // context; the agent gives the title and description, and the monogram is shown as is.
+            var claudeCodeCard = CreateAgentCard("HermesSelection", WizardAgentCatalog.AvailableAgents[1], "H", "ShowHermesDefaultBadge", "ShowHermesSecondaryBadge");
             Grid.SetColumn(claudeCodeCard, 1);
-            // Unlike the first card's fixed "openclaw" parameter, this one follows Item.Role.Id,
+            // Unlike the first card's fixed "openclaw" parameter, this one follows the second agent's Id,
             // so the command argument changes whenever that value changes.
-            claudeCodeCard.Bind(Button.CommandParameterProperty, new Binding("Item.Role.Id"));
+            claudeCodeCard.Bind(Button.CommandParameterProperty, new Binding(nameof(AgentChoice.Id)) { Source = WizardAgentCatalog.AvailableAgents[1] });
             cards.Children.Add(claudeCodeCard);
 
             var sideBySideCard = new Border
@@ -86,9 +85,9 @@ public sealed partial class MainWindow : Window
                 FontWeight = FontWeight.DemiBold,
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
-            // This is TwoWay so that ticking the box writes back to InstallClaudeCode. The hint
+            // This is TwoWay so that ticking the box writes back to InstallBoth. The hint
             // and the governed-agents line below both read that property for their visibility.
-            installBoth.Bind(ToggleButton.IsCheckedProperty, new Binding("InstallClaudeCode") { Mode = BindingMode.TwoWay });
+            installBoth.Bind(ToggleButton.IsCheckedProperty, new Binding("InstallBoth") { Mode = BindingMode.TwoWay });
             installBoth.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("Brush.TextPrimary"));
             AutomationProperties.SetName(installBoth, "Install both agents side by side");
             sideBySidePanel.Children.Add(installBoth);
@@ -101,23 +100,23 @@ public sealed partial class MainWindow : Window
             defaultHint.Classes.Add("lz-supporting");
             // This hint only appears while both agents are being installed, because the choice of
             // default only matters then.
-            defaultHint.Bind(Visual.IsVisibleProperty, new Binding("InstallClaudeCode"));
+            defaultHint.Bind(Visual.IsVisibleProperty, new Binding("InstallBoth"));
             sideBySidePanel.Children.Add(defaultHint);
 
             var summary = new StackPanel { Spacing = 4d };
             root.Children.Add(summary);
 
             var defaultAgent = new TextBlock { FontWeight = FontWeight.DemiBold };
-            defaultAgent.Bind(TextBlock.TextProperty, new Binding("DefaultAgent") { StringFormat = "Default agent: {0}" });
+            defaultAgent.Bind(TextBlock.TextProperty, new Binding("SelectedAgentName") { StringFormat = "Default agent: {0}" });
             defaultAgent.Classes.Add("lz-body");
             summary.Children.Add(defaultAgent);
 
             var governedAgents = new TextBlock();
-            governedAgents.Bind(TextBlock.TextProperty, new Binding("GovernedAgents") { StringFormat = "Governed agents: {0}" });
+            governedAgents.Bind(TextBlock.TextProperty, new Binding("SelectedAgentsDisplay") { StringFormat = "Governed agents: {0}" });
             governedAgents.Classes.Add("lz-supporting");
             // The governed-agents line is hidden unless both agents are installed. The
             // default-agent line above is always shown.
-            governedAgents.Bind(Visual.IsVisibleProperty, new Binding("InstallClaudeCode"));
+            governedAgents.Bind(Visual.IsVisibleProperty, new Binding("InstallBoth"));
             summary.Children.Add(governedAgents);
 
             return root;
@@ -127,7 +126,7 @@ public sealed partial class MainWindow : Window
         /// This builds one selectable agent card. It has a monogram in a fixed 42-pixel column and,
         /// beside it, a header (indicator, title, role badge) above a wrapping description.
         /// </summary>
-        private static Button CreateAgentCard(string statePath, string agentPath, string monogram, string defaultVisiblePath, string secondaryVisiblePath)
+        private static Button CreateAgentCard(string statePath, AgentChoice agent, string monogram, string defaultVisiblePath, string secondaryVisiblePath)
         {
             var card = new Button
             {
@@ -140,12 +139,12 @@ public sealed partial class MainWindow : Window
             card.Classes.Add("agentCard");
             // The card and its indicator bind the same statePath, so their state-driven styles
             // stay in step.
-            card.Bind(NativeUiStateClasses.StateProperty, new Binding(statePath));
-            card.Bind(Button.CommandProperty, new Binding("DataContext"));
-            // The accessible name uses the same Value path as the visible title, so screen readers
+            card.Bind(NativeUiStateClasses.StateProperty, new Binding(statePath + "State"));
+            card.Bind(Button.CommandProperty, new Binding("SelectAgentCommand"));
+            // The accessible name uses the same DisplayName as the visible title, so screen readers
             // announce the text shown on the card.
-            card.Bind(AutomationProperties.NameProperty, new Binding(agentPath + ".Value"));
-            card.Bind(AutomationProperties.ItemStatusProperty, new Binding("Status"));
+            card.Bind(AutomationProperties.NameProperty, new Binding(nameof(AgentChoice.DisplayName)) { Source = agent });
+            card.Bind(AutomationProperties.ItemStatusProperty, new Binding(statePath + "Status"));
 
             var content = new Grid
             {
@@ -171,14 +170,14 @@ public sealed partial class MainWindow : Window
 
             var indicator = new TextBlock { Margin = new Thickness(0d, 0d, 7d, 0d) };
             Grid.SetColumn(indicator, 0);
-            indicator.Bind(TextBlock.TextProperty, new Binding("Indicator"));
+            indicator.Bind(TextBlock.TextProperty, new Binding(statePath + "Indicator"));
             indicator.Classes.Add("lz-selection-indicator");
-            indicator.Bind(NativeUiStateClasses.StateProperty, new Binding(statePath));
+            indicator.Bind(NativeUiStateClasses.StateProperty, new Binding(statePath + "State"));
             header.Children.Add(indicator);
 
             var title = new TextBlock();
             Grid.SetColumn(title, 1);
-            title.Bind(TextBlock.TextProperty, new Binding(agentPath + ".Value"));
+            title.Bind(TextBlock.TextProperty, new Binding(nameof(AgentChoice.DisplayName)) { Source = agent });
             title.Classes.Add("lz-section-title");
             header.Children.Add(title);
 
@@ -188,7 +187,7 @@ public sealed partial class MainWindow : Window
             header.Children.Add(CreateRoleBadge("Secondary", secondaryVisiblePath, false));
 
             var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            description.Bind(TextBlock.TextProperty, new Binding(agentPath + ".Description"));
+            description.Bind(TextBlock.TextProperty, new Binding(nameof(AgentChoice.Description)) { Source = agent });
             description.Classes.Add("lz-supporting");
             details.Children.Add(description);
 

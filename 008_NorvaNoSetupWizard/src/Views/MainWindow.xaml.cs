@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
-using CompiledAvaloniaXaml;
 using NorvaNo.SetupWizard.Presentation;
 
 namespace NorvaNo.SetupWizard.Views
@@ -28,10 +27,10 @@ namespace NorvaNo.SetupWizard.Views
             {
                 var row = new CheckBox();
                 row.Classes.Add("lz-integration-row");
-                row.Bind(NativeUiStateClasses.StateProperty, CreateBinding(serviceProvider, XamlIlHelpers.apm()));
+                row.Bind(NativeUiStateClasses.StateProperty, CreateBinding(serviceProvider, "SelectionState"));
                 // TwoWay so ticking the row writes the selection back to the item; other bindings
                 // here use the default mode.
-                row.Bind(ToggleButton.IsCheckedProperty, CreateBinding(serviceProvider, XamlIlHelpers.app(), BindingMode.TwoWay));
+                row.Bind(ToggleButton.IsCheckedProperty, CreateBinding(serviceProvider, "IsSelected", BindingMode.TwoWay));
                 row.HorizontalAlignment = HorizontalAlignment.Stretch;
                 // Stretching the content lets the Grid's star column take the leftover width,
                 // pushing the tag column to the right edge.
@@ -39,8 +38,8 @@ namespace NorvaNo.SetupWizard.Views
                 row.Cursor = new Cursor(StandardCursorType.Hand);
                 // The accessible name binds the same path as the visible title, so screen readers
                 // announce the title shown in the row.
-                row.Bind(AutomationProperties.NameProperty, CreateBinding(serviceProvider, XamlIlHelpers.aps()));
-                row.Bind(AutomationProperties.ItemStatusProperty, CreateBinding(serviceProvider, XamlIlHelpers.apu()));
+                row.Bind(AutomationProperties.NameProperty, CreateBinding(serviceProvider, "DisplayName"));
+                row.Bind(AutomationProperties.ItemStatusProperty, CreateBinding(serviceProvider, "SelectionStatus"));
 
                 var layout = new Grid();
                 row.Content = layout;
@@ -63,7 +62,7 @@ namespace NorvaNo.SetupWizard.Views
 
                 var monogramText = new TextBlock();
                 monogram.Child = monogramText;
-                monogramText.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, XamlIlHelpers.apw()));
+                monogramText.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, "Monogram"));
                 monogramText.Classes.Add("lz-monogram-text");
 
                 var texts = new StackPanel();
@@ -74,7 +73,7 @@ namespace NorvaNo.SetupWizard.Views
 
                 var title = new TextBlock();
                 texts.Children.Add(title);
-                title.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, XamlIlHelpers.aps()));
+                title.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, "DisplayName"));
                 // Dynamic resource bindings pick up brush changes at runtime, such as a theme
                 // switch, without rebuilding the row.
                 title.Bind(TextBlock.ForegroundProperty, CreateResourceBinding(serviceProvider, "Brush.TextPrimary"));
@@ -83,7 +82,7 @@ namespace NorvaNo.SetupWizard.Views
 
                 var summary = new TextBlock();
                 texts.Children.Add(summary);
-                summary.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, XamlIlHelpers.apz()));
+                summary.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, "Summary"));
                 summary.Bind(TextBlock.ForegroundProperty, CreateResourceBinding(serviceProvider, "Brush.TextSupporting"));
                 summary.FontSize = 12;
                 summary.TextWrapping = TextWrapping.Wrap;
@@ -98,37 +97,32 @@ namespace NorvaNo.SetupWizard.Views
                 badge.VerticalAlignment = VerticalAlignment.Center;
                 // The tag is hidden when its text is null or empty, so an Auto column with no
                 // visible child takes no width and the margin does not show.
-                badge.Bind(Visual.IsVisibleProperty, CreateBinding(serviceProvider, XamlIlHelpers.aqc(), BindingMode.Default, StringConverters.IsNotNullOrEmpty));
+                badge.Bind(Visual.IsVisibleProperty, CreateBinding(serviceProvider, "Category", BindingMode.Default, StringConverters.IsNotNullOrEmpty));
 
                 var badgeText = new TextBlock();
                 badge.Child = badgeText;
-                badgeText.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, XamlIlHelpers.aqc()));
+                badgeText.Bind(TextBlock.TextProperty, CreateBinding(serviceProvider, "Category"));
                 badgeText.Classes.Add("lz-metadata");
 
                 return row;
             }
 
             /// <summary>
-            /// Compiled binding over a single property path, with INotifyPropertyChanged accessors
-            /// so the row updates when the item raises change events.
+            /// Binding over a single property path of the item, so the row updates when the item
+            /// raises change events.
             /// </summary>
-            private static BindingBase CreateBinding(IServiceProvider serviceProvider, IPropertyInfo property, BindingMode mode = BindingMode.Default, IValueConverter converter = null)
+            private static BindingBase CreateBinding(IServiceProvider serviceProvider, string path, BindingMode mode = BindingMode.Default, IValueConverter? converter = null)
             {
-                var extension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                    .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                    .Build())
+                return new Binding(path)
                 {
                     Mode = mode,
                     Converter = converter
                 };
-                // The service provider supplies the XAML context, including the data type the
-                // compiled path resolves against.
-                return extension.ProvideValue(serviceProvider);
             }
 
             private static BindingBase CreateResourceBinding(IServiceProvider serviceProvider, string resourceKey)
             {
-                return new DynamicResourceExtension(resourceKey).ProvideValue(serviceProvider);
+                return new DynamicResourceExtension(resourceKey);
             }
         }
     }

@@ -7,4 +7,5 @@ public enum OpenClawInstallMode
     NpmGlobal,
     Script,
     DockerCompose,
+    None,
 }
