@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
         // The card's own data context is the agent item, so the command is taken from the data
         // context of the nearest ancestor ItemsControl. The card only gets commands once it is
         // hosted inside an ItemsControl.
-        button.Bind(Button.CommandProperty, new ReflectionBinding("$parent[ItemsControl].DataContext." + commandName));
+        button.Bind(Button.CommandProperty, new ReflectionBinding("DataContext." + commandName) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
         // An empty binding passes the card's own data context, the agent item, as the command
         // parameter. That lets one shared command know which agent to act on.
         button.Bind(Button.CommandParameterProperty, new ReflectionBinding());
