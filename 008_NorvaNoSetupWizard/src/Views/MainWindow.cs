@@ -52,10 +52,8 @@ public sealed partial class MainWindow : Window
             };
             root.Children.Add(cards);
 
-            // The card's default badge shows on IsOpenClawDefault and its secondary badge on
-            // IsClaudeOpenClawDefault. The second card passes the same two paths in reverse order,
-            // so each flag lights the Default badge on one card and the Secondary badge on the
-            // other.
+            // Each card's Default and Secondary badges follow that agent's Show*DefaultBadge and
+            // Show*SecondaryBadge, which light only while both agents are installed.
             var openClawCard = CreateAgentCard("OpenClawSelection", WizardAgentCatalog.AvailableAgents[0], "O", "ShowOpenClawDefaultBadge", "ShowOpenClawSecondaryBadge");
             openClawCard.CommandParameter = "openclaw";
             cards.Children.Add(openClawCard);
