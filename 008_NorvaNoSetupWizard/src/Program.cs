@@ -6,7 +6,7 @@ internal static class Program
 {
     /// <summary>
     /// <c>NorvaNo.SetupWizard [--data-dir &lt;dir&gt;] [--dev]</c>: the data folder instead of
-    /// ~/.norvano, and the development profile, which skips the install and configure step.
+    /// ~/.norvano, and the development profile, which skips service deployment and key preparation.
     /// </summary>
     [STAThread]
     public static int Main(string[] args)
