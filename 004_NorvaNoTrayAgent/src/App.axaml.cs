@@ -186,9 +186,10 @@ public partial class App : Application
         if (_popup is null || _shutdown.HasStarted)
             return;
         _popup.RefreshApprovals();
+        _popup.Show();
+        // Beside the tray: the bottom-right corner of the screen.
         if (_popup.Screens.Primary?.WorkingArea is { } area)
             _popup.Position = new PixelPoint(area.Right - (int)_popup.Width - 12, area.Bottom - (int)_popup.Height - 12);
-        _popup.Show();
         _popup.Activate();
     }
 
