@@ -49,16 +49,23 @@ public sealed class SupervisorHost : IDisposable
 
     public SupervisorControlClient Control => _control ??= new SupervisorControlClient(DataDirectory, AdminKey);
 
-    /// <summary>Starts one more supervisor process on this data folder.</summary>
-    public Process Start()
+    /// <summary>
+    /// Starts one more supervisor process on this data folder, or another program of the install
+    /// tree (the tray, which starts the supervisor itself), run through <paramref name="wrapper"/>
+    /// (e.g. xvfb-run).
+    /// </summary>
+    public Process Start(string program = "artifacts/install/supervisor/NorvaNo.Supervisor", params string[] wrapper)
     {
         var root = TestPaths.RepositoryRoot();
-        var startInfo = new ProcessStartInfo(Path.Combine(root, "artifacts/install/supervisor/NorvaNo.Supervisor"))
+        var command = wrapper.Append(Path.Combine(root, program)).ToArray();
+        var startInfo = new ProcessStartInfo(command[0])
         {
             RedirectStandardError = true,
             RedirectStandardOutput = true,
             UseShellExecute = false,
         };
+        foreach (var argument in command.Skip(1))
+            startInfo.ArgumentList.Add(argument);
         startInfo.ArgumentList.Add("--data-dir");
         startInfo.ArgumentList.Add(DataDirectory);
         startInfo.Environment["HOME"] = Home;
