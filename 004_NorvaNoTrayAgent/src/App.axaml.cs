@@ -188,7 +188,7 @@ public partial class App : Application
         _popup.RefreshApprovals();
         _popup.Show();
         // Beside the tray: the bottom-right corner of the screen.
-        if (_popup.Screens.Primary?.WorkingArea is { } area)
+        if (_popup.Screens.ScreenFromWindow(_popup)?.WorkingArea is { } area)
             _popup.Position = new PixelPoint(area.Right - (int)_popup.Width - 12, area.Bottom - (int)_popup.Height - 12);
         _popup.Activate();
     }
