@@ -746,6 +746,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                 AgentReleaseObservationState.ExternallyManaged,
                 "OpenClaw DockerCompose is owned outside NorvaNo; no npm receipt or image mutation was created.");
             SetCurrentStage(status, position, total, AgentDeployStage.Connect);
+            DetectedMode = OpenClawInstallMode.DockerCompose;
             AppendDetails("OpenClaw DockerCompose detected as externally managed.");
 
             var (configured, _, configureError) = _openClawService.Configure(
@@ -1080,6 +1081,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                     }
                 }
 
+                DetectedMode = OpenClawInstallDetector.DetectInstallMode();
                 var observedVersion = (installer as OpenClawAgentInstaller)?.ObserveInstalledVersion();
                 status.RecordOfficialInstallerObservation(
                     AgentReleaseObservationState.InstalledCliDetected,
@@ -1144,6 +1146,10 @@ namespace NorvaNo.SetupWizard.ViewModels
 
             try
             {
+                // Like OpenClaw's route, a detected Hermes goes straight to configuration; only
+                // Repair (or no Hermes found) runs the release-pinned official installer.
+                if (repair || installer.Detect() == AgentInstallMode.Unknown)
+                {
                 // The release selection is read after InstallAsync returns, whether or not
                 // installation succeeded. No selection means release resolution itself failed.
                 var (installed, installDetail) = await installer
@@ -1189,6 +1195,12 @@ namespace NorvaNo.SetupWizard.ViewModels
                 status.RecordReleaseObservation(AgentReleaseObservationState.ReleaseInstalled);
                 AppendDetails(
                     $"Hermes {selection.ReleaseTag} official installer completed for requested commit {selection.ReleaseCommitSha[..12]}; the installed target is not independently verified.");
+                }
+                else
+                {
+                    status.RecordReleaseObservation(AgentReleaseObservationState.InstalledCliDetected);
+                    AppendDetails("Hermes detected; configuring the installed runtime.");
+                }
                 if (isPrimary) OpenClawDetected = true;
 
                 SetCurrentStage(status, AgentDeployStage.Connect);

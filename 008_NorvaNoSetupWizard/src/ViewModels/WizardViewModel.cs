@@ -575,6 +575,9 @@ public sealed partial class WizardViewModel : ObservableObject
     {
         var setup = _steps.OfType<SetupStepViewModel>().First();
         EnsureInstallRunLog(deploy, setup.DataDirectoryPath);
+        // The programs the install step runs (SecretStore, MCP bridge) are looked up in the
+        // install folder chosen on the storage step first; installer mode extracts them there.
+        OpenClawMcpBridgeConfig.InstallDirectoryHint = Path.GetFullPath(setup.InstallDirectoryPath);
         // The payload check comes before the skip check, so installer mode always extracts files
         // even under the development profile.
         if (PayloadExtractor.HasPayload)

@@ -39,9 +39,9 @@ namespace NorvaNo.SetupWizard.Views
                 ColumnDefinitions = new ColumnDefinitions("44,*"),
                 ColumnSpacing = 14
             };
-            // The accessible name follows CurrentPage, and the polite live setting lets screen
+            // The accessible name follows the verdict, and the polite live setting lets screen
             // readers announce an outcome change without interrupting speech already in progress.
-            header.Bind(AutomationProperties.NameProperty, new Binding("CurrentPage"));
+            header.Bind(AutomationProperties.NameProperty, new Binding("VerdictAccessibilityName"));
             AutomationProperties.SetLiveSetting(header, AutomationLiveSetting.Polite);
             panel.Children.Add(header);
 
@@ -49,16 +49,16 @@ namespace NorvaNo.SetupWizard.Views
             header.Children.Add(marker);
             Grid.SetColumn(marker, 0);
             marker.Classes.Add("lz-terminal-marker");
-            // The marker, its glyph and the verdict all bind the same CurrentPageNativeState, so
+            // The marker, its glyph and the verdict all bind the same TerminalState, so
             // their state styling changes together. Binding only some of them would leave the
             // header showing mixed states.
-            marker.Bind(NativeUiStateClasses.StateProperty, new Binding("CurrentPageNativeState"));
+            marker.Bind(NativeUiStateClasses.StateProperty, new Binding("TerminalState"));
 
             var markerGlyph = new TextBlock();
             marker.Child = markerGlyph;
             markerGlyph.Classes.Add("lz-terminal-marker-glyph");
-            markerGlyph.Bind(NativeUiStateClasses.StateProperty, new Binding("CurrentPageNativeState"));
-            markerGlyph.Bind(TextBlock.TextProperty, new Binding("CurrentPageStepLabel"));
+            markerGlyph.Bind(NativeUiStateClasses.StateProperty, new Binding("TerminalState"));
+            markerGlyph.Bind(TextBlock.TextProperty, new Binding("VerdictGlyph"));
             markerGlyph.HorizontalAlignment = HorizontalAlignment.Center;
             markerGlyph.VerticalAlignment = VerticalAlignment.Center;
 
@@ -70,14 +70,14 @@ namespace NorvaNo.SetupWizard.Views
             var verdict = new TextBlock();
             headerText.Children.Add(verdict);
             verdict.Classes.Add("lz-ready-verdict");
-            verdict.Bind(NativeUiStateClasses.StateProperty, new Binding("CurrentPageNativeState"));
-            verdict.Bind(TextBlock.TextProperty, new Binding("TerminalVerdict"));
+            verdict.Bind(NativeUiStateClasses.StateProperty, new Binding("TerminalState"));
+            verdict.Bind(TextBlock.TextProperty, new Binding("VerdictText"));
             verdict.TextWrapping = TextWrapping.Wrap;
 
             var description = new TextBlock();
             headerText.Children.Add(description);
             description.Classes.Add("lz-body");
-            description.Bind(TextBlock.TextProperty, new Binding("CurrentPageDescription"));
+            description.Bind(TextBlock.TextProperty, new Binding("SupportingExplanation"));
             description.TextWrapping = TextWrapping.Wrap;
 
             // Summary list.
@@ -88,7 +88,7 @@ namespace NorvaNo.SetupWizard.Views
 
             var bulletRows = new ItemsControl();
             receipt.Child = bulletRows;
-            bulletRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("CurrentPageBulletRows"));
+            bulletRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReceiptRows"));
             // The template ignores its item and the namescope. Each row from BuildReceiptRow has to
             // get its content from the item passed in as DataContext, because nothing is handed
             // over here.
@@ -104,7 +104,7 @@ namespace NorvaNo.SetupWizard.Views
             expander.Bind(Expander.IsExpandedProperty, new Binding("ShowAdvancedDetails") { Mode = BindingMode.TwoWay });
             // The name comes from the view model and not from the fixed "Advanced details" header,
             // so assistive tools can hear text that differs from what is shown.
-            expander.Bind(AutomationProperties.NameProperty, new Binding("AdvancedDetailsAutomationName"));
+            expander.Bind(AutomationProperties.NameProperty, new Binding("AdvancedDetailsToggleLabel"));
 
             var details = new Grid();
             expander.Content = details;
@@ -148,7 +148,7 @@ namespace NorvaNo.SetupWizard.Views
             Grid.SetColumn(installLocationValue, 1);
             installLocationValue.Classes.Add("lz-evidence");
             installLocationValue.Classes.Add("lz-ready-evidence");
-            installLocationValue.Bind(TextBlock.TextProperty, new Binding("InstallRoot"));
+            installLocationValue.Bind(TextBlock.TextProperty, new Binding("InstallDirectory"));
             installLocationValue.TextWrapping = TextWrapping.Wrap;
 
             var gatewayLabel = new TextBlock();
@@ -170,7 +170,7 @@ namespace NorvaNo.SetupWizard.Views
             var readyNote = new TextBlock();
             panel.Children.Add(readyNote);
             readyNote.Classes.Add("lz-supporting");
-            readyNote.Bind(TextBlock.TextProperty, new Binding("ReadyNote"));
+            readyNote.Bind(TextBlock.TextProperty, new Binding("LaunchExplanation"));
             readyNote.TextWrapping = TextWrapping.Wrap;
 
             // Optional GNOME tray offer.
@@ -180,8 +180,8 @@ namespace NorvaNo.SetupWizard.Views
             trayCard.Margin = new Thickness(0, 16, 0, 0);
             trayCard.Padding = new Thickness(16, 16, 16, 16);
             // The whole card, including its buttons and progress bar, is present only while
-            // ShowAutostartOffer is true. Hiding the card also hides its busy indicator.
-            trayCard.Bind(Visual.IsVisibleProperty, new Binding("ShowAutostartOffer"));
+            // ShowTrayExtensionOffer is true. Hiding the card also hides its busy indicator.
+            trayCard.Bind(Visual.IsVisibleProperty, new Binding("ShowTrayExtensionOffer"));
 
             var trayPanel = new StackPanel();
             trayCard.Child = trayPanel;
@@ -207,10 +207,10 @@ namespace NorvaNo.SetupWizard.Views
             trayButtons.Children.Add(installButton);
             installButton.Classes.Add("lz-primary");
             installButton.Content = "Install & enable";
-            installButton.Bind(Button.CommandProperty, new Binding("SetupGnomeTrayCommand"));
-            // Both buttons are disabled while IsBusy is true, so a second tray setup or a skip
+            installButton.Bind(Button.CommandProperty, new Binding("InstallTrayExtensionCommand"));
+            // Both buttons are disabled while IsInstallingTrayExtension is true, so a second tray setup or a skip
             // cannot start while one is still running. The "!" negates the bound value.
-            installButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+            installButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsInstallingTrayExtension"));
             installButton.Padding = new Thickness(14, 8, 14, 8);
             installButton.CornerRadius = new CornerRadius(8, 8, 8, 8);
 
@@ -218,8 +218,8 @@ namespace NorvaNo.SetupWizard.Views
             trayButtons.Children.Add(skipButton);
             skipButton.Classes.Add("lz-secondary");
             skipButton.Content = "Skip";
-            skipButton.Bind(Button.CommandProperty, new Binding("SkipGnomeTrayCommand"));
-            skipButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+            skipButton.Bind(Button.CommandProperty, new Binding("SkipTrayExtensionCommand"));
+            skipButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsInstallingTrayExtension"));
             skipButton.Padding = new Thickness(14, 8, 14, 8);
             skipButton.CornerRadius = new CornerRadius(8, 8, 8, 8);
 
@@ -227,9 +227,9 @@ namespace NorvaNo.SetupWizard.Views
             trayPanel.Children.Add(progressBar);
             progressBar.IsIndeterminate = true;
             progressBar.Height = 3;
-            // The indeterminate bar shows only while IsBusy is true and sits inside the tray card,
+            // The indeterminate bar shows only while IsInstallingTrayExtension is true and sits inside the tray card,
             // so busy work is only visible while that card is shown.
-            progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+            progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsInstallingTrayExtension"));
 
             // Status line.
             var status = new TextBlock();
@@ -240,18 +240,18 @@ namespace NorvaNo.SetupWizard.Views
             // The brush comes from a resource observable instead of a one-time lookup, so the
             // colour follows theme changes.
             status.Bind(TextBlock.ForegroundProperty, status.GetResourceObservable("Brush.TextSupporting"));
-            status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-            // The line collapses when StatusText is null or empty, so it takes up no space and
+            status.Bind(TextBlock.TextProperty, new Binding("TrayOfferStatus"));
+            // The line collapses when TrayOfferStatus is null or empty, so it takes up no space and
             // leaves no gap while there is nothing to report.
-            status.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+            status.Bind(Visual.IsVisibleProperty, new Binding("TrayOfferStatus") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var moveToTrash = new CheckBox();
             panel.Children.Add(moveToTrash);
             moveToTrash.Margin = new Thickness(0, 16, 0, 0);
-            moveToTrash.Bind(ToggleButton.IsCheckedProperty, new Binding("MoveInstallerToTrash"));
-            // The checkbox appears only when IsReady is true. Its checked value can still be set
+            moveToTrash.Bind(ToggleButton.IsCheckedProperty, new Binding("TrashInstallerAfterExit"));
+            // The checkbox appears only when CanOfferTrashInstaller is true. Its checked value can still be set
             // while it is hidden.
-            moveToTrash.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+            moveToTrash.Bind(Visual.IsVisibleProperty, new Binding("CanOfferTrashInstaller"));
             moveToTrash.Content = "Move the installer to the Trash when finished";
             // Like the status line, the foreground follows the theme resource live instead of
             // being fixed when the panel is built.

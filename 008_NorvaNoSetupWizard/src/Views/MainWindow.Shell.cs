@@ -98,44 +98,105 @@ public sealed partial class MainWindow
         return root;
     }
 
-    /// <summary>One model panel per agent, each drawn with the AgentModelPanelBody template.</summary>
-    private Control BuildModelStepView()
-    {
-        var panels = new ItemsControl
-        {
-            ItemTemplate = new FuncDataTemplate<AgentModelPanelViewModel>((_, _) =>
-                new ContentControl { [!ContentControl.ContentProperty] = new Binding(), ContentTemplate = (IDataTemplate)Resources["AgentModelPanelBody"]! })
-        };
-        panels.Bind(ItemsControl.ItemsSourceProperty, new Binding("Panels"));
-        return panels;
-    }
+    /// <summary>The model page (SetupPages/AgentModelConfigurationPage) over the model step.</summary>
+    private static Control BuildModelStepView() => new SetupPages.AgentModelConfigurationPage();
 
-    /// <summary>The body of one agent's model panel: the agent and its current choice.</summary>
+    /// <summary>
+    /// The body of one agent's (or the shared) model panel: provider, key, base URL, model list or
+    /// model id, the custom provider's fields, and the panel's apply error.
+    /// </summary>
     private static IDataTemplate BuildAgentModelPanelBody() =>
         new FuncDataTemplate<AgentModelPanelViewModel>((_, _) =>
         {
-            var body = new StackPanel { Spacing = 6, Margin = new Thickness(0, 0, 0, 12) };
-            var title = new TextBlock();
-            title.Classes.Add("lz-section-title");
-            title.Bind(TextBlock.TextProperty, new Binding(nameof(AgentModelPanelViewModel.TabHeader)));
-            body.Children.Add(title);
-            var summary = new TextBlock();
-            summary.Classes.Add("lz-supporting");
-            summary.Bind(TextBlock.TextProperty, new Binding(nameof(AgentModelPanelViewModel.SummaryText)));
-            body.Children.Add(summary);
+            var body = new StackPanel { Spacing = 8, Margin = new Thickness(0, 8, 0, 4) };
+            body.Children.Add(Text(nameof(AgentModelPanelViewModel.TabHeader), "lz-section-title"));
+
+            body.Children.Add(Label("Provider"));
+            var provider = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            provider.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AgentModelPanelViewModel.AvailableProviders)));
+            provider.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AgentModelPanelViewModel.SelectedProvider)) { Mode = BindingMode.TwoWay });
+            AutomationProperties.SetName(provider, "Provider");
+            body.Children.Add(provider);
+
+            body.Children.Add(Shown(Label("API key"), nameof(AgentModelPanelViewModel.ShowKeyField)));
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.ApiKey), "API key", nameof(AgentModelPanelViewModel.ShowKeyField), secret: true));
+            body.Children.Add(Shown(Text(nameof(AgentModelPanelViewModel.SelectedProviderGuide), "lz-supporting"), nameof(AgentModelPanelViewModel.ShowKeyField)));
+            body.Children.Add(Shown(Label("Base URL"), nameof(AgentModelPanelViewModel.ShowBaseUrlField)));
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.AdvancedBaseUrl), "Base URL", nameof(AgentModelPanelViewModel.ShowBaseUrlField)));
+
+            var loading = new ProgressBar { IsIndeterminate = true, Height = 3 };
+            loading.Bind(IsVisibleProperty, new Binding(nameof(AgentModelPanelViewModel.IsLoadingModels)));
+            body.Children.Add(loading);
+
+            body.Children.Add(Shown(Label("Model"), nameof(AgentModelPanelViewModel.ShowModelDropdown)));
+            var model = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            model.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AgentModelPanelViewModel.AvailableModelNames)));
+            model.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding(nameof(AgentModelPanelViewModel.SelectedModelIndex)) { Mode = BindingMode.TwoWay });
+            model.Bind(IsVisibleProperty, new Binding(nameof(AgentModelPanelViewModel.ShowModelDropdown)));
+            AutomationProperties.SetName(model, "Model");
+            body.Children.Add(model);
+            body.Children.Add(Shown(Label("Model id"), nameof(AgentModelPanelViewModel.ShowManualModelEntry)));
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.ManualModelId), "Model id", nameof(AgentModelPanelViewModel.ShowManualModelEntry)));
+
+            // Custom (advanced): the provider id, model id and key typed in.
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.AdvancedProviderId), "Provider id", nameof(AgentModelPanelViewModel.AdvancedEnabled)));
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.AdvancedModelId), "Model id", nameof(AgentModelPanelViewModel.AdvancedEnabled)));
+            body.Children.Add(Input(nameof(AgentModelPanelViewModel.AdvancedKey), "API key", nameof(AgentModelPanelViewModel.AdvancedEnabled), secret: true));
+
+            body.Children.Add(Text(nameof(AgentModelPanelViewModel.SummaryText), "lz-supporting"));
+            var error = Text(nameof(AgentModelPanelViewModel.ApplyError), "lz-body");
+            error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("Brush.ErrorText"));
+            body.Children.Add(Shown(error, nameof(AgentModelPanelViewModel.ApplyError), StringConverters.IsNotNullOrEmpty));
             return body;
+
+            static TextBlock Label(string text)
+            {
+                var label = new TextBlock { Text = text };
+                label.Classes.Add("lz-label");
+                return label;
+            }
+
+            static TextBlock Text(string path, string cssClass)
+            {
+                var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+                text.Classes.Add(cssClass);
+                text.Bind(TextBlock.TextProperty, new Binding(path));
+                return text;
+            }
+
+            static TextBox Input(string path, string name, string visibleWhen, bool secret = false)
+            {
+                var input = new TextBox { PlaceholderText = name, PasswordChar = secret ? '\u2022' : default };
+                input.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+                AutomationProperties.SetName(input, name);
+                return Shown(input, visibleWhen);
+            }
+
+            static T Shown<T>(T control, string path, IValueConverter? converter = null) where T : Control
+            {
+                control.Bind(IsVisibleProperty, new Binding(path) { Converter = converter });
+                return control;
+            }
         });
 
+    /// <summary>The local fast path: finish it from Home after setup, or not now.</summary>
     private static Control BuildLocalFastPathStepView()
     {
         var root = new StackPanel { Spacing = 10, MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Stretch };
         var text = new TextBlock
         {
-            Text = "You can finish the local fast path from Home after setup.",
+            Text = "The local fast path answers simple requests with a model on this computer. You can set it up from Home after setup, or decide now not to use it.",
             TextWrapping = TextWrapping.Wrap
         };
         text.Classes.Add("lz-body");
         root.Children.Add(text);
+
+        var later = new RadioButton { GroupName = "fast-path", Content = "Finish from Home after setup" };
+        later.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LocalFastPathStepViewModel.FinishFromHome)) { Mode = BindingMode.TwoWay });
+        root.Children.Add(later);
+        var skip = new RadioButton { GroupName = "fast-path", Content = "Don't use a local fast path" };
+        skip.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LocalFastPathStepViewModel.SkipFastPath)) { Mode = BindingMode.TwoWay });
+        root.Children.Add(skip);
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
         error.Bind(TextBlock.TextProperty, new Binding("SaveError"));

@@ -7,7 +7,7 @@ namespace NorvaNo.SetupWizard.Views.SetupPages
     {
         /// <summary>
         /// Code-behind only loads the markup; the bindings expect an
-        /// AgentModelConfigurationPageViewModel as DataContext.
+        /// ModelStepViewModel as DataContext.
         /// </summary>
         public AgentModelConfigurationPage()
         {
