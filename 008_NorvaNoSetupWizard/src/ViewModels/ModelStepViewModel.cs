@@ -86,6 +86,7 @@ public sealed partial class ModelStepViewModel : WizardStepBase
             : null;
         IsModeToggleChecked = false;
         SelectedTabIndex = 0;
+        ApplyError = null;
         IsStepComplete = false;
         OnPropertyChanged(nameof(Groups));
         OnPropertyChanged(nameof(HasModeToggle));

@@ -91,9 +91,25 @@ public sealed partial class MainWindow
         error.Bind(IsVisibleProperty, new Binding("DeploymentError") { Converter = StringConverters.IsNotNullOrEmpty });
         root.Children.Add(error);
 
+        var line = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        line.Classes.Add("lz-supporting");
+        line.Bind(TextBlock.TextProperty, new Binding("CurrentInstallLine"));
+        root.Children.Add(line);
+
         var agents = new ItemsControl { ItemTemplate = new FuncDataTemplate<AgentDeployStatus>((_, _) => BuildAgentCard()) };
         agents.Bind(ItemsControl.ItemsSourceProperty, new Binding("AgentStatuses"));
         root.Children.Add(agents);
+
+        // The installers' output, behind the details toggle.
+        var toggle = new Button { HorizontalAlignment = HorizontalAlignment.Left };
+        toggle.Classes.Add("lz-quiet");
+        toggle.Bind(ContentControl.ContentProperty, new Binding("DetailsToggleLabel"));
+        toggle.Bind(Button.CommandProperty, new Binding("ToggleDetailsCommand"));
+        root.Children.Add(toggle);
+        var details = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("monospace"), FontSize = 12 };
+        details.Bind(TextBlock.TextProperty, new Binding("DetailsLog"));
+        details.Bind(IsVisibleProperty, new Binding("ShowDetails"));
+        root.Children.Add(details);
 
         return root;
     }
