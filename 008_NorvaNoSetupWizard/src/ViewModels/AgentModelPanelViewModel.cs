@@ -187,7 +187,7 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
             }
             var entry = SelectedModelEntry;
             if (entry != null)
-                return entry.Provider + "/" + entry.Id;
+                return entry.Provider + "/" + StripProviderPrefix(entry.Id, entry.Provider);
             var providerId = SelectedProviderInfo?.Id;
             var manual = ManualModelId.Trim();
             if (providerId != null && manual.Length > 0)
