@@ -12,6 +12,7 @@ using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
+using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
 using NorvaNo.GatewayServer.Decisioning;
@@ -191,6 +192,27 @@ public class Program
         builder.Services.AddSingleton<HostIntegrityClient>();
         builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
         builder.Services.AddHostedService<ApprovalExpirySweep>();
+
+        // Chat (issue 16): sessions and messages, OpenClaw (WebSocket) and Hermes (runs API) replies, approvals in the chat.
+        gatewayOptions.HermesApiKey ??= OpenClawMcpBridgeConfig.ReadHermesApiKey();
+        builder.Services.AddHttpClient("Hermes");
+        builder.Services.AddSingleton<PendingActionBroadcaster>();
+        builder.Services.AddSingleton<ChatDiagnosticsService>();
+        builder.Services.AddSingleton<OpenClawChatConnection>();
+        builder.Services.AddHostedService<OpenClawChatConnectionService>();
+        builder.Services.AddSingleton<OpenClawSessionBinder>();
+        builder.Services.AddSingleton<OpenClawWsChatClient>();
+        builder.Services.AddSingleton<HermesRunsApi>();
+        builder.Services.AddSingleton<HermesSessionBinder>();
+        builder.Services.AddSingleton<HermesApprovalCoordinator>();
+        builder.Services.AddSingleton<HermesChatClient>();
+        builder.Services.AddSingleton<HermesToolsService>();
+        builder.Services.AddSingleton<IAgentChatClientResolver, AgentChatClientResolver>();
+        builder.Services.AddScoped<IChatSessionService, ChatSessionService>();
+        builder.Services.AddScoped<ChatFileStorageService>();
+        builder.Services.AddScoped<OpenClawChatAdminService>();
+        builder.Services.AddScoped<IAgentRuntimeGate, AgentRuntimeGate>();
+        builder.Services.AddHostedService<ChatFileCleanupService>();
 
         builder.Services.AddControllers();
 

@@ -6,7 +6,7 @@
 //                           read from the environment, else from $HERMES_HOME/.env; until stopped
 //   hermes gateway stop     stops the gateway started from this HERMES_HOME
 // HERMES_HOME defaults to ~/.hermes, as Hermes's own does; this stand-in keeps gateway.pid there.
-// /health answers {"status":"ok"}; /v1/models needs `Authorization: Bearer <API_SERVER_KEY>`.
+// /health answers {"status":"ok"}; the /v1 routes (RunsApi.cs) need `Authorization: Bearer <API_SERVER_KEY>`.
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
@@ -61,10 +61,7 @@ async Task<int> RunGatewayAsync()
 
     app.MapGet("/health", () => Results.Json(new { status = "ok" }));
 
-    app.MapGet("/v1/models", (HttpRequest request) =>
-        !string.IsNullOrEmpty(apiKey) && request.Headers.Authorization == "Bearer " + apiKey
-            ? Results.Json(new { data = new[] { new { id = "hermes-agent" } } })
-            : Results.Json(new { error = new { message = "Invalid API key" } }, statusCode: 401));
+    RunsApi.Map(app, apiKey, home);
 
     Directory.CreateDirectory(home);
     File.WriteAllText(pidPath, Environment.ProcessId.ToString(CultureInfo.InvariantCulture));

@@ -2,14 +2,14 @@
 // `openclaw` command NorvaNo runs and the gateway it starts.
 //   openclaw --version              prints this build's version
 //   openclaw gateway run [...]      serves /health and a WebSocket on 127.0.0.1 at the port of
-//                                   openclaw.json's gateway.port (default 18789), until stopped
+//                                   openclaw.json's gateway.port (default 18789), until stopped;
+//                                   the WebSocket's methods are in ChatGateway.cs
 //   openclaw gateway stop           stops the gateway started from this OPENCLAW_STATE_DIR
 //   openclaw config get <path>      prints the value at a dotted path of openclaw.json
 // State lives in OPENCLAW_STATE_DIR (default ~/.openclaw), as OpenClaw's does: openclaw.json and,
 // for this stand-in, gateway.pid.
 using System.Diagnostics;
 using System.Globalization;
-using System.Net.WebSockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 
@@ -48,7 +48,7 @@ async Task<int> RunGatewayAsync()
 
     app.MapGet("/health", () => Results.Json(new { ok = true, version }));
 
-    // The WebSocket stays open until the client closes it; it answers no frames.
+    // The WebSocket speaks the gateway protocol (ChatGateway.cs) until the client closes it.
     app.Map("/", async context =>
     {
         if (!context.WebSockets.IsWebSocketRequest)
@@ -58,15 +58,7 @@ async Task<int> RunGatewayAsync()
         }
 
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
-        var buffer = new byte[16 * 1024];
-        while (socket.State == WebSocketState.Open)
-        {
-            var received = await socket.ReceiveAsync(buffer, context.RequestAborted);
-            if (received.MessageType == WebSocketMessageType.Close)
-            {
-                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-            }
-        }
+        await ChatGateway.ServeAsync(socket, configPath, version, context.RequestAborted);
     });
 
     Directory.CreateDirectory(stateDir);

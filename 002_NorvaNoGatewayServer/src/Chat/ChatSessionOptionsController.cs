@@ -1,13 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using NorvaNo.Contracts.Chat;
-using NorvaNo.GatewayServer.Chat.Persistence;
 using NorvaNo.GatewayServer.Configuration;
-using NorvaNo.GatewayServer.Hub;
-using NorvaNo.GatewayServer.Security;
-using NorvaNo.GatewayServer.Security.Authentication;
-using NorvaNo.GatewayServer.Utilities;
-using NorvaNo.GatewayServer.Work;
 using NorvaNo.Logging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -143,6 +137,11 @@ public sealed class ChatSessionOptionsController : ControllerBase
         // On OpenClaw the admin service decides whether the change took effect immediately.
         // Applied and PendingReason are echoed back as they come rather than assumed.
         SetModelResult result = await _chatAdmin.SetSessionModelAsync(id, model, cancellationToken).ConfigureAwait(false);
+        if (result.Error is not null)
+        {
+            return BadRequest(new { error = result.Error });
+        }
+
         _logger.LogInformation("Chat session {SessionId} model override -> {Model} (applied={Applied})",
             id, model ?? "(default)", result.Applied);
 
@@ -279,7 +278,7 @@ public sealed class ChatSessionOptionsController : ControllerBase
             // backend message through.
             return Ok(new ChatModelsResult(
                 Available: false,
-                Reason: error.Kind == HermesApiErrorKind.Unreachable ? "Hermes is not reachable." : error.Message,
+                Reason: error.Kind == HermesApiFailureKind.Unreachable ? "Hermes is not reachable." : error.Message,
                 Models: Array.Empty<ChatModelItem>()));
         }
 

@@ -11,4 +11,11 @@ public sealed record ChatSessionOverrides(
     string? Model,
     bool ModelPendingApply,
     string? ThinkingLevel,
-    string? FastMode);
+    string? FastMode)
+{
+    /// <summary>The thinking level as chat.send's <c>thinking</c> takes it.</summary>
+    public string? Thinking => ThinkingLevel;
+
+    /// <summary>The stored speed choice ("fast", "standard", "auto").</summary>
+    public string? Speed => FastMode;
+}

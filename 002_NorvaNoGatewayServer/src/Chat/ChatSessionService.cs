@@ -380,7 +380,8 @@ public sealed class ChatSessionService(
     private async Task<ChatMessage> AddMessageAsync(string sessionId, ChatMessageRole role, string content, IReadOnlyList<ProposedAction>? proposedActions, string? correlationId, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sessionId);
-        ArgumentException.ThrowIfNullOrWhiteSpace(content);
+        // Empty text is allowed: an assistant turn may carry only proposed actions or images.
+        ArgumentNullException.ThrowIfNull(content);
 
         var now = clock.UtcNow;
         var messageId = Guid.NewGuid().ToString("N");

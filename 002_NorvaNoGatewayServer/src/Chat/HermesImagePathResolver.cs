@@ -69,7 +69,7 @@ internal static class HermesImagePathResolver
             using var result = RealPathResolver.Resolve(
                 resolved,
                 new[] { cacheImagesRoot },
-                PathOperationIntent.ReadFile,
+                PathOperationIntent.ExistingFileRead,
                 true);
             // A lease is required even on success, because the bytes are read only through it and
             // never by reopening the path.

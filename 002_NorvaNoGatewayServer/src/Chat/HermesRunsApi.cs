@@ -457,7 +457,7 @@ public sealed class HermesRunsApi
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         // The output can never be longer than the input, so a stack buffer of the input's length
         // always fits. Example: "ab/../c" becomes "abc".
-        Span<char> buffer = stackalloc char[id.Length];
+        Span<char> buffer = id.Length <= 256 ? stackalloc char[id.Length] : new char[id.Length];
         var length = 0;
         foreach (var ch in id)
         {

@@ -44,7 +44,7 @@ public sealed class HermesToolsService
             logger.LogDebug("Hermes toolsets fetch failed: {Kind} {Message}", err.Kind, err.Message);
             return new SessionToolsResult(
                 Available: false,
-                Error: err.Kind == HermesApiError.HermesApiFailureKind.NotConfigured
+                Error: err.Kind == HermesApiFailureKind.Unreachable
                     ? "Hermes is not reachable."
                     : err.Message,
                 RuntimeLabel: "hermes",

@@ -60,6 +60,13 @@ public sealed class OpenClawSessionBinder
         return "agent:" + OpenClawAgentId + ":" + Candidate(sessionId);
     }
 
+    /// <summary>The session key a turn rides on; Success is false when none could be had.</summary>
+    public async Task<(bool Success, string? SessionKey)> TryBindAsync(string? sessionId, CancellationToken ct)
+    {
+        var key = await ResolveSessionBindingAsync(sessionId, ct).ConfigureAwait(false);
+        return (!string.IsNullOrWhiteSpace(key), key);
+    }
+
     /// <summary>Resolves the conversation's candidate key through the gateway. When the gateway
     /// returns a key, it is persisted for the conversation and returned. Otherwise the result is
     /// <c>null</c>.</summary>

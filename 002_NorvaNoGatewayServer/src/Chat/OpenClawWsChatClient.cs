@@ -84,6 +84,11 @@ public sealed class OpenClawWsChatClient : IAgentChatClient
     {
         var userMessage = ResolveLatestUserMessage(history);
         var overrides = await GetOverridesAsync(userMessage.SessionId, cancellationToken).ConfigureAwait(false);
+        if (!await _connection.WaitForConnectedAsync(_connectedWaitTimeout, cancellationToken).ConfigureAwait(false))
+        {
+            yield return DiagnosticError(NotRunningMessage);
+            yield break;
+        }
 
         var text = userMessage.Content?.Trim() ?? "";
         var (attachments, sizeError) = await BuildAttachmentsAsync(userMessage, cancellationToken).ConfigureAwait(false);
@@ -110,7 +115,7 @@ public sealed class OpenClawWsChatClient : IAgentChatClient
 
         // The subscription is opened before sessions.messages.subscribe and before chat.send, so
         // no early frame arrives before there is a channel to hold it.
-        var subscription = _connection.SubscribeToSession(sessionKey);
+        using var subscription = _connection.SubscribeToSession(sessionKey);
         await TrySubscribeSessionMessagesAsync(sessionKey, cancellationToken).ConfigureAwait(false);
 
         using var turn = new Turn(this, subscription, sessionKey, userMessage.SessionId,

@@ -3,18 +3,18 @@ namespace NorvaNo.GatewayServer.Chat;
 /// <summary>Wire shapes for GET /api/models and POST /api/models/active (PRF-006).</summary>
 public sealed record ChatModelItem(
     string Id,
-    string Name,
+    string? Title,
     string Provider,
-    bool? Reasoning,
-    bool? Available,
+    bool? Default,
+    bool PinnedSelectable,
     long? ContextWindow);
 
 /// <summary>
-/// When Available is false, Error carries the reason and Models is expected to be empty.
+/// When Available is false, Reason says why and Models is expected to be empty.
 /// </summary>
 public sealed record ChatModelsResult(
     bool Available,
-    string? Error,
+    string? Reason,
     IReadOnlyList<ChatModelItem> Models);
 
 /// <summary>

@@ -3,18 +3,18 @@ namespace NorvaNo.GatewayServer.Chat;
 public sealed record SessionToolsNotice(string Id, string Severity, string Message);
 
 /// <summary>
-/// Description, Source, PluginId, ChannelId and Risk may be null; Tags is never null.
+/// Everything but Id and Status may be null.
 /// </summary>
 public sealed record SessionToolsGroupTool(
     string Id,
-    string Label,
+    string? Label,
     string? Description,
     string? Source,
-    string? PluginId,
-    string? ChannelId,
-    string? Risk,
-    IReadOnlyList<string> Tags,
-    string OpenClawStatus);
+    string? RiskLevel,
+    IReadOnlyList<string>? DefaultProfiles,
+    IReadOnlyList<string>? AllowedChannelPolicies,
+    IReadOnlyList<string>? Categories,
+    string Status);
 
 public sealed record SessionToolsGroup(
     string Id,
@@ -29,7 +29,7 @@ public sealed record SessionToolsGroup(
 public sealed record SessionToolsResult(
     bool Available,
     string? Error,
-    string? AgentId,
-    string? Profile,
+    string? RuntimeLabel,
+    string? ExecutionContext,
     IReadOnlyList<SessionToolsNotice> Notices,
     IReadOnlyList<SessionToolsGroup> Groups);

@@ -93,7 +93,7 @@ public sealed record SendMessageRequest
     /// Not required, so a request built without setting it leaves this null rather than empty;
     /// callers must treat null as no attachments.
     /// </summary>
-    public IReadOnlyList<string> FileIds { get; init; }
+    public IReadOnlyList<string>? FileIds { get; init; }
 }
 
 /// <summary>

@@ -20,7 +20,7 @@ internal sealed class OpenClawGatewayConnection : IDisposable
 {
     private const int DefaultPort = 18789;
     private static readonly TimeSpan MinReconnectDelay = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan MaxReconnectDelay = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MaxReconnectDelay = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan DefaultTickInterval = TimeSpan.FromSeconds(30);
 
     private readonly ILogger _logger;
