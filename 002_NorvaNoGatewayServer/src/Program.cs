@@ -8,11 +8,13 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
+using NorvaNo.Bootstrap.Core.LocalModels;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.LocalModels;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -137,6 +139,26 @@ public class Program
         builder.Services.AddSingleton<SupportBundleJobs>();
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
+
+        // Local models (Ollama): detection, supervision, one background job at a time, and the
+        // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
+        var ollamaDetector = new OllamaDetector(dataDirectory);
+        var ollamaSupervisor = new OllamaSupervisor(dataDirectory, ollamaDetector.DetectAsync,
+            () => LocalFastPathStore.ReadAsync(CancellationToken.None).GetAwaiter().GetResult()?.Recommendation?.ServerSettings ?? new ServerResourceSettings());
+        var hardwareProfiler = new HardwareProfiler();
+        builder.Services.AddSingleton(ollamaDetector);
+        builder.Services.AddSingleton(ollamaSupervisor);
+        builder.Services.AddSingleton(hardwareProfiler);
+        builder.Services.AddSingleton<OllamaJobRunner>();
+        builder.Services.AddSingleton<Func<OllamaInstaller>>(() => new OllamaInstaller(dataDirectory, ollamaDetector, ollamaSupervisor, hardwareProfiler));
+        builder.Services.AddHttpClient("Ollama", client =>
+        {
+            client.BaseAddress = new Uri(OllamaSupervisor.BaseUrl);
+            client.Timeout = Timeout.InfiniteTimeSpan;
+        });
+        builder.Services.AddSingleton<ILocalFastPathStateProvider, LocalFastPathStateProvider>();
+        builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
+            sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)

@@ -72,7 +72,8 @@ app.MapPost("/api/pull", async (HttpContext context) =>
     for (var step = 0; step <= 4; step++)
     {
         await Line(new { status = $"pulling {digest[..12]}", digest = "sha256:" + digest, total = size, completed = size * step / 4 });
-        await Task.Delay(50);
+        // At about 1 GB/s: a quarter of the model's size a step.
+        await Task.Delay(TimeSpan.FromMilliseconds(size / 4 / 1_000_000.0));
     }
 
     await Line(new { status = "verifying sha256 digest" });

@@ -264,7 +264,7 @@ public sealed class WorkspaceStore
         using var result = RealPathResolver.Resolve(
             entry.Path,
             [],
-            PathOperationIntent.DirectoryRoot);
+            PathOperationIntent.WorkspaceConfiguration);
         if (!result.Success || result.Snapshot is null)
         {
             throw new InvalidOperationException("Workspace root could not be resolved safely.");
@@ -301,7 +301,7 @@ public sealed class WorkspaceStore
         using var result = RealPathResolver.Resolve(
             entry.Path,
             [],
-            PathOperationIntent.DirectoryRoot);
+            PathOperationIntent.WorkspaceConfiguration);
         if (!result.Success ||
             result.Snapshot is null ||
             !string.Equals(
@@ -325,7 +325,7 @@ public sealed class WorkspaceStore
         using var result = RealPathResolver.Resolve(
             raw.Trim(),
             [],
-            PathOperationIntent.DirectoryRoot);
+            PathOperationIntent.WorkspaceConfiguration);
         // Returns an empty string on any resolution failure; callers treat empty as invalid rather
         // than catching exceptions.
         return result.Success && result.Snapshot is not null

@@ -32,6 +32,16 @@ public sealed class LocalModelInventoryEnricher
     }
 
     /// <summary>
+    /// The enricher over the "Ollama" HTTP client: reachable when the server answers its
+    /// health probe, pulled models from /api/tags.
+    /// </summary>
+    internal static LocalModelInventoryEnricher Create(
+        ILocalFastPathStateProvider stateProvider,
+        OllamaSupervisor supervisor,
+        IHttpClientFactory httpClientFactory)
+        => new(stateProvider, supervisor.IsRunningAsync, ct => ReadPulledOllamaModelsAsync(httpClientFactory, ct));
+
+    /// <summary>
     /// Returns the base inventory when nothing local is found — the same
     /// reference, so callers can skip a rebuild in the common no-Ollama case.
     /// </summary>
@@ -147,14 +157,14 @@ public sealed class LocalModelInventoryEnricher
             return;
         }
 
-        // No credential concept: NoneRequired, never NotProvided — the locked
+        // No credential concept: KeylessLocal, never NotProvided — the locked
         // no-credential wording for local providers.
         providers.Add(new ProviderConnection
         {
             AgentId = agentId,
             ProviderId = providerId,
             DisplayName = displayName,
-            AuthKind = ProviderAuthKind.NoneRequired,
+            AuthKind = ProviderAuthKind.KeylessLocal,
             CredentialPresent = false,
             Endpoint = endpoint,
             Availability = ProviderAvailability.Connected,

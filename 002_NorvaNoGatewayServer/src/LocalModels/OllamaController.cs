@@ -76,7 +76,7 @@ public sealed class OllamaController : ControllerBase {
                     EndpointUrl = featureState.Model?.EndpointUrl
                 }
             },
-            LinuxInstallOptions = OperatingSystem.IsLinux() && hardware.GpuState == GpuDriverState.GpuWithoutDriver ? BuildLinuxInstallOptions() : null
+            LinuxInstallOptions = OperatingSystem.IsLinux() && hardware.GpuState == GpuDriverState.DetectedNoDriver ? BuildLinuxInstallOptions() : null
         });
     }
 
@@ -122,7 +122,7 @@ public sealed class OllamaController : ControllerBase {
             // The script fallback is accepted only in the same hardware state in which status
             // offers it, so a client cannot pick it on a machine where the status endpoint would
             // not list it.
-            if (hardware.GpuState != GpuDriverState.GpuWithoutDriver) {
+            if (hardware.GpuState != GpuDriverState.DetectedNoDriver) {
                 return UnprocessableEntity(new {
                     error = "The script fallback is only offered when GPU hardware is present without a working driver; use the primary install path."
                 });

@@ -21,6 +21,9 @@ public enum PathOperationIntent
 
     /// <summary>Resolve an existing root directory itself.</summary>
     DirectoryRoot,
+
+    /// <summary>Resolve a workspace root being configured; like <see cref="DirectoryRoot"/>, it needs no roots.</summary>
+    WorkspaceConfiguration,
 }
 
 /// <summary>

@@ -34,6 +34,12 @@ public static class RealPathResolver
         PathOperationIntent intent,
         bool acquireLease)
     {
+        // A workspace root being configured is resolved as a root itself.
+        if (intent == PathOperationIntent.WorkspaceConfiguration)
+        {
+            intent = PathOperationIntent.DirectoryRoot;
+        }
+
         try
         {
             // DirectoryRoot resolves a root itself and needs no configured roots; every other
