@@ -9,12 +9,21 @@ using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.Bootstrap.Core.LocalModels;
+using NorvaNo.Bootstrap.Core.Tuning;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Cost;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
+using NorvaNo.GatewayServer.Cost.HermesAuxModels;
+using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
+using NorvaNo.GatewayServer.Cost.HermesFailover;
+using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
+using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.Savings;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
 using NorvaNo.GatewayServer.LocalModels;
@@ -163,6 +172,28 @@ public class Program
         builder.Services.AddSingleton<ILocalFastPathStateProvider, LocalFastPathStateProvider>();
         builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
             sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
+
+        // Cost (issue 20): usage collectors (singletons that are also the hosted services, so
+        // RequestRefreshAsync reaches the running instance), pricing, the cost queries and the
+        // Hermes tuning settings stores.
+        builder.Services.AddSingleton<PricingResolver>();
+        builder.Services.AddSingleton<SavingsCalculator>();
+        builder.Services.AddSingleton<CostSettingsStore>();
+        builder.Services.AddSingleton<CollectorStatus>();
+        builder.Services.AddSingleton<HermesCollectorStatus>();
+        builder.Services.AddSingleton<HygieneStateStore>();
+        builder.Services.AddSingleton<HeartbeatStateStore>();
+        builder.Services.AddSingleton<HermesAuxModelsSettingsStore>();
+        builder.Services.AddSingleton<HermesContextHygieneSettingsStore>();
+        builder.Services.AddSingleton<HermesFailoverSettingsStore>();
+        builder.Services.AddSingleton<HermesLocalFastPathSettingsStore>();
+        builder.Services.AddSingleton<HermesAuxLocalOptionsProvider>();
+        builder.Services.AddSingleton<FallbackChainCostOrderer>();
+        builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
+        builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<HermesUsageCollector>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
+        builder.Services.AddScoped<CostQueryService>();
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)

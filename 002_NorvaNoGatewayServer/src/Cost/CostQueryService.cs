@@ -96,7 +96,7 @@ public sealed class CostQueryService
         // Only explicit routes with both a provider and a model after trimming count. Targets are
         // deduplicated ignoring case, so "A/x" and "a/X" collapse into one.
         var routed = doc.Tasks.Values
-            .Where(r => r.Kind == AuxRouteKind.Route)
+            .Where(r => r.Kind != AuxRouteKind.Off)
             .Select(r => (Provider: r.Provider?.Trim(), Model: r.Model?.Trim()))
             .Where(r => !string.IsNullOrEmpty(r.Provider) && !string.IsNullOrEmpty(r.Model))
             .Select(r => $"{r.Provider}/{r.Model}")

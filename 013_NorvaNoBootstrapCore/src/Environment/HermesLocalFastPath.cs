@@ -2,6 +2,8 @@ namespace NorvaNo.Bootstrap.Core.Environment;
 
 public sealed record HermesLocalFastPathPlan
 {
+    public const string DelegationModel_OAuthPrimaryWithLocalFallback = "oauth_primary_with_local_fallback";
+
     public bool RegisterLocalProvider { get; init; }
 
     /// <summary>

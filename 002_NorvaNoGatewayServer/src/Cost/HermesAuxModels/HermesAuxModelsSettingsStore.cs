@@ -176,10 +176,10 @@ public sealed class HermesAuxModelsSettingsStore
         // Rename over the existing file with overwrite so the saved file is only ever the old
         // complete document or the new one; without overwrite the move throws once a file exists.
         File.Move(tempPath, path, overwrite: true);
-        // Counts only tasks whose route kind is not Inherit; owned keys are counted whatever the
+        // Counts only tasks whose route kind is not Off; owned keys are counted whatever the
         // plan holds.
         _logger.LogInformation(
             "Hermes aux-models settings saved: enabled={Enabled} routedTasks={Routed} ownedKeys={Owned}.",
-            doc.EnableAuxRouting, doc.Tasks.Count(t => t.Value.Kind != AuxRouteKind.Inherit), doc.OwnedKeys.Count);
+            doc.EnableAuxRouting, doc.Tasks.Count(t => t.Value.Kind != AuxRouteKind.Off), doc.OwnedKeys.Count);
     }
 }
