@@ -181,7 +181,7 @@ public sealed class AgentConfigController : ControllerBase
                 .Distinct(System.StringComparer.Ordinal)
                 .ToList();
             return merged.FinalConfig;
-        }, preWriteReason: "pre-write:editor");
+        }, snapshotTrigger: "pre-write:editor");
 
         // This must come before the result.Success check: a validation abort also surfaces as an
         // unsuccessful result, and this order is what returns 422 instead of 500.
@@ -197,7 +197,7 @@ public sealed class AgentConfigController : ControllerBase
         {
             return StatusCode(StatusCodes.Status500InternalServerError, new ConfigErrorResponse
             {
-                Errors = [result.ErrorMessage ?? "Failed to write configuration."],
+                Errors = [result.Error ?? "Failed to write configuration."],
             });
         }
 
@@ -405,7 +405,7 @@ public sealed class AgentConfigController : ControllerBase
                 .Distinct(System.StringComparer.Ordinal)
                 .ToList();
             return merged.FinalConfig;
-        }, preWriteReason: "pre-write:restore");
+        }, snapshotTrigger: "pre-write:restore");
 
         // As in SaveConfig, validation errors are checked first so an aborted restore returns 422
         // rather than 500.
@@ -421,7 +421,7 @@ public sealed class AgentConfigController : ControllerBase
         {
             return StatusCode(StatusCodes.Status500InternalServerError, new ConfigErrorResponse
             {
-                Errors = [result.ErrorMessage ?? "Failed to restore configuration."],
+                Errors = [result.Error ?? "Failed to restore configuration."],
             });
         }
 

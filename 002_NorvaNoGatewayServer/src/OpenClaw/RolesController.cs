@@ -205,7 +205,7 @@ public sealed class RolesController : ControllerBase
             // Only a positive recommended num_ctx is passed on. A matrix entry with 0 or a
             // negative value, or no matching entry, yields null, so the adapter gets no context
             // hint.
-            var ctx = entry?.RecommendedNumCtx is > 0 ? entry.RecommendedNumCtx : null;
+            var ctx = entry?.RecommendedNumCtx is > 0 ? entry.RecommendedNumCtx : (int?)null;
             return (null, ctx);
         }
 
@@ -563,7 +563,7 @@ public sealed class RolesController : ControllerBase
         var adapter = AdapterFactory(resolved, InstallModeResolver());
         var result = adapter.ApplyRole(new RoleAssignment
         {
-            Role = ModelRole.SubAgent,
+            Role = ModelRole.Subagent,
             OrderedModels = new[] { ToModel(inventory, request.ProviderId, request.ModelId) },
         });
 
@@ -604,7 +604,7 @@ public sealed class RolesController : ControllerBase
 
         var isHermes = string.Equals(resolved, HermesAgent, StringComparison.Ordinal);
         var adapter = AdapterFactory(resolved, InstallModeResolver());
-        var result = adapter.ClearRole(ModelRole.SubAgent);
+        var result = adapter.ClearRole(ModelRole.Subagent);
         if (!result.Success)
         {
             return BadRequest(Err(result.Error ?? "Failed to clear the Subagent model."));
@@ -902,20 +902,20 @@ public sealed class RolesController : ControllerBase
     {
         // Every role in this list is editable, and any other role value is reported as read-only.
         var editable = state.Role is ModelRole.Main or ModelRole.Fallback or ModelRole.Image
-            or ModelRole.Background or ModelRole.SubAgent;
+            or ModelRole.Background or ModelRole.Subagent;
 
         // Background and Sub-agent link to the background cost-controls page.
         string? advancedHref = state.Role switch
         {
             ModelRole.Background => "/admin/cost-controls/background",
-            ModelRole.SubAgent => "/admin/cost-controls/background",
+            ModelRole.Subagent => "/admin/cost-controls/background",
             _ => null,
         };
 
         string? overlayHint = null;
         // The hint appears only on the sub-agent card, and only while the overlay currently
         // manages it.
-        if (state.Role == ModelRole.SubAgent && subagentOverlayActive)
+        if (state.Role == ModelRole.Subagent && subagentOverlayActive)
         {
             overlayHint = isHermes
                 ? "Assigning here turns off local sub-agent delegation so your model choice takes effect."

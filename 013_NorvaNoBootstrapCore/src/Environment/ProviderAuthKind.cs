@@ -6,4 +6,5 @@ public enum ProviderAuthKind
     ApiKey,
     KeylessLocal,
     OAuthDelegated,
+    NoneRequired,
 }

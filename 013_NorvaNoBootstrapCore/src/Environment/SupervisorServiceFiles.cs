@@ -25,6 +25,9 @@ public static class SupervisorServiceFiles
     public static SupervisorServiceApplyResult? TryReadResult(string dataDirectory) =>
         ConfigJsonFile.TryRead<SupervisorServiceApplyResult>(dataDirectory, ResultFileName);
 
+    public static void WriteMarker(string dataDirectory, SupervisorServiceMarker marker) =>
+        ConfigJsonFile.Write(dataDirectory, MarkerFileName, marker);
+
     /// <summary>Null when no registration was recorded or the marker is unreadable.</summary>
     public static SupervisorServiceMarker? TryReadMarker(string dataDirectory) =>
         ConfigJsonFile.TryRead<SupervisorServiceMarker>(dataDirectory, MarkerFileName);

@@ -8,8 +8,8 @@ namespace NorvaNo.Core.Supervision;
 /// Picks up the background-service change the Gateway queues in
 /// <c>config/supervisor-service-pending.json</c> and reports the outcome to the Gateway's
 /// <c>apply-result</c> route (or, when the Gateway is unreachable, straight into the result file).
-/// A Stop request stops this supervisor; Start is already satisfied by it running. This build
-/// has no service registration code, so Register and Unregister are reported as failed.
+/// A Stop request stops this supervisor; Start is already satisfied by it running; Register and
+/// Unregister go through <see cref="SupervisorServiceRegistration"/>.
 /// </summary>
 public sealed class SupervisorServicePickupService : IDisposable
 {
@@ -55,14 +55,20 @@ public sealed class SupervisorServicePickupService : IDisposable
                     continue;
 
                 var registered = SupervisorServiceFiles.TryReadMarker(_dataRoot)?.Registered ?? false;
-                var (status, detail) = pending.Action switch
+                var mechanism = SupervisorServiceFiles.TryReadMarker(_dataRoot)?.Mechanism;
+                (string? status, string? detail) = pending.Action switch
                 {
                     SupervisorServiceAction.Start => ("Applied", "The background service is running."),
                     SupervisorServiceAction.Stop => ("Applied", "The background service is stopping."),
-                    _ => ("Failed", "Registering the background service is not available in this build."),
+                    _ => (null, null),
                 };
+                if (status is null)
+                {
+                    (status, detail, registered, mechanism) = await SupervisorServiceRegistration.ApplyAsync(
+                        pending.Action, _dataRoot, System.Environment.ProcessPath!, ct).ConfigureAwait(false);
+                }
                 _onStatus($"Background service {pending.Action}: {detail}");
-                await ReportAsync(pending, status, detail, registered, ct).ConfigureAwait(false);
+                await ReportAsync(pending, status!, detail!, registered, mechanism, ct).ConfigureAwait(false);
                 if (pending.Action == SupervisorServiceAction.Stop)
                     await _onRestartRequested(pending).ConfigureAwait(false);
             }
@@ -77,7 +83,7 @@ public sealed class SupervisorServicePickupService : IDisposable
         }
     }
 
-    private async Task ReportAsync(PendingSupervisorServiceChange pending, string status, string detail, bool registered, CancellationToken ct)
+    private async Task ReportAsync(PendingSupervisorServiceChange pending, string status, string detail, bool registered, string? mechanism, CancellationToken ct)
     {
         try
         {
@@ -92,7 +98,7 @@ public sealed class SupervisorServicePickupService : IDisposable
                     status,
                     detail,
                     observedRegistered = registered,
-                    mechanism = (string?)null,
+                    mechanism,
                 }),
             };
             request.Headers.Add("X-Admin-Key", _adminKey);
@@ -107,7 +113,7 @@ public sealed class SupervisorServicePickupService : IDisposable
         }
 
         SupervisorServiceFiles.WriteResult(_dataRoot, new SupervisorServiceApplyResult(
-            pending.RequestId, pending.Action, status, detail, registered, null, DateTimeOffset.UtcNow));
+            pending.RequestId, pending.Action, status, detail, registered, mechanism, DateTimeOffset.UtcNow));
         SupervisorServiceFiles.DeletePending(_dataRoot);
     }
 
