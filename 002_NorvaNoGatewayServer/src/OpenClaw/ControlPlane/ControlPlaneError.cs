@@ -22,4 +22,6 @@ public sealed record ControlPlaneError
     /// Nullable so that "not stated" stays distinct from an explicit false.
     /// </summary>
     [JsonPropertyName("retryable")]  public bool?   Retryable { get; init; }
+    /// <summary>Null leaves the wait to the caller; otherwise milliseconds before a retry.</summary>
+    [JsonPropertyName("retryAfterMs")] public int? RetryAfterMs { get; init; }
 }

@@ -5,29 +5,6 @@ namespace NorvaNo.GatewayServer.OpenClaw.ControlPlane;
 
 // === SHARED WIRE DTOs ===
 
-internal sealed record ControlPlaneError
-{
-    /// <summary>
-    /// Code and Message default to empty strings, so a reply missing them yields empty text rather
-    /// than null.
-    /// </summary>
-    [JsonPropertyName("code")]
-    public string Code { get; init; } = "";
-
-    [JsonPropertyName("message")]
-    public string Message { get; init; } = "";
-
-    [JsonPropertyName("retryable")]
-    public bool? Retryable { get; init; }
-
-    /// <summary>
-    /// Null leaves the wait to the caller; a value is a delay in milliseconds, so 1500 means 1.5
-    /// seconds.
-    /// </summary>
-    [JsonPropertyName("retryAfterMs")]
-    public int? RetryAfterMs { get; init; }
-}
-
 internal sealed record ControlPlaneRequestFrame
 {
     /// <summary>
