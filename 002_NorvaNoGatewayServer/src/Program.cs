@@ -14,6 +14,8 @@ using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.OpenClaw;
+using NorvaNo.GatewayServer.OpenClaw.ControlPlane;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -143,6 +145,13 @@ public class Program
         builder.Services.AddSingleton<SupportBundleJobs>();
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
+
+        // OpenClaw control plane and agent configuration (config editor schema refresh): one
+        // client instance behind both its class and its interface, kept connected by its service.
+        builder.Services.AddSingleton<OpenClawControlPlaneClient>();
+        builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
+        builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
+        builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)
