@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
 using NorvaNo.Bootstrap.Core.LocalModels;
@@ -27,6 +28,8 @@ using NorvaNo.GatewayServer.Cost.Savings;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
 using NorvaNo.GatewayServer.LocalModels;
+using NorvaNo.GatewayServer.OpenClaw;
+using NorvaNo.GatewayServer.OpenClaw.ControlPlane;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -93,7 +96,12 @@ public class Program
             DataDirectory = dataDirectory,
             GatewayUrl = $"http://localhost:{gatewayPort}",
         };
-        builder.Configuration.GetSection("Gateway").Bind(gatewayOptions);
+        // The agents come from the setup's active-agent file, as the supervisor's boot plan reads them;
+        // a --Gateway:* setting still overrides.
+        var gatewaySection = builder.Configuration.GetSection("Gateway");
+        gatewaySection.Bind(gatewayOptions);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.ActiveAgent)).Exists()) gatewayOptions.ActiveAgent = ActiveAgentStore.Read(dataDirectory);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.InstalledAgents)).Exists()) gatewayOptions.InstalledAgents = ActiveAgentStore.ReadInstalled(dataDirectory);
         gatewayOptions.AdminKey ??= AdminKeySecretStore.Ensure(
             dataDirectory,
             OpenClawMcpBridgeConfig.ResolveSecretStoreExePath,
@@ -153,6 +161,13 @@ public class Program
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
 
+        // OpenClaw control plane and agent configuration (config editor schema refresh): one
+        // client instance behind both its class and its interface, kept connected by its service.
+        builder.Services.AddSingleton<OpenClawControlPlaneClient>();
+        builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
+        builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
+        builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
+
         // Local models (Ollama): detection, supervision, one background job at a time, and the
         // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
         var ollamaDetector = new OllamaDetector(dataDirectory);
@@ -191,6 +206,8 @@ public class Program
         builder.Services.AddSingleton<FallbackChainCostOrderer>();
         builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
         builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<UsageCollectorService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<UsageCollectorService>());
         builder.Services.AddSingleton<HermesUsageCollector>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
         builder.Services.AddScoped<CostQueryService>();
