@@ -24,6 +24,7 @@ using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
 using NorvaNo.GatewayServer.Cost.HermesFailover;
 using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
 using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.Routing;
 using NorvaNo.GatewayServer.Cost.Savings;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
@@ -211,6 +212,12 @@ public class Program
         builder.Services.AddSingleton<HermesUsageCollector>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
         builder.Services.AddScoped<CostQueryService>();
+        builder.Services.AddSingleton<HeartbeatCollapseSettingsStore>();
+        builder.Services.AddSingleton<TierRoutingSettingsStore>();
+        builder.Services.AddSingleton<RoutingStateStore>();
+        builder.Services.AddSingleton<RoutingChainResolver>();
+        builder.Services.AddSingleton<TierRoutingControlLoop>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<TierRoutingControlLoop>());
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)

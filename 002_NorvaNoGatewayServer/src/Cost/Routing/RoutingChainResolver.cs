@@ -267,7 +267,7 @@ public sealed class RoutingChainResolver
         // then returns a warning.
         try
         {
-            var status = OpenClawModelService.GetModelStatus(OpenClawInstallMode.ControlPlane);
+            var status = OpenClawModelService.GetModelStatus(OpenClawInstallMode.Unknown);
             return string.IsNullOrWhiteSpace(status.DefaultModel) ? null : status.DefaultModel;
         }
         catch (Exception ex)
