@@ -1,7 +1,6 @@
 using System.Linq;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.GatewayServer.Cost.Hygiene;
-using NorvaNo.GatewayServer.Cost.Pricing;
 using NorvaNo.GatewayServer.Persistence;
 
 namespace NorvaNo.GatewayServer.Cost.PromptCache;
