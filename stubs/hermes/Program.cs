@@ -60,6 +60,7 @@ async Task<int> RunGatewayAsync()
     var app = builder.Build();
 
     app.MapGet("/health", () => Results.Json(new { status = "ok" }));
+    UsageApi.Map(app, apiKey);
 
     app.MapGet("/v1/models", (HttpRequest request) =>
         !string.IsNullOrEmpty(apiKey) && request.Headers.Authorization == "Bearer " + apiKey
