@@ -6,8 +6,11 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
+using NorvaNo.Bootstrap.Core.LocalModels;
+using NorvaNo.Bootstrap.Core.Tuning;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Approvals;
@@ -15,8 +18,22 @@ using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Cost;
+using NorvaNo.GatewayServer.Cost.Failover;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
+using NorvaNo.GatewayServer.Cost.HermesAuxModels;
+using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
+using NorvaNo.GatewayServer.Cost.HermesFailover;
+using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
+using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.PromptCache;
+using NorvaNo.GatewayServer.Cost.Routing;
+using NorvaNo.GatewayServer.Cost.Savings;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
+using NorvaNo.GatewayServer.LocalModels;
+using NorvaNo.GatewayServer.OpenClaw;
+using NorvaNo.GatewayServer.OpenClaw.ControlPlane;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -83,7 +100,12 @@ public class Program
             DataDirectory = dataDirectory,
             GatewayUrl = $"http://localhost:{gatewayPort}",
         };
-        builder.Configuration.GetSection("Gateway").Bind(gatewayOptions);
+        // The agents come from the setup's active-agent file, as the supervisor's boot plan reads them;
+        // a --Gateway:* setting still overrides.
+        var gatewaySection = builder.Configuration.GetSection("Gateway");
+        gatewaySection.Bind(gatewayOptions);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.ActiveAgent)).Exists()) gatewayOptions.ActiveAgent = ActiveAgentStore.Read(dataDirectory);
+        if (!gatewaySection.GetSection(nameof(GatewayOptions.InstalledAgents)).Exists()) gatewayOptions.InstalledAgents = ActiveAgentStore.ReadInstalled(dataDirectory);
         gatewayOptions.AdminKey ??= AdminKeySecretStore.Ensure(
             dataDirectory,
             OpenClawMcpBridgeConfig.ResolveSecretStoreExePath,
@@ -142,6 +164,66 @@ public class Program
         builder.Services.AddSingleton<SupportBundleJobs>();
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
+
+        // OpenClaw control plane and agent configuration (config editor schema refresh): one
+        // client instance behind both its class and its interface, kept connected by its service.
+        builder.Services.AddSingleton<OpenClawControlPlaneClient>();
+        builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
+        builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
+        builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
+
+        // Local models (Ollama): detection, supervision, one background job at a time, and the
+        // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
+        var ollamaDetector = new OllamaDetector(dataDirectory);
+        var ollamaSupervisor = new OllamaSupervisor(dataDirectory, ollamaDetector.DetectAsync,
+            () => LocalFastPathStore.ReadAsync(CancellationToken.None).GetAwaiter().GetResult()?.Recommendation?.ServerSettings ?? new ServerResourceSettings());
+        var hardwareProfiler = new HardwareProfiler();
+        builder.Services.AddSingleton(ollamaDetector);
+        builder.Services.AddSingleton(ollamaSupervisor);
+        builder.Services.AddSingleton(hardwareProfiler);
+        builder.Services.AddSingleton<OllamaJobRunner>();
+        builder.Services.AddSingleton<Func<OllamaInstaller>>(() => new OllamaInstaller(dataDirectory, ollamaDetector, ollamaSupervisor, hardwareProfiler));
+        builder.Services.AddHttpClient("Ollama", client =>
+        {
+            client.BaseAddress = new Uri(OllamaSupervisor.BaseUrl);
+            client.Timeout = Timeout.InfiniteTimeSpan;
+        });
+        builder.Services.AddSingleton<ILocalFastPathStateProvider, LocalFastPathStateProvider>();
+        builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
+            sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
+
+        // Cost (issue 20): usage collectors (singletons that are also the hosted services, so
+        // RequestRefreshAsync reaches the running instance), pricing, the cost queries and the
+        // Hermes tuning settings stores.
+        builder.Services.AddSingleton<PricingResolver>();
+        builder.Services.AddSingleton<SavingsCalculator>();
+        builder.Services.AddSingleton<CostSettingsStore>();
+        builder.Services.AddSingleton<CollectorStatus>();
+        builder.Services.AddSingleton<HermesCollectorStatus>();
+        builder.Services.AddSingleton<HygieneStateStore>();
+        builder.Services.AddSingleton<HeartbeatStateStore>();
+        builder.Services.AddSingleton<HermesAuxModelsSettingsStore>();
+        builder.Services.AddSingleton<HermesContextHygieneSettingsStore>();
+        builder.Services.AddSingleton<HermesFailoverSettingsStore>();
+        builder.Services.AddSingleton<HermesLocalFastPathSettingsStore>();
+        builder.Services.AddSingleton<HermesAuxLocalOptionsProvider>();
+        builder.Services.AddSingleton<FallbackChainCostOrderer>();
+        builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
+        builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<UsageCollectorService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<UsageCollectorService>());
+        builder.Services.AddSingleton<HermesUsageCollector>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
+        builder.Services.AddScoped<CostQueryService>();
+        builder.Services.AddSingleton<HeartbeatCollapseSettingsStore>();
+        builder.Services.AddSingleton<PromptCacheSettingsStore>();
+        builder.Services.AddSingleton<CachePlanService>();
+        builder.Services.AddSingleton<FailoverCollectorStatus>();
+        builder.Services.AddSingleton<TierRoutingSettingsStore>();
+        builder.Services.AddSingleton<RoutingStateStore>();
+        builder.Services.AddSingleton<RoutingChainResolver>();
+        builder.Services.AddSingleton<TierRoutingControlLoop>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<TierRoutingControlLoop>());
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)

@@ -60,6 +60,7 @@ async Task<int> RunGatewayAsync()
     var app = builder.Build();
 
     app.MapGet("/health", () => Results.Json(new { status = "ok" }));
+    UsageApi.Map(app, apiKey);
 
     RunsApi.Map(app, apiKey, home);
 

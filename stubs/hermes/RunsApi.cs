@@ -236,6 +236,7 @@ static class RunsApi
                 text = await StreamAsync(run, Reply(message));
             }
 
+            UsageApi.RecordRun(sessionKey, run.Model, message, text);
             run.Status = "completed";
             run.Output = text;
             run.Emit("run.completed", new JsonObject { ["output"] = text });

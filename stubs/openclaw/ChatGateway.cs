@@ -138,7 +138,7 @@ static class ChatGateway
                     continue;
                 }
 
-                await client.SendAsync(Handle(id, method, parameters, configPath));
+                await client.SendAsync(Handle(id, method, parameters, configPath, version));
             }
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or JsonException)
@@ -150,7 +150,7 @@ static class ChatGateway
         }
     }
 
-    private static JsonObject Handle(string id, string method, JsonObject p, string configPath)
+    private static JsonObject Handle(string id, string method, JsonObject p, string configPath, string version)
     {
         switch (method)
         {
@@ -221,7 +221,10 @@ static class ChatGateway
                 return Ok(id, new JsonObject { ["profile"] = (string?)ReadConfig(configPath)?["tools"]?["profile"], ["groups"] = new JsonArray(groups) });
             }
             default:
-                return Error(id, "INVALID_REQUEST", $"unknown method: {method}");
+                // Usage (UsageMethods.cs) and control-plane (ControlPlaneMethods.cs) methods.
+                return UsageMethods.TryHandle(method, configPath, out var usage) ? Ok(id, usage!)
+                    : ControlPlaneMethods.TryHandle(method, configPath, version, out var controlPlane) ? Ok(id, controlPlane!)
+                    : Error(id, "INVALID_REQUEST", $"unknown method: {method}");
         }
     }
 
@@ -270,12 +273,12 @@ static class ChatGateway
         }
 
         reply.Append('.');
-        _ = Task.Run(() => StreamReplyAsync(run, session, reply.ToString()));
+        _ = Task.Run(() => StreamReplyAsync(run, session, message, reply.ToString()));
         return Ok(id, new JsonObject { ["runId"] = run.Id, ["status"] = "started" });
     }
 
     /// <summary>A delta per word (100 ms apart), then final; an abort ends it with "aborted".</summary>
-    private static async Task StreamReplyAsync(Run run, Session session, string reply)
+    private static async Task StreamReplyAsync(Run run, Session session, string message, string reply)
     {
         var seq = 0;
         var state = "final";
@@ -301,6 +304,7 @@ static class ChatGateway
             session.Messages.Add(TranscriptMessage("assistant", run.Text));
         }
 
+        UsageMethods.RecordTurn(run.SessionKey, session.Model, message, run.Text);
         await BroadcastAsync(ChatEvent(run, ++seq, state, null));
         s_runs.TryRemove(run.Id, out _);
     }
