@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting;
+using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.GatewayServer.Configuration;
 using NorvaNo.GatewayServer.LocalModels;
 
@@ -8,7 +10,9 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 /// Evaluates tier routing at start and whenever asked: with routing on and the kill switch off it
 /// composes the chain (the manual chain when one is saved, else the profile's chain from
 /// <see cref="RoutingChainResolver"/>, local-first when asked and a Local Fast Path is active) and
-/// records it in <see cref="RoutingStateStore"/>; otherwise it records an empty chain.
+/// records it in <see cref="RoutingStateStore"/>; otherwise it records an empty chain. The chain's
+/// fallbacks are written to OpenClaw's <c>agents.defaults.model.fallbacks</c> when they differ (the
+/// role adapter leaves that key to this reconciler).
 /// </summary>
 public sealed class TierRoutingControlLoop : BackgroundService
 {
@@ -39,12 +43,14 @@ public sealed class TierRoutingControlLoop : BackgroundService
         if (!settings.EnableTierRouting || settings.KillSwitchEngaged)
         {
             _state.SetChain(new RoutingChainStatus());
+            WriteFallbacks([]);
             return new TierRoutingEvaluation([]);
         }
 
         if (settings.ManualFallbacks.Count > 0)
         {
             _state.SetChain(new RoutingChainStatus { Fallbacks = settings.ManualFallbacks });
+            WriteFallbacks(settings.ManualFallbacks);
             return new TierRoutingEvaluation([]);
         }
 
@@ -58,7 +64,36 @@ public sealed class TierRoutingControlLoop : BackgroundService
             Fallbacks = resolution.Fallbacks,
             Warnings = resolution.Warnings,
         });
+        if (resolution.HasChain)
+        {
+            WriteFallbacks(resolution.Fallbacks);
+        }
+
         return new TierRoutingEvaluation(resolution.Warnings);
+    }
+
+    /// <summary>
+    /// Sets agents.defaults.model.fallbacks (a plain-string model becomes {primary}); nothing is
+    /// written when the list is already the same, or when there is none to clear.
+    /// </summary>
+    private static void WriteFallbacks(IReadOnlyList<string> fallbacks)
+    {
+        OpenClawConfigManager.WriteFullConfigUnderLock(root =>
+        {
+            var model = root["agents"]?["defaults"]?["model"];
+            var current = (model as JsonObject)?["fallbacks"] as JsonArray;
+            if ((current?.Select(f => f?.GetValue<string>()) ?? []).SequenceEqual(fallbacks) || (current is null && fallbacks.Count == 0))
+            {
+                return null;
+            }
+
+            var agents = root["agents"] as JsonObject ?? (JsonObject)(root["agents"] = new JsonObject());
+            var defaults = agents["defaults"] as JsonObject ?? (JsonObject)(agents["defaults"] = new JsonObject());
+            var modelObject = model as JsonObject ?? (model is JsonValue primary ? new JsonObject { ["primary"] = primary.GetValue<string>() } : new JsonObject());
+            modelObject["fallbacks"] = new JsonArray(fallbacks.Select(f => (JsonNode?)f).ToArray());
+            defaults["model"] = modelObject;
+            return root;
+        }, "tier-routing");
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
