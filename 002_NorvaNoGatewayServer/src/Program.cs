@@ -9,11 +9,25 @@ using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
+using NorvaNo.Bootstrap.Core.LocalModels;
+using NorvaNo.Bootstrap.Core.Tuning;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
+using NorvaNo.GatewayServer.Approvals;
 using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Cost;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
+using NorvaNo.GatewayServer.Cost.HermesAuxModels;
+using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
+using NorvaNo.GatewayServer.Cost.HermesFailover;
+using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
+using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.Savings;
+using NorvaNo.GatewayServer.Decisioning;
+using NorvaNo.GatewayServer.ExecutorChannel;
+using NorvaNo.GatewayServer.LocalModels;
 using NorvaNo.GatewayServer.OpenClaw;
 using NorvaNo.GatewayServer.OpenClaw.ControlPlane;
 using NorvaNo.GatewayServer.Persistence;
@@ -48,6 +62,7 @@ public class Program
 
         using var bootstrapOwner = bootstrap;
         using var supervisorHealth = new SupervisorHealthEndpoint(bootstrap);
+        using var executorChannel = new GatewayExecutorChannel(bootstrap);
         int gatewayPort = bootstrap.GatewayPort;
         SupervisorProcessLifetime supervisor;
         try
@@ -61,7 +76,7 @@ public class Program
         }
 
         using var supervisorOwner = supervisor;
-        // The health endpoint copied its keys; nothing else keeps the bootstrap.
+        // The health endpoint and the executor channel copied their keys; nothing else keeps the bootstrap.
         bootstrapOwner.Dispose();
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -153,6 +168,48 @@ public class Program
         builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
         builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
 
+        // Local models (Ollama): detection, supervision, one background job at a time, and the
+        // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
+        var ollamaDetector = new OllamaDetector(dataDirectory);
+        var ollamaSupervisor = new OllamaSupervisor(dataDirectory, ollamaDetector.DetectAsync,
+            () => LocalFastPathStore.ReadAsync(CancellationToken.None).GetAwaiter().GetResult()?.Recommendation?.ServerSettings ?? new ServerResourceSettings());
+        var hardwareProfiler = new HardwareProfiler();
+        builder.Services.AddSingleton(ollamaDetector);
+        builder.Services.AddSingleton(ollamaSupervisor);
+        builder.Services.AddSingleton(hardwareProfiler);
+        builder.Services.AddSingleton<OllamaJobRunner>();
+        builder.Services.AddSingleton<Func<OllamaInstaller>>(() => new OllamaInstaller(dataDirectory, ollamaDetector, ollamaSupervisor, hardwareProfiler));
+        builder.Services.AddHttpClient("Ollama", client =>
+        {
+            client.BaseAddress = new Uri(OllamaSupervisor.BaseUrl);
+            client.Timeout = Timeout.InfiniteTimeSpan;
+        });
+        builder.Services.AddSingleton<ILocalFastPathStateProvider, LocalFastPathStateProvider>();
+        builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
+            sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
+
+        // Cost (issue 20): usage collectors (singletons that are also the hosted services, so
+        // RequestRefreshAsync reaches the running instance), pricing, the cost queries and the
+        // Hermes tuning settings stores.
+        builder.Services.AddSingleton<PricingResolver>();
+        builder.Services.AddSingleton<SavingsCalculator>();
+        builder.Services.AddSingleton<CostSettingsStore>();
+        builder.Services.AddSingleton<CollectorStatus>();
+        builder.Services.AddSingleton<HermesCollectorStatus>();
+        builder.Services.AddSingleton<HygieneStateStore>();
+        builder.Services.AddSingleton<HeartbeatStateStore>();
+        builder.Services.AddSingleton<HermesAuxModelsSettingsStore>();
+        builder.Services.AddSingleton<HermesContextHygieneSettingsStore>();
+        builder.Services.AddSingleton<HermesFailoverSettingsStore>();
+        builder.Services.AddSingleton<HermesLocalFastPathSettingsStore>();
+        builder.Services.AddSingleton<HermesAuxLocalOptionsProvider>();
+        builder.Services.AddSingleton<FallbackChainCostOrderer>();
+        builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
+        builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<HermesUsageCollector>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
+        builder.Services.AddScoped<CostQueryService>();
+
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)
             .AddScheme<AuthenticationSchemeOptions, AdminAuthHandler>(AuthSchemes.Admin, null)
@@ -190,6 +247,19 @@ public class Program
                 context.Connection.RemoteIpAddress?.ToString() ?? "unknown",
                 _ => new FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1) }));
         });
+        // Tools (issue 17): governed tool requests, the executor channel, approvals, executor audit receipts, host integrity.
+        builder.Services.AddSingleton(executorChannel);
+        builder.Services.AddHttpClient("Executor", client => client.BaseAddress = new Uri("http://localhost"))
+            .ConfigurePrimaryHttpMessageHandler(() => ExecutorChannelHandler.CreateTransport(executorChannel.Endpoint))
+            .AddHttpMessageHandler(() => new ExecutorChannelHandler(executorChannel));
+        builder.Services.AddSingleton<IExecutorClient, ExecutorClient>();
+        builder.Services.AddSingleton<ApprovalWaitRegistry>();
+        builder.Services.AddScoped<ApprovalStore>();
+        builder.Services.AddScoped<ToolRequestPipeline>();
+        builder.Services.AddSingleton<HostIntegrityClient>();
+        builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
+        builder.Services.AddHostedService<ApprovalExpirySweep>();
+
         builder.Services.AddControllers();
 
         var app = builder.Build();
