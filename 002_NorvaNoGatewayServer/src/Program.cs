@@ -161,12 +161,16 @@ public class Program
         builder.Services.AddSingleton<SupportBundleAssembler>();
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
 
-        // OpenClaw control plane and agent configuration (config editor schema refresh): one
-        // client instance behind both its class and its interface, kept connected by its service.
+        // OpenClaw control plane, agent configuration and model roles (issue 19): one control-plane
+        // client behind both its class and its interface, kept connected by its service.
         builder.Services.AddSingleton<OpenClawControlPlaneClient>();
         builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
         builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
         builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
+        // Model roles: the Hermes tuners behind the fallback, background and sub-agent roles.
+        builder.Services.AddSingleton<HermesFailoverTuner>();
+        builder.Services.AddSingleton<HermesAuxModelTuner>();
+        builder.Services.AddSingleton<HermesLocalFastPathTuner>();
 
         // Local models (Ollama): detection, supervision, one background job at a time, and the
         // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
