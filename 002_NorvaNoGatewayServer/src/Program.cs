@@ -18,12 +18,15 @@ using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Configuration;
 using NorvaNo.GatewayServer.Cost;
+using NorvaNo.GatewayServer.Cost.Failover;
 using NorvaNo.GatewayServer.Cost.Heartbeat;
 using NorvaNo.GatewayServer.Cost.HermesAuxModels;
 using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
 using NorvaNo.GatewayServer.Cost.HermesFailover;
 using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
 using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.PromptCache;
+using NorvaNo.GatewayServer.Cost.Routing;
 using NorvaNo.GatewayServer.Cost.Savings;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
@@ -210,9 +213,20 @@ public class Program
         builder.Services.AddSingleton<FallbackChainCostOrderer>();
         builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
         builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<UsageCollectorService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<UsageCollectorService>());
         builder.Services.AddSingleton<HermesUsageCollector>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
         builder.Services.AddScoped<CostQueryService>();
+        builder.Services.AddSingleton<HeartbeatCollapseSettingsStore>();
+        builder.Services.AddSingleton<PromptCacheSettingsStore>();
+        builder.Services.AddSingleton<CachePlanService>();
+        builder.Services.AddSingleton<FailoverCollectorStatus>();
+        builder.Services.AddSingleton<TierRoutingSettingsStore>();
+        builder.Services.AddSingleton<RoutingStateStore>();
+        builder.Services.AddSingleton<RoutingChainResolver>();
+        builder.Services.AddSingleton<TierRoutingControlLoop>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<TierRoutingControlLoop>());
 
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)
