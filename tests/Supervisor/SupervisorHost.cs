@@ -133,7 +133,7 @@ public sealed class SupervisorHost : IDisposable
         Directory.Delete(_root, recursive: true);
     }
 
-    private void SecretStore(string verb, string id, string value)
+    internal void SecretStore(string verb, string id, string value)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/secretstore/NorvaNo.SecretStore"))
         {

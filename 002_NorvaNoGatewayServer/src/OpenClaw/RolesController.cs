@@ -6,6 +6,7 @@ using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.LocalModels;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
 using NorvaNo.GatewayServer.Cost.HermesAuxModels;
 using NorvaNo.GatewayServer.Cost.HermesFailover;
 using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
@@ -721,8 +722,8 @@ public sealed class RolesController : ControllerBase
         // model routes through the local options; anything else through its named provider.
         var isLocal = request.ProviderId is "ollama" or "localfastpath";
         var route = isLocal
-            ? new AuxTaskRoute { Kind = AuxRouteKind.Stats, Model = request.ModelId }
-            : new AuxTaskRoute { Kind = AuxRouteKind.Named, Provider = request.ProviderId, Model = request.ModelId };
+            ? new AuxTaskRoute { Kind = AuxRouteKind.Local, Model = request.ModelId }
+            : new AuxTaskRoute { Kind = AuxRouteKind.CheapCloud, Provider = request.ProviderId, Model = request.ModelId };
         var availability = isLocal
             ? (await _auxLocalOptions.BuildAsync(ct).ConfigureAwait(false)).ToAvailability()
             : HermesAuxLocalAvailability.Unavailable;

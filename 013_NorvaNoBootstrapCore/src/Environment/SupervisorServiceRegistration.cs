@@ -28,7 +28,7 @@ public static class SupervisorServiceRegistration
         var (exitCode, output) = await SystemctlAsync(cancellationToken, "is-enabled", UnitName).ConfigureAwait(false);
         // is-enabled prints the state and exits 0 only for an enabled unit; a missing user manager
         // ("Failed to connect to bus") means the question cannot be answered here.
-        if (exitCode != 0 && output.Contains("Failed to connect", StringComparison.OrdinalIgnoreCase))
+        if (exitCode == 127 || (exitCode != 0 && output.Contains("Failed to connect", StringComparison.OrdinalIgnoreCase)))
             throw new PlatformNotSupportedException("systemctl --user is not available: " + output.Trim());
         return exitCode == 0;
     }
