@@ -1,6 +1,6 @@
-// Stand-in for the OpenClaw gateway's control-plane methods that NorvaNo's gateway calls besides
-// chat: `config.schema` (the openclaw.json JSON Schema, here inferred from the stand-in's own
-// openclaw.json) and `models.list` (the models its openclaw.json configures).
+// Stand-in for the OpenClaw gateway's control-plane method that NorvaNo's config editor calls:
+// `config.schema` -> {version, schema}, the openclaw.json JSON Schema, here inferred from the
+// stand-in's own openclaw.json (models.list is in ChatGateway.cs).
 using System.Text.Json.Nodes;
 
 static class ControlPlaneMethods
@@ -12,7 +12,6 @@ static class ControlPlaneMethods
         payload = method switch
         {
             "config.schema" => new JsonObject { ["version"] = version, ["schema"] = Infer(config ?? new JsonObject()) },
-            "models.list" => new JsonObject { ["models"] = ListModels(config) },
             _ => null,
         };
         return payload is not null;
@@ -38,39 +37,4 @@ static class ControlPlaneMethods
         },
         _ => new JsonObject(),
     };
-
-    // models.providers.<id>.models[] entries, then the agent default model refs not listed there.
-    private static JsonArray ListModels(JsonObject? config)
-    {
-        var models = new JsonArray();
-        var seen = new HashSet<string>(StringComparer.Ordinal);
-        void Add(string provider, string id, string? name)
-        {
-            if (seen.Add(provider + "/" + id))
-                models.Add(new JsonObject { ["id"] = id, ["name"] = name ?? id, ["provider"] = provider });
-        }
-
-        if (config?["models"]?["providers"] is JsonObject providers)
-        {
-            foreach (var (provider, entry) in providers)
-            {
-                foreach (var model in (entry?["models"] as JsonArray ?? []).OfType<JsonObject>())
-                {
-                    if (model["id"]?.GetValue<string>() is { } id)
-                        Add(provider, id, model["name"]?.GetValue<string>());
-                }
-            }
-        }
-
-        var defaults = config?["agents"]?["defaults"]?["model"];
-        var refs = defaults is JsonValue single ? [single] : new[] { defaults?["primary"] }.Concat(defaults?["fallbacks"] as JsonArray ?? []);
-        foreach (var reference in refs.OfType<JsonValue>().Select(r => r.GetValue<string>()))
-        {
-            var slash = reference.IndexOf('/');
-            if (slash > 0)
-                Add(reference[..slash], reference[(slash + 1)..], null);
-        }
-
-        return models;
-    }
 }
