@@ -85,6 +85,16 @@ public sealed class SupervisorHost : IDisposable
         throw new InvalidOperationException("The supervisor did not become ready.");
     }
 
+    /// <summary>A client of the supervisor's gateway on 127.0.0.1:5100, signed in as the local admin.</summary>
+    public async Task<HttpClient> SignedInGatewayClientAsync()
+    {
+        var client = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() }) { BaseAddress = new Uri("http://127.0.0.1:5100") };
+        using var session = new HttpRequestMessage(HttpMethod.Post, "/api/local/session");
+        session.Headers.Add("X-Admin-Key", AdminKey);
+        (await client.SendAsync(session)).EnsureSuccessStatusCode();
+        return client;
+    }
+
     /// <summary>Every live process descended from the supervisor, by pid and command name.</summary>
     public Dictionary<int, string> Descendants()
     {

@@ -18,15 +18,7 @@ public sealed class SupervisorServiceTests
         using var host = new SupervisorHost(createDataDirectory: true, "openclaw");
         host.Start();
         await host.WaitReadyAsync();
-        using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
-        {
-            BaseAddress = new Uri("http://127.0.0.1:5100"),
-        };
-        using (var session = new HttpRequestMessage(HttpMethod.Post, "/api/local/session"))
-        {
-            session.Headers.Add("X-Admin-Key", host.AdminKey);
-            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(session)).StatusCode);
-        }
+        using var client = await host.SignedInGatewayClientAsync();
 
         var queued = JsonDocument.Parse(await (await client.PostAsJsonAsync("/api/admin/supervisor-service", new { action = "Register" })).Content.ReadAsStringAsync()).RootElement;
         var requestId = queued.GetProperty("pending").GetProperty("requestId").GetString();
