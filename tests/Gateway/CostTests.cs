@@ -11,14 +11,12 @@ namespace NorvaNo.Tests.Gateway;
 [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class CostTests
 {
-    private static readonly Uri Gateway = new("http://127.0.0.1:5100");
-
     [Fact]
     public async Task Chat_turns_with_each_agent_are_collected_and_the_session_usage_is_priced()
     {
         using var host = StartedHost("""{"polling_interval_seconds":1}""");
         await host.WaitReadyAsync();
-        using var client = await SignedInClientAsync(host);
+        using var client = await host.SignedInGatewayClientAsync();
 
         var openclaw = await NewSessionAsync(client, "openclaw");
         await TurnAsync(client, openclaw, "Hello there, what is a prompt cache?");
@@ -46,7 +44,7 @@ public sealed class CostTests
     {
         using var host = StartedHost("""{"polling_interval_seconds":1}""");
         await host.WaitReadyAsync();
-        using var client = await SignedInClientAsync(host);
+        using var client = await host.SignedInGatewayClientAsync();
         var session = await NewSessionAsync(client, "openclaw");
         await TurnAsync(client, session, "Hello there, what is a prompt cache?");
         var before = (await UsageWhenAsync(client, session, u => u.GetProperty("totalTokens").GetInt64() > 0)).GetProperty("totalTokens").GetInt64();
@@ -72,15 +70,6 @@ public sealed class CostTests
         File.WriteAllText(Path.Combine(host.DataDirectory, "cost-settings.json"), costSettings);
         host.Start();
         return host;
-    }
-
-    private static async Task<HttpClient> SignedInClientAsync(SupervisorHost host)
-    {
-        var client = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() }) { BaseAddress = Gateway, Timeout = TimeSpan.FromSeconds(60) };
-        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/local/session");
-        request.Headers.Add("X-Admin-Key", host.AdminKey);
-        (await client.SendAsync(request)).EnsureSuccessStatusCode();
-        return client;
     }
 
     private static async Task<string> NewSessionAsync(HttpClient client, string agent)
