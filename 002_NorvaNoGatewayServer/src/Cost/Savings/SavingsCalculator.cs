@@ -50,7 +50,7 @@ public sealed class SavingsCalculator
                 Active = context.Heartbeat.Verified,
                 Confidence = SavingsConfidence.Modeled,
                 Methodology = "Active while heartbeat collapse is verified for the agent.",
-                ActivationHint = context.Heartbeat.Verified ? null : "Turn on heartbeat collapse in the cost settings.",
+                ActivationHint = context.Heartbeat.Verified ? null : "Turn on heartbeat collapse.",
             },
             new()
             {
