@@ -42,7 +42,7 @@ public sealed class OpenClawChatAdminService(
                     provider,
                     row.TryGetProperty("default", out var isDefault) && isDefault.ValueKind == JsonValueKind.True ? true : null,
                     true,
-                    row.TryGetProperty("contextWindow", out var window) && window.TryGetInt64(out var tokens) ? tokens : null));
+                    row.TryGetProperty("contextWindow", out var window) && window.ValueKind == JsonValueKind.Number && window.TryGetInt64(out var tokens) ? tokens : null));
             }
         }
 
