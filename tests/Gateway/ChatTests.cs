@@ -154,13 +154,25 @@ public sealed class ChatTests
         Assert.Contains("could not be started", error.GetProperty("error").GetString());
     }
 
+    [Fact]
+    public async Task OpenClaw_refusing_the_gateway_token_ends_the_turn_with_the_not_running_message()
+    {
+        using var supervisor = await StartAsync(""" "gateway":{"auth":{"mode":"token","token":"not-the-secret-store-token"}}, """);
+        using var client = await SignInAsync(supervisor);
+        var id = await CreateSessionAsync(client, "openclaw");
+
+        var events = await SendAndStreamAsync(client, id, "hello?");
+
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "error" && e.GetProperty("error").GetString()!.StartsWith("OpenClaw is not currently running", StringComparison.Ordinal));
+    }
+
     /// <summary>A supervisor with both agents installed, OpenClaw active, and an openclaw.json naming two models.</summary>
-    private static async Task<SupervisorHost> StartAsync()
+    private static async Task<SupervisorHost> StartAsync(string extraConfig = "")
     {
         var supervisor = new SupervisorHost(true, "openclaw", "hermes");
         Directory.CreateDirectory(Path.Combine(supervisor.Home, ".openclaw"));
         File.WriteAllText(Path.Combine(supervisor.Home, ".openclaw", "openclaw.json"),
-            """{"agents":{"defaults":{"model":{"primary":"anthropic/claude-sonnet-4-5"},"models":{"openai/gpt-5":{}}}},"tools":{"deny":["web_search"]}}""");
+            "{" + extraConfig + """ "agents":{"defaults":{"model":{"primary":"anthropic/claude-sonnet-4-5"},"models":{"openai/gpt-5":{}}}},"tools":{"deny":["web_search"]}} """);
         supervisor.Start();
         await supervisor.WaitReadyAsync();
         return supervisor;

@@ -86,7 +86,7 @@ public sealed class OpenClawWsChatClient : IAgentChatClient
         var overrides = await GetOverridesAsync(userMessage.SessionId, cancellationToken).ConfigureAwait(false);
         if (!await _connection.WaitForConnectedAsync(_connectedWaitTimeout, cancellationToken).ConfigureAwait(false))
         {
-            yield return DiagnosticError(NotRunningMessage);
+            yield return new ChatStreamEvent { Type = "error", Error = NotRunningMessage };
             yield break;
         }
 
