@@ -10,6 +10,8 @@ using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.Integrations;
+using NorvaNo.Bootstrap.Core.LocalModels;
+using NorvaNo.Bootstrap.Core.Tuning;
 using NorvaNo.Common.Time;
 using NorvaNo.ExecutorChannel;
 using NorvaNo.GatewayServer.Approvals;
@@ -17,10 +19,24 @@ using NorvaNo.GatewayServer.Audit;
 using NorvaNo.GatewayServer.Authentication;
 using NorvaNo.GatewayServer.Chat;
 using NorvaNo.GatewayServer.Configuration;
-using NorvaNo.GatewayServer.Integrations;
+using NorvaNo.GatewayServer.Cost.Failover;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
+using NorvaNo.GatewayServer.Cost.HermesAuxModels;
+using NorvaNo.GatewayServer.Cost.HermesContextHygiene;
+using NorvaNo.GatewayServer.Cost.HermesFailover;
+using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
+using NorvaNo.GatewayServer.Cost.Hygiene;
+using NorvaNo.GatewayServer.Cost.PromptCache;
+using NorvaNo.GatewayServer.Cost.Routing;
+using NorvaNo.GatewayServer.Cost.Savings;
+using NorvaNo.GatewayServer.Cost;
 using NorvaNo.GatewayServer.Decisioning;
 using NorvaNo.GatewayServer.ExecutorChannel;
+using NorvaNo.GatewayServer.Integrations;
+using NorvaNo.GatewayServer.LocalModels;
 using NorvaNo.GatewayServer.Mcp;
+using NorvaNo.GatewayServer.OpenClaw.ControlPlane;
+using NorvaNo.GatewayServer.OpenClaw;
 using NorvaNo.GatewayServer.Persistence;
 using NorvaNo.GatewayServer.Status;
 using NorvaNo.GatewayServer.Support;
@@ -153,6 +169,70 @@ public class Program
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
         builder.Services.AddHostedService<McpProxyAdminKeySeeder>();
 
+        // OpenClaw control plane, agent configuration and model roles (issue 19): one control-plane
+        // client behind both its class and its interface, kept connected by its service.
+        builder.Services.AddSingleton<OpenClawControlPlaneClient>();
+        builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
+        builder.Services.AddHostedService<OpenClawControlPlaneConnectionService>();
+        builder.Services.AddSingleton<IOpenClawSchemaRefreshTrigger, OpenClawSchemaRefresher>();
+        // Model roles: the Hermes tuners behind the fallback, background and sub-agent roles.
+        builder.Services.AddSingleton<HermesFailoverTuner>();
+        builder.Services.AddSingleton<HermesAuxModelTuner>();
+        builder.Services.AddSingleton<HermesLocalFastPathTuner>();
+
+        // Local models (Ollama): detection, supervision, one background job at a time, and the
+        // "Ollama" client, whose streamed /api/pull must not be cut off at the default 100 s.
+        var ollamaDetector = new OllamaDetector(dataDirectory);
+        var ollamaSupervisor = new OllamaSupervisor(dataDirectory, ollamaDetector.DetectAsync,
+            () => LocalFastPathStore.ReadAsync(CancellationToken.None).GetAwaiter().GetResult()?.Recommendation?.ServerSettings ?? new ServerResourceSettings());
+        var hardwareProfiler = new HardwareProfiler();
+        builder.Services.AddSingleton(ollamaDetector);
+        builder.Services.AddSingleton(ollamaSupervisor);
+        builder.Services.AddSingleton(hardwareProfiler);
+        builder.Services.AddSingleton<OllamaJobRunner>();
+        builder.Services.AddSingleton<Func<OllamaInstaller>>(() => new OllamaInstaller(dataDirectory, ollamaDetector, ollamaSupervisor, hardwareProfiler));
+        builder.Services.AddHttpClient("Ollama", client =>
+        {
+            client.BaseAddress = new Uri(OllamaSupervisor.BaseUrl);
+            client.Timeout = Timeout.InfiniteTimeSpan;
+        });
+        builder.Services.AddSingleton<ILocalFastPathStateProvider, LocalFastPathStateProvider>();
+        builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
+            sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
+
+        // Cost (issue 20): usage collectors (singletons that are also the hosted services, so
+        // RequestRefreshAsync reaches the running instance), pricing, the cost queries and the
+        // Hermes tuning settings stores.
+        builder.Services.AddSingleton<PricingResolver>();
+        builder.Services.AddSingleton<SavingsCalculator>();
+        builder.Services.AddSingleton<CostSettingsStore>();
+        builder.Services.AddSingleton<CollectorStatus>();
+        builder.Services.AddSingleton<HermesCollectorStatus>();
+        builder.Services.AddSingleton<HygieneStateStore>();
+        builder.Services.AddSingleton<HeartbeatStateStore>();
+        builder.Services.AddSingleton<HermesAuxModelsSettingsStore>();
+        builder.Services.AddSingleton<HermesContextHygieneSettingsStore>();
+        builder.Services.AddSingleton<HermesFailoverSettingsStore>();
+        builder.Services.AddSingleton<HermesLocalFastPathSettingsStore>();
+        builder.Services.AddSingleton<HermesAuxLocalOptionsProvider>();
+        builder.Services.AddSingleton<FallbackChainCostOrderer>();
+        builder.Services.AddSingleton<IAgentVersionProvider, AgentVersionProvider>();
+        builder.Services.AddSingleton<IHermesUsageSource, HermesUsageSource>();
+        builder.Services.AddSingleton<UsageCollectorService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<UsageCollectorService>());
+        builder.Services.AddSingleton<HermesUsageCollector>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<HermesUsageCollector>());
+        builder.Services.AddScoped<CostQueryService>();
+        builder.Services.AddSingleton<HeartbeatCollapseSettingsStore>();
+        builder.Services.AddSingleton<PromptCacheSettingsStore>();
+        builder.Services.AddSingleton<CachePlanService>();
+        builder.Services.AddSingleton<FailoverCollectorStatus>();
+        builder.Services.AddSingleton<TierRoutingSettingsStore>();
+        builder.Services.AddSingleton<RoutingStateStore>();
+        builder.Services.AddSingleton<RoutingChainResolver>();
+        builder.Services.AddSingleton<TierRoutingControlLoop>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<TierRoutingControlLoop>());
+
         builder.Services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, AgentAuthHandler>(AuthSchemes.Agent, null)
             .AddScheme<AuthenticationSchemeOptions, AdminAuthHandler>(AuthSchemes.Admin, null)
@@ -204,6 +284,27 @@ public class Program
         builder.Services.AddHostedService<ApprovalExpirySweep>();
         builder.Services.TryAddSingleton<PendingActionBroadcaster>(); // the chat's; also registered there
         builder.Services.AddMcpServer().WithHttpTransport().WithTools<GatewayMcpTools>();
+
+        // Chat (issue 16): sessions and messages, OpenClaw (WebSocket) and Hermes (runs API) replies, approvals in the chat.
+        gatewayOptions.HermesApiKey ??= OpenClawMcpBridgeConfig.ReadHermesApiKey();
+        builder.Services.AddHttpClient("Hermes");
+        builder.Services.AddSingleton<PendingActionBroadcaster>();
+        builder.Services.AddSingleton<ChatDiagnosticsService>();
+        builder.Services.AddSingleton<OpenClawChatConnection>();
+        builder.Services.AddHostedService<OpenClawChatConnectionService>();
+        builder.Services.AddSingleton<OpenClawSessionBinder>();
+        builder.Services.AddSingleton<OpenClawWsChatClient>();
+        builder.Services.AddSingleton<HermesRunsApi>();
+        builder.Services.AddSingleton<HermesSessionBinder>();
+        builder.Services.AddSingleton<HermesApprovalCoordinator>();
+        builder.Services.AddSingleton<HermesChatClient>();
+        builder.Services.AddSingleton<HermesToolsService>();
+        builder.Services.AddSingleton<IAgentChatClientResolver, AgentChatClientResolver>();
+        builder.Services.AddScoped<IChatSessionService, ChatSessionService>();
+        builder.Services.AddScoped<ChatFileStorageService>();
+        builder.Services.AddScoped<OpenClawChatAdminService>();
+        builder.Services.AddScoped<IAgentRuntimeGate, AgentRuntimeGate>();
+        builder.Services.AddHostedService<ChatFileCleanupService>();
 
         builder.Services.AddControllers();
 

@@ -6,6 +6,7 @@ using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
 using NorvaNo.Bootstrap.Core.LocalModels;
 using NorvaNo.GatewayServer.Configuration;
+using NorvaNo.GatewayServer.Cost.Heartbeat;
 using NorvaNo.GatewayServer.Cost.HermesAuxModels;
 using NorvaNo.GatewayServer.Cost.HermesFailover;
 using NorvaNo.GatewayServer.Cost.HermesLocalFastPath;
@@ -205,7 +206,7 @@ public sealed class RolesController : ControllerBase
             // Only a positive recommended num_ctx is passed on. A matrix entry with 0 or a
             // negative value, or no matching entry, yields null, so the adapter gets no context
             // hint.
-            var ctx = entry?.RecommendedNumCtx is > 0 ? entry.RecommendedNumCtx : null;
+            var ctx = entry?.RecommendedNumCtx is > 0 ? entry.RecommendedNumCtx : (int?)null;
             return (null, ctx);
         }
 
@@ -563,7 +564,7 @@ public sealed class RolesController : ControllerBase
         var adapter = AdapterFactory(resolved, InstallModeResolver());
         var result = adapter.ApplyRole(new RoleAssignment
         {
-            Role = ModelRole.SubAgent,
+            Role = ModelRole.Subagent,
             OrderedModels = new[] { ToModel(inventory, request.ProviderId, request.ModelId) },
         });
 
@@ -604,7 +605,7 @@ public sealed class RolesController : ControllerBase
 
         var isHermes = string.Equals(resolved, HermesAgent, StringComparison.Ordinal);
         var adapter = AdapterFactory(resolved, InstallModeResolver());
-        var result = adapter.ClearRole(ModelRole.SubAgent);
+        var result = adapter.ClearRole(ModelRole.Subagent);
         if (!result.Success)
         {
             return BadRequest(Err(result.Error ?? "Failed to clear the Subagent model."));
@@ -721,8 +722,8 @@ public sealed class RolesController : ControllerBase
         // model routes through the local options; anything else through its named provider.
         var isLocal = request.ProviderId is "ollama" or "localfastpath";
         var route = isLocal
-            ? new AuxTaskRoute { Kind = AuxRouteKind.Stats, Model = request.ModelId }
-            : new AuxTaskRoute { Kind = AuxRouteKind.Named, Provider = request.ProviderId, Model = request.ModelId };
+            ? new AuxTaskRoute { Kind = AuxRouteKind.Local, Model = request.ModelId }
+            : new AuxTaskRoute { Kind = AuxRouteKind.CheapCloud, Provider = request.ProviderId, Model = request.ModelId };
         var availability = isLocal
             ? (await _auxLocalOptions.BuildAsync(ct).ConfigureAwait(false)).ToAvailability()
             : HermesAuxLocalAvailability.Unavailable;
@@ -902,20 +903,20 @@ public sealed class RolesController : ControllerBase
     {
         // Every role in this list is editable, and any other role value is reported as read-only.
         var editable = state.Role is ModelRole.Main or ModelRole.Fallback or ModelRole.Image
-            or ModelRole.Background or ModelRole.SubAgent;
+            or ModelRole.Background or ModelRole.Subagent;
 
         // Background and Sub-agent link to the background cost-controls page.
         string? advancedHref = state.Role switch
         {
             ModelRole.Background => "/admin/cost-controls/background",
-            ModelRole.SubAgent => "/admin/cost-controls/background",
+            ModelRole.Subagent => "/admin/cost-controls/background",
             _ => null,
         };
 
         string? overlayHint = null;
         // The hint appears only on the sub-agent card, and only while the overlay currently
         // manages it.
-        if (state.Role == ModelRole.SubAgent && subagentOverlayActive)
+        if (state.Role == ModelRole.Subagent && subagentOverlayActive)
         {
             overlayHint = isHermes
                 ? "Assigning here turns off local sub-agent delegation so your model choice takes effect."
