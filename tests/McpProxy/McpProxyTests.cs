@@ -56,6 +56,16 @@ public sealed class McpProxyTests(McpProxyFixture fixture) : IClassFixture<McpPr
         Assert.NotEqual(true, second.IsError);
         Assert.Equal("body two", (string?)JsonNode.Parse(Text(second))!["text"]);
         Assert.Contains(AuditEvents(), e => e.Type == "mcp.approval.granted" && e.Tool == "agentmail_read_message");
+
+        // Each approval is used once: the next call asks again, and a denial is what it then reports.
+        Assert.True((await fixture.Mail.CallToolAsync("agentmail_read_message", arguments)).IsError);
+        var again = JsonNode.Parse(await tray.GetStringAsync("/api/approvals/pending"))!.AsArray()
+            .Single(a => (string?)a!["tool"] == "agentmail_read_message")!;
+        Assert.True((await tray.PostAsJsonAsync($"/api/approvals/{again["approvalId"]}/deny",
+            new { canonicalActionHash = (string?)again["canonicalActionHash"], reason = "Denied from tray" })).IsSuccessStatusCode);
+        var denied = await fixture.Mail.CallToolAsync("agentmail_read_message", arguments);
+        Assert.True(denied.IsError);
+        Assert.Contains($"approval {again["approvalId"]} is denied", Text(denied));
     }
 
     [Fact]

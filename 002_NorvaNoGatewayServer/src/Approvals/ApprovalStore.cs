@@ -97,11 +97,11 @@ public sealed class ApprovalStore(
         return (ToContract(entity), true);
     }
 
-    /// <summary>Marks the approved, not yet used approval for this hash as used and returns it, or null when there is none.</summary>
-    public async Task<ApprovalRequest?> TryConsumeApprovedAsync(string canonicalActionHash, CancellationToken cancellationToken)
+    /// <summary>Marks the approved (or, when asked, denied) not yet used approval for this hash as used and returns it, or null when there is none.</summary>
+    public async Task<ApprovalRequest?> TryConsumeApprovedAsync(string canonicalActionHash, CancellationToken cancellationToken, ApprovalStatus status = ApprovalStatus.Approved)
     {
         var candidates = await db.Approvals
-            .Where(a => a.CanonicalActionHash == canonicalActionHash && a.Status == ApprovalStatus.Approved && a.ConsumedAt == null)
+            .Where(a => a.CanonicalActionHash == canonicalActionHash && a.Status == status && a.ConsumedAt == null)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var candidate in candidates.OrderBy(a => a.ResolvedAt))
         {

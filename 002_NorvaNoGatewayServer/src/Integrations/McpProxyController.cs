@@ -28,15 +28,16 @@ public sealed class McpProxyController : ControllerBase
     }
 
     /// <summary>
-    /// One approval per tool and arguments hash: an approved one not yet used is used by this call
-    /// (status approved), else the pending one, found or created, is listed with the tray's approvals.
+    /// One approval per tool and arguments hash: an approved (or denied) one not yet used is used by this
+    /// call (status approved or denied), else the pending one, found or created, is listed with the tray's approvals.
     /// </summary>
     [HttpPost("approvals")]
     public async Task<IActionResult> FindOrCreateApproval([FromBody] FindOrCreateApprovalRequest request, CancellationToken cancellationToken)
     {
         var actionHash = HashChain.ComputeHash(
             CanonicalJson.Serialize(new { tool = request.ToolName, argumentsHash = request.ArgumentsHash }), null);
-        var approval = await _approvals.TryConsumeApprovedAsync(actionHash, cancellationToken).ConfigureAwait(false);
+        var approval = await _approvals.TryConsumeApprovedAsync(actionHash, cancellationToken).ConfigureAwait(false)
+            ?? await _approvals.TryConsumeApprovedAsync(actionHash, cancellationToken, ApprovalStatus.Denied).ConfigureAwait(false);
         if (approval is null)
         {
             (approval, _) = await _approvals.FindOrCreatePendingAsync(new ApprovalRequest

@@ -6,5 +6,4 @@ public enum ProviderAuthKind
     ApiKey,
     KeylessLocal,
     OAuthDelegated,
-    NoneRequired,
 }
