@@ -5,7 +5,6 @@ using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using NorvaNo.Bootstrap.Core.Agents;
 using NorvaNo.Bootstrap.Core.Environment;
@@ -282,7 +281,6 @@ public class Program
         builder.Services.AddSingleton<HostIntegrityClient>();
         builder.Services.AddSingleton<IHostIntegrityClient>(services => services.GetRequiredService<HostIntegrityClient>());
         builder.Services.AddHostedService<ApprovalExpirySweep>();
-        builder.Services.TryAddSingleton<PendingActionBroadcaster>(); // the chat's; also registered there
         builder.Services.AddMcpServer().WithHttpTransport().WithTools<GatewayMcpTools>();
 
         // Chat (issue 16): sessions and messages, OpenClaw (WebSocket) and Hermes (runs API) replies, approvals in the chat.

@@ -30,6 +30,8 @@ internal sealed class SupervisorRestartController(SupervisorControlClient contro
         var (status, detail) = RestartAsync("mcp-bridge", CancellationToken.None).GetAwaiter().GetResult();
         if (status == ServiceRestartStatus.SkippedAlreadyInProgress)
             return -1;
+        if (status == ServiceRestartStatus.Failed)
+            throw new InvalidOperationException(detail);
         return int.TryParse(detail?.Split(' ')[1], out var stopped) ? stopped : 0;
     }
 

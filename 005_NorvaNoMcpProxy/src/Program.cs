@@ -188,7 +188,7 @@ internal static class Program
                     break;
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException or ArgumentException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or ArgumentException)
         {
             logger.LogWarning("tools/call {Tool} refused: {Error}", toolName, ex.Message);
             return ErrorResult(id, $"Tool '{toolName}' could not be checked against the NorvaNo gateway: {ex.Message}");
@@ -201,7 +201,7 @@ internal static class Program
                 new ProxyGatewayClient.AuditBody(eventType, correlationId, message, toolName, argumentsHash),
                 CancellationToken.None).ConfigureAwait(false);
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             logger.LogWarning("Audit event {EventType} not recorded: {Error}", eventType, ex.Message);
         }

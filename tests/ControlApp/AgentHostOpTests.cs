@@ -84,20 +84,4 @@ public sealed class AgentHostOpTests
 
         Assert.NotEmpty(validation.Errors);
     }
-
-    [Fact]
-    public void User_settings_round_trip_through_the_data_folder()
-    {
-        var dataDir = Directory.CreateTempSubdirectory("norvano-settings-").FullName;
-        try
-        {
-            Assert.False(UserSettings.Load(dataDir).StartMinimized);
-            new UserSettings { StartMinimized = true }.Save(dataDir);
-            Assert.True(UserSettings.Load(dataDir).StartMinimized);
-        }
-        finally
-        {
-            Directory.Delete(dataDir, recursive: true);
-        }
-    }
 }

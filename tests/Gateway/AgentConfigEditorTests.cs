@@ -19,7 +19,7 @@ public sealed class AgentConfigEditorTests
         var file = Path.Combine(host.DataDirectory, ".openclaw", "openclaw.json");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, """{"logging":{"level":"info"}}""");
-        host.Start("--Gateway:InstalledAgents:0=openclaw", "--Gateway:InstalledAgents:1=hermes");
+        StartWithBothAgents(host);
         using var client = host.Client();
         await GatewayProgramTests.SignInLocallyAsync(host, client);
 
@@ -56,7 +56,7 @@ public sealed class AgentConfigEditorTests
         var file = Path.Combine(host.DataDirectory, ".hermes", "config.yaml");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, "display:\n  compact: false\n");
-        host.Start("--Gateway:InstalledAgents:0=openclaw", "--Gateway:InstalledAgents:1=hermes");
+        StartWithBothAgents(host);
         using var client = host.Client();
         await GatewayProgramTests.SignInLocallyAsync(host, client);
 
@@ -88,4 +88,12 @@ public sealed class AgentConfigEditorTests
 
     private static async Task<JsonObject> PostJsonAsync(HttpClient client, string path, object body) =>
         JsonNode.Parse(await (await client.PostAsJsonAsync(path, body)).Content.ReadAsStringAsync())!.AsObject();
+
+    /// <summary>Both agents installed, as the setup leaves `setup/active-agent.json`; the gateway reads it at start.</summary>
+    private static void StartWithBothAgents(GatewayHost host)
+    {
+        Directory.CreateDirectory(Path.Combine(host.DataDirectory, "setup"));
+        File.WriteAllText(Path.Combine(host.DataDirectory, "setup", "active-agent.json"), """{"version":1,"agent":"openclaw","installed":["openclaw","hermes"]}""");
+        host.Start();
+    }
 }

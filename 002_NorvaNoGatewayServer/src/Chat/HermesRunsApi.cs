@@ -455,7 +455,7 @@ public sealed class HermesRunsApi
         // the one failure the GetRun, OpenRunEvents, PostApproval and PostStop methods do not turn
         // into a HermesApiResult.
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
-        // The output can never be longer than the input, so a stack buffer of the input's length
+        // The output can never be longer than the input, so a buffer of the input's length (on the stack up to 256 chars)
         // always fits. Example: "ab/../c" becomes "abc".
         Span<char> buffer = id.Length <= 256 ? stackalloc char[id.Length] : new char[id.Length];
         var length = 0;

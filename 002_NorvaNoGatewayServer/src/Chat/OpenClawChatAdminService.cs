@@ -109,7 +109,6 @@ public sealed class OpenClawChatAdminService(
     /// <summary>The tools OpenClaw offers the session's agent, grouped as it groups them.</summary>
     public async Task<SessionToolsResult> GetSessionToolsAsync(string sessionId, CancellationToken ct)
     {
-        // A scope of its own: the pending-model retry runs after the request that started it has ended.
         using var scope = scopeFactory.CreateScope();
         var sessions = scope.ServiceProvider.GetRequiredService<IChatSessionService>();
         var key = await sessions.GetOpenClawSessionKeyAsync(sessionId, ct).ConfigureAwait(false);

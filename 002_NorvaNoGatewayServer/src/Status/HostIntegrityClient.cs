@@ -10,7 +10,6 @@ public sealed class HostIntegrityClient : IHostIntegrityClient
 {
     private volatile HostTrustReport? _latest;
 
-    public HostTrustReport? Latest => _latest;
 
     public void Record(HostTrustReport report) => _latest = report;
 

@@ -325,7 +325,7 @@ namespace NorvaNo.SetupWizard.ViewModels
         public string DetailsToggleLabel => ShowDetails ? "Hide details" : "Show details";
 
         [ObservableProperty]
-        private OpenClawInstallMode _detectedMode = OpenClawInstallMode.None;
+        private OpenClawInstallMode _detectedMode = OpenClawInstallMode.Unknown;
 
         [ObservableProperty]
         private string _openClawError;
@@ -375,9 +375,9 @@ namespace NorvaNo.SetupWizard.ViewModels
         internal bool AutoStartAttempted { get; set; }
 
         // Effective mode for callers that want the resolved value with the
-        // "None -> NpmGlobal" fallback applied.
+        // "Unknown -> NpmGlobal" fallback applied.
         public OpenClawInstallMode EffectiveMode =>
-            DetectedMode == OpenClawInstallMode.None ? OpenClawInstallMode.NpmGlobal : DetectedMode;
+            DetectedMode == OpenClawInstallMode.Unknown ? OpenClawInstallMode.NpmGlobal : DetectedMode;
 
         public void SetDataDirectory(string dataDirectoryPath)
         {

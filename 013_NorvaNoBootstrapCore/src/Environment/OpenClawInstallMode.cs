@@ -7,5 +7,4 @@ public enum OpenClawInstallMode
     NpmGlobal,
     Script,
     DockerCompose,
-    None,
 }
