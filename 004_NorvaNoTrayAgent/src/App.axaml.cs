@@ -150,7 +150,7 @@ public partial class App : Application
     /// <summary>The admin key from the SecretStore, as the supervisor gets it.</summary>
     private string ResolveAdminKey()
     {
-        Environment.SetEnvironmentVariable("NORVANO_SECRETSTORE_KEY", OpenClawMcpBridgeConfig.EnsureSecretStoreKey(_dataDir));
+        Environment.SetEnvironmentVariable(OpenClawMcpBridgeConfig.SecretStoreKeyEnvVar, OpenClawMcpBridgeConfig.EnsureSecretStoreKey(_dataDir));
         var secret = SecretResolver.Resolve(_dataDir);
         return secret.Success ? secret.AdminKey! : throw new InvalidOperationException(secret.Error);
     }

@@ -1,11 +1,11 @@
 using System.Globalization;
 using System.Security.Claims;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using NorvaNo.Common.Security;
 using NorvaNo.GatewayServer.Persistence;
 
 namespace NorvaNo.GatewayServer.Authentication;
@@ -56,10 +56,7 @@ public sealed class AgentAuthHandler(
             return AuthenticateResult.Fail("Agent is not registered.");
         }
 
-        var expected = Convert.ToHexStringLower(HMACSHA256.HashData(
-            Encoding.UTF8.GetBytes(agent.SecretHash),
-            Encoding.UTF8.GetBytes($"{agentId}:{timestampText}:{nonce}")));
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(signature.ToLowerInvariant())))
+        if (!HmacSigner.Verify($"{agentId}:{timestampText}:{nonce}", Encoding.UTF8.GetBytes(agent.SecretHash), signature.ToLowerInvariant()))
         {
             return AuthenticateResult.Fail("Invalid agent signature.");
         }
