@@ -6,7 +6,7 @@ namespace NorvaNo.Tests.BootstrapCore.Environment;
 /// A temporary HOME, data folder and install tree for the process-wide tests: NORVANO_DATA_DIR
 /// points at the data folder, the install-directory hint at an install tree holding a SecretStore that
 /// keeps values in files (the SecretStore's get/set/delete command line: exit 2 for a missing id,
-/// exit 3 without the vault key) and an MCP bridge executable. Restores everything on dispose.
+/// exit 3 without the vault key) and the built MCP bridge. Restores everything on dispose.
 /// </summary>
 internal sealed class BootstrapCoreSandbox : IDisposable
 {
@@ -42,7 +42,8 @@ internal sealed class BootstrapCoreSandbox : IDisposable
             esac
             exit 2
             """);
-        WriteExecutable(BridgePath, "#!/bin/sh\nexit 0\n");
+        Directory.CreateDirectory(Path.GetDirectoryName(BridgePath)!);
+        File.CreateSymbolicLink(BridgePath, Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/mcpbridge/NorvaNo.McpBridge"));
         OpenClawMcpBridgeConfig.InstallDirectoryHint = InstallDir;
     }
 
