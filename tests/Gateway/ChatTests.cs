@@ -81,6 +81,31 @@ public sealed class ChatTests
     }
 
     [Fact]
+    public async Task A_resolved_Hermes_action_keeps_its_command()
+    {
+        using var supervisor = await StartAsync();
+        using var client = await SignInAsync(supervisor);
+        var id = await CreateSessionAsync(client, "hermes");
+        await client.PostAsJsonAsync($"/api/chat/sessions/{id}/messages", new { content = "please run ls -la /srv/photos" });
+
+        var actions = new List<JsonElement>();
+        await foreach (var evt in StreamAsync(client, id, CancellationToken.None))
+        {
+            if (evt.GetProperty("type").GetString() != "proposed_action") continue;
+            actions.Add(evt.GetProperty("proposedAction"));
+            if (actions.Count == 1)
+                await client.PostAsync($"/api/chat/actions/{actions[0].GetProperty("actionId").GetString()}/submit",
+                    new StringContent("""{"decision":"allow"}""", System.Text.Encoding.UTF8, "application/json"));
+        }
+
+        Assert.Equal(["PendingApproval", "Executed"], actions.Select(a => a.GetProperty("status").GetString()));
+        Assert.Equal("ls -la /srv/photos", actions[1].GetProperty("arguments").GetProperty("command").GetString());
+        Assert.Equal("Run shell command: ls -la /srv/photos", actions[1].GetProperty("description").GetString());
+        var saved = (await client.GetFromJsonAsync<JsonElement>($"/api/chat/sessions/{id}/messages"))[1].GetProperty("proposedActions")[0];
+        Assert.Equal("ls -la /srv/photos", saved.GetProperty("arguments").GetProperty("command").GetString());
+    }
+
+    [Fact]
     public async Task Session_options_reach_the_agents_and_sessions_are_renamed_and_deleted()
     {
         using var supervisor = await StartAsync();

@@ -184,6 +184,28 @@ public sealed class ToolJobsTests(ToolsSupervisor tools) : IClassFixture<ToolsSu
     }
 
     [Fact]
+    public async Task A_binary_rewritten_after_always_this_binary_needs_approval_again()
+    {
+        var greet = Path.GetFullPath(Path.Combine(tools.Workspace, "..", "bin", "greet"));
+        Directory.CreateDirectory(Path.GetDirectoryName(greet)!);
+        File.WriteAllText(greet, "#!/bin/sh\necho hello\n");
+        File.SetUnixFileMode(greet, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var run = tools.AgentAsync("process/execute", new { argv = $"""["{greet}"]""", cwd = tools.Workspace });
+        var pending = await tools.PendingAsync("Process", "Execute");
+        await tools.AdminAsync(HttpMethod.Post, $"/api/approvals/{pending.GetProperty("approvalId").GetString()}/approve",
+            new { canonicalActionHash = pending.GetProperty("canonicalActionHash").GetString(), scope = "Persist", processTier = "AnyArgs" });
+        Assert.Equal("hello\n", (await run).Body.GetProperty("executionResult").GetString());
+
+        File.WriteAllText(greet, "#!/bin/sh\necho changed\n");
+        run = tools.AgentAsync("process/execute", new { argv = $"""["{greet}"]""", cwd = tools.Workspace });
+        pending = await tools.PendingAsync("Process", "Execute");
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(greet))), pending.GetProperty("canonicalisedArguments").GetProperty("programHash").GetString());
+        await tools.AdminAsync(HttpMethod.Post, $"/api/approvals/{pending.GetProperty("approvalId").GetString()}/deny",
+            new { canonicalActionHash = pending.GetProperty("canonicalActionHash").GetString() });
+        Assert.Equal(HttpStatusCode.Forbidden, (await run).Status);
+    }
+
+    [Fact]
     public async Task Http_fetch_of_a_domain_not_allowed_is_denied_and_an_allowed_local_server_answers()
     {
         using var server = new LoopbackServer((path, _) => Task.FromResult((200, Encoding.UTF8.GetBytes("served " + path))));

@@ -16,7 +16,8 @@ namespace NorvaNo.GatewayServer.Approvals;
 /// The approvals the tray (ApprovalPollingService, ApprovalPopupWindow) and the dashboard show:
 /// GET pending, POST {id}/approve and POST {id}/deny. A decision names the hash the operator saw;
 /// a different hash is refused with 409. Approving an exec approval with scope Persist keeps an
-/// exec grant (AnyArgs: "binary", ExactArgv: "exact-argv") so the next run needs no approval.
+/// exec grant (AnyArgs: "binary", ExactArgv: "exact-argv") so the next run of the unchanged program
+/// needs no approval.
 /// </summary>
 [ApiController]
 [Authorize(Policy = AuthPolicies.AdminOrLocalSession)]
@@ -61,6 +62,7 @@ public sealed class ApprovalsController(ApprovalStore approvals, ExecGrantStore 
             {
                 Tier = tier == ProcessGrantTier.AnyArgs ? "binary" : "exact-argv",
                 ProgramPath = program,
+                ProgramHash = approval.CanonicalisedArguments.GetValueOrDefault(ArgvNormalizer.ProgramHashKey),
                 ArgvPreview = ToolRequestPipeline.ExecGrantPreview(program, args),
                 CreatedAt = clock.UtcNow,
                 OriginTriggerSource = approval.OriginTriggerSource ?? string.Empty,

@@ -56,6 +56,7 @@ public sealed class HermesChatClient(
         using var response = opened.Value!;
         var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false));
         var heldActions = new List<string>();
+        var requested = default(JsonElement);
         var text = "";
         var finished = false;
         try
@@ -118,13 +119,15 @@ public sealed class HermesChatClient(
                         var actionId = Guid.NewGuid().ToString("N");
                         approvals.Hold(actionId, runId);
                         heldActions.Add(actionId);
+                        requested = data.Clone();
                         yield return ApprovalEvent(actionId, data, ProposedActionStatus.PendingApproval);
                         break;
                     case "approval.resolved" when heldActions.Count > 0:
                         var resolvedId = heldActions[^1];
                         var status = approvals.TryGetResolvedStatus(resolvedId)
                             ?? (ReadString(data, "choice") == "deny" ? ProposedActionStatus.Denied : ProposedActionStatus.Executed);
-                        yield return ApprovalEvent(resolvedId, data, status);
+                        // The resolved frame carries only the choice: the action keeps what was requested.
+                        yield return ApprovalEvent(resolvedId, requested, status);
                         break;
                     case "run.completed":
                         finished = true;

@@ -15,7 +15,7 @@ public sealed class OpenClawChatAdminService(
 {
 
     private const string NotConnectedReason = "OpenClaw is not connected; the model applies once it is.";
-    private const string NotStartedReason = "The conversation has not reached OpenClaw yet; the model applies with its first message.";
+    private const string NotStartedReason = "The conversation has not reached OpenClaw yet; the model applies once its first reply has finished, so that reply uses the default model.";
 
     public async Task<ChatModelsResult> ListModelsAsync(CancellationToken ct)
     {

@@ -22,8 +22,8 @@ namespace NorvaNo.GatewayServer.Decisioning;
 /// Policy: a host trust score below CriticalTrustThreshold denies; reads and lists under a
 /// workspace root and fetches of an allowed domain are allowed; writes need approval when
 /// RequireApprovalForWrites is set unless the target lies under a write-trusted root; a process
-/// run is allowed by a kept exec grant ("binary": this program with any arguments, "exact-argv":
-/// this program with these arguments) and otherwise takes PolicyDefaultOutcome; a trust score
+/// run is allowed by a kept exec grant for this program with the bytes approved ("binary": any
+/// arguments, "exact-argv": these arguments) and otherwise takes PolicyDefaultOutcome; a trust score
 /// below LowTrustThreshold turns an allow into an approval.
 /// </summary>
 public sealed class ToolRequestPipeline(
@@ -198,6 +198,7 @@ public sealed class ToolRequestPipeline(
                 var preview = ExecGrantPreview(canonical.ProgramPath!, canonical.Args!);
                 var grant = execGrants.Read().Grants.FirstOrDefault(g =>
                     string.Equals(g.ProgramPath, canonical.ProgramPath, StringComparison.Ordinal) &&
+                    string.Equals(g.ProgramHash, canonical.ExecutorParameters[ArgvNormalizer.ProgramHashKey], StringComparison.Ordinal) &&
                     (g.Tier == "binary" || (g.Tier == "exact-argv" && string.Equals(g.ArgvPreview, preview, StringComparison.Ordinal))));
                 if (grant is not null)
                 {
