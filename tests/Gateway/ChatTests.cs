@@ -133,7 +133,7 @@ public sealed class ChatTests
         Assert.Contains((await client.GetFromJsonAsync<JsonElement>("/api/chat/agents/hermes/models")).GetProperty("models").EnumerateArray(), m => m.GetProperty("id").GetString() == "hermes-agent");
         var tools = await client.GetFromJsonAsync<JsonElement>($"/api/chat/sessions/{openclaw}/tools");
         Assert.Contains(tools.GetProperty("groups").EnumerateArray().SelectMany(g => g.GetProperty("tools").EnumerateArray()),
-            t => t.GetProperty("id").GetString() == "web_search" && t.GetProperty("status").GetString() == "removed_by_policy");
+            t => t.GetProperty("id").GetString() == "web_fetch" && t.GetProperty("status").GetString() == "removed_by_policy");
         Assert.True((await client.GetFromJsonAsync<JsonElement>($"/api/chat/sessions/{hermes}/tools")).GetProperty("available").GetBoolean());
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.PatchAsJsonAsync($"/api/chat/sessions/{openclaw}", new { title = "Renamed" })).StatusCode);
@@ -182,7 +182,18 @@ public sealed class ChatTests
     [Fact]
     public async Task OpenClaw_refusing_the_gateway_token_ends_the_turn_with_the_not_running_message()
     {
-        using var supervisor = await StartAsync(""" "gateway":{"auth":{"mode":"token","token":"not-the-secret-store-token"}}, """);
+        using var supervisor = await StartAsync();
+        // OpenClaw's config, as the supervisor left it, names another token than the SecretStore's
+        // from OpenClaw's next start on (the running one is stopped; the stream starts it again).
+        var configPath = Path.Combine(supervisor.Home, ".openclaw", "openclaw.json");
+        var config = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(configPath))!;
+        config["gateway"]!["auth"]!["token"] = "not-the-secret-store-token";
+        File.WriteAllText(configPath, config.ToJsonString());
+        using (var openclaw = System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(supervisor.DataDirectory, "openclaw-gateway.pid")))))
+        {
+            openclaw.Kill();
+            await openclaw.WaitForExitAsync();
+        }
         using var client = await SignInAsync(supervisor);
         var id = await CreateSessionAsync(client, "openclaw");
 
@@ -192,12 +203,12 @@ public sealed class ChatTests
     }
 
     /// <summary>A supervisor with both agents installed, OpenClaw active, and an openclaw.json naming two models.</summary>
-    private static async Task<SupervisorHost> StartAsync(string extraConfig = "")
+    private static async Task<SupervisorHost> StartAsync()
     {
         var supervisor = new SupervisorHost(true, "openclaw", "hermes");
         Directory.CreateDirectory(Path.Combine(supervisor.Home, ".openclaw"));
         File.WriteAllText(Path.Combine(supervisor.Home, ".openclaw", "openclaw.json"),
-            "{" + extraConfig + """ "agents":{"defaults":{"model":{"primary":"anthropic/claude-sonnet-4-5"},"models":{"openai/gpt-5":{}}}},"tools":{"deny":["web_search"]}} """);
+            """{"agents":{"defaults":{"model":{"primary":"anthropic/claude-sonnet-4-5"},"models":{"openai/gpt-5":{}}}}}""");
         supervisor.Start();
         await supervisor.WaitReadyAsync();
         return supervisor;
