@@ -10,21 +10,22 @@ namespace NorvaNo.McpBridge;
 /// </summary>
 internal static class BridgeTools
 {
-    private sealed record Tool(string Name, string Description, string Route, string[] Required, JsonObject Properties);
+    /// <summary>One tool; its intent text is <c>{Intent}: {first property's value}</c>, as GatewayMcpTools words it.</summary>
+    private sealed record Tool(string Name, string Description, string Route, string Intent, string[] Required, JsonObject Properties);
 
     private static JsonObject Text(string description) => new() { ["type"] = "string", ["description"] = description };
 
     private static readonly Tool[] All =
     [
-        new("norvano_read_file", "Read a text file. Goes through NorvaNo's security pipeline.", "files/readtext",
+        new("norvano_read_file", "Read a text file. Goes through NorvaNo's security pipeline.", "files/readtext", "Read file",
             ["path"], new JsonObject { ["path"] = Text("File path relative to workspace") }),
-        new("norvano_write_file", "Write content to a file. May require human approval.", "files/writetext",
+        new("norvano_write_file", "Write content to a file. May require human approval.", "files/writetext", "Write file",
             ["path", "content"], new JsonObject { ["path"] = Text("File path"), ["content"] = Text("Content to write") }),
-        new("norvano_list_files", "List files in a directory.", "files/list",
+        new("norvano_list_files", "List files in a directory.", "files/list", "List",
             [], new JsonObject { ["path"] = Text("Directory path") }),
-        new("norvano_http_fetch", "Fetch a URL (GET only). Only allowed domains pass.", "http/fetch",
+        new("norvano_http_fetch", "Fetch a URL (GET only). Only allowed domains pass.", "http/fetch", "Fetch",
             ["url"], new JsonObject { ["url"] = Text("URL to fetch") }),
-        new("norvano_exec", "Run a program. May require human approval.", "process/execute",
+        new("norvano_exec", "Run a program. May require human approval.", "process/execute", "Run",
             ["argv", "cwd"], new JsonObject
             {
                 ["argv"] = new JsonObject { ["type"] = "array", ["items"] = new JsonObject { ["type"] = "string" }, ["description"] = "The program (absolute path) followed by its arguments" },
@@ -73,14 +74,7 @@ internal static class BridgeTools
             parameters.TryAdd("path", ".");
         }
 
-        var intent = tool.Name switch
-        {
-            "norvano_read_file" => $"Read file: {parameters["path"]}",
-            "norvano_write_file" => $"Write file: {parameters["path"]}",
-            "norvano_list_files" => $"List: {parameters["path"]}",
-            "norvano_http_fetch" => $"Fetch: {parameters["url"]}",
-            _ => $"Run: {parameters["argv"]}",
-        };
+        var intent = $"{tool.Intent}: {parameters[tool.Properties.First().Key]}";
         var (status, result) = await gateway.PostToolAsync(tool.Route, intent, parameters, cancellationToken).ConfigureAwait(false);
         var message = (string?)result?["message"];
         return status switch
