@@ -19,7 +19,7 @@ using NorvaNo.Core.SupervisorControl;
 
 /// <summary>
 /// The tray: no main window. The splash shows while the supervisor is made sure of (started from
-/// the install tree when none runs on the data folder); then the tray icon, the approvals popup,
+/// the install tree when none runs on the data folder) and the dashboard is opened; then the tray icon, the approvals popup,
 /// the approval and host-signal pollers and the desktop-action long-poll run until "Shut down".
 /// </summary>
 public partial class App : Application
@@ -104,6 +104,7 @@ public partial class App : Application
             _splash.ShowSuccess();
             _trayIcon.Icon = TrayIconHelper.CreateStatusIcon(Running);
             StartServices();
+            ControlAppLauncher.Launch(_adminKey);
             DispatcherTimer.RunOnce(() => { if (!_shutdown.HasStarted) _splash.Hide(); }, TimeSpan.FromSeconds(2));
         }
         catch (OperationCanceledException) when (_stop.IsCancellationRequested)

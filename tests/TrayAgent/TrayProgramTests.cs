@@ -22,12 +22,26 @@ public sealed class TrayProgramTests
     public async Task The_tray_starts_the_supervisor_a_second_start_exits_and_a_restart_from_the_tray_brings_a_new_gateway()
     {
         using var host = new SupervisorHost();
+        var opened = RecordBrowser(host);
         var tray = host.Start("artifacts/install/NorvaNo", Desktop);
         try
         {
             await host.WaitReadyAsync();
             var before = GatewayPid(host);
             Assert.Contains(host.Descendants().Values, name => name == "NorvaNo.Supervi");
+
+            // The dashboard is opened once started: ControlApp takes its browser fallback here,
+            // with a ticket the gateway redeems for a session.
+            for (var wait = 0; wait < 120 && !File.Exists(opened); wait++)
+                await Task.Delay(500);
+            var url = Assert.Single(File.ReadAllLines(opened));
+            Assert.StartsWith("http://localhost:5100/api/local/session/bootstrap?ticket=", url);
+            using (var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            using (var signIn = await http.GetAsync(url))
+            {
+                Assert.Equal(System.Net.HttpStatusCode.Redirect, signIn.StatusCode);
+                Assert.True(signIn.Headers.Contains("Set-Cookie"));
+            }
 
             using var second = Process.Start(new ProcessStartInfo(Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install/NorvaNo"))
             {
@@ -62,6 +76,7 @@ public sealed class TrayProgramTests
         using (var copy = Process.Start("cp", ["-al", Path.Combine(TestPaths.RepositoryRoot(), "artifacts/install"), install]))
             copy.WaitForExit();
         Directory.Delete(Path.Combine(install, "gateway"), recursive: true);
+        var opened = RecordBrowser(host);
 
         var tray = host.Start(Path.Combine(install, "NorvaNo"), Desktop);
         try
@@ -75,6 +90,7 @@ public sealed class TrayProgramTests
 
             Assert.Contains("Startup failed: Gateway executable not found", log);
             Assert.False(tray.HasExited);
+            Assert.False(File.Exists(opened));
         }
         finally
         {
@@ -88,6 +104,22 @@ public sealed class TrayProgramTests
     [InlineData(new[] { "--verbose", "--data-dir" }, null)]
     public void The_data_folder_comes_from_the_first_complete_data_dir_argument(string[] args, string? expected)
         => Assert.Equal(expected, TrayDataDir.ParseDataDir(args));
+
+    /// <summary>
+    /// An <c>xdg-open</c> first on the tray's PATH that records the URL it is given (no real
+    /// browser here); returns the file it writes.
+    /// </summary>
+    private static string RecordBrowser(SupervisorHost host)
+    {
+        var root = TestPaths.RepositoryRoot();
+        var bin = Directory.CreateDirectory(Path.Combine(host.Home, "bin")).FullName;
+        var opened = Path.Combine(host.Home, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        host.Environment["PATH"] = string.Join(Path.PathSeparator, bin, Path.Combine(root, "artifacts/stubs/openclaw"),
+            Path.Combine(root, "artifacts/stubs/hermes"), Environment.GetEnvironmentVariable("PATH"));
+        return opened;
+    }
 
     private static int GatewayPid(SupervisorHost host)
         => host.Descendants().Single(p => p.Value.StartsWith("NorvaNo.Gateway", StringComparison.Ordinal)).Key;
