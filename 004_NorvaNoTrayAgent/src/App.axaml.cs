@@ -19,8 +19,9 @@ using NorvaNo.Core.SupervisorControl;
 
 /// <summary>
 /// The tray: no main window. The splash shows while the supervisor is made sure of (started from
-/// the install tree when none runs on the data folder) and the dashboard is opened; then the tray icon, the approvals popup,
-/// the approval and host-signal pollers and the desktop-action long-poll run until "Shut down".
+/// the install tree when none runs on the data folder); once it is ready the dashboard opens, and
+/// the tray icon, the approvals popup, the approval and host-signal pollers and the desktop-action
+/// long-poll run until "Shut down".
 /// </summary>
 public partial class App : Application
 {
