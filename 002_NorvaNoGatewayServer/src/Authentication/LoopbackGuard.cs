@@ -58,7 +58,32 @@ public static class LoopbackGuard
 
         return IsLocalhostHost(context.Request.Host.Host) &&
                IsPrivateBridgeAddress(remote) &&
-               IsPrivateBridgeAddress(local);
+               IsPrivateBridgeAddress(local) &&
+               IsInterfaceGateway(remote, local);
+    }
+
+    private static bool IsInterfaceGateway(IPAddress remote, IPAddress local)
+    {
+        if (remote.IsIPv4MappedToIPv6) remote = remote.MapToIPv4();
+        if (local.IsIPv4MappedToIPv6) local = local.MapToIPv4();
+
+        foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+        {
+            var props = nic.GetIPProperties();
+            var ownsLocal = false;
+            foreach (var unicast in props.UnicastAddresses)
+            {
+                if (unicast.Address.Equals(local)) { ownsLocal = true; break; }
+            }
+            if (!ownsLocal) continue;
+
+            foreach (var gateway in props.GatewayAddresses)
+            {
+                if (gateway.Address.Equals(remote)) return true;
+            }
+        }
+
+        return false;
     }
 
     private static bool IsLocalhostHost(string host)
