@@ -435,8 +435,8 @@ public sealed class ChatController : ControllerBase
             // using the same JSON serialisation as native ProposedAction events.
             var broadcasterToken = streamCts.Token;
             // The forwarder runs at the same time as the provider stream, and both add to
-            // proposedActions. That list is not locked, so Add calls from the two sides can
-            // overlap.
+            // proposedActions. Both sides lock that list while changing it, so their Add calls
+            // cannot overlap.
             var broadcasterTask = Task.Run(async () =>
             {
                 try
@@ -452,7 +452,10 @@ public sealed class ChatController : ControllerBase
 
                         // Actions that come from the broadcaster are always appended. Unlike
                         // provider frames, they are not de-duplicated by ActionId.
-                        proposedActions.Add(correlated);
+                        lock (proposedActions)
+                        {
+                            proposedActions.Add(correlated);
+                        }
 
                         await writeLock.WaitAsync(broadcasterToken);
                         try
@@ -506,17 +509,20 @@ public sealed class ChatController : ControllerBase
 
                     // A later frame for the same action replaces the one already
                     // proposed instead of appending a duplicate.
-                    var existing = proposedActions.FindIndex(a => a.ActionId == resolved.ActionId);
-                    // Provider proposed_action frames fall through to the shared write below. A
-                    // frame that only updates an action is therefore sent to the client again,
-                    // while the stored list keeps just the latest copy.
-                    if (existing >= 0)
+                    lock (proposedActions)
                     {
-                        proposedActions[existing] = resolved;
-                    }
-                    else
-                    {
-                        proposedActions.Add(resolved);
+                        var existing = proposedActions.FindIndex(a => a.ActionId == resolved.ActionId);
+                        // Provider proposed_action frames fall through to the shared write below. A
+                        // frame that only updates an action is therefore sent to the client again,
+                        // while the stored list keeps just the latest copy.
+                        if (existing >= 0)
+                        {
+                            proposedActions[existing] = resolved;
+                        }
+                        else
+                        {
+                            proposedActions.Add(resolved);
+                        }
                     }
                 }
                 else if (evt.Type == "image_generated" && evt.GeneratedImage is not null)
