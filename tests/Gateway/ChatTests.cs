@@ -81,6 +81,22 @@ public sealed class ChatTests
     }
 
     [Fact]
+    public async Task A_Hermes_reply_naming_a_cached_image_as_MEDIA_brings_the_image()
+    {
+        using var supervisor = await StartAsync();
+        using var client = await SignInAsync(supervisor);
+        var id = await CreateSessionAsync(client, "hermes");
+        var image = Path.Combine(supervisor.Home, ".hermes", "cache", "images", "chart.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(image)!);
+        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+
+        var events = await SendAndStreamAsync(client, id, "here is MEDIA:" + image);
+
+        var attachment = Assert.Single(events, e => e.GetProperty("type").GetString() == "attachment").GetProperty("attachment");
+        Assert.Equal("chart.png", attachment.GetProperty("fileName").GetString());
+    }
+
+    [Fact]
     public async Task A_resolved_Hermes_action_keeps_its_command()
     {
         using var supervisor = await StartAsync();

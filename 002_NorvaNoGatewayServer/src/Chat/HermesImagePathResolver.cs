@@ -35,7 +35,9 @@ internal static class HermesImagePathResolver
         // reply yields one candidate per occurrence.
         foreach (Match m in s_imagePathRegex.Matches(text))
         {
-            yield return m.Value;
+            yield return m.Value.StartsWith("MEDIA:", StringComparison.Ordinal)
+                ? m.Value.Substring("MEDIA:".Length)
+                : m.Value;
         }
     }
 
