@@ -92,7 +92,7 @@ public sealed class NetworkPolicyStore
             // a scheme or a path. Strip empty entries left behind by a previous bad edit.
             var normalized = doc with
             {
-                AllowedHosts = doc.AllowedHosts
+                AllowedHosts = (doc.AllowedHosts ?? Enumerable.Empty<AllowedHostEntry>())
                     .Select(e => e with { Host = NormalizeHost(e.Host) })
                     .Where(e => !string.IsNullOrWhiteSpace(e.Host))
                     .ToList(),
