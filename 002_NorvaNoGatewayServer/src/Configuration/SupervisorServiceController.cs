@@ -135,9 +135,13 @@ public sealed class SupervisorServiceController : ControllerBase
         // The result is written before the pending entry is deleted, so a reader between the two
         // steps sees both rather than neither.
         SupervisorServiceFiles.WriteResult(dataDir, result);
-        // The pending entry is cleared whatever its request id, even if the reported id names an
-        // older request.
-        SupervisorServiceFiles.DeletePending(dataDir);
+        // The pending entry is cleared only when it is the request being reported; a newer
+        // queued request stays for the host to apply.
+        var pendingNow = SupervisorServiceFiles.TryReadPending(dataDir);
+        if (pendingNow is not null && string.Equals(pendingNow.RequestId, result.RequestId, StringComparison.Ordinal))
+        {
+            SupervisorServiceFiles.DeletePending(dataDir);
+        }
 
         await _audit.AppendAsync(
             "server.service.change.applied",
