@@ -389,13 +389,20 @@ public sealed class WorkspaceStore
                 continue;
             }
 
-            if (PathEquals(NormalizeRootPath(folder), normalizedFull))
+            var resolvedFolder = NormalizeRootPath(folder);
+            if (PathEquals(resolvedFolder, normalizedFull) || IsAncestorPath(normalizedFull, resolvedFolder))
             {
                 return true;
             }
         }
 
         return false;
+    }
+
+    private static bool IsAncestorPath(string ancestor, string descendant)
+    {
+        var prefix = ancestor.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        return descendant.StartsWith(prefix, StringComparison.Ordinal);
     }
 
     /// <summary>
