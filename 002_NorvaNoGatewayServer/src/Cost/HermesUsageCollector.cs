@@ -314,6 +314,13 @@ public sealed class HermesUsageCollector : BackgroundService
             }
             else
             {
+                // With no change at all, only the watermark's UpdatedAtUnixMs is refreshed, so a
+                // session that is still listed keeps its baseline through the retention sweep.
+                if (mark is not null)
+                {
+                    mark.UpdatedAtUnixMs = nowMs;
+                }
+
                 continue;
             }
 
@@ -331,7 +338,7 @@ public sealed class HermesUsageCollector : BackgroundService
             mark.CumulativeOutputTokens = s.OutputTokens;
             mark.CumulativeCacheReadTokens = s.CacheReadTokens;
             mark.CumulativeCacheWriteTokens = s.CacheWriteTokens;
-            mark.CumulativeReportedCostUsd = s.EstimatedCostUsd;
+            mark.CumulativeReportedCostUsd = s.EstimatedCostUsd ?? (wentBackwards ? null : mark.CumulativeReportedCostUsd);
             mark.UpdatedAtUnixMs = nowMs;
         }
 
