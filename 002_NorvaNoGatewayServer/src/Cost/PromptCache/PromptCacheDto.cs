@@ -15,8 +15,8 @@ public sealed record PromptCacheSettingsUpdateRequest
     /// <summary>Master keep-warm switch, or null to leave as-is.</summary>
     public bool? KeepWarmEnabled { get; init; }
 
-    /// <summary>Kill-switch state requested with the settings update.</summary>
-    public bool KillSwitchEngaged { get; init; }
+    /// <summary>Kill-switch state requested with the settings update, or null to leave as-is.</summary>
+    public bool? KillSwitchEngaged { get; init; }
 }
 
 /// <summary>
