@@ -302,9 +302,13 @@ public sealed class UsageCollectorService : BackgroundService
             }
             else
             {
-                // With no change at all, the watermark is left alone. Its UpdatedAtUnixMs
-                // therefore stays old, and an idle session's watermark can be pruned by the
-                // retention sweep.
+                // With no change at all, only the watermark's UpdatedAtUnixMs is refreshed, so a
+                // session that is still listed keeps its baseline through the retention sweep.
+                if (watermark is not null)
+                {
+                    watermark.UpdatedAtUnixMs = nowMs;
+                }
+
                 continue;
             }
 
