@@ -23,7 +23,9 @@ public sealed class AgentConfigEditorTests
         using var client = host.Client();
         await GatewayProgramTests.SignInLocallyAsync(host, client);
 
-        Assert.Equal("info", (await GetJsonAsync(client, Config + "?agent=openclaw"))["user_config"]!["logging"]!["level"]!.GetValue<string>());
+        var read = await GetJsonAsync(client, Config + "?agent=openclaw");
+        Assert.Equal("info", read["user_config"]!["logging"]!["level"]!.GetValue<string>());
+        Assert.Equal(0, read["managed_section_summary"]!["protected_paths_count"]!.GetValue<int>());
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync(Config + "?agent=openclaw", new { user_config = new { logging = new { level = "debug" } } })).StatusCode);
         Assert.Equal("debug", LoggingLevel(file));
         var snapshots = (await GetJsonAsync(client, Config + "/snapshots?agent=openclaw"))["snapshots"]!.AsArray();

@@ -119,7 +119,7 @@ public sealed class AgentConfigController : ControllerBase
             {
                 OwnedMcpCount = managed.OwnedMcpServers.Count,
                 HasNorvaNoProvider = managed.NorvaNoSecretsProvider is not null,
-                ProtectedPathsCount = managed.ProtectedValues.Count + 1,
+                ProtectedPathsCount = managed.ProtectedValues.Count,
             },
             ConfigPath = configPath,
             LastModified = lastModified,
