@@ -28,20 +28,4 @@ public sealed partial class SentinelScanner(IReadOnlyCollection<string>? secrets
 
         return KeyMaterialPattern().IsMatch(content);
     }
-
-    /// <summary>Scans a file line by line; an unreadable file throws to the caller.</summary>
-    public bool FileHasHit(string path)
-    {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        using var reader = new StreamReader(stream);
-        while (reader.ReadLine() is { } line)
-        {
-            if (HasHit(line))
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
 }

@@ -269,17 +269,20 @@ public sealed class SupportBundleAssembler(
             // BundleAbortedException is neither an IOException nor an UnauthorizedAccessException.
             // The catch below therefore never swallows a sentinel hit, and it reaches ProduceAsync
             // and aborts the whole bundle.
-            if (scanner.FileHasHit(sourcePath))
+            // Sharing ReadWrite | Delete lets a live writer keep appending to or rotating the log
+            // while it is copied. Exactly the measured bytes are read once, and those same bytes
+            // are scanned and written.
+            using var source = new System.IO.FileStream(sourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
+            var buffer = new byte[fileLength];
+            source.ReadExactly(buffer);
+            if (scanner.HasHit(System.Text.Encoding.UTF8.GetString(buffer)))
             {
                 throw new BundleAbortedException(family, "sentinel-scan");
             }
 
             var entry = zip.CreateEntry(entryName, System.IO.Compression.CompressionLevel.Optimal);
             using var destination = entry.Open();
-            // Sharing ReadWrite | Delete lets a live writer keep appending to or rotating the log
-            // while it is copied.
-            using var source = new System.IO.FileStream(sourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
-            source.CopyTo(destination);
+            destination.Write(buffer);
         }
         catch (System.Exception exception) when (exception is System.IO.IOException or System.UnauthorizedAccessException)
         {
