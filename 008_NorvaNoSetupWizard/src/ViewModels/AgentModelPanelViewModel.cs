@@ -24,6 +24,7 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
     private readonly IReadOnlyList<string>? _sharedAgentIds;
     private readonly IReadOnlyList<LocalProviderDescriptor> _localProviders;
     private bool _suppressAutoRefresh;
+    private int _providerSelectionVersion;
 
     public AgentModelPanelViewModel(
         string agentId,
@@ -620,6 +621,7 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
         // _resetProvider records the last provider the reset ran for; SameProviderSelection
         // compares against it rather than the old property value.
         _resetProvider = value;
+        _providerSelectionVersion++;
         // A new provider starts with no cached refreshes and no fetch attempt, so the manual entry
         // box stays hidden until this provider has actually been tried.
         _liveRefreshedProviders.Clear();
@@ -787,6 +789,7 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
         // the final text is read.
         Action<string>? log = diag == null ? null : line => { lock (diag) diag.AppendLine(line); };
         log?.Invoke($"=== {info.Id}: live /models validation ===");
+        var selectionVersion = _providerSelectionVersion;
 
         _modelRefreshInFlight = true;
         IsLoadingModels = true;
@@ -799,6 +802,10 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
                 baseUrl.Length > 0 ? baseUrl : null,
                 ct,
                 log).ConfigureAwait(true);
+
+            // A provider chosen while this fetch ran gets its own fetch in finally; this result is dropped.
+            if (selectionVersion != _providerSelectionVersion)
+                return;
 
             // Only a real live result is cached; a catalog result from the service lets the next
             // key edit try the live fetch again.
@@ -821,14 +828,21 @@ public sealed partial class AgentModelPanelViewModel : ObservableObject
         {
             _modelRefreshInFlight = false;
             IsLoadingModels = false;
-            // _fetchAttempted is set even when the fetch throws, so the manual entry box can
-            // appear as a fallback.
-            _fetchAttempted = true;
-            if (diag != null) // publish the captured fetch even if the outcome message never lands
-                lock (diag) DiagnosticLog = diag.ToString();
-            // ShowManualModelEntry depends on the non-observable _fetchAttempted field, so it has
-            // to be announced by hand.
-            OnPropertyChanged(nameof(ShowManualModelEntry));
+            if (selectionVersion != _providerSelectionVersion)
+            {
+                _ = RefreshSelectedProviderModelsAsync();
+            }
+            else
+            {
+                // _fetchAttempted is set even when the fetch throws, so the manual entry box can
+                // appear as a fallback.
+                _fetchAttempted = true;
+                if (diag != null) // publish the captured fetch even if the outcome message never lands
+                    lock (diag) DiagnosticLog = diag.ToString();
+                // ShowManualModelEntry depends on the non-observable _fetchAttempted field, so it has
+                // to be announced by hand.
+                OnPropertyChanged(nameof(ShowManualModelEntry));
+            }
         }
     }
 
