@@ -113,6 +113,11 @@ public static class NorvaNoLogging
             {
                 builder.AddConfiguration(installation.Flipper.MelConfiguration);
             }
+            else
+            {
+                // Without reloadable configuration the Serilog switches alone decide what is admitted.
+                builder.SetMinimumLevel(LogLevel.Trace);
+            }
         });
     }
 
