@@ -94,7 +94,7 @@ public static class HermesConfigManager
 
                 // Protected paths are skipped and reported back in the ignored list rather than
                 // failing the whole save.
-                if (IsProtected(patch.Path))
+                if (IsProtected(string.Join('.', patch.Path.Split('.', StringSplitOptions.RemoveEmptyEntries))))
                 {
                     ignored.Add(patch.Path);
                     continue;
@@ -152,7 +152,7 @@ public static class HermesConfigManager
                     continue;
                 }
 
-                if (IsProtected(edit.Path))
+                if (IsProtected(string.Join('.', edit.Path.Split('.', StringSplitOptions.RemoveEmptyEntries))))
                 {
                     ignored.Add(edit.Path);
                     continue;
