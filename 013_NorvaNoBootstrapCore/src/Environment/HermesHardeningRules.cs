@@ -585,11 +585,11 @@ public static class HermesHardeningRules
             return null;
         }
 
-        // Only the literal text true or false, in any case, counts as a boolean. YAML spellings
-        // such as yes, on or 1 read as null and so are treated as unset. A rule with
+        // The text true, yes or on, and false, no or off, in any case, count as booleans. Other
+        // spellings such as 1 read as null and so are treated as unset. A rule with
         // absentCompliant true therefore accepts them, and one with absentCompliant false reports
         // drift.
-        return string.Equals(raw, "true", StringComparison.OrdinalIgnoreCase) ? true :
-            string.Equals(raw, "false", StringComparison.OrdinalIgnoreCase) ? false : null;
+        return new[] { "true", "yes", "on" }.Contains(raw, StringComparer.OrdinalIgnoreCase) ? true :
+            new[] { "false", "no", "off" }.Contains(raw, StringComparer.OrdinalIgnoreCase) ? false : null;
     }
 }
