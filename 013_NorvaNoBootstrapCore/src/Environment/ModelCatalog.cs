@@ -15,14 +15,20 @@ public static class ModelCatalog
 
     public static IReadOnlyList<KnownProviderEntry> GetProviders()
     {
-        EnsureLoaded();
-        return s_providers!;
+        lock (s_lock)
+        {
+            EnsureLoaded();
+            return s_providers!;
+        }
     }
 
     public static IReadOnlyList<OpenClawModelEntry> GetModels()
     {
-        EnsureLoaded();
-        return s_models!;
+        lock (s_lock)
+        {
+            EnsureLoaded();
+            return s_models!;
+        }
     }
 
     public static IReadOnlyList<KnownProviderEntry> GetEmbeddedProviders()
