@@ -166,9 +166,9 @@ public static class OpenClawBinaryResolver
         using var process = Process.Start(startInfo);
         if (process is null)
             return (-1, null);
-        // Only the first line of output is read, before waiting, so the prefix is captured before
-        // the exit wait.
-        var stdout = process.StandardOutput.ReadLine();
+        // Only the first line of output is read; the read starts before waiting, so the prefix is
+        // captured while the exit wait still applies its timeout.
+        var stdoutTask = process.StandardOutput.ReadLineAsync();
         // npm gets 5 seconds; on timeout the whole process tree is killed and the result is
         // treated as failure.
         if (!process.WaitForExit(5000))
@@ -176,7 +176,7 @@ public static class OpenClawBinaryResolver
             try { process.Kill(entireProcessTree: true); } catch { }
             return (-1, null);
         }
-        return (process.ExitCode, stdout);
+        return (process.ExitCode, stdoutTask.GetAwaiter().GetResult());
     }
 
     // ── helpers ───────────────────────────────────────────────────────────────
