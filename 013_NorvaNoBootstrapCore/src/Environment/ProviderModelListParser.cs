@@ -273,10 +273,11 @@ public static class ProviderModelListParser
         // string.
         if (element.TryGetProperty("created", out JsonElement createdInt) &&
             createdInt.ValueKind == JsonValueKind.Number &&
-            createdInt.TryGetInt64(out long unixSeconds))
+            createdInt.TryGetInt64(out long unixSeconds) &&
+            unixSeconds >= DateTimeOffset.MinValue.ToUnixTimeSeconds() &&
+            unixSeconds <= DateTimeOffset.MaxValue.ToUnixTimeSeconds())
         {
-            // This can throw for values outside the range DateTimeOffset supports. The catch in
-            // Parse then returns an empty list.
+            // Values outside the range DateTimeOffset supports are not read as a date here.
             return DateTimeOffset.FromUnixTimeSeconds(unixSeconds);
         }
 
