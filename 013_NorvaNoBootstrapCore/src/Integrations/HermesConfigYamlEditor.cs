@@ -92,7 +92,8 @@ internal sealed class HermesConfigYamlEditor
     /// existing items and <paramref name="items"/>, written as a plain block sequence (items quoted exactly as
     /// <c>YamlDotNet</c> quotes them). Existing order is preserved and new items follow.
     ///
-    /// Both the union and TSLP-49's removal below act on the span of a *block* sequence.
+    /// Both the union and TSLP-49's removal below act on the span of a *block* sequence; the union also
+    /// reads the items of a flow sequence written on the key line.
     /// </summary>
     public void SetSequenceUnion(System.Collections.Generic.IReadOnlyList<string> path, System.Collections.Generic.IReadOnlyList<string> items)
     {
@@ -106,6 +107,19 @@ internal sealed class HermesConfigYamlEditor
         var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
         if (nav.LeafFound)
         {
+            var header = _lines[nav.LeafLine].TrimStart();
+            var inline = header.Substring(IndexOfKeyColon(header) + 1).Trim();
+            if (inline.StartsWith('['))
+            {
+                foreach (var flowValue in ParseScalarItems(inline))
+                {
+                    if (flowValue.Length > 0 && seen.Add(flowValue))
+                    {
+                        union.Add(flowValue);
+                    }
+                }
+            }
+
             var detected = false;
             for (var i = nav.LeafLine + 1; i < nav.LeafSpanEnd; i++)
             {
@@ -126,10 +140,10 @@ internal sealed class HermesConfigYamlEditor
                     // A bare "-" gives an empty value, which is skipped, so null items are dropped
                     // from the rewritten sequence.
                     var raw = trimmed.Length > 1 ? trimmed.Substring(1).Trim() : string.Empty;
-                    // Only a matching outer pair of quotes is removed; escapes inside stay as
-                    // written. An item like "a # note" keeps its inline comment as part of the
-                    // value.
-                    var value = Unquote(raw);
+                    // The item is read as YAML, so quotes and escapes are resolved and an inline
+                    // comment like "a # note" is not part of the value; other items keep the raw
+                    // text with a matching outer pair of quotes removed.
+                    var value = ParseItem(raw);
                     if (value.Length > 0 && seen.Add(value))
                     {
                         union.Add(value);
@@ -163,8 +177,8 @@ internal sealed class HermesConfigYamlEditor
         if (nav.LeafFound)
         {
             // Comments inside the old span are not carried into the new lines, and a flow value on
-            // the key line ("key: [x]") is dropped, replaced by a block list of only the new
-            // items.
+            // the key line ("key: [x]") is rewritten as a block list of its items followed by the
+            // new ones.
             ReplaceSpan(nav.LeafLine, nav.LeafSpanEnd, newLines);
         }
         else
@@ -177,9 +191,9 @@ internal sealed class HermesConfigYamlEditor
     /// Removes from the block sequence at <paramref name="path"/> the string items matching
     /// <paramref name="items"/> exactly (string comparison, not flow identity — TSLP-49), leaving other
     /// items, the empty-sequence rendering and other keys untouched. An empty result removes the key.
-    /// Flow-style sequences are left alone, and — matching the union above — only block sequences are
-    /// recognised, so removal and re-add are symmetric over the same surface. Returns whether anything
-    /// was removed.
+    /// Flow-style sequences are left alone; only block sequences are recognised, which is the form the
+    /// union above always writes, so removal and re-add are symmetric over the same surface. Returns
+    /// whether anything was removed.
     /// </summary>
     public bool RemoveSequenceItems(System.Collections.Generic.IReadOnlyList<string> path, System.Collections.Generic.IReadOnlyList<string> items)
     {
@@ -215,7 +229,7 @@ internal sealed class HermesConfigYamlEditor
                 }
 
                 var raw = trimmed.Length > 1 ? trimmed.Substring(1).Trim() : string.Empty;
-                var value = Unquote(raw);
+                var value = ParseItem(raw);
                 if (value.Length == 0)
                 {
                     continue;
@@ -543,7 +557,8 @@ internal sealed class HermesConfigYamlEditor
 
     /// <summary>
     /// Returns the exclusive end of a key's block: every following line indented deeper than the
-    /// key, skipping blanks. Trailing blanks are left outside the span, so replacing or removing a
+    /// key or a sequence item at the key's indent, skipping blanks. Trailing blanks are left outside
+    /// the span, so replacing or removing a
     /// key keeps the blank separator before the next key.
     /// </summary>
     private int ComputeSpanEnd(int keyLine)
@@ -560,7 +575,10 @@ internal sealed class HermesConfigYamlEditor
             // Comments count as content here, so a comment indented deeper than the key stays in
             // the span and is dropped when the span is replaced; a comment at or below the key's
             // indent ends it.
-            if (IndentOf(_lines[i]) <= keyIndent)
+            var lineIndent = IndentOf(_lines[i]);
+            var lineText = _lines[i].TrimStart();
+            var isItem = lineText == "-" || lineText.StartsWith("- ", System.StringComparison.Ordinal);
+            if (lineIndent < keyIndent || (lineIndent == keyIndent && !isItem))
             {
                 break;
             }
@@ -716,6 +734,38 @@ internal sealed class HermesConfigYamlEditor
         }
 
         return s;
+    }
+
+    private static string ParseItem(string raw)
+    {
+        var parsed = ParseScalarItems("- " + raw);
+        return parsed.Count == 1 ? parsed[0] : Unquote(raw);
+    }
+
+    private static System.Collections.Generic.List<string> ParseScalarItems(string text)
+    {
+        var values = new System.Collections.Generic.List<string>();
+        try
+        {
+            var stream = new YamlStream();
+            stream.Load(new StringReader(text));
+            if (stream.Documents.Count > 0 && stream.Documents[0].RootNode is YamlSequenceNode sequence)
+            {
+                foreach (var child in sequence.Children)
+                {
+                    if (child is YamlScalarNode scalar)
+                    {
+                        values.Add(scalar.Value ?? string.Empty);
+                    }
+                }
+            }
+        }
+        catch (YamlDotNet.Core.YamlException)
+        {
+            values.Clear();
+        }
+
+        return values;
     }
 
     // ------------------------------------------------------------------

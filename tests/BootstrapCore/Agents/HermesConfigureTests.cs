@@ -47,6 +47,26 @@ public sealed class HermesConfigureTests
     }
 
     [Fact]
+    public async Task Configure_keeps_the_secret_sources_of_a_list_written_at_its_key_indent()
+    {
+        using var host = new AgentTestHost();
+        var home = HermesHome.Resolve();
+        Directory.CreateDirectory(Path.GetDirectoryName(home.SecretSourceRegistryPath)!);
+        File.WriteAllText(home.SecretSourceRegistryPath, Registry);
+        File.WriteAllText(home.ConfigYamlPath, "secrets:\n  sources:\n  - env\n");
+
+        var (configured, error) = await AgentInstallerFactory.Create("hermes", new OpenClawSetupService())
+            .ConfigureAsync("http://localhost:5100", CancellationToken.None);
+
+        Assert.True(configured, error);
+        var yaml = new YamlDotNet.RepresentationModel.YamlStream();
+        yaml.Load(new StringReader(File.ReadAllText(home.ConfigYamlPath)));
+        var root = (YamlDotNet.RepresentationModel.YamlMappingNode)yaml.Documents[0].RootNode;
+        var sources = (YamlDotNet.RepresentationModel.YamlSequenceNode)root["secrets"]["sources"];
+        Assert.Equal(["env", "norvano"], sources.Children.Select(item => item.ToString()));
+    }
+
+    [Fact]
     public void Registry_patch_refuses_an_unknown_shape_and_unpatch_restores_the_original()
     {
         Assert.Equal(HermesSecretSourceRegistryPatcher.PatchStatus.UnknownShape, HermesSecretSourceRegistryPatcher.Patch("SOURCES = {}\n").Status);
