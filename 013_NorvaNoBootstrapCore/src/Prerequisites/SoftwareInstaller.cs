@@ -15,8 +15,8 @@ using Environment = System.Environment;
 /// requires elevation, so it runs elevated via UAC. The .NET runtime is
 /// installed with Microsoft's dotnet-install script.
 ///
-/// Node.js is handled via mechanisms that don't require user interaction:
-///   • Windows:  official headless .msi via msiexec /qn
+/// Node.js is handled via unattended mechanisms:
+///   • Windows:  official headless .msi via msiexec /qn, elevated via UAC
 ///   • macOS:    Homebrew (`brew install node@24`), falling back to a
 ///               managed Node.js runtime
 ///   • Linux:    NodeSource's setup script + `apt-get install nodejs` on
@@ -228,7 +228,7 @@ public static class SoftwareInstaller
 
         // /qn — quiet, no UI; /norestart — don't reboot the machine
         log?.Invoke("Running silent install...");
-        var (exitCode, output) = await RunProcessAsync(
+        var (exitCode, output) = await RunElevatedAsync(
             "msiexec", $"/i \"{msiPath}\" /qn /norestart",
             TimeSpan.FromMinutes(5), ct).ConfigureAwait(false);
         TryDelete(msiPath);
