@@ -59,21 +59,20 @@ internal static class ProtectorProcess
                 process.StandardInput.Close();
             }
 
-            // Stdout is read fully before stderr; a child that fills the stderr pipe while stdout
-            // is still open can block both sides, and the timeout below does not apply until both
-            // reads return.
-            var stdOut = process.StandardOutput.ReadToEnd();
-            var stdErr = process.StandardError.ReadToEnd();
-            // The timeout only bounds waiting after both streams reach end of output, not the
-            // reads themselves.
+            // Stdout and stderr are drained concurrently so a child filling either pipe cannot
+            // block, and the timeout below bounds the whole run.
+            var stdOutTask = process.StandardOutput.ReadToEndAsync();
+            var stdErrTask = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(timeoutMs))
             {
                 try { process.Kill(entireProcessTree: true); } catch { /* best effort */ }
                 // A timeout reports Started false, so Describe says the tool could not launch even
                 // though it ran.
-                return new Result(false, -1, stdOut, stdErr);
+                return new Result(false, -1, string.Empty, string.Empty);
             }
 
+            var stdOut = stdOutTask.GetAwaiter().GetResult();
+            var stdErr = stdErrTask.GetAwaiter().GetResult();
             return new Result(true, process.ExitCode, stdOut, stdErr);
         }
         catch (Exception ex)
