@@ -103,9 +103,9 @@ public static class ArgvNormalizer
         IReadOnlyList<string> canonicalArgs = canonical.TryGetValue(ArgsKey, out var argsJson) && !string.IsNullOrEmpty(argsJson)
             ? DeserializeStringArray(argsJson, ArgsKey)
             : Array.Empty<string>();
-        // Args are normalized again, so splitting "--flag=value" must leave already split tokens
-        // unchanged.
-        var args = NormalizeArgs(canonicalArgs);
+        // Args are normalized again without splitting "--flag=value", since canonical args are
+        // already split and a split-off value must stay a single token.
+        var args = NormalizeCanonicalArgs(canonicalArgs);
         var cwd = ReadCwd(canonical, workspaceRoots);
         return Build(program, programHash, args, cwd);
     }
@@ -236,6 +236,22 @@ public static class ArgvNormalizer
         return result;
     }
 
+    private static List<string> NormalizeCanonicalArgs(IEnumerable<string> canonicalArgs)
+    {
+        var result = new List<string>();
+        foreach (var token in canonicalArgs)
+        {
+            if (token is null)
+            {
+                throw new InvalidOperationException("Exec argv contains a null token.");
+            }
+            var nfcToken = NfcNormalize(token);
+            RejectDangerousToken(nfcToken, ArgvKey);
+            result.Add(nfcToken);
+        }
+        return result;
+    }
+
     // Clamp once at intake and RETURN the clamped value: callers must use this
     // return value as the canonical timeoutSeconds.
     public static string NormalizeTimeout(string? raw)
@@ -349,6 +365,11 @@ public static class ArgvNormalizer
             ? (Environment.GetEnvironmentVariable("PATHEXT") ?? ".EXE;.CMD;.BAT;.COM")
                 .Split(';', StringSplitOptions.RemoveEmptyEntries)
             : new[] { string.Empty };
+        // On Windows a name that already has an extension is tried as is before appending any.
+        if (OperatingSystem.IsWindows() && Path.HasExtension(program))
+        {
+            extensions = extensions.Prepend(string.Empty).ToArray();
+        }
         // Directories are searched in PATH order and extensions in order within each directory,
         // and the first existing file wins.
         foreach (var directory in directories)
