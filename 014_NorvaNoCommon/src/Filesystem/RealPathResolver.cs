@@ -1138,7 +1138,9 @@ public static class RealPathResolver
             return string.Empty;
         }
 
-        var rootPrefix = $"{normalizedRoot}{Path.DirectorySeparatorChar}";
+        var rootPrefix = Path.EndsInDirectorySeparator(normalizedRoot)
+            ? normalizedRoot
+            : $"{normalizedRoot}{Path.DirectorySeparatorChar}";
         return normalizedPath.StartsWith(rootPrefix, StringComparison.Ordinal)
             ? normalizedPath[rootPrefix.Length..]
             : null;
