@@ -51,11 +51,17 @@ public sealed class GracefulShutdownSequencer
         // The popup is shown before teardown starts so the user sees status while progress labels
         // arrive through onStatus.
         _showPopup();
-        // If teardown throws, the exception propagates and _shutdown is not reached, yet _started
+        // If teardown throws, _shutdown still runs before the exception propagates; _started
         // stays 1, so a later call will not retry.
-        await _runTeardown(onStatus).ConfigureAwait(false);
-        // Shutdown runs only after teardown's task completes, so the process never exits
-        // mid-cleanup.
-        _shutdown();
+        try
+        {
+            await _runTeardown(onStatus).ConfigureAwait(false);
+        }
+        finally
+        {
+            // Shutdown runs only after teardown's task completes, so the process never exits
+            // mid-cleanup.
+            _shutdown();
+        }
     }
 }
