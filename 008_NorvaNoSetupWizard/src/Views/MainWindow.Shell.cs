@@ -13,7 +13,7 @@ using NorvaNo.SetupWizard.ViewModels;
 namespace NorvaNo.SetupWizard.Views;
 
 /// <summary>
-/// The builders the shell (MainWindow.2.axaml.cs) calls: the phase rail and one view per step,
+/// The builders the shell (MainWindow.Layout.cs) calls: the phase rail and one view per step,
 /// each taken from the piece that exists for that step.
 /// </summary>
 public sealed partial class MainWindow
