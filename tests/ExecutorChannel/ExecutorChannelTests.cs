@@ -3,7 +3,7 @@ using NorvaNo.ExecutorChannel;
 
 namespace NorvaNo.Tests.ExecutorChannel;
 
-/// <summary>The bootstrap codec, capability envelopes and audit receipts of 016.</summary>
+/// <summary>The bootstrap codec, capability envelopes and audit receipts of NorvaNo.ExecutorChannel.</summary>
 public sealed class ExecutorChannelTests
 {
     private static readonly byte[] Epoch = RandomNumberGenerator.GetBytes(16);

@@ -113,7 +113,7 @@ public sealed class GatewayHost : IDisposable
     }
 
     /// <summary>
-    /// Runs the real SecretStore (003) against this host's data folder, as
+    /// Runs the real SecretStore against this host's data folder, as
     /// OpenClawMcpBridgeConfig.RunSecretStoreCommand does for the data folder of its own process.
     /// </summary>
     public (bool ok, string output) RunSecretStore(string? exePath, string arguments)

@@ -10,7 +10,7 @@ namespace NorvaNo.Tests.Uninstaller;
 
 /// <summary>
 /// Builds both plans and runs them through the engine over a temporary install, data folder and
-/// HOME whose agent configs were written by 013's own writers. The agents' CLIs are scripts that
+/// HOME whose agent configs were written by NorvaNo.Bootstrap.Core's own writers. The agents' CLIs are scripts that
 /// record their arguments.
 /// </summary>
 [Collection(ProcessWideCollection.Name)]

@@ -31,7 +31,7 @@ public sealed class IntegrationCatalogTests : IDisposable
     {
         // {data}/catalog/current: a copy of the shipped catalog, with one manifest changed after hashing.
         var current = Path.Combine(_sandbox.DataDir, "catalog", "current");
-        CopyDirectory(Path.Combine(IntegrationSandbox.RepoRoot, "013_NorvaNoBootstrapCore", "src", "Resources", "catalog.v1"), current);
+        CopyDirectory(Path.Combine(IntegrationSandbox.RepoRoot, "NorvaNo.Bootstrap.Core", "src", "Resources", "catalog.v1"), current);
         var manifestPath = Path.Combine(current, "integrations", "memory", "manifest.json");
         if (tamper)
             File.WriteAllText(manifestPath, File.ReadAllText(manifestPath).Replace("\"default\": \"deny\"", "\"default\": \"allow\""));
