@@ -168,7 +168,7 @@ public class Program
         builder.Services.AddHostedService<McpBridgeAgentSeeder>();
         builder.Services.AddHostedService<McpProxyAdminKeySeeder>();
 
-        // OpenClaw control plane, agent configuration and model roles (issue 19): one control-plane
+        // OpenClaw control plane, agent configuration and model roles: one control-plane
         // client behind both its class and its interface, kept connected by its service.
         builder.Services.AddSingleton<OpenClawControlPlaneClient>();
         builder.Services.AddSingleton<IOpenClawControlPlaneClient>(sp => sp.GetRequiredService<OpenClawControlPlaneClient>());
@@ -199,7 +199,7 @@ public class Program
         builder.Services.AddSingleton(sp => LocalModelInventoryEnricher.Create(
             sp.GetRequiredService<ILocalFastPathStateProvider>(), ollamaSupervisor, sp.GetRequiredService<IHttpClientFactory>()));
 
-        // Cost (issue 20): usage collectors (singletons that are also the hosted services, so
+        // Cost: usage collectors (singletons that are also the hosted services, so
         // RequestRefreshAsync reaches the running instance), pricing, the cost queries and the
         // Hermes tuning settings stores.
         builder.Services.AddSingleton<PricingResolver>();
@@ -269,7 +269,7 @@ public class Program
                 context.Connection.RemoteIpAddress?.ToString() ?? "unknown",
                 _ => new FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1) }));
         });
-        // Tools (issue 17): governed tool requests, the executor channel, approvals, executor audit receipts, host integrity.
+        // Tools: governed tool requests, the executor channel, approvals, executor audit receipts, host integrity.
         builder.Services.AddSingleton(executorChannel);
         builder.Services.AddHttpClient("Executor", client => client.BaseAddress = new Uri("http://localhost"))
             .ConfigurePrimaryHttpMessageHandler(() => ExecutorChannelHandler.CreateTransport(executorChannel.Endpoint))
@@ -283,7 +283,7 @@ public class Program
         builder.Services.AddHostedService<ApprovalExpirySweep>();
         builder.Services.AddMcpServer().WithHttpTransport().WithTools<GatewayMcpTools>();
 
-        // Chat (issue 16): sessions and messages, OpenClaw (WebSocket) and Hermes (runs API) replies, approvals in the chat.
+        // Chat: sessions and messages, OpenClaw (WebSocket) and Hermes (runs API) replies, approvals in the chat.
         gatewayOptions.HermesApiKey ??= OpenClawMcpBridgeConfig.ReadHermesApiKey();
         builder.Services.AddHttpClient("Hermes");
         builder.Services.AddSingleton<PendingActionBroadcaster>();

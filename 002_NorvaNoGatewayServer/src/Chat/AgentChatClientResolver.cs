@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 namespace NorvaNo.GatewayServer.Chat;
 
 /// <summary>
-/// BUNDLE-13 §2.2 chat-route selection. One central router: an optional
+/// Chat-route selection. One central router: an optional
 /// per-request selector overrides the settings <c>activeAgent</c>; the
 /// final <see cref="IAgentChatClient"/> implementation owns everything
 /// runtime-specific. The OpenClaw client is the default (current
@@ -49,8 +49,8 @@ public sealed class AgentChatClientResolver : IAgentChatClientResolver
             return serviceProvider.GetRequiredService<HermesChatClient>();
         }
 
-        // An empty or unknown selector stays on OpenClaw: per BUNDLE-13
-        // §2.2 a request that names no known runtime must never switch
+        // An empty or unknown selector stays on OpenClaw: a request that
+        // names no known runtime must never switch
         // the chat landing as a side effect.
         if (!string.IsNullOrWhiteSpace(selector)
             && !string.Equals(selector, "openclaw", StringComparison.OrdinalIgnoreCase))

@@ -197,7 +197,7 @@ public sealed class ChatController : ControllerBase
 
     /// <summary>
     /// Gets the cost/usage summary for a chat session, broken down by agent and
-    /// model (issue #41) — what the session has spent/used so far. The session's
+    /// model — what the session has spent/used so far. The session's
     /// session-store key is resolved first; sessions that have never reached the
     /// runtime (no OpenClaw key / Hermes session id yet) return an empty summary.
     /// </summary>
@@ -370,7 +370,7 @@ public sealed class ChatController : ControllerBase
         Response.Headers.Connection = "keep-alive";
 
         // Lazily start the session's agent runtime on first chat traffic, honouring any
-        // per-session agent binding (issue #34). Fails fast if the runtime cannot be
+        // per-session agent binding. Fails fast if the runtime cannot be
         // started so the user sees an actionable message rather than a stream that stalls.
         (bool agentReady, string? agentError) = await _runtimeGate.EnsureRunningAsync(session.AgentId, cancellationToken).ConfigureAwait(false);
         // The runtime failure is reported as one SSE error event and the stream ends there.
@@ -908,7 +908,7 @@ public sealed class ChatController : ControllerBase
             return BadRequest(new { error = $"Unknown tool action: '{action.Action}'." });
         }
 
-        // Double-activation guard (#28): the first submit that finds the
+        // Double-activation guard: the first submit that finds the
         // anchoring approval claims it; subsequent submits are told what
         // already happened instead of re-driving the action.
         if (!string.IsNullOrWhiteSpace(action.ApprovalId) &&
@@ -939,7 +939,7 @@ public sealed class ChatController : ControllerBase
             });
         }
 
-        // Resolve the correlation id once for this submission (ADR 0097): adopt
+        // Resolve the correlation id once for this submission: adopt
         // the id the proposed action carries, and mint only for actions without one.
         var correlationId = string.IsNullOrWhiteSpace(action.CorrelationId)
             ? ResolveClientOpIdOrMint()
@@ -1109,7 +1109,7 @@ public sealed class ChatController : ControllerBase
 
     /// <summary>
     /// Resolves the propagated client operation id from the <c>X-Client-Op-Id</c>
-    /// request header (ADR 0097); mints a server-generated one on a missing or
+    /// request header; mints a server-generated one on a missing or
     /// malformed id.
     /// </summary>
     private string ResolveClientOpIdOrMint()

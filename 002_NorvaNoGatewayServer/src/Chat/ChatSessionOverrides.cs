@@ -3,7 +3,7 @@ using NorvaNo.Contracts;
 namespace NorvaNo.GatewayServer.Chat;
 
 /// <summary>
-/// What /status/model reports (PRF-006 §05.2 + PRF-009 §05.1): the
+/// What /status/model reports: the
 /// resolved model plus any session-scoped pending value that has not yet
 /// been folded into the gateway's committed end-to-end identity.
 /// </summary>

@@ -47,7 +47,7 @@ public sealed class HermesRunsApi
     /// <summary>POST /v1/runs with the same body shape /v1/chat/completions takes.</summary>
     /// <param name="sessionKeyHeader">
     /// The resolved Hermes <c>X-Hermes-Session-Key</c> (<c>HermesSessionBinder.ResolveSessionBindingAsync</c>) —
-    /// emitted on <b>every</b> submit, including ToolsDesk's own UI chat (Planning-README: top-level runtime
+    /// emitted on <b>every</b> submit, including ToolsDesk's own UI chat (top-level runtime
     /// state is only honored when the header is present, never inferred from the model name). <c>null</c>/blank
     /// omits the header, which Hermes maps to a per-model implicit binding
     /// (<c>RunSessionBinding.FromRequest</c>'s <c>OpenAiModel</c> fallback).
@@ -275,7 +275,7 @@ public sealed class HermesRunsApi
     /// </summary>
     /// <param name="sessionIdHeader">
     /// The resolved Hermes session id (<c>HermesSessionBinder.ResolveSessionBindingAsync</c>) the gateway
-    /// emits on <b>every</b> chat-completions call — including ToolsDesk's own UI chat (Planning-README: Hermes
+    /// emits on <b>every</b> chat-completions call — including ToolsDesk's own UI chat (Hermes
     /// honors the header independently of any tool call). <c>null</c>/blank omits it.
     /// </param>
     public async Task<HttpResponseMessage> SendChatCompletionsAsync(

@@ -11,14 +11,14 @@ namespace NorvaNo.GatewayServer.Chat;
 ///
 /// Named for the HTTP header that carries it, not the old ACP
 /// <c>session/load</c> flow: that flow preserved conversation history through
-/// a key round-trip, but with Planning-README.md's
+/// a key round-trip, but with the
 /// whole-history-replay <c>/v1/runs</c> send path history is never round-tripped
 /// through Hermes at all — the key now only serves to keep Hermes's own per-key
 /// run queue and streaming-consumer adoption attached to the same logical
 /// conversation across turns/reconnects.
 ///
-/// <b>Scope key is decoupled from this</b> (Planning-README: "the `scopeKey` is a
-/// separate `input.session_id`, decoupled from the binding envelope"): Hermes's
+/// <b>Scope key is decoupled from this</b> (the `scopeKey` is a
+/// separate `input.session_id`, decoupled from the binding envelope): Hermes's
 /// `AIAgent.session_id` — what memory plugins and tool-side runtime context use
 /// for per-session state — comes from <see cref="MemoryScopeKey" />
 /// (<c>norvano:{id}</c>), independent of whatever this header key resolves to.

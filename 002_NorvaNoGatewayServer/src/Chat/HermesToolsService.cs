@@ -7,16 +7,16 @@ using Microsoft.Extensions.Options;
 namespace NorvaNo.GatewayServer.Chat;
 
 /// <summary>
-/// Hermes landing for PRF-012 / BUNDLE-13. Projects Hermes's native
+/// Hermes landing for the tools surface. Projects Hermes's native
 /// toolset catalogue (<c>GET /api/toolsets</c>) and native skill index
 /// (<c>GET /api/skills</c>), annotates each toolset with its NorvaNo
-/// policy status derived from <see cref="HermesReservedToolsets.DisabledToolsets"/>
-/// (BUNDLE-05 / BUNDLE-13 H12), and returns the PRF-012 §05.4 wire shape.
+/// policy status derived from <see cref="HermesReservedToolsets.DisabledToolsets"/>,
+/// and returns the tools wire shape.
 /// <para>
 /// Unlike OpenClaw's hybrid surface, Hermes-native per-tool metadata is
 /// NorvaNo-synthesised — Hermes exposes no per-tool enum through its
-/// API (BUNDLE-13 §2.5); the model-visible OpenAI "tools" wire minus the
-/// reserved sets reuses the same vocabulary as the landed §06.3 /context
+/// API; the model-visible OpenAI "tools" wire minus the
+/// reserved sets reuses the same vocabulary as the /context
 /// panel.
 /// </para>
 /// </summary>

@@ -1,6 +1,6 @@
 namespace NorvaNo.GatewayServer.Chat;
 
-/// <summary>Wire shapes for GET /api/models and POST /api/models/active (PRF-006).</summary>
+/// <summary>Wire shapes for GET /api/models and POST /api/models/active.</summary>
 public sealed record ChatModelItem(
     string Id,
     string? Title,

@@ -7,8 +7,8 @@ namespace NorvaNo.GatewayServer.Configuration;
 /// <para>
 /// Persisted as <c>network-policy.json</c> in the gateway data directory. Lives outside
 /// <c>appsettings.json</c> because operators can add/remove hosts at runtime via the admin
-/// surface and a settings change must not require a service restart. Records follow
-/// ADR-039 — <c>init</c>-only, no setters.
+/// surface and a settings change must not require a service restart. Records are
+/// <c>init</c>-only, no setters.
 /// </para>
 /// <para>
 /// <see cref="NetworkPolicyStore"/> rehydrates the allowlist into the live

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Options;
 namespace NorvaNo.GatewayServer.Configuration;
 
 /// <summary>
-/// Local JSON file store for the network policy (ADR-009). Backs the
+/// Local JSON file store for the network policy. Backs the
 /// <c>network-policy.json</c> file in the gateway data directory.
 /// </summary>
 /// <remarks>

@@ -4,8 +4,8 @@ using NorvaNo.GatewayServer.Cost.PromptCache;
 namespace NorvaNo.GatewayServer.Configuration;
 
 /// <summary>
-/// Operator-managed prompt-cache strategy settings (ADR-050). Persisted as <c>prompt-cache.json</c>
-/// alongside <c>network-policy.json</c> in the gateway data directory; records follow ADR-039 (init-only).
+/// Operator-managed prompt-cache strategy settings. Persisted as <c>prompt-cache.json</c>
+/// alongside <c>network-policy.json</c> in the gateway data directory; records are init-only.
 /// </summary>
 /// <remarks>
 /// These settings control gateway-level cache strategy, not billing. Settings live here, not in
@@ -28,7 +28,7 @@ public sealed record PromptCacheSettingsDocument
     /// </summary>
     public CacheRetentionTier? ManualRetention { get; init; }
 
-    /// <summary>Whether cache keep-warm pings (ADR-051) may run when their own gates also allow them.</summary>
+    /// <summary>Whether cache keep-warm pings may run when their own gates also allow them.</summary>
     public bool KeepWarmEnabled { get; init; }
 
     /// <summary>

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 namespace NorvaNo.GatewayServer.Configuration;
 
 /// <summary>
-/// Local JSON file store for the prompt-cache settings (ADR-050). Backs
+/// Local JSON file store for the prompt-cache settings. Backs
 /// <c>prompt-cache.json</c> in the gateway data directory alongside
 /// <c>network-policy.json</c>.
 /// </summary>

@@ -28,7 +28,7 @@ public sealed class CostQueryService
     private const long MsPerDay = 86_400_000L;
 
     // Hermes assignment every reading counter uses (HygieneEstimator::AgentId /
-    // HeartbeatEstimator::AgentId) — the §2 heartbeat gate.
+    // HeartbeatEstimator::AgentId) — the heartbeat gate.
     private const string HermesAgentId = "hermes";
 
     private readonly GatewayDbContext db;
@@ -81,7 +81,7 @@ public sealed class CostQueryService
 
     /// <returns>
     /// The <see cref="AuxRoutingSignal"/> for the upstream aux-model
-    /// routing estimator once the signal contract is met (§6) —
+    /// routing estimator once the signal contract is met —
     /// <see cref="AuxRoutingSignal.Applied"/> with the routed targets from
     /// the config toggle + the non-empty per-task routes — else
     /// <see langword="null"/> (estimator skips with reason *2b*).
@@ -453,12 +453,12 @@ public sealed class CostQueryService
             // The requested period bounds the estimators' range.
             From = from,
             To = to,
-            // Live persisted hygiene snapshot — the estimator's §2 verified
+            // Live persisted hygiene snapshot — the estimator's verified
             // gate (matching-agent persisted record + Hermes hooks
             // enrolled). Detached snapshot taken outside the estimator.
             Hygiene = hygieneState.Snapshot(),
             Heartbeat = heartbeatState.Snapshot(),
-            // §6 signal contract: the flag that switched aux-model routing
+            // Signal contract: the flag that switched aux-model routing
             // off + the routed target(s), gated by the config toggle and a
             // non-empty route map.
             AuxRouting = BuildAuxRoutingSignal(auxModelsSettings.Read()),

@@ -2,7 +2,7 @@ namespace NorvaNo.GatewayServer.Cost;
 
 /// <summary>
 /// Response DTOs for the cost API.
-/// <c>AgentSupport</c> is a clean-output field per spec: when the agent is not OpenClaw the
+/// <c>AgentSupport</c> is a clean-output field: when the agent is not OpenClaw the
 /// whole report carries an "unsupported" marker so the UI can render a stable empty state
 /// instead of an error.
 /// </summary>

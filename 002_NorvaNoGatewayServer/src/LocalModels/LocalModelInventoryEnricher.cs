@@ -10,7 +10,7 @@ namespace NorvaNo.GatewayServer.LocalModels;
 /// Adapts the installed local-model inventory into the agent's
 /// <see cref="ProviderInventory"/>: a reachable Ollama becomes a connected
 /// provider, the active own-endpoint Local Fast Path adds its model, and every
-/// pulled tag is enumerated through the curated matrix (ADR-LFP-LITE-SETUP §7).
+/// pulled tag is enumerated through the curated matrix.
 ///
 /// Enrichment is additive: a pulled-model read that errors or times out
 /// contributes nothing and the base inventory passes through unchanged.
@@ -99,7 +99,7 @@ public sealed class LocalModelInventoryEnricher
         }
 
         // An active own-endpoint Local Fast Path adds its operator-declared
-        // model (ADR-LFP-OWN-ENDPOINT §7), independent of the pulled-model
+        // model, independent of the pulled-model
         // enumeration.
         if (await _stateProvider.GetStateAsync(ct).ConfigureAwait(false) is { Path: "own-endpoint", Model.EndpointModelId: { Length: > 0 } } ownEndpoint)
         {

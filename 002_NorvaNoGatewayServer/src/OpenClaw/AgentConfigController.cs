@@ -13,7 +13,7 @@ using Microsoft.Net.Http.Headers;
 namespace NorvaNo.GatewayServer.OpenClaw;
 
 /// <summary>
-/// Agent configuration endpoints (spec §2.7). Protected by "AdminOrLocalSession".
+/// Agent configuration endpoints. Protected by "AdminOrLocalSession".
 /// Merge logic lives in the Bootstrap.Core layer; this controller is the thin wiring that also
 /// requests a schema refresh when the full schema reports one is suggested.
 /// </summary>
@@ -39,7 +39,7 @@ public sealed class AgentConfigController : ControllerBase
         => string.Equals(agent, "hermes", System.StringComparison.Ordinal);
 
     // Null/absent -> the normalized ACTIVE agent. Explicit agent: must be in GatewayOptions.InstalledAgents
-    // (or be the active one) else 404, never a fallback (spec §2.7).
+    // (or be the active one) else 404, never a fallback.
     private (string? agent, IActionResult? error) ResolveRequestedAgent(string? agent)
     {
         // Blank or whitespace agent values fall back to the active agent and never produce a 404.
@@ -160,7 +160,7 @@ public sealed class AgentConfigController : ControllerBase
             var managed = OpenClawConfigSplit.ExtractManagedSections(liveConfig);
             var merged = OpenClawConfigSplit.MergeForWrite(userConfig, managed);
 
-            // Sec-10 secure-by-default floor: merged -> harden -> validate -> (abort) -> write, so the
+            // Secure-by-default floor: merged -> harden -> validate -> (abort) -> write, so the
             // validated candidate is byte-identical to the written bytes (spec invariant).
             OpenClawHardeningRules.Apply(merged.FinalConfig, OpenClawHardeningRules.ReadRelaxedIds(), out var hardeningCollisions);
 
@@ -363,7 +363,7 @@ public sealed class AgentConfigController : ControllerBase
         }
 
         // Hermes snapshots carry raw_text (not a user_config/managed split), so a Hermes restore writes the
-        // raw text through the engine, per spec §4.5.
+        // raw text through the engine.
         if (IsHermes(resolved!))
         {
             // A snapshot without raw text, such as one saved through the OpenClaw path, cannot be
@@ -391,7 +391,7 @@ public sealed class AgentConfigController : ControllerBase
             var managed = OpenClawConfigSplit.ExtractManagedSections(liveConfig);
             var merged = OpenClawConfigSplit.MergeForWrite(snapshot.UserConfig, managed);
 
-            // Sec-10 secure-by-default floor: merged -> harden -> validate -> (abort) -> write.
+            // Secure-by-default floor: merged -> harden -> validate -> (abort) -> write.
             OpenClawHardeningRules.Apply(merged.FinalConfig, OpenClawHardeningRules.ReadRelaxedIds(), out var hardeningCollisions);
 
             var errors = ValidateConfig(merged.FinalConfig);
@@ -693,7 +693,7 @@ public sealed class AgentConfigController : ControllerBase
         }
         catch (Exception)
         {
-            // Sec-10: structural floor (still well-formed JSON) when the schema is unavailable.
+            // Structural floor (still well-formed JSON) when the schema is unavailable.
             return StructuralFloor(finalConfig);
         }
     }
@@ -937,7 +937,7 @@ public sealed class AgentConfigController : ControllerBase
         public required IReadOnlyList<string> Warnings { get; init; }
     }
 
-    // GET schema/full?agent=hermes is not applicable (spec §4.4) — there is no full JSON Schema for
+    // GET schema/full?agent=hermes is not applicable — there is no full JSON Schema for
     // Hermes's plain config.yaml.
     public sealed class HermesFullSchemaNotApplicableResponse
     {

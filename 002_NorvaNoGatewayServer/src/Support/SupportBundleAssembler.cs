@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 using System.Linq;
 
 /// <summary>
-/// Assembles the T19 ZIP support bundle: every diagnostic log family
+/// Assembles the ZIP support bundle: every diagnostic log family
 /// wholesale, the three configuration SHAPE files, version/environment
 /// facts, the audit-chain integrity SUMMARY (never rows), the system
 /// self-check output, and a README explaining "what gets bundled" and

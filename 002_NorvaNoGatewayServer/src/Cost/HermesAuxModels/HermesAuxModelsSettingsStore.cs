@@ -12,7 +12,7 @@ namespace NorvaNo.GatewayServer.Cost.HermesAuxModels;
 /// <summary>
 /// Parsed body of the persisted aux-models settings document. The settings are user
 /// intent about Hermes' side-task (auxiliary) model routing — portable, serverless
-/// (§22): no Windows credential store. The credentials this plan DRIVES (the
+/// — no Windows credential store. The credentials this plan DRIVES (the
 /// <c>AUXILIARY_*</c> keys) already persist in <c>hermes.env</c>, so the document only
 /// carries the routing. <see cref="OwnedKeys"/> is the routing-owned set: the exact
 /// <c>AUXILIARY_*</c> keys the document claims, so a later merge removes every routing
@@ -55,7 +55,7 @@ public sealed record HermesAuxModelsSettingsDocument
 
 /// <summary>
 /// Persists the Hermes aux-models document as one versioned JSON file under the
-/// gateway's data directory (§24) — serverless, no Windows credential store, §22.
+/// gateway's data directory — serverless, no Windows credential store.
 /// Shape mirrors <see cref="NorvaNo.GatewayServer.Cost.HermesFailover.HermesFailoverSettingsStore"/>:
 /// snake_case, tolerant read (a missing, malformed, or null-deserialized file yields
 /// defaults and never throws), and an atomic temp-plus-<see cref="File.Move(string, string, bool)"/>
@@ -102,7 +102,7 @@ public sealed class HermesAuxModelsSettingsStore
 
     /// <summary>
     /// Reads the persisted document, or a default-valued one when the file is missing,
-    /// blank, or unparseable. Never throws — §21 fail-closed on the server side.
+    /// blank, or unparseable. Never throws — fail-closed on the server side.
     /// </summary>
     public HermesAuxModelsSettingsDocument Read()
     {

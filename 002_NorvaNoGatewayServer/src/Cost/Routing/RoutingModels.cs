@@ -4,7 +4,7 @@ using NorvaNo.Contracts.Cost;
 namespace NorvaNo.GatewayServer.Cost.Routing;
 
 /// <summary>
-/// The applied fallback chain: the profile-shaped preferred-model ring (§3.3).
+/// The applied fallback chain: the profile-shaped preferred-model ring.
 /// <para>
 /// ChainSummary is config metadata — safe to persist in a snapshot.
 /// </para>
@@ -33,15 +33,15 @@ public sealed record RoutingAgentStatus
     /// <summary>The values the orchestrator currently owns in the agent file.</summary>
     public required IReadOnlyDictionary<string, string> AppliedValues { get; init; }
 
-    // NOTE: the applied-state view deliberately carries NO engine fingerprint
-    // (W3-CD-3). Fingerprints moved into the OrchestratorApplyStateSet buckets
+    // NOTE: the applied-state view deliberately carries NO engine fingerprint.
+    // Fingerprints moved into the OrchestratorApplyStateSet buckets
     // (OrchestratorStateSets), reached through the separately-authorized
     // state-sets endpoint; all of one agent's sets share an engine, and that
     // engine is no longer a pre-image-memory coordinate, so the information is
     // not dropped — just split. None of this is persisted in a snapshot.
 }
 
-/// <summary>One orchestrator-applied change (the adjustment log / U5 cost-event base).</summary>
+/// <summary>One orchestrator-applied change (the adjustment log / cost-event base).</summary>
 /// <param name="At">When the change was applied.</param>
 /// <param name="AgentId">Affected agent.</param>
 /// <param name="Path">What changed (e.g. "cost.preferred.large").</param>

@@ -4,9 +4,9 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 
 /// <summary>
 /// How a routing profile treats the agent's configured BASELINE model per
-/// tier. Read independently by resolution (D4); no new edge in the U0 state
-/// graph (§8.2). A normalization profile (e.g. Aggressive) must never leak
-/// into the runtime hint (D13).
+/// tier. Read independently by resolution; no new edge in the state
+/// graph. A normalization profile (e.g. Aggressive) must never leak
+/// into the runtime hint.
 /// </summary>
 /// <param name="Kind">Discriminator.</param>
 /// <param name="KeepBaselineAsPrimary">
@@ -14,7 +14,7 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 /// appends a (possibly empty) secondary fallback.
 /// </param>
 /// <param name="CapAtBaseline">
-/// True for Balanced (D4 + R3.5): from the chain's usable
+/// True for Balanced: from the chain's usable
 /// entries only those whose <b>provider</b> the agent configured are taken.
 /// A model merely named as a baseline FALLBACK also counts (otherwise commonly
 /// true Balanced output would collapse, since baselines rarely double as
@@ -22,13 +22,13 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 /// repairs a
 /// degenerate baseline and synthesizes a native recommended chain, AND may
 /// choose a provider the agent never configured
-/// (<b>U2-accepted cap exception</b>, decided 2026-05-22): at a 40%+ MiniMax
+/// (<b>accepted cap exception</b>, decided 2026-05-22): at a 40%+ MiniMax
 /// price cut it self-heals an agent that kept its old OpenAI config.
 /// Aggressive output is explicitly normalized-model; it is safe only because
 /// it still passes the provider-group credential gate
 /// (<see cref="Credentials.ProviderCredentialGate"/>), resolves to a key
 /// actually present in the env store, and feeds the managed runtime layer in
-/// the two-layer "preferred model" config mode (§6) — the bespoke
+/// the two-layer "preferred model" config mode — the bespoke
 /// <c>agents.hint</c> per-call hint was retired and is no longer written.
 /// </param>
 /// <param name="MaxFallbacks">Chain ring cap. Aggressive: effectively unbounded.</param>

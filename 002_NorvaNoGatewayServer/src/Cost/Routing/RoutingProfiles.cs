@@ -3,7 +3,7 @@ using NorvaNo.Contracts.Cost;
 namespace NorvaNo.GatewayServer.Cost.Routing;
 
 /// <summary>
-/// The three tier <b>normalization</b> profiles (D4 / plan R3.5). These are
+/// The three tier <b>normalization</b> profiles. These are
 /// NOT a second set of rules: they are three *policies* over the ONE
 /// <see cref="Tiers.TierResolver"/> chain. The difference is only how
 /// "baseline" (what the agent configured per tier) is treated:
@@ -13,10 +13,10 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 ///   capped at the baseline.</description></item>
 ///   <item><description><b>Balanced</b> does not pin the baseline as primary but
 ///   allows a small SAFE fallback ring, and it is a hard CAP: the agent is never
-///   given MORE than its configured baseline (D11 security).</description></item>
+///   given MORE than its configured baseline (security).</description></item>
 ///   <item><description><b>Aggressive</b> repairs a degenerate baseline by
 ///   synthesizing the recommended safe chain. It explicitly exceeds the
-///   baseline cap (U2-accepted).</description></item>
+///   baseline cap (an accepted exception).</description></item>
 /// </list>
 /// Security floors are enforced safety AFTER the chain and are never
 /// displaced by any profile.

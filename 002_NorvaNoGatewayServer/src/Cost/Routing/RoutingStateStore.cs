@@ -2,9 +2,9 @@ namespace NorvaNo.GatewayServer.Cost.Routing;
 
 /// <summary>
 /// In-memory orchestrator state (runtime only, never persisted — the desired
-/// state is the <c>cost.routing</c> settings key; D7): per-agent applied
+/// state is the <c>cost.routing</c> settings key): per-agent applied
 /// values + pre-override memory for revert, the server-wide chain summary,
-/// and an adjustment log (in-store, not the network Incidents surface — D10).
+/// and an adjustment log (in-store, not the network Incidents surface).
 /// </summary>
 public sealed class RoutingStateStore
 {
@@ -92,7 +92,7 @@ public sealed class RoutingStateStore
             {
                 AgentId = s.AgentId,
                 LastChangeAt = s.LastChangeAt,
-                // Namespace excluded (W3-CD-3): the pre-image keys carry the
+                // Namespace excluded: the pre-image keys carry the
                 // engine fingerprint (an API + engine version inventory).
                 AppliedValues = new Dictionary<string, string>(s.AppliedValues, StringComparer.Ordinal),
             })];
@@ -101,7 +101,7 @@ public sealed class RoutingStateStore
 
     /// <summary>
     /// Lists the agent states that still hold overrides: used by rollback
-    /// (§6.1) so the caller can restore them.
+    /// so the caller can restore them.
     /// </summary>
     public IReadOnlyList<RoutingAgentState> DrainForRevert()
     {
