@@ -31,7 +31,7 @@ public partial class ApprovalPopupWindow : Window
     private readonly ApprovalPollingService _poller;
 
     /// <summary>One-time fresh-read gate protecting approval-decision buttons against the
-    /// render-to-click clickjacking race (SPEC §3.1).</summary>
+    /// render-to-click clickjacking race.</summary>
     private readonly ApprovalArmingGate _arming = new();
 
     /// <summary>Fires with the dashboard path (e.g. "/admin/approvals") when the user clicks "Open full dashboard".</summary>
@@ -79,7 +79,7 @@ public partial class ApprovalPopupWindow : Window
             BadgePanel.IsVisible = false;
         }
 
-        // SPEC §3.1 fresh-read gate: re-render a decision only when its key changes;
+        // Fresh-read gate: re-render a decision only when its key changes;
         // a poll returning identical pending rows must not wipe arming in-flight.
         _arming.SyncRenderedDecisions(pending.Select(a =>
             ApprovalArmingGate.DecisionKey(a.ApprovalId, a.CanonicalActionHash)));
@@ -121,7 +121,7 @@ public partial class ApprovalPopupWindow : Window
 
         var grant = approval.AccessGrant;
         // Exec grants mirror the grant lane: a kind-branched action verb plus a program
-        // + arguments view (decision-slice §6.1).
+        // + arguments view.
         bool isExec = string.Equals(approval.Tool, "Process", StringComparison.Ordinal);
 
         // ── Header row: tool + action (left) and time-ago (right) ──────
@@ -142,7 +142,7 @@ public partial class ApprovalPopupWindow : Window
 
         var toolName = new TextBlock
         {
-            // Grant-kind branching (SPEC §6.1 / §12): grant requests name the kind of
+            // Grant-kind branching: grant requests name the kind of
             // resource, exec requests a command, everything else tool.action.
             Text = grant is not null
                 ? "Agent wants to access a new " + GrantResourceNoun(grant.Kind)
@@ -254,7 +254,7 @@ public partial class ApprovalPopupWindow : Window
         }
         else
         {
-            // Grant decisions (decision-slice §9.1): Whitelist persists a
+            // Grant decisions: Whitelist persists a
             // manual-only grant ("Always allow writes here" audits but creates
             // no rule, so "Whitelist" is its enabling analog).
             var whitelistBtn = MakeFilledButton("Whitelist", ApproveBackground);
@@ -308,7 +308,7 @@ public partial class ApprovalPopupWindow : Window
         return card;
     }
 
-    /// <summary>Exec body (decision-slice §6.1): program identity (basename + sha256
+    /// <summary>Exec body: program identity (basename + sha256
     /// prefix — never the full path) and the frozen argv the agent wants to run.</summary>
     private void BuildExecBody(StackPanel stack, ApprovalSummary approval)
     {
@@ -459,8 +459,8 @@ public partial class ApprovalPopupWindow : Window
         }
     }
 
-    /// <summary>Single-shot timer gating button clicks for the fresh-read window
-    /// (SPEC §3.1): the button re-enables when arming elapses.</summary>
+    /// <summary>Single-shot timer gating button clicks for the fresh-read window:
+    /// the button re-enables when arming elapses.</summary>
     private void ArmWhenReady(Button button, string decisionKey)
     {
         // A zero or negative remaining delay means the key is already armed. The button then stays
@@ -485,7 +485,7 @@ public partial class ApprovalPopupWindow : Window
     /// </summary>
     private const double UnarmedOpacity = 0.45;
 
-    /// <summary>Singular noun of a grant kind for the modal sentence (SPEC §6.1).</summary>
+    /// <summary>Singular noun of a grant kind for the modal sentence.</summary>
     private static string GrantResourceNoun(string kind) =>
         string.Equals(kind, "NetworkHost", StringComparison.Ordinal) ? "host" : "folder";
 
@@ -533,7 +533,7 @@ public partial class ApprovalPopupWindow : Window
     }
 
     // ─────────────────────────────────────────────────────────────────
-    // Processes section — transient-failure remediation (SPEC-ERROR-REPORTING §2.1/§3.4)
+    // Processes section — transient-failure remediation
     // ─────────────────────────────────────────────────────────────────
 
     private void OnRestartGatewayClick(object? sender, RoutedEventArgs e)
