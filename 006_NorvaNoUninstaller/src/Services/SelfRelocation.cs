@@ -5,8 +5,8 @@ namespace NorvaNo.Uninstaller.Services;
 /// <summary>
 /// Checks whether this copy of the uninstaller is running from inside
 /// the install directory it may be about to delete, and if so copies
-/// itself to a temp directory and relaunches from there (tech plan,
-/// "Uninstall Windows UX" step 2). A Windows process cannot delete the
+/// itself to a temp directory and relaunches from there.
+/// A Windows process cannot delete the
 /// directory holding its own executable, so this copy has to run from
 /// somewhere else before the engine begins.
 /// </summary>

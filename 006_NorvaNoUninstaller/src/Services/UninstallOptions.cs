@@ -6,15 +6,15 @@ namespace NorvaNo.Uninstaller.Services;
 /// <summary>
 /// A confirmed uninstall target: where NorvaNo is installed, where
 /// its data lives, and whether this copy of the uninstaller was
-/// relaunched from a temporary location (tech plan, "Uninstall Windows
-/// UX"). <c>InstallDir</c> is <c>null</c> when no install directory
+/// relaunched from a temporary location.
+/// <c>InstallDir</c> is <c>null</c> when no install directory
 /// could be resolved.
 /// </summary>
 internal sealed record UninstallOptions(
     string?  InstallDir,
     string   DataRoot,
     bool     Relaunched,
-    // "--check-plan": build the uninstall plan (NFR-1(b)) and exit
+    // "--check-plan": build the uninstall plan and exit
     // without touching the machine.
     bool     CheckPlanOnly = false)
 {

@@ -10,8 +10,7 @@ namespace NorvaNo.Uninstaller.ViewModels;
 
 /// <summary>
 /// Drives the uninstall wizard: the choice, the live checklist, run
-/// log, and summary (tech plan, "Uninstall Windows UX" / "Error
-/// handling").
+/// log, and summary.
 /// </summary>
 public partial class UninstallViewModel : ObservableObject
 {
@@ -77,7 +76,7 @@ public partial class UninstallViewModel : ObservableObject
 
     /// <summary>
     /// "Remove everything, including my agents" toggle: the inverse of
-    /// <see cref="KeepAgents"/> (tech plan, "Uninstall Windows UX").
+    /// <see cref="KeepAgents"/>.
     /// </summary>
     public bool RemoveEverything
     {
@@ -141,8 +140,7 @@ public partial class UninstallViewModel : ObservableObject
     /// out) at information level, and every <c>context.Log</c> detail
     /// line. The data root is about to be removed, so the
     /// <c>remove-data-dir</c> step logs its start line and then closes
-    /// the run log via <see cref="CloseRunLog"/> (tech plan, "Uninstall
-    /// Windows UX" step 8).
+    /// the run log via <see cref="CloseRunLog"/>.
     /// </summary>
     internal UninstallStep WrapForRunLog(UninstallStep step) => step with
     {
