@@ -129,7 +129,7 @@ public sealed partial class HermesAgentInstaller : IAgentInstaller, Prerequisite
         _mcpBridgeExeResolver = mcpBridgeExeResolver ?? OpenClawMcpBridgeConfig.ResolveMcpBridgeExePath;
         _dataDirResolver = dataDirResolver ?? OpenClawService.GetNorvaNoDataDirectory;
         // The same write-time tool-denylist + read-time verification the
-        // OpenClaw/NullClaw agent-lockdown baselines use (threat-model T-LIFE-06),
+        // OpenClaw/NullClaw agent-lockdown baselines use,
         // so Hermes never ends up with an unprotected admin mutation tool.
         _lockdownWriter = lockdownWriter ?? DefaultLockdownWriter;
         _lockdownVerifier = lockdownVerifier ?? HermesMcpConfigWriter.VerifyAgentLockdown;
@@ -363,7 +363,7 @@ public sealed partial class HermesAgentInstaller : IAgentInstaller, Prerequisite
 
             // AgentLockdown — the same write-time tool-denylist the OpenClaw and
             // NullClaw agent-lockdown baselines use (HermesMcpConfigWriter is the
-            // Hermes-native YAML equivalent, threat-model T-LIFE-06).
+            // Hermes-native YAML equivalent).
             var (lockdownOk, lockdownErr) = _lockdownWriter();
             if (!lockdownOk)
             {
@@ -392,7 +392,7 @@ public sealed partial class HermesAgentInstaller : IAgentInstaller, Prerequisite
     {
         // 0. AgentLockdown — the same read-time verification the OpenClaw and
         //    NullClaw agent-lockdown baselines use, so Hermes's bridge cannot
-        //    silently regress (threat-model T-LIFE-06). This is a pure read of the
+        //    silently regress. This is a pure read of the
         //    config yaml, so a regression is caught even while Hermes is not running.
         var (lockdownOk, lockdownErr) = _lockdownVerifier();
         if (!lockdownOk)

@@ -15,7 +15,7 @@ namespace NorvaNo.Bootstrap.Core.Environment;
 /// pasted into chat goes to the same provider the chat runs on.
 ///
 /// This tuner writes those routes - a cheap cloud provider/model, or the local Ollama server -
-/// and nothing else. It has no compression trigger knobs; those settings belong to #13. Every
+/// and nothing else. It has no compression trigger knobs; those settings belong to the context-hygiene tuner. Every
 /// generated key is checked against a forbidden list, and a compression-trigger key throws
 /// rather than being written.
 ///
@@ -79,7 +79,7 @@ public sealed class HermesAuxModelTuner
     };
 
     /// <summary>
-    /// Prefixes this tuner must never write - they belong to #13. A generated compression-trigger
+    /// Prefixes this tuner must never write - they belong to the context-hygiene tuner. A generated compression-trigger
     /// key would change when Hermes compacts the main session, so it is refused at runtime.
     /// </summary>
     private static readonly string[] ForbiddenCompressionPrefixes =
@@ -517,7 +517,7 @@ public sealed class HermesAuxModelTuner
     }
 
     /// <summary>
-    /// A runtime guard against #13's territory, so a defect that could change session
+    /// A runtime guard against the context-hygiene tuner's territory, so a defect that could change session
     /// compaction behaviour fails loudly instead of being written.
     /// </summary>
     private static void AssertNoCompressionTriggerKeys(IEnumerable<string> keys)

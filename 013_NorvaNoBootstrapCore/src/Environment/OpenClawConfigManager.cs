@@ -35,7 +35,7 @@ public static class OpenClawConfigManager
 
     /// <summary>
     /// Serializes the read-modify-write cycle on the gateway config file.
-    /// LZ-13: the Settings window writes mcp.servers.norvano, a user can
+    /// The Settings window writes mcp.servers.norvano, a user can
     /// uninstall the MCP bridge, and the integrity checker writes — all on
     /// whatever thread they run on. NO await may occur while the lock is held.
     /// Top-level methods hold it; the internal helper SnapshotThenWrite
@@ -419,7 +419,7 @@ public static class OpenClawConfigManager
                 var newJson = desiredNode.ToJsonString(opts);
 
                 // SnapshotThenWrite captures the pre-write snapshot and then
-                // writes, under the config-file lock (LZ-13), pre-write:install.
+                // writes, under the config-file lock, pre-write:install.
                 lock (_configFileLock)
                 {
                     SnapshotThenWrite(configPath, newJson, "pre-write:install", mode);
@@ -961,7 +961,7 @@ public static class OpenClawConfigManager
         }
     }
 
-    /// <summary>Pre-write snapshot + atomic temp-file rename, under the config-file lock (LZ-13).</summary>
+    /// <summary>Pre-write snapshot + atomic temp-file rename, under the config-file lock.</summary>
     private static void SnapshotThenWrite(string configPath, string newJson, string snapshotTrigger, OpenClawInstallMode installMode)
     {
         // The snapshot comes first, while the old file is still on disk. A snapshot failure is
@@ -996,7 +996,7 @@ public static class OpenClawConfigManager
         ArgumentNullException.ThrowIfNull(serverConfig);
         ArgumentNullException.ThrowIfNull(marker);
 
-        // LZ-13 write serialization: Settings, uninstall and the integrity
+        // Write serialization: Settings, uninstall and the integrity
         // checker all perform a read-whole-file → WriteIndented →
         // temp+Move(overwrite) cycle on the same path. Without this lock a
         // second thread reads a half-written file and throws JsonException.

@@ -271,7 +271,7 @@ public static class OpenClawProcessManager
     /// Builds the launch environment from injected seams, including the non-secret
     /// wrapper failover tuning the C# side owns (<c>OPENCLAW_FALLBACK_SKIP_TTL_MS</c>,
     /// <c>OPENCLAW_SDK_RETRY_MAX_WAIT_SECONDS</c>). The wrapper's defaults are right almost
-    /// everywhere; this surface only carries explicit overrides (OCL-2/OCL-4).
+    /// everywhere; this surface only carries explicit overrides.
     /// </summary>
     internal static IReadOnlyDictionary<string, string> BuildLaunchEnvironment(
         Func<IReadOnlyList<string>, IReadOnlyDictionary<string, string>> resolveSecrets,
@@ -351,7 +351,7 @@ public static class OpenClawProcessManager
             env["NORVANO_ADMIN_KEY"] = adminKey;
         }
 
-        // OCL-2: opt-in wrapper failover env, scoped to the gateway ("openclaw stuff"
+        // Opt-in wrapper failover env, scoped to the gateway ("openclaw stuff"
         // only - no Windows User/Machine persistence). Set only when the operator chose an
         // explicit value; unset keeps the shipped wrapper default.
         var failover = readFailoverEnv();

@@ -6,11 +6,11 @@ using YamlDotNet.RepresentationModel;
 namespace NorvaNo.Bootstrap.Core.Integrations;
 
 /// <summary>
-/// Line-oriented editor for Hermes <c>config.yaml</c> — TSLP-53 (Plan B).
+/// Line-oriented editor for Hermes <c>config.yaml</c>.
 ///
 /// Hermes' config.yaml is essentially never YAML-canonical: it is a hand-maintained mix of block
 /// sequences, flow sequences, comments with inline prices, quoted strings, and both multi-occurrence
-/// keys (TSLP-10) as well as single keys. A serializer-based merge (load → mutate the
+/// keys as well as single keys. A serializer-based merge (load → mutate the
 /// <c>YamlMappingNode</c> → re-emit) necessarily rewrites the whole document in canonical YamlDotNet
 /// form and destroys all of that.
 ///
@@ -92,7 +92,7 @@ internal sealed class HermesConfigYamlEditor
     /// existing items and <paramref name="items"/>, written as a plain block sequence (items quoted exactly as
     /// <c>YamlDotNet</c> quotes them). Existing order is preserved and new items follow.
     ///
-    /// Both the union and TSLP-49's removal below act on the span of a *block* sequence; the union also
+    /// Both the union and the removal below act on the span of a *block* sequence; the union also
     /// reads the items of a flow sequence written on the key line.
     /// </summary>
     public void SetSequenceUnion(System.Collections.Generic.IReadOnlyList<string> path, System.Collections.Generic.IReadOnlyList<string> items)
@@ -189,7 +189,7 @@ internal sealed class HermesConfigYamlEditor
 
     /// <summary>
     /// Removes from the block sequence at <paramref name="path"/> the string items matching
-    /// <paramref name="items"/> exactly (string comparison, not flow identity — TSLP-49), leaving other
+    /// <paramref name="items"/> exactly (string comparison, not flow identity), leaving other
     /// items, the empty-sequence rendering and other keys untouched. An empty result removes the key.
     /// Flow-style sequences are left alone; only block sequences are recognised, which is the form the
     /// union above always writes, so removal and re-add are symmetric over the same surface. Returns
@@ -277,7 +277,7 @@ internal sealed class HermesConfigYamlEditor
     /// Sets/replaces the leaf to a *mapping* node, where <paramref name="valueYaml"/> is the serializer's
     /// rendering of that mapping (produced at the document root, so mapping keys are top-level strings).
     /// Its interior serializer indentation (2 spaces per level) is remapped onto the target indentation;
-    /// everything inside the mapping is replaced wholesale. Used for Hermes <c>platforms</c> (TSLP-57),
+    /// everything inside the mapping is replaced wholesale. Used for Hermes <c>platforms</c>,
     /// where the payload is a small literal-backed mapping and any nuance is re-emitted canonically.
     /// </summary>
     public void UpsertMappingBlock(System.Collections.Generic.IReadOnlyList<string> path, string valueYaml)
@@ -334,7 +334,7 @@ internal sealed class HermesConfigYamlEditor
     /// wild too. Pruning an ancestor the pre-install snapshot recorded as mapping-absent is then the
     /// correct restore: it makes the removal fully revert the install, because <c>yaml.safe_dump({})</c>
     /// writes nothing regardless of whether the ancestor was present-but-empty or absent. <c>plugins</c>
-    /// is therefore carried in the managed install surface (it was read-only before TSLP-58).
+    /// is therefore carried in the managed install surface (it used to be read-only).
     /// </summary>
     public bool RemoveKeyPruningEmptyAncestors(System.Collections.Generic.IReadOnlyList<string> path)
     {

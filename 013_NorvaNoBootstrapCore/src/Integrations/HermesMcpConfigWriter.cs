@@ -14,9 +14,8 @@ namespace NorvaNo.Bootstrap.Core.Integrations;
 /// Hermes Agent MCP configuration writer. Implements
 /// <see cref="IAgentMcpConfigWriter"/> by editing Hermes' <c>~/.hermes/config.yaml</c>
 /// under the <c>mcp_servers:</c> block through the comment-preserving
-/// <see cref="HermesConfigYamlEditor"/> — the only served-config edit path
-/// (ADR-018; exec-check.md P0-1, exonerating P1-2). Reimplements the removed
-/// P0 logic against Hermes' verified schema differences.
+/// <see cref="HermesConfigYamlEditor"/> — the only served-config edit path.
+/// Reimplements the removed logic against Hermes' verified schema differences.
 ///
 /// Hermes has no STDIO-capable <c>mcp</c> subcommand, so the proxy
 /// registers with <c>command: &lt;proxy exe&gt;</c> and
@@ -25,7 +24,7 @@ namespace NorvaNo.Bootstrap.Core.Integrations;
 /// (<c>NORVANO_DATA_DIR</c>, <c>NORVANO_GATEWAY_URL</c>,
 /// <c>NORVANO_POLICY_VERSION</c>).
 ///
-/// <b>Ownership marker (exec-check.md P0-20).</b> The <c>x-norvano-owned:
+/// <b>Ownership marker.</b> The <c>x-norvano-owned:
 /// "true"</c> key rides alongside <c>command</c> and <c>env</c>. Hermes
 /// documents that unknown sibling keys pass through untouched (the
 /// warn-not "unknown config keys are never errors" guarantee), so the
@@ -34,11 +33,11 @@ namespace NorvaNo.Bootstrap.Core.Integrations;
 /// is likewise marker-gated — a foreign entry carrying the same
 /// <c>--instance-id</c> value is never claimed, updated, or removed.
 ///
-/// <b>Agent lockdown (ADR-108).</b> <see cref="WriteAgentLockdown"/> merges
+/// <b>Agent lockdown.</b> <see cref="WriteAgentLockdown"/> merges
 /// NorvaNo's reserved toolsets into <c>agent.disabled_toolsets</c>,
 /// asserts the principal-spoofing guardrails, and ceils
 /// <c>approvals.timeout</c>. <see cref="VerifyAgentLockdown"/> is the
-/// spawn-time read-back the P1-45 engine card mounts.
+/// spawn-time read-back the engine card mounts.
 ///
 /// The NorvaNo MCP *bridge* (<c>mcp_servers.norvano</c>) is registered
 /// separately via <see cref="RegisterBridgeServer"/> at configure/repair
@@ -56,8 +55,8 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     private const string ApprovalsTimeoutKey = "timeout";
 
     /// <summary>
-    /// MCP server name under <c>mcp_servers:</c> for the NorvaNo bridge
-    /// (ADR-108): Hermes discovers an agent's tools as
+    /// MCP server name under <c>mcp_servers:</c> for the NorvaNo bridge:
+    /// Hermes discovers an agent's tools as
     /// <c>mcp_&lt;server&gt;_&lt;tool&gt;</c>, and writes to this name (not
     /// to a dynamically prefixed key) hot-reload via the yaml watcher.
     /// </summary>
@@ -68,7 +67,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
 
     /// <summary>
     /// Test-only config-path override. Internal so production call sites
-    /// cannot reach it (ADR-109 narrowing).
+    /// cannot reach it.
     /// </summary>
     internal static string? ConfigPathOverride { get; set; }
 
@@ -76,7 +75,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     /// Serializes config-file access. Internal (not private) so an
     /// orchestrator can hold it across its whole register walk:
     /// per-call locking inside each method alone left the compensating
-    /// remove unlocked and let a concurrent writer interleave (P2-641).
+    /// remove unlocked and let a concurrent writer interleave.
     /// </summary>
     internal static readonly object FileLock = new();
 
@@ -155,7 +154,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
 
     /// <summary>
     /// Registers the NorvaNo MCP bridge MCP server entry under
-    /// <c>mcp_servers.norvano</c> (ADR-108) — the standalone bridge exe
+    /// <c>mcp_servers.norvano</c> — the standalone bridge exe
     /// that relays an MCP-native agent's tool calls to the broker. Carries
     /// the gateway url, the agent id and a secret placeholder in its
     /// <c>env:</c> block. The entry is registered enabled.
@@ -202,7 +201,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
 
     /// <summary>
     /// Writes NorvaNo's hard agent lockdown posture into Hermes
-    /// config.yaml (architecture/coding-agent-hardening.md §7):
+    /// config.yaml:
     /// <list type="bullet">
     /// <item><description>merges the reserved toolsets into
     /// <c>agent.disabled_toolsets</c> (union, never a replacement);</description></item>
@@ -213,7 +212,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     /// Comment-preserving, surgical: sibling policy keys stay byte-stable;
     /// Hermes' default-on reserved toolsets are overridden by re-asserting
     /// them, never left to the (non-host) default. Reached only through
-    /// install (plan 125 / F1-21 ownership-marker discipline: nothing is
+    /// install (ownership-marker discipline: nothing is
     /// written until the operator installs); cross-OS —
     /// Hermes resolves its own home via <c>get_hermes_home()</c>.
     /// Hardening-only keys (deny rules, allowlist, sandbox/auto-approval)
@@ -266,7 +265,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     /// immediately: agents reconnect, not re-run setup. Comment-preserving
     /// and surgical, like install + lockdown; only drifted keys are written.
     ///
-    /// <b>Safety property (plan 124):</b> unreadable/unparseable config is
+    /// <b>Safety property:</b> unreadable/unparseable config is
     /// never rewritten — the result carries a <c>Warning</c> instead, so the
     /// caller can surface it (and route it into the attention digest) rather
     /// than silently leaving the seam unhardened.
@@ -379,8 +378,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     }
 
     /// <summary>
-    /// Spawn-time read-back of the lockdown for the P1-45 engine card mount
-    /// (architecture/decisions.md ADR-018; coding-agent-hardening.md §7):
+    /// Spawn-time read-back of the lockdown for the engine card mount:
     /// the reserved toolsets must be present in
     /// <c>agent.disabled_toolsets</c>. Returns (true, null) when the
     /// lockdown holds; (false, reason) when config.yaml is absent
@@ -454,7 +452,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     /// <summary>
     /// Removes the NorvaNo-owned MCP server entry from <c>mcp_servers:</c>,
     /// verifying its ownership marker AND its <c>--instance-id</c> value
-    /// before deleting (exec-check.md P0-20: a foreign entry carrying the
+    /// before deleting (a foreign entry carrying the
     /// same instance-id may not be deleted). Other entries are left
     /// byte-stable.
     /// </summary>
@@ -519,7 +517,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     /// <summary>
     /// Ownership-gated lookup by instance id: returns the <c>mcp_servers</c>
     /// key whose entry is owned and whose <c>--instance-id</c> matches
-    /// (exec-check.md P0-20 — a foreign entry is never claimed).
+    /// (a foreign entry is never claimed).
     /// </summary>
     public string? FindServerNameByInstanceId(string instanceId)
     {
@@ -659,10 +657,10 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
     }
 
     /// <summary>
-    /// Builds the bridge entry (ADR-108): the standalone bridge exe with
+    /// Builds the bridge entry: the standalone bridge exe with
     /// <c>NORVANO_GATEWAY_URL</c>/<c>NORVANO_AGENT_ID</c> env and the
     /// per-instance agent secret carried as a <c>${NORVANO_AGENT_SECRET}</c>
-    /// placeholder (§7.5 — literal in config.yaml, interpolated by Hermes at
+    /// placeholder (literal in config.yaml, interpolated by Hermes at
     /// spawn; the real secret lives in the credential store, never in Hermes
     /// config). <c>enabled</c> and <c>timeout</c> are written as plain scalars.
     /// </summary>
@@ -680,7 +678,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
         // The agent id is always written, while the gateway URL is optional.
         env.Add("NORVANO_AGENT_ID", agentId);
 
-        // Secret carried as Hermes' native ${VAR} placeholder (§7.5 Option A):
+        // Secret carried as Hermes' native ${VAR} placeholder:
         // config.yaml holds only the placeholder; Hermes interpolates it from
         // its own environment at spawn (verified against the pinned SHA —
         // hermes_cli/config.py:532-539) and the bridge inherits it.

@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace NorvaNo.Bootstrap.Core.Policy
 {
     /// <summary>
-    /// Embedded exec-bin simulator catalog (§4 Resource B).
+    /// Embedded exec-bin simulator catalog.
     /// Parsed once from <c>Resources/exec-bins.json</c> at first access.
     /// </summary>
     public static class ExecBinCatalog

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace NorvaNo.Bootstrap.Core.Policy
 {
     /// <summary>
-    /// Hermes reserved toolset constants (§4 Resource C).
+    /// Hermes reserved toolset constants.
     /// </summary>
     public static class HermesReservedToolsets
     {

@@ -1,11 +1,11 @@
 // NorvaNo SecretStoreService — Linux Secret Service root-key protector.
 //
-// The "secret-service" protector (SECRET-019 / NFR-015.2 / CAP-017):
+// The "secret-service" protector:
 // the SecretStore root key rides the desktop session's Secret
 // Service (org.freedesktop.secrets) through the `secret-tool` CLI, under the
 // single attribute set from norvano-policy.yaml . The dotnet runtime has no Secret Service
-// API, and norvano.ZERO-8.2 does not allow native P/Invoke — libsecret's C
-// API is out of the ZERO-8 governance surface — so the CLI is the honest
+// API, and NorvaNo's rules do not allow native P/Invoke — libsecret's C
+// API is out of the governance surface — so the CLI is the honest
 // boundary, mirroring the Windows CredentialStore precedent.
 //
 // Headless / Secret-Service-less hosts fail closed: IsAvailable probes a full
@@ -16,8 +16,7 @@ using NorvaNo.Bootstrap.Core.Environment;
 namespace NorvaNo.Bootstrap.Core.Security;
 
 /// <summary>
-/// Stores the SecretStore root key in the Linux Secret Service via <c>secret-tool</c>
-/// (SECRET-019, NFR-015.2).
+/// Stores the SecretStore root key in the Linux Secret Service via <c>secret-tool</c>.
 /// </summary>
 internal sealed class LinuxSecretServiceProtector : IRootKeyProtector
 {

@@ -1,11 +1,11 @@
 // NorvaNo SecretStoreService — macOS Keychain root-key protector.
 //
-// The "keychain" protector (SECRET-019 / NFR-015.2 / CAP-017):
+// The "keychain" protector:
 // the SecretStore root key rides the login keychain through the Security
 // framework's `security` CLI under the single attribute set from
 // norvano-policy.yaml . The dotnet
-// runtime has no Keychain API, and norvano.ZERO-8.2 does not allow native
-// P/Invoke — Carbon/Security C entry points are out of the ZERO-8 governance
+// runtime has no Keychain API, and NorvaNo's rules do not allow native
+// P/Invoke — Carbon/Security C entry points are out of the governance
 // surface — so the CLI is the honest boundary, same as the Windows
 // CredentialStore and Linux Secret Service precedents.
 //
@@ -18,7 +18,7 @@ namespace NorvaNo.Bootstrap.Core.Security;
 
 /// <summary>
 /// Stores the SecretStore root key in the macOS login keychain via the
-/// <c>security</c> CLI (SECRET-019, NFR-015.2).
+/// <c>security</c> CLI.
 /// </summary>
 internal sealed class MacOsKeychainProtector : IRootKeyProtector
 {

@@ -2,11 +2,11 @@
 // supporting types.
 //
 // The WindowsCredentialStore / LinuxSecretServiceProtector /
-// MacOsKeychainProtector stores (SECRET-019) hand the SecretStore root key to a
+// MacOsKeychainProtector stores hand the SecretStore root key to a
 // native OS facility through a CLI boundary — the dotnet runtime has no
-// Credential Manager or Secret Service API, and norvano.ZERO-8.2 does not
+// Credential Manager or Secret Service API, and NorvaNo's rules do not
 // allow native P/Invoke (Win32 kernel32/advapi32/dpapi and libsecret/Keychain C
-// entry points are all out of the ZERO-8 governance surface, same as
+// entry points are all out of the governance surface, same as
 // RealLifecycleCommandRunner's non-bash rule). The CLI is still Process +
 // ProcessStartInfo end to end: no cmd.exe/bash is spawned and no user string is
 // interpolated into a shell line — every value crosses as an intact argv slot,
@@ -16,7 +16,7 @@ namespace NorvaNo.Bootstrap.Core.Security;
 /// <summary>
 /// Runs a root-key protector CLI (<c>cmdkey</c>, <c>secret-tool</c>,
 /// <c>security</c>) through <see cref="System.Diagnostics.ProcessStartInfo"/> and
-/// returns its captured result. The norvano.ZERO-8.2 no-shell-interpolation
+/// returns its captured result. NorvaNo's no-shell-interpolation
 /// rule: CLI arguments are discrete argv slots, never composed into a shell
 /// command line.
 /// </summary>

@@ -6,8 +6,8 @@ using NorvaNo.Bootstrap.Core.Prerequisites;
 namespace NorvaNo.Bootstrap.Core.Tuning;
 
 /// <summary>
-/// Resolves the agent version actually on disk compiled defensively (spec section 11.2 Phase 3,
-/// ED-6). Memoized with a TTL so the Pre-Flight probe does not fork a process per agent per
+/// Resolves the agent version actually on disk compiled defensively.
+/// Memoized with a TTL so the Pre-Flight probe does not fork a process per agent per
 /// second; a failed/absent probe is cached shorter than a good one.
 /// </summary>
 public sealed partial class AgentVersionProvider : IAgentVersionProvider
@@ -116,7 +116,7 @@ public sealed partial class AgentVersionProvider : IAgentVersionProvider
         }
         catch
         {
-            // Strictly defensive (ED-6): any adapter exception is swallowed.
+            // Strictly defensive: any adapter exception is swallowed.
             return string.Empty;
         }
     }
@@ -166,7 +166,7 @@ public sealed partial class AgentVersionProvider : IAgentVersionProvider
     /// <summary>
     /// Extracts the openclaw version from {@code npm ls -g openclaw --json --depth=0} output:
     /// the top-level object's {@code dependencies.openclaw.version}. Null on malformed JSON or
-    /// any unexpected shape (spec P3-P-6) - never throws.
+    /// any unexpected shape - never throws.
     /// </summary>
     internal static string? ParseNpmLsVersion(string? npmLsJson)
     {
@@ -256,7 +256,7 @@ public sealed partial class AgentVersionProvider : IAgentVersionProvider
     }
 
     /// <summary>
-    /// Mirrors <see cref="PrerequisiteDetector"/>'s Windows-App-Paths quoting guard (L5): never
+    /// Mirrors <see cref="PrerequisiteDetector"/>'s Windows-App-Paths quoting guard: never
     /// compose a bare space-containing path onto a command line.
     /// </summary>
     private static string Quote(string path)

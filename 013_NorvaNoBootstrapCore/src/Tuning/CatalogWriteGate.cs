@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 namespace NorvaNo.Bootstrap.Core.Tuning;
 
 /// <summary>
-/// The single authoritative write/apply gate for tuning constants (spec section 11.2 Phase 3,
-/// ED-1/ED-3). Owns provenance + audit-verdict + version handling so no other call site needs
+/// The single authoritative write/apply gate for tuning constants.
+/// Owns provenance + audit-verdict + version handling so no other call site needs
 /// to. A pure function of its inputs: no file IO, no events, no adapter calls, no globals.
 /// </summary>
 public static class CatalogWriteGate

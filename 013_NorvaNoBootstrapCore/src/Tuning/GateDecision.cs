@@ -1,8 +1,8 @@
 namespace NorvaNo.Bootstrap.Core.Tuning;
 
 /// <summary>
-/// One single-key answer from <see cref="CatalogWriteGate.Evaluate"/> (spec section 11.2
-/// Phase 3). Carries no message strings beyond the user-facing <see cref="Reason"/> - the
+/// One single-key answer from <see cref="CatalogWriteGate.Evaluate"/>.
+/// Carries no message strings beyond the user-facing <see cref="Reason"/> - the
 /// decision itself is structured so every call site branches on data, not prose.
 /// </summary>
 public sealed record GateDecision
@@ -25,8 +25,8 @@ public sealed record GateDecision
     public string? RedirectKey { get; init; }
 
     /// <summary>
-    /// Cause taxonomy for a <see cref="GateVerdict.Confirm"/> verdict (spec section 7.14) -
-    /// consumed by the Tuning Inspector panel (14.2.3 sub-phase 3.2.8) so each guidance message
+    /// Cause taxonomy for a <see cref="GateVerdict.Confirm"/> verdict -
+    /// consumed by the Tuning Inspector panel so each guidance message
     /// is a direct, testable branch on data rather than re-derived from prose or from the tier
     /// alone. <see cref="ConfirmCause.None"/> for every non-Confirm verdict.
     /// </summary>

@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace NorvaNo.Bootstrap.Core.Tuning;
 
 /// <summary>
-/// A deprecated / alias relationship between tuning config names (CAP-tuning-009009,
-/// CAP-tuning-000193). The lineage is preserved as cataloged truth — an alias is never silently
+/// A deprecated / alias relationship between tuning config names.
+/// The lineage is preserved as cataloged truth — an alias is never silently
 /// erased.
 /// </summary>
 public sealed record DeprecatedAlias
@@ -22,13 +22,13 @@ public sealed record DeprecatedAlias
 }
 
 /// <summary>
-/// One cataloged tuning configuration key (CAP-tuning-101-108).
+/// One cataloged tuning configuration key.
 /// </summary>
 /// <remarks>
 /// The extraction pipeline (CatalogParser) maps known fields onto the named
 /// properties below and always keeps the entire raw per-key object in
 /// <see cref="Extra"/>, so unknown/forward-compatible fields survive
-/// untouched (NF-8, CAP-tuning-901104 forward-compat).
+/// untouched.
 /// </remarks>
 public sealed record TuningConfigKey
 {
@@ -78,7 +78,7 @@ public sealed record TuningConfigKey
     /// Compatibility shim for callers that treat the catalog default as a
     /// string-or-null. Returns the raw element text when the element is not
     /// a JSON string so the default is never silently erased; returns null
-    /// only when the catalog gave no default at all (CAP-tuning-002705).
+    /// only when the catalog gave no default at all.
     /// </summary>
     public string? DefaultString => Default.ValueKind switch
     {
@@ -87,7 +87,7 @@ public sealed record TuningConfigKey
         _ => Default.GetRawText()
     };
 
-    /// <summary>Typed view of hot_reload_value.class (CAP-tuning-009007); <see cref="HotReloadClass.Unknown"/> for a missing/unmapped class.</summary>
+    /// <summary>Typed view of hot_reload_value.class; <see cref="HotReloadClass.Unknown"/> for a missing/unmapped class.</summary>
     public HotReloadClass HotReloadClass { get; init; } = HotReloadClass.Unknown;
 
     /// <summary>The catalog's raw hot_reload_value.class text (may be null when the catalog gave none).</summary>
@@ -100,28 +100,28 @@ public sealed record TuningConfigKey
     public JsonElement HotReloadableRaw { get; init; } = default;
 
     /// <summary>
-    /// All cataloged fields preserved verbatim as raw JSON (NF-8 / CAP-tuning-901104):
+    /// All cataloged fields preserved verbatim as raw JSON:
     /// security_relevant, schema_path, conflicts, since_version, and any field this
     /// domain has not modeled above. Never rewrites upstream truth.
     /// </summary>
     public IReadOnlyDictionary<string, JsonElement> Extra { get; init; }
         = new Dictionary<string, JsonElement>();
 
-    /// <summary>Whether the catalog marked this key security-relevant, or null when unstated (CAP-tuning-000709).</summary>
+    /// <summary>Whether the catalog marked this key security-relevant, or null when unstated.</summary>
     public bool? SecurityRelevant => TryExtra("security_relevant") is { ValueKind: JsonValueKind.True or JsonValueKind.False } element
         ? element.GetBoolean()
         : null;
 
-    /// <summary>Configuration key schema path, when the catalog provides one (CAP-tuning-000710).</summary>
+    /// <summary>Configuration key schema path, when the catalog provides one.</summary>
     public string? SchemaPath => TryExtraString("schema_path");
 
-    /// <summary>Release the key first appeared in, when stated (CAP-tuning-000710).</summary>
+    /// <summary>Release the key first appeared in, when stated.</summary>
     public string? SinceVersion => TryExtraString("since_version");
 
-    /// <summary>The catalog's declared conflict relationships, when present (CAP-tuning-000161).</summary>
+    /// <summary>The catalog's declared conflict relationships, when present.</summary>
     public JsonElement? Conflicts => TryExtra("conflicts");
 
-    /// <summary>The preserved raw value of a forward-compatible catalog field (NF-8 / CAP-tuning-901104), or null when absent.</summary>
+    /// <summary>The preserved raw value of a forward-compatible catalog field, or null when absent.</summary>
     public JsonElement? TryExtra(string field) =>
         Extra.TryGetValue(field, out var value) ? value : null;
 
