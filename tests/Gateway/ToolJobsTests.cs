@@ -119,7 +119,7 @@ public sealed class ToolsSupervisor : IDisposable
 }
 
 /// <summary>
-/// Issue 17's jobs through the built supervisor, executor and gateway: governed tool requests,
+/// The tool jobs through the built supervisor, executor and gateway: governed tool requests,
 /// approvals from the tray's routes, exec grants, HTTP, MCP, host integrity and the audit chain.
 /// </summary>
 [Collection(EnvironmentCollection.Name)]
