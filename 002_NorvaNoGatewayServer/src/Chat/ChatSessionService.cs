@@ -119,8 +119,7 @@ public sealed class ChatSessionService(
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sessionId);
 
-        var key = await db.ChatSessions.Where(s => s.SessionId == sessionId).Select(s => s.OpenClawSessionKey).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-        return key;
+        return await db.ChatSessions.Where(s => s.SessionId == sessionId).Select(s => s.OpenClawSessionKey).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<bool> SetOpenClawSessionKeyAsync(string sessionId, string sessionKey, CancellationToken cancellationToken = default)
@@ -148,8 +147,7 @@ public sealed class ChatSessionService(
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sessionId);
 
-        var key = await db.ChatSessions.Where(s => s.SessionId == sessionId).Select(s => s.HermesSessionId).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-        return key;
+        return await db.ChatSessions.Where(s => s.SessionId == sessionId).Select(s => s.HermesSessionId).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<bool> SetHermesSessionKeyAsync(string sessionId, string hermesSessionId, CancellationToken cancellationToken = default)

@@ -38,9 +38,8 @@ public sealed class OpenClawSessionBinder
             // a scoped service beyond one call.
             using var scope = _scopeFactory.CreateScope();
             var sessions = scope.ServiceProvider.GetRequiredService<IChatSessionService>();
-            var existing = await sessions.GetOpenClawSessionKeyAsync(sessionId, ct)
+            var existingKey = await sessions.GetOpenClawSessionKeyAsync(sessionId, ct)
                 .ConfigureAwait(false);
-            var existingKey = existing;
             if (!string.IsNullOrWhiteSpace(existingKey))
             {
                 return existingKey;
