@@ -65,7 +65,7 @@ public sealed class LocalModelInventoryEnricher
             // A probe that found Ollama lands it on the same provider list, in
             // the same "ollama" bucket the picker already renders.
             MarkConnected(providers, agentId, "ollama",
-                "Ollama (local)", "http://127.0.0.1:11434");
+                "Ollama (local)", OllamaSupervisor.BaseUrl);
             // Marking a provider connected counts as a change even when it was already connected,
             // so a reachable server always yields a new instance.
             changed = true;

@@ -35,13 +35,13 @@ public sealed class HermesAuxLocalOptionsProvider
         {
             // Not running and running with nothing pulled both report unavailable at the same
             // fixed endpoint.
-            return HermesAuxLocalOptions.Unavailable("http://127.0.0.1:11434");
+            return HermesAuxLocalOptions.Unavailable(OllamaSupervisor.BaseUrl);
         }
 
         var pulled = await ReadPulledModelsAsync(ct).ConfigureAwait(false);
         if (pulled.Count == 0)
         {
-            return HermesAuxLocalOptions.Unavailable("http://127.0.0.1:11434");
+            return HermesAuxLocalOptions.Unavailable(OllamaSupervisor.BaseUrl);
         }
 
         // The registry is loaded again on every call. Matching ignores case, so "Llava" and
@@ -64,7 +64,7 @@ public sealed class HermesAuxLocalOptionsProvider
         return new HermesAuxLocalOptions
         {
             Available = true,
-            Endpoint = "http://127.0.0.1:11434",
+            Endpoint = OllamaSupervisor.BaseUrl,
             PulledModels = pulled,
             VisionCapableModels = visionCapable,
             RecommendedModel = recommended,
