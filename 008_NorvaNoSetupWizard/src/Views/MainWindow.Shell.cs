@@ -65,7 +65,7 @@ public sealed partial class MainWindow
 
     private static Control BuildWelcomeStepView() => BuildWelcomeContent();
 
-    private static Control BuildSelectAgentStepView() => (Control)XamlClosure_3.Build_8(null!);
+    private static Control BuildSelectAgentStepView() => (Control)StepContentBuilders.BuildSelectAgentStep(null!);
 
     private Control BuildSetupStepView() => BuildOverviewStep();
 
@@ -73,7 +73,7 @@ public sealed partial class MainWindow
 
     private static Control BuildSelectIntegrationsStepView() => BuildIntegrationSelectionStep();
 
-    private static Control BuildIntegrationItem() => (Control)XamlClosure_3.Build_12(null!);
+    private static Control BuildIntegrationItem() => (Control)StepContentBuilders.BuildIntegrationRow(null!);
 
     /// <summary>The deploy status and one agent card (BuildAgentCard) per selected agent.</summary>
     private static Control BuildDeployServicesStepView()

@@ -24,9 +24,9 @@ namespace NorvaNo.SetupWizard.Views;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private partial class StepContentBuilders
     {
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildSelectAgentStep(IServiceProvider serviceProvider)
         {
             var root = new StackPanel
             {

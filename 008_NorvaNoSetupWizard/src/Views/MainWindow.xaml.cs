@@ -17,13 +17,13 @@ namespace NorvaNo.SetupWizard.Views
 {
     public sealed partial class MainWindow : Window
     {
-        private partial class XamlClosure_3
+        private partial class StepContentBuilders
         {
             /// <summary>
             /// Builds one integration row; the returned CheckBox is the row root, so its IsChecked,
             /// state class and automation values all apply to the whole row.
             /// </summary>
-            public static object Build_12(IServiceProvider serviceProvider)
+            public static object BuildIntegrationRow(IServiceProvider serviceProvider)
             {
                 var row = new CheckBox();
                 row.Classes.Add("lz-integration-row");
