@@ -60,12 +60,12 @@ public sealed partial class MainWindow : Window
 
             // The statePath argument is a binding path prefix resolved against the card's data
             // context; the agent gives the title and description, and the monogram is shown as is.
-            var claudeCodeCard = CreateAgentCard("HermesSelection", WizardAgentCatalog.AvailableAgents[1], "H", "ShowHermesDefaultBadge", "ShowHermesSecondaryBadge");
-            Grid.SetColumn(claudeCodeCard, 1);
+            var hermesCard = CreateAgentCard("HermesSelection", WizardAgentCatalog.AvailableAgents[1], "H", "ShowHermesDefaultBadge", "ShowHermesSecondaryBadge");
+            Grid.SetColumn(hermesCard, 1);
             // Unlike the first card's fixed "openclaw" parameter, this one follows the second agent's Id,
             // so the command argument changes whenever that value changes.
-            claudeCodeCard.Bind(Button.CommandParameterProperty, new Binding(nameof(AgentChoice.Id)) { Source = WizardAgentCatalog.AvailableAgents[1] });
-            cards.Children.Add(claudeCodeCard);
+            hermesCard.Bind(Button.CommandParameterProperty, new Binding(nameof(AgentChoice.Id)) { Source = WizardAgentCatalog.AvailableAgents[1] });
+            cards.Children.Add(hermesCard);
 
             var sideBySideCard = new Border
             {
