@@ -43,8 +43,8 @@ internal sealed class DirectRejectionAggregator : BackgroundService {
             // At eight rows the oldest window (then lowest reason) is dropped unreported to make
             // room, which keeps memory bounded.
             if (_buckets.Count >= 8) {
-                var fullest = _buckets.Keys.OrderBy(item => item.BucketStart).ThenBy(item => item.Reason).First();
-                _buckets.Remove(fullest);
+                var oldest = _buckets.Keys.OrderBy(item => item.BucketStart).ThenBy(item => item.Reason).First();
+                _buckets.Remove(oldest);
             }
             _buckets.Add(key, 1);
         }
