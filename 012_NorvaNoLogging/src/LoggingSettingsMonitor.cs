@@ -217,11 +217,11 @@ public sealed class LoggingSettingsMonitor : IDisposable
                 // Example: support expiring at 12:00 and re-read by the expiry timer gives
                 // SupportModeExpired. An operator edit to normal, arriving through the debounce,
                 // gives ContentChanged.
-                var settleDown = timerTriggered
+                var supportExpired = timerTriggered
                     && Current.Mode == LoggingMode.Support
                     && read.Mode == LoggingMode.Normal;
 
-                var reason = settleDown
+                var reason = supportExpired
                     ? LoggingSettingsChangeReason.SupportModeExpired
                     : LoggingSettingsChangeReason.ContentChanged;
 
