@@ -156,12 +156,12 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
 
         // Step 0: provision the shared secret-store key and expose it to child processes
         // through this process's environment.
-        var secretStoreKeyEnvName = OpenClawMcpBridgeConfig.EnsureSecretStoreKey(_dataRoot);
+        var secretStoreKey = OpenClawMcpBridgeConfig.EnsureSecretStoreKey(_dataRoot);
         // Process scope only. The variable is visible to child processes spawned after this call,
         // so it must be set before any service or agent is launched.
         Environment.SetEnvironmentVariable(
             "NORVANO_SECRETSTORE_KEY",
-            secretStoreKeyEnvName,
+            secretStoreKey,
             EnvironmentVariableTarget.Process);
 
         // Step 0b: single source of truth for admin key + port — the supervised moat:
