@@ -1039,7 +1039,7 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
             => ServiceProcessKiller.KillControlApp();
 
         public int KillSpaProxyDevServer()
-            => ServiceProcessKiller.KillSpaProxyDevServer(56688);
+            => ServiceProcessKiller.KillSpaProxyDevServer(ServiceProcessKiller.SpaProxyDevServerPort);
 
         public int KillMcpBridgeChildren()
             => ServiceProcessKiller.KillMcpBridgeChildren();
