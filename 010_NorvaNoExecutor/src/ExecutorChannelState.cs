@@ -71,7 +71,7 @@ internal sealed class ExecutorChannelState : IDisposable
             TimeProvider = timeProvider ?? TimeProvider.System;
             _requestReplayCache = new BoundedReplayCache(timeProvider);
             _healthReplayCache = new BoundedReplayCache(timeProvider);
-            _capabilityConsumptionCache = new CapabilityConsumptionCache(4096);
+            _capabilityConsumptionCache = new CapabilityConsumptionCache(CapabilityEnvelopeConstants.ConsumptionCacheCapacity);
             _timestampValidator = new ChannelTimestampValidator(timeProvider);
 
             _epoch = epoch;

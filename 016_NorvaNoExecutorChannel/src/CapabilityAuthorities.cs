@@ -150,20 +150,20 @@ public sealed class CapabilityPathAuthorityV1 {
         // needs a concrete kind, and a Missing kind needs TargetExists false.
         if (TargetExists == (TargetKind == CapabilityPathEntryKind.Missing))
             throw new ArgumentException("Path existence and entry kind disagree.");
-        ValidateText(Locator, 1024,
+        ValidateText(Locator, CapabilityEnvelopeConstants.MaximumPathLocatorBytes,
             allowEmpty: false, nameof(Locator));
-        ValidateText(ResolvedPath, 1024,
+        ValidateText(ResolvedPath, CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
             allowEmpty: true, nameof(ResolvedPath));
-        ValidateText(ResolvedRoot, 1024,
+        ValidateText(ResolvedRoot, CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
             allowEmpty: true, nameof(ResolvedRoot));
         ValidateText(NearestExistingAncestor,
-            1024,
+            CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
             allowEmpty: true, nameof(NearestExistingAncestor));
         ValidateText(NearestExistingAncestorFingerprint,
-            128,
+            CapabilityEnvelopeConstants.MaximumFingerprintBytes,
             allowEmpty: true, nameof(NearestExistingAncestorFingerprint));
         ValidateText(Fingerprint,
-            128,
+            CapabilityEnvelopeConstants.MaximumFingerprintBytes,
             allowEmpty: true, nameof(Fingerprint));
         // A nearest existing ancestor is only meaningful alongside its fingerprint, so either both
         // are empty or both are set.
@@ -251,7 +251,7 @@ public sealed class CapabilityDomainAuthorityV1 {
     /// dot and no empty label.
     /// </summary>
     internal static bool IsCanonicalHost(string host) {
-        if (host.Length is 0 or > 253)
+        if (host.Length is 0 or > CapabilityEnvelopeConstants.MaximumDomainBytes)
             return false;
         if (host.Any(static character => character > 127 || char.IsUpper(character) || char.IsControl(character)))
             return false;
@@ -301,7 +301,7 @@ public sealed class NetworkCapabilityRestrictionV1 : CapabilityToolRestrictionV1
         int maximumRedirects) {
         if (!Enum.IsDefined(method)) throw new ArgumentOutOfRangeException(nameof(method));
         if (!Enum.IsDefined(redirectPolicy)) throw new ArgumentOutOfRangeException(nameof(redirectPolicy));
-        if (maximumRedirects is < 0 or > 5)
+        if (maximumRedirects is < 0 or > CapabilityEnvelopeConstants.MaximumRedirects)
             throw new ArgumentOutOfRangeException(nameof(maximumRedirects));
         // Deny and a limit of zero must appear together. A non-deny policy therefore needs between
         // 1 and 5 redirects, and Deny with a nonzero limit is rejected.
@@ -334,11 +334,11 @@ public sealed class ProcessCapabilityRestrictionV1 : CapabilityToolRestrictionV1
         int maximumOutputBytes) {
         if (!Enum.IsDefined(environmentProfile))
             throw new ArgumentOutOfRangeException(nameof(environmentProfile));
-        if (argvCount is < 0 or > 256)
+        if (argvCount is < 0 or > CapabilityEnvelopeConstants.MaximumArgvCount)
             throw new ArgumentOutOfRangeException(nameof(argvCount));
-        if (binarySha256.Length != 32)
+        if (binarySha256.Length != CapabilityEnvelopeConstants.BinaryHashSize)
             throw new ArgumentException("A process binary hash must be 32 bytes.", nameof(binarySha256));
-        if (argvDigest.Length != 32)
+        if (argvDigest.Length != CapabilityEnvelopeConstants.ArgvDigestSize)
             throw new ArgumentException("An argv digest must be 32 bytes.", nameof(argvDigest));
         // The timeout must be positive and at most 600,000 ms, which is 10 minutes.
         if (timeoutMilliseconds is <= 0 or > 600_000)

@@ -18,11 +18,11 @@ public sealed class CapabilityConsumptionCache
     private readonly int _capacity;
     private readonly object _gate = new();
 
-    public CapabilityConsumptionCache(int capacity = 4096)
+    public CapabilityConsumptionCache(int capacity = CapabilityEnvelopeConstants.ConsumptionCacheCapacity)
     {
         // The upper bound keeps the dictionary and the full scan on a full cache small; 4096 is
         // also the default.
-        if (capacity <= 0 || capacity > 4096)
+        if (capacity <= 0 || capacity > CapabilityEnvelopeConstants.ConsumptionCacheCapacity)
         {
             throw new ArgumentOutOfRangeException(nameof(capacity));
         }
@@ -49,7 +49,7 @@ public sealed class CapabilityConsumptionCache
         long expiresAtUnixMilliseconds,
         long nowUnixMilliseconds)
     {
-        if (capabilityId.Length != 32)
+        if (capabilityId.Length != CapabilityEnvelopeConstants.CapabilityIdSize)
         {
             return CapabilityConsumptionResult.InvalidCapabilityId;
         }

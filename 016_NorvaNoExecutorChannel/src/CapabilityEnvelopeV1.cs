@@ -37,8 +37,8 @@ public static partial class CapabilityEnvelopeV1
         var signedClaims = EncodeClaims(claims);
         // The envelope is the claims bytes followed by a 32-byte HMAC-SHA256 tag, with no length
         // prefix. Verification relies on that fixed tag size.
-        var envelope = new byte[checked(signedClaims.Length + 32)];
-        Span<byte> tag = stackalloc byte[32];
+        var envelope = new byte[checked(signedClaims.Length + CapabilityEnvelopeConstants.TagSize)];
+        Span<byte> tag = stackalloc byte[CapabilityEnvelopeConstants.TagSize];
         try
         {
             HMACSHA256.HashData(key.GetSpan(), signedClaims, tag);
@@ -113,7 +113,7 @@ public static partial class CapabilityEnvelopeV1
         // The tag is checked before any claim field is parsed, so unauthenticated bytes never
         // reach the decoder.
         var signedClaims = envelope[..signedLength];
-        var tag = envelope.Slice(signedLength, 32);
+        var tag = envelope.Slice(signedLength, CapabilityEnvelopeConstants.TagSize);
         if (!ChannelAuthenticator.VerifyTag(key, signedClaims, tag))
         {
             return CapabilityEnvelopeVerificationStatus.InvalidProof;
@@ -193,7 +193,7 @@ public static partial class CapabilityEnvelopeV1
             WriteRaw(writer, claims.Epoch);
             WriteRaw(writer, claims.CapabilityId);
             WriteRaw(writer, claims.CanonicalActionHash);
-            WriteUtf8(writer, claims.CorrelationId, 128, allowEmpty: false);
+            WriteUtf8(writer, claims.CorrelationId, CapabilityEnvelopeConstants.MaximumCorrelationBytes, allowEmpty: false);
             WriteUInt16(writer, checked((ushort)claims.PathAuthorities.Count));
             foreach (var authority in claims.PathAuthorities)
             {
@@ -202,18 +202,18 @@ public static partial class CapabilityEnvelopeV1
                 WriteByte(writer, (byte)authority.Intent);
                 WriteByte(writer, authority.TargetExists ? (byte)1 : (byte)0);
                 WriteByte(writer, (byte)authority.TargetKind);
-                WriteUtf8(writer, authority.Locator, 1024, allowEmpty: false);
-                WriteUtf8(writer, authority.ResolvedPath, 1024, allowEmpty: true);
-                WriteUtf8(writer, authority.ResolvedRoot, 1024, allowEmpty: true);
-                WriteUtf8(writer, authority.NearestExistingAncestor, 1024, allowEmpty: true);
-                WriteUtf8(writer, authority.NearestExistingAncestorFingerprint, 128, allowEmpty: true);
-                WriteUtf8(writer, authority.Fingerprint, 128, allowEmpty: true);
+                WriteUtf8(writer, authority.Locator, CapabilityEnvelopeConstants.MaximumPathLocatorBytes, allowEmpty: false);
+                WriteUtf8(writer, authority.ResolvedPath, CapabilityEnvelopeConstants.MaximumResolvedPathBytes, allowEmpty: true);
+                WriteUtf8(writer, authority.ResolvedRoot, CapabilityEnvelopeConstants.MaximumResolvedPathBytes, allowEmpty: true);
+                WriteUtf8(writer, authority.NearestExistingAncestor, CapabilityEnvelopeConstants.MaximumResolvedPathBytes, allowEmpty: true);
+                WriteUtf8(writer, authority.NearestExistingAncestorFingerprint, CapabilityEnvelopeConstants.MaximumFingerprintBytes, allowEmpty: true);
+                WriteUtf8(writer, authority.Fingerprint, CapabilityEnvelopeConstants.MaximumFingerprintBytes, allowEmpty: true);
             }
 
             WriteUInt16(writer, checked((ushort)claims.DomainAuthorities.Count));
             foreach (var authority in claims.DomainAuthorities)
             {
-                WriteUtf8(writer, authority.Host, 253, allowEmpty: false);
+                WriteUtf8(writer, authority.Host, CapabilityEnvelopeConstants.MaximumDomainBytes, allowEmpty: false);
             }
 
             // The kind byte comes before the kind-specific fields; the decoder dispatches on it to
@@ -279,11 +279,11 @@ public static partial class CapabilityEnvelopeV1
         var hostTrustScore = reader.ReadByte();
         var issuedAt = reader.ReadInt64();
         var expiresAt = reader.ReadInt64();
-        var epoch = reader.ReadExact(16);
-        var capabilityId = reader.ReadExact(32);
-        var actionHash = reader.ReadExact(32);
+        var epoch = reader.ReadExact(CapabilityEnvelopeConstants.EpochSize);
+        var capabilityId = reader.ReadExact(CapabilityEnvelopeConstants.CapabilityIdSize);
+        var actionHash = reader.ReadExact(CapabilityEnvelopeConstants.CanonicalActionHashSize);
         var correlationId = reader.ReadUtf8String(
-            128,
+            CapabilityEnvelopeConstants.MaximumCorrelationBytes,
             allowEmpty: false);
         var pathCount = reader.ReadUInt16();
         var paths = new List<CapabilityPathAuthorityV1>(pathCount);
@@ -297,22 +297,22 @@ public static partial class CapabilityEnvelopeV1
             var targetExists = reader.ReadByte() == 1;
             var targetKind = (CapabilityPathEntryKind)reader.ReadByte();
             var locator = reader.ReadUtf8String(
-                1024,
+                CapabilityEnvelopeConstants.MaximumPathLocatorBytes,
                 allowEmpty: false);
             var resolvedPath = reader.ReadUtf8String(
-                1024,
+                CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
                 allowEmpty: true);
             var resolvedRoot = reader.ReadUtf8String(
-                1024,
+                CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
                 allowEmpty: true);
             var nearestAncestor = reader.ReadUtf8String(
-                1024,
+                CapabilityEnvelopeConstants.MaximumResolvedPathBytes,
                 allowEmpty: true);
             var nearestAncestorFingerprint = reader.ReadUtf8String(
-                128,
+                CapabilityEnvelopeConstants.MaximumFingerprintBytes,
                 allowEmpty: true);
             var fingerprint = reader.ReadUtf8String(
-                128,
+                CapabilityEnvelopeConstants.MaximumFingerprintBytes,
                 allowEmpty: true);
             paths.Add(CapabilityPathAuthorityV1.CreateDecoded(
                 formatVersion,
@@ -333,7 +333,7 @@ public static partial class CapabilityEnvelopeV1
         for (var index = 0; index < domainCount; index++)
         {
             domains.Add(new CapabilityDomainAuthorityV1(reader.ReadUtf8String(
-                253,
+                CapabilityEnvelopeConstants.MaximumDomainBytes,
                 allowEmpty: false)));
         }
 
@@ -349,8 +349,8 @@ public static partial class CapabilityEnvelopeV1
             CapabilityRestrictionKind.Process => new ProcessCapabilityRestrictionV1(
                 (CapabilityProcessEnvironmentProfile)reader.ReadByte(),
                 reader.ReadUInt16(),
-                reader.ReadExact(32),
-                reader.ReadExact(32),
+                reader.ReadExact(CapabilityEnvelopeConstants.BinaryHashSize),
+                reader.ReadExact(CapabilityEnvelopeConstants.ArgvDigestSize),
                 reader.ReadInt32(),
                 reader.ReadInt32()),
             _ => throw new InvalidDataException("Invalid capability restriction.")
@@ -382,7 +382,7 @@ public static partial class CapabilityEnvelopeV1
     /// </summary>
     private static bool IsCanonicalCorrelationId(ReadOnlySpan<byte> encoded)
     {
-        if (encoded.Length is 0 or > 128)
+        if (encoded.Length is 0 or > CapabilityEnvelopeConstants.MaximumCorrelationBytes)
         {
             return false;
         }
