@@ -493,11 +493,11 @@ public static class OpenClawConfigManager
 
             if (root.TryGetProperty("secrets", out var secretsEl)
                 && secretsEl.TryGetProperty("providers", out var providers)
-                && providers.TryGetProperty("norvano", out var lpz)
-                && lpz.TryGetProperty("source", out var sourceEl)
+                && providers.TryGetProperty("norvano", out var norvanoProvider)
+                && norvanoProvider.TryGetProperty("source", out var sourceEl)
                 && sourceEl.ValueKind == JsonValueKind.String
                 && sourceEl.GetString() == "exec"
-                && lpz.TryGetProperty("command", out var cmdEl)
+                && norvanoProvider.TryGetProperty("command", out var cmdEl)
                 && cmdEl.ValueKind == JsonValueKind.String)
             {
                 var cmdPath = cmdEl.GetString();
