@@ -27,7 +27,7 @@ public sealed class HermesApiServerEndpointResolver : IHermesApiServerEndpointRe
         HermesHome home = _homeResolver();
         // Default port used when .env is missing, has no API_SERVER_PORT, or holds a non-numeric,
         // zero or negative value.
-        int port = 8642;
+        int port = HermesAgentInstaller.ApiServerPort;
         bool enabled = false;
         try
         {
