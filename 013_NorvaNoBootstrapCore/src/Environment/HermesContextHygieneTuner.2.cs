@@ -48,7 +48,7 @@ public sealed record ContextLengthResolution
             Kind = ContextLengthKind.BelowMinimum,
             Value = value,
             Note =
-                $"config.yaml sets context length to {value:N0}, below Hermes's minimum of {64000:N0} - Hermes would fail to start the agent.",
+                $"config.yaml sets context length to {value:N0}, below Hermes's minimum of {HermesContextHygieneTuner.MinimumContextLength:N0} - Hermes would fail to start the agent.",
         };
 
     /// <summary>
