@@ -695,7 +695,7 @@ public sealed class HermesMcpConfigWriter : IAgentMcpConfigWriter
         // The bridge timeout reuses the key name "timeout" and is written as 300.
         entry.Add(
             new YamlScalarNode(ApprovalsTimeoutKey),
-            new YamlScalarNode(300.ToString(CultureInfo.InvariantCulture))
+            new YamlScalarNode(GovernedExecTimeouts.AgentMcpTimeoutSeconds.ToString(CultureInfo.InvariantCulture))
             { Style = ScalarStyle.Plain });
         entry.Add(OwnershipMarkerKey, "true");
 
