@@ -257,7 +257,7 @@ namespace NorvaNo.Bootstrap.Core.Environment
             {
                 // Ollama uses a fixed loopback endpoint and a placeholder key; the request's
                 // ApiKey and OwnEndpointUrl are ignored here.
-                var (ok, err) = OpenClawModelService.SetLocalMainModel("ollama", "http://127.0.0.1:11434", "ollama", request.ModelId, "ollama-local", _mode);
+                var (ok, err) = OpenClawModelService.SetLocalMainModel("ollama", LocalModels.OllamaSupervisor.BaseUrl, "ollama", request.ModelId, "ollama-local", _mode);
                 return LocalResult(ok, err, request.ModelId);
             }
             if (request.ProviderId == "localfastpath")

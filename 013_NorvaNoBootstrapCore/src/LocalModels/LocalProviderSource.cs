@@ -171,7 +171,7 @@ public static class LocalProviderSource
             Kind = LocalProviderKind.Ollama,
             ProviderId = "ollama",
             DisplayName = OllamaDisplayName,
-            BaseUrl = "http://127.0.0.1:11434",
+            BaseUrl = OllamaSupervisor.BaseUrl,
             Models = models,
             RecommendedModelId = defaultId
         };
