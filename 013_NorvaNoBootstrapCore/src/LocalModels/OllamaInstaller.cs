@@ -223,14 +223,12 @@ namespace NorvaNo.Bootstrap.Core.LocalModels {
             // fetched.
             var profile = await SafeProbeAsync(ct).ConfigureAwait(false);
 
-            var baseResult = await DownloadAndExtractLinuxArchiveAsync("ollama-linux-" + arch, request.PinnedVersion, progress, ct).ConfigureAwait(false);
-            var (success, error) = baseResult;
+            var (success, error) = await DownloadAndExtractLinuxArchiveAsync("ollama-linux-" + arch, request.PinnedVersion, progress, ct).ConfigureAwait(false);
             if (!success) return (false, error);
 
             // ROCm archive (amd64 only): extracted into the same install directory.
             if (profile.RocmWorking && arch == "amd64") {
-                var rocmResult = await DownloadAndExtractLinuxArchiveAsync("ollama-linux-" + arch + "-rocm", request.PinnedVersion, progress, ct).ConfigureAwait(false);
-                (success, error) = rocmResult;
+                (success, error) = await DownloadAndExtractLinuxArchiveAsync("ollama-linux-" + arch + "-rocm", request.PinnedVersion, progress, ct).ConfigureAwait(false);
                 if (!success) return (false, error);
             }
 
