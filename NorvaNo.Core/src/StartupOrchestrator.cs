@@ -819,7 +819,7 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
         var gatewayHealthy = gatewayStarted && await ops.WaitGatewayHealthyAsync(ct).ConfigureAwait(false);
         // Boot/reconcile only adopt a PAIR. A lone Executor adopted against a stopped Gateway
         // runs silently degraded forever (no Gateway, no channel to repair).
-        var pairRunning = true;
+        var cleanupConfirmed = true;
         // Only the Gateway's health decides whether the pair is kept. If it is unhealthy, both
         // processes are stopped again and the Executor is forced to unhealthy, even if it proved
         // health on its own.
@@ -827,10 +827,10 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
         {
             var executorStoppedAgain = ops.StopExecutor();
             var gatewayStoppedAgain = ops.StopGateway();
-            pairRunning = executorStoppedAgain && gatewayStoppedAgain;
+            cleanupConfirmed = executorStoppedAgain && gatewayStoppedAgain;
             // The channel is released only when both processes confirmed exit. A process that may
             // still be alive keeps the credentials it was started with.
-            if (pairRunning) ops.ReleaseChannelGeneration();
+            if (cleanupConfirmed) ops.ReleaseChannelGeneration();
             executorHealthy = false;
         }
 
@@ -839,12 +839,12 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
         // Failed. If both are healthy, both are RestartedHealthy.
         var gateway = new GatewayRestartOutcome
         {
-            Status = !pairRunning || !gatewayStarted
+            Status = !cleanupConfirmed || !gatewayStarted
                 ? ServiceRestartStatus.Failed
                 : gatewayHealthy
                     ? ServiceRestartStatus.RestartedHealthy
                     : ServiceRestartStatus.RestartedUnhealthy,
-            Detail = !pairRunning
+            Detail = !cleanupConfirmed
                 ? "Gateway was unhealthy and an owned core process did not confirm exit; channel state was retained."
                 : gatewayStarted
                     ? gatewayHealthy ? null : "Gateway did not prove authenticated health within timeout."
@@ -852,12 +852,12 @@ public sealed class StartupOrchestrator : IDisposable, IServiceRestartController
         };
         var executor = new ServiceRestartOutcome
         {
-            Status = !pairRunning || !executorStarted || !gatewayHealthy
+            Status = !cleanupConfirmed || !executorStarted || !gatewayHealthy
                 ? ServiceRestartStatus.Failed
                 : executorHealthy
                 ? ServiceRestartStatus.RestartedHealthy
                 : ServiceRestartStatus.RestartedUnhealthy,
-            Detail = !pairRunning
+            Detail = !cleanupConfirmed
                 ? "Core-pair cleanup was refused because an owned process did not confirm exit."
                 : !gatewayHealthy
                 ? "Executor was stopped because the Gateway did not prove authenticated health."
