@@ -17,9 +17,8 @@ public static class HmacSigner
         ArgumentNullException.ThrowIfNull(key);
 
         var payloadBytes = Encoding.UTF8.GetBytes(payload);
-        var keyBytes = key;
         // The key is used as given; key length is not checked here.
-        var mac = HMACSHA256.HashData(keyBytes, payloadBytes);
+        var mac = HMACSHA256.HashData(key, payloadBytes);
         return Convert.ToHexStringLower(mac);
     }
 
