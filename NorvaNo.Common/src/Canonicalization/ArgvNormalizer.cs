@@ -481,12 +481,10 @@ public static class ArgvNormalizer
         IReadOnlyList<string> workspaceRoots,
         IReadOnlyList<string> allowedDomains)
     {
-        IReadOnlyList<string> values = args;
-        var effectiveCwd = cwd;
         PathRootConstraint[] rootConstraints = (workspaceRoots ?? Array.Empty<string>())
             .Select(static root => new PathRootConstraint(root))
             .ToArray();
-        return CollectOutOfScopeAccessesConstrained(values, effectiveCwd, rootConstraints, allowedDomains);
+        return CollectOutOfScopeAccessesConstrained(args, cwd, rootConstraints, allowedDomains);
     }
 
     public static ExecScopeAnalysis CollectOutOfScopeAccessesConstrained(
