@@ -931,12 +931,12 @@ public static class RealPathResolver
         }
 
         // Permit a colon only as a leading drive designator.
-        var driveSeparatorAllowed = path.Length >= 2
+        var driveDesignatorLength = path.Length >= 2
             && char.IsLetter(path[0])
             && path[1] == ':'
             ? 2
             : 0;
-        if (path.AsSpan(driveSeparatorAllowed).Contains(':'))
+        if (path.AsSpan(driveDesignatorLength).Contains(':'))
         {
             throw new ResolutionException(
                 PathResolutionFailure.UnsupportedPathType,
