@@ -270,7 +270,7 @@ public static class ExecutionAuditProtocolV1
         ref AuditReader reader,
         ExecutionAuditMessageV1 common)
     {
-        var (capability, correlation, action, tool, operation) = ReadLifecycleIdentity(ref reader);
+        var (capability, correlation, actionHash, tool, action) = ReadLifecycleIdentity(ref reader);
         return new ExecutionAuditMessageV1
         {
             Kind = common.Kind,
@@ -280,9 +280,9 @@ public static class ExecutionAuditProtocolV1
             ReceiptId = common.ReceiptId,
             CapabilityId = capability,
             CorrelationId = correlation,
-            CanonicalActionHash = action,
+            CanonicalActionHash = actionHash,
             Tool = tool,
-            Action = operation,
+            Action = action,
             PriorDigest = reader.ReadExact(ExecutorChannelConstants.Sha256Size).ToArray(),
             Outcome = (ExecutionTerminalOutcome)reader.ReadByte(),
             Reason = (ExecutionAuditReason)reader.ReadUInt16(),
@@ -294,7 +294,7 @@ public static class ExecutionAuditProtocolV1
         ref AuditReader reader,
         ExecutionAuditMessageV1 common)
     {
-        var (capability, correlation, action, tool, operation) = ReadLifecycleIdentity(ref reader);
+        var (capability, correlation, actionHash, tool, action) = ReadLifecycleIdentity(ref reader);
         return new ExecutionAuditMessageV1
         {
             Kind = common.Kind,
@@ -304,9 +304,9 @@ public static class ExecutionAuditProtocolV1
             ReceiptId = common.ReceiptId,
             CapabilityId = capability,
             CorrelationId = correlation,
-            CanonicalActionHash = action,
+            CanonicalActionHash = actionHash,
             Tool = tool,
-            Action = operation,
+            Action = action,
             PriorDigest = reader.ReadExact(ExecutorChannelConstants.Sha256Size).ToArray(),
             TerminalDeadlineUnixMilliseconds = reader.ReadInt64()
         };
@@ -334,7 +334,7 @@ public static class ExecutionAuditProtocolV1
                 Reason = (ExecutionAuditReason)reader.ReadUInt16()
             };
         }
-        var (capability, correlation, action, tool, operation) = ReadLifecycleIdentity(ref reader);
+        var (capability, correlation, actionHash, tool, action) = ReadLifecycleIdentity(ref reader);
         return new ExecutionAuditMessageV1
         {
             Kind = common.Kind,
@@ -344,9 +344,9 @@ public static class ExecutionAuditProtocolV1
             ReceiptId = common.ReceiptId,
             CapabilityId = capability,
             CorrelationId = correlation,
-            CanonicalActionHash = action,
+            CanonicalActionHash = actionHash,
             Tool = tool,
-            Action = operation,
+            Action = action,
             Reason = (ExecutionAuditReason)reader.ReadUInt16()
         };
     }
