@@ -117,7 +117,7 @@ internal sealed class CoreChannelHealthClient : IDisposable
         OwnedSecretKey responseKey,
         CancellationToken ct)
     {
-        var requestId = RandomNumberGenerator.GetBytes(32);
+        var requestId = RandomNumberGenerator.GetBytes(ExecutorChannelConstants.NonceSize);
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var transcript = ChannelTranscriptEncoder.Encode(new HealthRequestTranscript(
             _epoch, ChannelRole.Supervisor, audience, "GET", HealthRoute, timestamp, requestId));

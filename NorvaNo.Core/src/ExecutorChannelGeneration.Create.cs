@@ -13,8 +13,8 @@ internal sealed partial class ExecutorChannelGeneration
     public static ExecutorChannelGeneration Create(int gatewayPort, string? unixBaseDirectoryForTest = null)
     {
         var (endpoint, runtimeDirectory) = CreateEndpoint(unixBaseDirectoryForTest);
-        var epoch = RandomNumberGenerator.GetBytes(16);
-        var root = RandomNumberGenerator.GetBytes(32);
+        var epoch = RandomNumberGenerator.GetBytes(ExecutorChannelConstants.EpochSize);
+        var root = RandomNumberGenerator.GetBytes(ExecutorChannelConstants.RootSecretSize);
         byte[]? gatewayBootstrap = null;
         byte[]? executorBootstrap = null;
         try

@@ -171,7 +171,7 @@ public sealed class SupervisorControlClient : IDisposable
             : JsonSerializer.SerializeToUtf8Bytes(body, JsonOptions);
         // A fresh 32-byte id per request; the reply must echo it, which ties each reply to one
         // request.
-        byte[] requestId = RandomNumberGenerator.GetBytes(32);
+        byte[] requestId = RandomNumberGenerator.GetBytes(ExecutorChannelConstants.NonceSize);
         long timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         byte[] digest = SHA256.HashData(bodyBytes);
         // The MAC binds epoch, both roles, method, route, timestamp, request id, body length and
@@ -280,11 +280,11 @@ public sealed class SupervisorControlClient : IDisposable
             || !TryGetSingle(response, "X-NorvaNo-Channel-Audience", out string? audience)
             || audience != "tray"
             || !TryGetSingle(response, "X-NorvaNo-Channel-Epoch", out string? epochText)
-            || !Base64Url.TryDecodeFixed(epochText, 16, out byte[] epoch)
+            || !Base64Url.TryDecodeFixed(epochText, ExecutorChannelConstants.EpochSize, out byte[] epoch)
             || !TryGetSingle(response, "X-NorvaNo-Channel-Request-Id", out string? requestIdText)
-            || !Base64Url.TryDecodeFixed(requestIdText, 32, out byte[] responseRequestId)
+            || !Base64Url.TryDecodeFixed(requestIdText, ExecutorChannelConstants.NonceSize, out byte[] responseRequestId)
             || !TryGetSingle(response, "X-NorvaNo-Channel-Response-Nonce", out string? nonceText)
-            || !Base64Url.TryDecodeFixed(nonceText, 32, out byte[] responseNonce)
+            || !Base64Url.TryDecodeFixed(nonceText, ExecutorChannelConstants.NonceSize, out byte[] responseNonce)
             || !TryGetSingle(response, "X-NorvaNo-Channel-Timestamp", out string? timestampText)
             || !long.TryParse(timestampText, NumberStyles.None, CultureInfo.InvariantCulture, out long timestamp)
             || !string.Equals(
@@ -292,7 +292,7 @@ public sealed class SupervisorControlClient : IDisposable
                 timestampText,
                 StringComparison.Ordinal)
             || !TryGetSingle(response, "X-NorvaNo-Channel-Mac", out string? macText)
-            || !Base64Url.TryDecodeFixed(macText, 32, out byte[] responseMac))
+            || !Base64Url.TryDecodeFixed(macText, ExecutorChannelConstants.MacSize, out byte[] responseMac))
         {
             return false;
         }

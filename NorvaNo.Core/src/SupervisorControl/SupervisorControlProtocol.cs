@@ -14,8 +14,8 @@ public static partial class SupervisorControlProtocol
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(adminKey);
         byte[] adminKeyBytes = Encoding.UTF8.GetBytes(adminKey);
-        byte[] epoch = new byte[16];
-        Span<byte> output = stackalloc byte[32];
+        byte[] epoch = new byte[ExecutorChannelConstants.EpochSize];
+        Span<byte> output = stackalloc byte[ExecutorChannelConstants.KeySize];
         OwnedSecretKey? trayKey = null;
         OwnedSecretKey? responseKey = null;
 

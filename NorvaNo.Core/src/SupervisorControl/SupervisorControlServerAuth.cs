@@ -81,15 +81,15 @@ public sealed class SupervisorControlServerAuth : IDisposable
         // buffers.
         if (!Base64Url.TryDecodeFixed(
                 getSingleHeader("X-NorvaNo-Channel-Epoch"),
-                16,
+                ExecutorChannelConstants.EpochSize,
                 out byte[] receivedEpoch)
             || !Base64Url.TryDecodeFixed(
                 getSingleHeader("X-NorvaNo-Channel-Request-Id"),
-                32,
+                ExecutorChannelConstants.NonceSize,
                 out byte[] nonce)
             || !Base64Url.TryDecodeFixed(
                 getSingleHeader("X-NorvaNo-Channel-Mac"),
-                32,
+                ExecutorChannelConstants.MacSize,
                 out byte[] receivedTag))
         {
             return false;
@@ -176,7 +176,7 @@ public sealed class SupervisorControlServerAuth : IDisposable
         long timestamp = _timeProvider.GetUtcNow().ToUnixTimeMilliseconds();
         // A fresh 32-byte nonce for each response gives two identical responses to the same
         // request different tags.
-        byte[] responseNonce = RandomNumberGenerator.GetBytes(32);
+        byte[] responseNonce = RandomNumberGenerator.GetBytes(ExecutorChannelConstants.NonceSize);
         byte[] bodyHash = SHA256.HashData(body);
         try
         {
