@@ -106,10 +106,10 @@ public sealed partial class WizardViewModel : ObservableObject
     /// Fixed at 9 to match the nine steps built in the constructor; adding or removing a step means
     /// updating this and WizardShellProgress together.
     /// </summary>
-    public int TotalStepCount => 9;
+    public int TotalStepCount => WizardShellProgress.TotalStepCount;
     public string CurrentStepContextLabel => WizardShellProgress.StepContextLabel(CurrentStepIndex);
     public int CurrentPhaseNumber => WizardShellProgress.PhaseNumber(CurrentStepIndex);
-    public int TotalPhaseCount => 4;
+    public int TotalPhaseCount => WizardShellProgress.TotalPhaseCount;
     public string CurrentPhaseLabel => WizardShellProgress.PhaseLabel(CurrentStepIndex);
     public string VisibleStepContext => WizardShellProgress.VisibleStepContext(CurrentStepIndex);
     public string VisiblePhaseContext => WizardShellProgress.VisiblePhaseContext(CurrentStepIndex, IsPassageComplete);
