@@ -92,7 +92,7 @@ public sealed partial class AccessModeStepViewModel : WizardStepBase
         {
             // Local mode drops any pending hash so no credential is carried forward.
             PendingPasswordHash = null;
-            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, 5101);
+            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, NetworkModeFile.DefaultLocalPort);
             return;
         }
 

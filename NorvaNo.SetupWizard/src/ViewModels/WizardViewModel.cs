@@ -799,7 +799,7 @@ public sealed partial class WizardViewModel : ObservableObject
         {
             // Fallback always writes LocalOnly on port 5101, while the result record still carries
             // the chosen public port for Settings.
-            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, 5101);
+            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, NetworkModeFile.DefaultLocalPort);
             NetworkModeChangeFiles.WriteResult(dataDir,
                 new NetworkModeApplyResult(
                     $"wizard-{Guid.NewGuid():N}",
