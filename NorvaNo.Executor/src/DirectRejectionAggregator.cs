@@ -32,7 +32,7 @@ internal sealed class DirectRejectionAggregator : BackgroundService {
         }
         long now = _channel.TimeProvider.GetUtcNow().ToUnixTimeMilliseconds();
         // Floors to the start of the UTC minute, e.g. 125_000 becomes 120_000.
-        long start = now - (now % 60_000);
+        long start = now - (now % ExecutionAuditProtocolConstants.DirectRejectionBucketMilliseconds);
         lock (_sync) {
             var key = (start, reason);
             if (_buckets.TryGetValue(key, out uint count)) {
@@ -69,7 +69,7 @@ internal sealed class DirectRejectionAggregator : BackgroundService {
             // A window is ready once its whole minute has passed, e.g. start 120_000 at now
             // 180_000. Copying under the lock lets the audit calls run outside it.
             ready = _buckets
-                .Where(item => item.Key.BucketStart + 60_000 <= now)
+                .Where(item => item.Key.BucketStart + ExecutionAuditProtocolConstants.DirectRejectionBucketMilliseconds <= now)
                 .OrderBy(item => item.Key.BucketStart)
                 .ThenBy(item => item.Key.Reason)
                 .Select(item => new DirectRejectionBucket(item.Key.BucketStart, item.Key.Reason, item.Value))
