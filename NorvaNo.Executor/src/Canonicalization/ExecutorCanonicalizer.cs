@@ -435,7 +435,7 @@ public static class ExecutorCanonicalizer
         // 1,048,576 bytes are accepted. The argv count must match the normalized arguments.
         if (claims.Restriction is not ProcessCapabilityRestrictionV1 restriction ||
             restriction.EnvironmentProfile != CapabilityProcessEnvironmentProfile.SanitizedProcessV1 ||
-            restriction.MaximumOutputBytes != 1024 * 1024 ||
+            restriction.MaximumOutputBytes != CapabilityEnvelopeConstants.ProcessOutputBytesPerStream ||
             restriction.ArgvCount != normalized.Args.Count)
         {
             return false;
