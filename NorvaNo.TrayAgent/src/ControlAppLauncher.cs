@@ -257,13 +257,13 @@ internal static class ControlAppLauncher
     private static string? ResolveControlAppExe()
     {
         var baseDir = AppContext.BaseDirectory;
-        var ownName = Path.GetFileName(baseDir.TrimEnd(Path.DirectorySeparatorChar));
-        // The framework and own names are the last two segments of the base directory, e.g.
-        // ".../bin/Debug/net11.0/" gives ownName "net11.0" and framework "Debug", which are then
+        var framework = Path.GetFileName(baseDir.TrimEnd(Path.DirectorySeparatorChar));
+        // The configuration and framework are the last two segments of the base directory, e.g.
+        // ".../bin/Debug/net11.0/" gives framework "net11.0" and configuration "Debug", which are then
         // reused under the ControlApp project's bin.
-        var framework = Path.GetFileName(Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar)!))!;
+        var configuration = Path.GetFileName(Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar)!))!;
         var devControlApp = Path.GetFullPath(Path.Combine(
-            baseDir, "..", "..", "..", "..", "NorvaNo.ControlApp", "bin", framework, ownName));
+            baseDir, "..", "..", "..", "..", "NorvaNo.ControlApp", "bin", configuration, framework));
 
         var exeName = OperatingSystem.IsWindows() ? "NorvaNo.ControlApp.exe" : "NorvaNo.ControlApp";
         // The order sets the priority: a bundle or flat layout wins over the development build
