@@ -165,8 +165,8 @@ internal static class PayloadExtractor
 
     private static Stream? OpenFallbackManifest()
     {
-        var payloadPath = Path.Combine(AppContext.BaseDirectory, "payload.manifest");
-        return File.Exists(payloadPath) ? File.OpenRead(payloadPath) : null;
+        var manifestPath = Path.Combine(AppContext.BaseDirectory, "payload.manifest");
+        return File.Exists(manifestPath) ? File.OpenRead(manifestPath) : null;
     }
 
     /// <summary>Find the tray agent executable after extraction.</summary>
