@@ -172,8 +172,7 @@ internal static class PayloadExtractor
     /// <summary>Find the tray agent executable after extraction.</summary>
     public static string? FindTrayAgentExecutable(string installDir)
     {
-        var isWin = OperatingSystem.IsWindows();
-        var trayName = isWin ? "NorvaNo.exe" : "NorvaNo";
+        var trayName = OperatingSystem.IsWindows() ? "NorvaNo.exe" : "NorvaNo";
 
         // A top-level executable is preferred over the one inside the macOS bundle.
         var directPath = Path.Combine(installDir, trayName);

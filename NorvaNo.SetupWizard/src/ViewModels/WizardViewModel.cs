@@ -318,8 +318,7 @@ public sealed partial class WizardViewModel : ObservableObject
             return;
         }
 
-        var fullPath = Path.GetFullPath(dir);
-        Environment.SetEnvironmentVariable("NORVANO_DATA_DIR", fullPath);
+        Environment.SetEnvironmentVariable("NORVANO_DATA_DIR", Path.GetFullPath(dir));
     }
 
     private void SubscribeToStepChanges(WizardStepBase step)
@@ -549,8 +548,7 @@ public sealed partial class WizardViewModel : ObservableObject
         // In installer mode, the deploy step targets the install directory the payload is extracted into.
         if (PayloadExtractor.HasPayload)
         {
-            var installDir = Path.GetFullPath(setup.InstallDirectoryPath);
-            deploy.SetInstallDirectory(installDir);
+            deploy.SetInstallDirectory(Path.GetFullPath(setup.InstallDirectoryPath));
         }
 
         // The development profile always runs (and skips) deployment; otherwise it auto-starts once.
