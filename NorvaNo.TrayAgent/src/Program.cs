@@ -44,8 +44,7 @@ internal static class Program
 
         // Single-instance gate: if another instance holds the guard,
         // signal it to re-show its window and exit cleanly.
-        var logger = LogFactory.CreateLogger<SingleInstanceGuard>();
-        var guard = SingleInstanceGuard.Acquire(dataDir, logger);
+        var guard = SingleInstanceGuard.Acquire(dataDir, LogFactory.CreateLogger<SingleInstanceGuard>());
         if (!guard.IsPrimary)
         {
             // The activation signal gets at most 3 seconds; after a timeout or a failure this
