@@ -45,7 +45,6 @@ internal sealed class ExecutorValidationContext : IDisposable
     {
         // Exchange makes disposal idempotent and thread-safe: only the first caller gets the
         // resolution, so it is disposed once.
-        var resolution = Interlocked.Exchange(ref _pathResolution, null);
-        resolution?.Dispose();
+        Interlocked.Exchange(ref _pathResolution, null)?.Dispose();
     }
 }
