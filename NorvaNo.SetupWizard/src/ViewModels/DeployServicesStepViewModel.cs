@@ -91,14 +91,14 @@ namespace NorvaNo.SetupWizard.ViewModels
         private bool _gatewayHealthy;
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(OpenClawDetectedIcon))]
-        [NotifyPropertyChangedFor(nameof(OpenClawDetectedState))]
-        private bool _openClawDetected;
+        [NotifyPropertyChangedFor(nameof(PrimaryAgentDetectedIcon))]
+        [NotifyPropertyChangedFor(nameof(PrimaryAgentDetectedState))]
+        private bool _primaryAgentDetected;
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(OpenClawConnectedIcon))]
-        [NotifyPropertyChangedFor(nameof(OpenClawConnectedState))]
-        private bool _openClawConnected;
+        [NotifyPropertyChangedFor(nameof(PrimaryAgentConnectedIcon))]
+        [NotifyPropertyChangedFor(nameof(PrimaryAgentConnectedState))]
+        private bool _primaryAgentConnected;
 
         public const int LifecycleStageCount = 4;
 
@@ -312,15 +312,15 @@ namespace NorvaNo.SetupWizard.ViewModels
         public NativeUiState GatewayHealthyState =>
             GatewayHealthy ? NativeUiState.Success : NativeUiState.Neutral;
 
-        public string OpenClawDetectedIcon => OpenClawDetected ? "✓" : "○";
+        public string PrimaryAgentDetectedIcon => PrimaryAgentDetected ? "✓" : "○";
 
-        public NativeUiState OpenClawDetectedState =>
-            OpenClawDetected ? NativeUiState.Success : NativeUiState.Neutral;
+        public NativeUiState PrimaryAgentDetectedState =>
+            PrimaryAgentDetected ? NativeUiState.Success : NativeUiState.Neutral;
 
-        public string OpenClawConnectedIcon => OpenClawConnected ? "✓" : "○";
+        public string PrimaryAgentConnectedIcon => PrimaryAgentConnected ? "✓" : "○";
 
-        public NativeUiState OpenClawConnectedState =>
-            OpenClawConnected ? NativeUiState.Success : NativeUiState.Neutral;
+        public NativeUiState PrimaryAgentConnectedState =>
+            PrimaryAgentConnected ? NativeUiState.Success : NativeUiState.Neutral;
 
         public string DetailsToggleLabel => ShowDetails ? "Hide details" : "Show details";
 
@@ -328,7 +328,7 @@ namespace NorvaNo.SetupWizard.ViewModels
         private OpenClawInstallMode _detectedMode = OpenClawInstallMode.Unknown;
 
         [ObservableProperty]
-        private string _openClawError;
+        private string _primaryAgentError;
 
         partial void OnSelectedAgentIdChanged(string value)
         {
@@ -1026,7 +1026,7 @@ namespace NorvaNo.SetupWizard.ViewModels
             IAgentInstaller installer)
         {
             var isPrimary = IsPrimaryAgent(status.AgentId);
-            if (isPrimary) OpenClawError = null;
+            if (isPrimary) PrimaryAgentError = null;
 
             status.Begin();
             status.PrepareOfficialInstaller(GetOfficialOpenClawInstallerUrl());
@@ -1089,7 +1089,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                 AppendDetails(string.IsNullOrWhiteSpace(observedVersion)
                     ? "OpenClaw CLI detected after official-installer setup."
                     : "OpenClaw CLI detected; observed version " + observedVersion + ".");
-                if (isPrimary) OpenClawDetected = true;
+                if (isPrimary) PrimaryAgentDetected = true;
 
                 SetCurrentStage(status, AgentDeployStage.Connect);
                 CurrentInstallLine = "Configuring OpenClaw for NorvaNo…";
@@ -1112,7 +1112,7 @@ namespace NorvaNo.SetupWizard.ViewModels
 
                 status.MarkConfigured();
                 CompleteCurrentStage(status);
-                if (isPrimary) OpenClawConnected = true;
+                if (isPrimary) PrimaryAgentConnected = true;
                 AppendDetails("OpenClaw configuration verified; no release-bound receipt was created.");
             }
             catch (Exception ex)
@@ -1136,7 +1136,7 @@ namespace NorvaNo.SetupWizard.ViewModels
         internal async Task RunHermesDeployAsync(AgentDeployStatus status, bool repair, HermesAgentInstaller installer)
         {
             var isPrimary = IsPrimaryAgent(status.AgentId);
-            if (isPrimary) OpenClawError = null;
+            if (isPrimary) PrimaryAgentError = null;
 
             status.Begin();
             status.BeginReleaseResolution();
@@ -1201,7 +1201,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                     status.RecordReleaseObservation(AgentReleaseObservationState.InstalledCliDetected);
                     AppendDetails("Hermes detected; configuring the installed runtime.");
                 }
-                if (isPrimary) OpenClawDetected = true;
+                if (isPrimary) PrimaryAgentDetected = true;
 
                 SetCurrentStage(status, AgentDeployStage.Connect);
                 CurrentInstallLine = "Configuring Hermes for NorvaNo…";
@@ -1227,7 +1227,7 @@ namespace NorvaNo.SetupWizard.ViewModels
 
                 status.MarkConfigured();
                 CompleteCurrentStage(status);
-                if (isPrimary) OpenClawConnected = true;
+                if (isPrimary) PrimaryAgentConnected = true;
                 AppendDetails("Hermes configuration verified; no release receipt was created.");
             }
             catch (OperationCanceledException)
@@ -1370,7 +1370,7 @@ namespace NorvaNo.SetupWizard.ViewModels
 
         /// <summary>
         /// Messages that AgentRuntimeFailure classes as a broken runtime mark the row broken
-        /// instead of failed. Only the primary agent's failure is mirrored into OpenClawError.
+        /// instead of failed. Only the primary agent's failure is mirrored into PrimaryAgentError.
         /// </summary>
         private void FailStatus(AgentDeployStatus status, string message, bool isPrimary)
         {
@@ -1379,7 +1379,7 @@ namespace NorvaNo.SetupWizard.ViewModels
                 status.MarkBroken(message);
             else
                 status.MarkFailed(message);
-            if (isPrimary) OpenClawError = message;
+            if (isPrimary) PrimaryAgentError = message;
         }
 
         // An all-selected completion is backed by every selected agent's own

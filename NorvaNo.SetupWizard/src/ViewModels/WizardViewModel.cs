@@ -681,8 +681,8 @@ public sealed partial class WizardViewModel : ObservableObject
                 AdminKey = adminKey,
                 WorkspacePath = Path.Combine(dataDir, "workspace"),
                 GatewayPort = 5100,
-                OpenClawConfigured = deployStep.OpenClawConnected,
-                OpenClawInstallMode = deployStep.OpenClawConnected ? deployStep.DetectedMode.ToString() : null,
+                OpenClawConfigured = deployStep.PrimaryAgentConnected,
+                OpenClawInstallMode = deployStep.PrimaryAgentConnected ? deployStep.DetectedMode.ToString() : null,
                 InstallDirectory = Path.GetFullPath(setupStep.InstallDirectoryPath)
             };
 
