@@ -165,15 +165,14 @@ internal static class PayloadExtractor
 
     private static Stream? OpenFallbackManifest()
     {
-        var payloadPath = Path.Combine(AppContext.BaseDirectory, "payload.manifest");
-        return File.Exists(payloadPath) ? File.OpenRead(payloadPath) : null;
+        var manifestPath = Path.Combine(AppContext.BaseDirectory, "payload.manifest");
+        return File.Exists(manifestPath) ? File.OpenRead(manifestPath) : null;
     }
 
     /// <summary>Find the tray agent executable after extraction.</summary>
     public static string? FindTrayAgentExecutable(string installDir)
     {
-        var isWin = OperatingSystem.IsWindows();
-        var trayName = isWin ? "NorvaNo.exe" : "NorvaNo";
+        var trayName = OperatingSystem.IsWindows() ? "NorvaNo.exe" : "NorvaNo";
 
         // A top-level executable is preferred over the one inside the macOS bundle.
         var directPath = Path.Combine(installDir, trayName);

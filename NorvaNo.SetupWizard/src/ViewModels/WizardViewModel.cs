@@ -106,10 +106,10 @@ public sealed partial class WizardViewModel : ObservableObject
     /// Fixed at 9 to match the nine steps built in the constructor; adding or removing a step means
     /// updating this and WizardShellProgress together.
     /// </summary>
-    public int TotalStepCount => 9;
+    public int TotalStepCount => WizardShellProgress.TotalStepCount;
     public string CurrentStepContextLabel => WizardShellProgress.StepContextLabel(CurrentStepIndex);
     public int CurrentPhaseNumber => WizardShellProgress.PhaseNumber(CurrentStepIndex);
-    public int TotalPhaseCount => 4;
+    public int TotalPhaseCount => WizardShellProgress.TotalPhaseCount;
     public string CurrentPhaseLabel => WizardShellProgress.PhaseLabel(CurrentStepIndex);
     public string VisibleStepContext => WizardShellProgress.VisibleStepContext(CurrentStepIndex);
     public string VisiblePhaseContext => WizardShellProgress.VisiblePhaseContext(CurrentStepIndex, IsPassageComplete);
@@ -318,8 +318,7 @@ public sealed partial class WizardViewModel : ObservableObject
             return;
         }
 
-        var fullPath = Path.GetFullPath(dir);
-        Environment.SetEnvironmentVariable("NORVANO_DATA_DIR", fullPath);
+        Environment.SetEnvironmentVariable("NORVANO_DATA_DIR", Path.GetFullPath(dir));
     }
 
     private void SubscribeToStepChanges(WizardStepBase step)
@@ -549,8 +548,7 @@ public sealed partial class WizardViewModel : ObservableObject
         // In installer mode, the deploy step targets the install directory the payload is extracted into.
         if (PayloadExtractor.HasPayload)
         {
-            var installDir = Path.GetFullPath(setup.InstallDirectoryPath);
-            deploy.SetInstallDirectory(installDir);
+            deploy.SetInstallDirectory(Path.GetFullPath(setup.InstallDirectoryPath));
         }
 
         // The development profile always runs (and skips) deployment; otherwise it auto-starts once.
@@ -683,8 +681,8 @@ public sealed partial class WizardViewModel : ObservableObject
                 AdminKey = adminKey,
                 WorkspacePath = Path.Combine(dataDir, "workspace"),
                 GatewayPort = 5100,
-                OpenClawConfigured = deployStep.OpenClawConnected,
-                OpenClawInstallMode = deployStep.OpenClawConnected ? deployStep.DetectedMode.ToString() : null,
+                OpenClawConfigured = deployStep.PrimaryAgentConnected,
+                OpenClawInstallMode = deployStep.PrimaryAgentConnected ? deployStep.DetectedMode.ToString() : null,
                 InstallDirectory = Path.GetFullPath(setupStep.InstallDirectoryPath)
             };
 
@@ -799,7 +797,7 @@ public sealed partial class WizardViewModel : ObservableObject
         {
             // Fallback always writes LocalOnly on port 5101, while the result record still carries
             // the chosen public port for Settings.
-            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, 5101);
+            NetworkModeFile.Write(dataDir, GatewayNetworkMode.LocalOnly, NetworkModeFile.DefaultLocalPort);
             NetworkModeChangeFiles.WriteResult(dataDir,
                 new NetworkModeApplyResult(
                     $"wizard-{Guid.NewGuid():N}",
