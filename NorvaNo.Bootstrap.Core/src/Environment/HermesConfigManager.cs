@@ -92,16 +92,16 @@ public static class HermesConfigManager
                     continue;
                 }
 
+                // Empty segments are dropped, so "a..b" addresses the same key as "a.b".
+                string[] segments = patch.Path.Split('.', StringSplitOptions.RemoveEmptyEntries);
                 // Protected paths are skipped and reported back in the ignored list rather than
                 // failing the whole save.
-                if (IsProtected(string.Join('.', patch.Path.Split('.', StringSplitOptions.RemoveEmptyEntries))))
+                if (IsProtected(string.Join('.', segments)))
                 {
                     ignored.Add(patch.Path);
                     continue;
                 }
 
-                // Empty segments are dropped, so "a..b" addresses the same key as "a.b".
-                string[] segments = patch.Path.Split('.', StringSplitOptions.RemoveEmptyEntries);
                 lines.SetScalar(segments, ToScalar(patch.Value));
                 appliedEdits++;
             }
@@ -152,13 +152,13 @@ public static class HermesConfigManager
                     continue;
                 }
 
-                if (IsProtected(string.Join('.', edit.Path.Split('.', StringSplitOptions.RemoveEmptyEntries))))
+                string[] segments = edit.Path.Split('.', StringSplitOptions.RemoveEmptyEntries);
+                if (IsProtected(string.Join('.', segments)))
                 {
                     ignored.Add(edit.Path);
                     continue;
                 }
 
-                string[] segments = edit.Path.Split('.', StringSplitOptions.RemoveEmptyEntries);
                 if (segments.Length == 0)
                 {
                     continue;
