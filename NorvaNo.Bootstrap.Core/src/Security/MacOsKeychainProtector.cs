@@ -45,11 +45,12 @@ internal sealed class MacOsKeychainProtector : IRootKeyProtector
         // Same UTF-8 text assumption as the Secret Service protector: the key must decode and
         // re-encode unchanged.
         var secret = System.Text.Encoding.UTF8.GetString(plaintext);
-        // Here the secret travels as the -w argv value rather than on stdin, so it is visible in
-        // the process argument list while the tool runs.
+        // The command goes on stdin to `security -i`, not argv, so the secret does not show in the
+        // process list while the tool runs.
         var result = ProtectorProcess.Run(
             SecurityTool,
-            ["add-generic-password", "-U", "-a", Account, "-s", Service, "-w", secret],
+            ["-i"],
+            stdin: $"add-generic-password -U -a {Quote(Account)} -s {Quote(Service)} -w {Quote(secret)}\n",
             timeoutMs: 10_000);
         if (!result.Success)
         {
@@ -79,6 +80,10 @@ internal sealed class MacOsKeychainProtector : IRootKeyProtector
         // find-generic-password -w prints the password followed by a newline, which Trim removes.
         return ProtectorProcess.ToKeyBytes(result.StdOut);
     }
+
+    // A double-quoted word of the interactive command line, its backslashes and quotes escaped.
+    private static string Quote(string value) =>
+        "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     private static string Describe(ProtectorProcess.Result result) =>
         result.Started ? $"exit {result.ExitCode}: {result.StdErr.Trim()}" : "could not launch 'security'";

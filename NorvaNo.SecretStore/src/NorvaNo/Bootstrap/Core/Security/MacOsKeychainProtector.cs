@@ -27,14 +27,15 @@ internal sealed class MacOsKeychainProtector : IRootKeyProtector
     {
         ArgumentNullException.ThrowIfNull(plaintext);
 
-        // The key must be UTF-8 text, since it is decoded and passed as the -w argument.
+        // The key must be UTF-8 text, since it is decoded and passed as the -w value.
         var password = Encoding.UTF8.GetString(plaintext);
 
-        // -U updates the item if it already exists.
+        // -U updates the item if it already exists. The command goes on stdin to `security -i`,
+        // not argv, so the key does not show in the process list.
         var result = ProtectorProcess.Run(
             SecurityTool,
-            new[] { "add-generic-password", "-U", "-a", Account, "-s", Service, "-w", password },
-            null,
+            new[] { "-i" },
+            $"add-generic-password -U -a {Quote(Account)} -s {Quote(Service)} -w {Quote(password)}\n",
             TimeoutMs);
 
         if (!result.Success)
@@ -61,6 +62,10 @@ internal sealed class MacOsKeychainProtector : IRootKeyProtector
 
         return ProtectorProcess.ToKeyBytes(result.StdOut);
     }
+
+    // A double-quoted word of the interactive command line, its backslashes and quotes escaped.
+    private static string Quote(string value) =>
+        "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     private static string Describe(ProtectorProcess.Result result) =>
         result.Started ? $"exit {result.ExitCode}: {result.StdErr.Trim()}" : $"could not launch '{SecurityTool}'";
