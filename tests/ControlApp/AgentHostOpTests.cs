@@ -33,6 +33,22 @@ public sealed class AgentHostOpTests
         Assert.EndsWith(modelId, router.GetModelStatus(agent).DefaultModel);
     }
 
+    [Fact]
+    public async Task A_cloud_model_configured_after_a_local_one_leaves_no_local_key_or_context_length()
+    {
+        using var host = new AgentTestHost();
+        Assert.True(HermesModelService.SetLocalModel("llama3.1:8b", "http://127.0.0.1:11434/v1", null, null).Ok);
+        var router = new AgentHostOpRouter(host.DataDir);
+        var provider = (await router.GetKnownProvidersAsync("hermes")).First(p => p.Provider == "anthropic");
+
+        var result = await router.ConfigureModelAsync(provider.Provider, provider.Models[0].Id, "sk-ant-test", "hermes");
+
+        Assert.True(result.Success, result.Error);
+        var config = File.ReadAllText(HermesHome.Resolve().ConfigYamlPath);
+        Assert.DoesNotContain("api_key", config);
+        Assert.DoesNotContain("context_length", config);
+    }
+
     [Theory]
     [InlineData("openclaw")]
     [InlineData("hermes")]

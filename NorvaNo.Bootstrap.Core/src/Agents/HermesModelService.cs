@@ -302,12 +302,15 @@ public static class HermesModelService
                 var path = ResolveConfigPath();
                 var editor = HermesConfigYamlEditor.Load(path);
                 // The four keys are always written together, so a previous base_url or api_mode
-                // cannot linger from another provider. An empty base_url is written as '' rather
-                // than dropped.
+                // cannot linger from another provider, and a local model's api_key and
+                // context_length are dropped. An empty base_url is written as '' rather than
+                // dropped.
                 editor.SetScalar(new[] { ModelKey, "provider" }, ProviderScalar(provider));
                 editor.SetScalar(new[] { ModelKey, "default" }, DefaultModelScalar(defaultModel));
                 editor.SetScalar(new[] { ModelKey, "base_url" }, BaseUrlScalar(baseUrl));
                 editor.SetScalar(new[] { ModelKey, "api_mode" }, ApiModeScalar(mode));
+                editor.RemoveKey(new[] { ModelKey, "api_key" });
+                editor.RemoveKey(new[] { ModelKey, "context_length" });
                 editor.Save(path);
             }
             catch (Exception ex)
@@ -410,6 +413,9 @@ public static class HermesModelService
                 editor.SetScalar(new[] { ModelKey, "default" }, DefaultModelScalar(defaultModel));
                 editor.SetScalar(new[] { ModelKey, "base_url" }, BaseUrlScalar(baseUrl));
                 editor.SetScalar(new[] { ModelKey, "api_mode" }, ApiModeScalar(mode));
+                // As in SetModel, a local model's api_key and context_length do not carry over.
+                editor.RemoveKey(new[] { ModelKey, "api_key" });
+                editor.RemoveKey(new[] { ModelKey, "context_length" });
                 if (!string.IsNullOrWhiteSpace(resolvedEnvVar))
                 {
                     // This maps the env var name to the SecretStore path, not to the key itself,
