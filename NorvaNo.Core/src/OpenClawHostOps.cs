@@ -103,9 +103,8 @@ public sealed class OpenClawHostOps : IAgentHostOps
     {
         var installMode = _installModeResolver();
         var binaryPath = OpenClawBinaryResolver.FindBinary(installMode);
-        // The start always uses Unknown mode, even though the binary was looked up with the
-        // resolved install mode.
-        var outcome = OpenClawProcessManager.TryStartDetailed(binaryOverride: binaryPath, mode: OpenClawInstallMode.Unknown);
+        // The start uses the resolved install mode, as the binary lookup and the restart do.
+        var outcome = OpenClawProcessManager.TryStartDetailed(binaryOverride: binaryPath, mode: installMode);
         var started = outcome.Started;
 
         // Poll up to 15s for the process to come up.
@@ -141,8 +140,7 @@ public sealed class OpenClawHostOps : IAgentHostOps
             // A process is running even though the start attempt did not confirm it;
             // try a single restart.
             warnings.Add("OpenClaw was still running after the start attempt. Trying one restart...");
-            // The restart keeps the resolved install mode, unlike the start above, which forced
-            // Unknown.
+            // The restart keeps the resolved install mode, as the start above does.
             var (restartOk, restartError) = await OpenClawProcessManager.RestartAsync(
                 installMode, log: null, ct: ct).ConfigureAwait(false);
             return new HostOpResult

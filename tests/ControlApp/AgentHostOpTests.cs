@@ -84,6 +84,26 @@ public sealed class AgentHostOpTests
         }
     }
 
+    [Fact]
+    public async Task An_OpenClaw_start_in_a_Docker_install_records_no_host_pid()
+    {
+        using var host = new AgentTestHost();
+        host.EnsureBridgeSecret();
+        var compose = Path.Combine(host.Home, ".openclaw", "docker", "docker-compose.yml");
+        Directory.CreateDirectory(Path.GetDirectoryName(compose)!);
+        File.WriteAllText(compose, "services: {}\n");
+        try
+        {
+            var started = await new AgentHostOpRouter(host.DataDir).StartAsync("openclaw");
+            Assert.True(started.Success, started.Error);
+            Assert.False(File.Exists(OpenClawProcessManager.PidFilePath));
+        }
+        finally
+        {
+            await OpenClawProcessManager.StopAsync(OpenClawInstallMode.DockerCompose);
+        }
+    }
+
     [Theory]
     [InlineData("openclaw", "{ \"agents\": ")]
     [InlineData("hermes", "model: [unclosed")]
