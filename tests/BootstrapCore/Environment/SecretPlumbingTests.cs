@@ -1,4 +1,5 @@
 using NorvaNo.Bootstrap.Core.Environment;
+using NorvaNo.Bootstrap.Core.Security;
 
 namespace NorvaNo.Tests.BootstrapCore.Environment;
 
@@ -38,5 +39,30 @@ public sealed class SecretPlumbingTests
 
         Assert.Contains("vault is locked", error.Message);
         Assert.DoesNotContain(commands, c => c.StartsWith("set ", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void The_keychain_protector_hands_the_root_key_to_security_on_stdin_not_in_its_arguments()
+    {
+        using var sandbox = new BootstrapCoreSandbox();
+        // A recording `security`: its arguments and its standard input, each to a file.
+        var bin = Path.Combine(sandbox.Root, "bin");
+        Directory.CreateDirectory(bin);
+        var tool = Path.Combine(bin, "security");
+        File.WriteAllText(tool, $"#!/bin/sh\necho \"$@\" > '{bin}/args'\ncat > '{bin}/stdin'\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = System.Environment.GetEnvironmentVariable("PATH");
+        System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            new MacOsKeychainProtector().Protect("root-key-123"u8.ToArray());
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.DoesNotContain("root-key-123", File.ReadAllText(Path.Combine(bin, "args")));
+        Assert.Contains("-w \"root-key-123\"", File.ReadAllText(Path.Combine(bin, "stdin")));
     }
 }
