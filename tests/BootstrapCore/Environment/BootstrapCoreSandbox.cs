@@ -54,7 +54,7 @@ internal sealed class BootstrapCoreSandbox : IDisposable
         return File.Exists(path) ? File.ReadAllText(path) : null;
     }
 
-    private static void WriteExecutable(string path, string text)
+    internal static void WriteExecutable(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text.Replace("\r\n", "\n") + "\n");

@@ -47,10 +47,7 @@ public sealed class SecretPlumbingTests
         using var sandbox = new BootstrapCoreSandbox();
         // A recording `security`: its arguments and its standard input, each to a file.
         var bin = Path.Combine(sandbox.Root, "bin");
-        Directory.CreateDirectory(bin);
-        var tool = Path.Combine(bin, "security");
-        File.WriteAllText(tool, $"#!/bin/sh\necho \"$@\" > '{bin}/args'\ncat > '{bin}/stdin'\n");
-        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        BootstrapCoreSandbox.WriteExecutable(Path.Combine(bin, "security"), $"#!/bin/sh\necho \"$@\" > '{bin}/args'\ncat > '{bin}/stdin'");
         var path = System.Environment.GetEnvironmentVariable("PATH");
         System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
         try
